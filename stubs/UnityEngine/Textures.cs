@@ -1,0 +1,47 @@
+// Stand-in for Unity: textures. Texture2D keeps its pixels on the CPU; a RenderTexture is GPU memory and holds none.
+using System;
+
+namespace UnityEngine
+{
+    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, R16 = 9, RGBAHalf = 17, RGBAFloat = 20, R8 = 63, RHalf = 15, RFloat = 18, RGHalf = 16, RGFloat = 19, RG16 = 62 }
+    public enum FilterMode { Point, Bilinear, Trilinear }
+    public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
+
+    public class Texture : Object
+    {
+        public virtual int width { get; set; }
+        public virtual int height { get; set; }
+        public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
+        public TextureWrapMode wrapMode { get; set; } = TextureWrapMode.Repeat;
+        public int anisoLevel { get; set; }
+    }
+
+    public class Texture2D : Texture
+    {
+        private Color[] pixels;
+        public TextureFormat format { get; }
+        public bool isReadable => true;
+
+        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
+        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) : this(width, height, textureFormat, mipChain, false) { }
+        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear)
+        {
+            base.width = width;
+            base.height = height;
+            format = textureFormat;
+            pixels = new Color[width * height];
+        }
+
+        public Color GetPixel(int x, int y) => pixels[Mathf.Clamp(y, 0, height - 1) * width + Mathf.Clamp(x, 0, width - 1)];
+        public void SetPixel(int x, int y, Color c) { if (x >= 0 && y >= 0 && x < width && y < height) pixels[y * width + x] = c; }
+        public Color[] GetPixels() => (Color[])pixels.Clone();
+        public void SetPixels(Color[] colors) { if (colors.Length != pixels.Length) throw new ArgumentException("SetPixels size mismatch"); pixels = (Color[])colors.Clone(); }
+        public Color32[] GetPixels32() { var r = new Color32[pixels.Length]; for (int i = 0; i < r.Length; i++) r[i] = pixels[i]; return r; }
+        public void SetPixels32(Color32[] colors) { for (int i = 0; i < pixels.Length && i < colors.Length; i++) pixels[i] = colors[i]; }
+        public Color GetPixelBilinear(float u, float v) => GetPixel(Mathf.FloorToInt(u * width), Mathf.FloorToInt(v * height));
+        public void Apply() { }
+        public void Apply(bool updateMipmaps) { }
+        public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
+        public bool Reinitialize(int w, int h) { width = w; height = h; pixels = new Color[w * h]; return true; }
+    }
+}

@@ -1,0 +1,136 @@
+using System.Collections;
+using System.IO;
+using System.Text;
+using LORRIVEX;
+using StandIn;
+using UnityEngine;
+using Xunit;
+
+namespace Tests
+{
+    public class DayTests : SceneTest
+    {
+        private const float DayLength = 600f;
+
+        private static void RunSeconds(int seconds) => Host.Run(seconds * 4, 0.25f);
+
+        private static void AssertColor(Color expected, Color actual)
+        {
+            Assert.Equal(expected.r, actual.r, 3);
+            Assert.Equal(expected.g, actual.g, 3);
+            Assert.Equal(expected.b, actual.b, 3);
+        }
+
+        private Color ExpectedSkyTint(float hour)
+        {
+            SkySettings.SkyFrame[] f = scene.skySettings.frames;
+            if (hour >= 18f)
+            {
+                return Color.Lerp(f[3].skyTint, f[0].skyTint, (hour - 18f) / 6f);
+            }
+
+            int i = Mathf.FloorToInt(hour / 6f);
+            return Color.Lerp(f[i].skyTint, f[i + 1].skyTint, (hour - i * 6f) / 6f);
+        }
+
+        [Fact]
+        public void ClockMovesThroughTheDayAndTheSkyFollowsTheFramesAcrossMidnight()
+        {
+            RunSeconds(300);
+            Assert.Equal(12f, scene.dayManager.CurrentTimeOfDay, 2);
+            AssertColor(scene.skySettings.frames[2].skyTint, Shader.GetGlobalColor(Constants.skyTintID));
+
+            RunSeconds(400);
+            Assert.Equal(18f, scene.dayManager.CurrentTimeOfDay, 2);
+            AssertColor(scene.skySettings.frames[3].skyTint, Shader.GetGlobalColor(Constants.skyTintID));
+            Assert.Equal(1, scene.dayManager.Day);
+
+            scene.dayManager.SetDaytimeTarget(false);
+            RunSeconds(200);
+            float shown = Host.Get<float>(scene.skyManager, "timeOfDay");
+            Assert.InRange(shown, 18.5f, 23.9f);
+            AssertColor(ExpectedSkyTint(shown), Shader.GetGlobalColor(Constants.skyTintID));
+
+            RunSeconds(150);
+            Assert.Equal(2, scene.dayManager.Day);
+            Assert.InRange(scene.dayManager.CurrentTimeOfDay, 6f, 7f);
+            Assert.Equal(1f, Shader.GetGlobalFloat(Constants.globalWindSpeed1ID));
+        }
+
+        private class OvernightProbe : MonoBehaviour, IRunOvernight
+        {
+            public int runs;
+            public void RunOvernight() => runs++;
+        }
+
+        [Fact]
+        public void SleepingThroughTheNightStartsANewDayAndRunsTheOvernightPassOnce()
+        {
+            var first = new GameObject("probe").AddComponent<OvernightProbe>();
+            var second = new GameObject("probe").AddComponent<OvernightProbe>();
+            scene.dayManager.SetDaytimeTarget(false);
+            RunSeconds(10);
+
+            scene.dayManager.SetDaytimeTarget(false, instant: true);
+
+            Assert.Equal(2, scene.dayManager.Day);
+            Assert.Equal(1, first.runs);
+            Assert.Equal(1, second.runs);
+            Assert.Equal(6f, scene.dayManager.CurrentTimeOfDay, 3);
+        }
+
+        private bool? SaveOrLoad(bool save)
+        {
+            bool? result = null;
+            if (save) scene.worldSerializer.Save("slot", ok => result = ok);
+            else scene.worldSerializer.Load("slot", ok => result = ok);
+            for (int i = 0; i < 5 && result == null; i++) Host.Step(0.1f);
+            return result;
+        }
+
+        [Fact]
+        public void DayStateIsSavedAndLoadedBack()
+        {
+            RunSeconds(150);
+            scene.dayManager.BeginNewDay();
+            RunSeconds(150);
+            float savedTime = scene.dayManager.CurrentTimeOfDay;
+            Assert.True(SaveOrLoad(save: true));
+
+            scene.dayManager.SetDaytimeTarget(false, instant: true);
+            RunSeconds(100);
+            Assert.Equal(3, scene.dayManager.Day);
+
+            Assert.True(SaveOrLoad(save: false));
+            Assert.Equal(2, scene.dayManager.Day);
+            Assert.Equal(savedTime, scene.dayManager.CurrentTimeOfDay, 3);
+            Assert.False(scene.worldSerializer.isLoadingInProgress);
+        }
+
+        [Fact]
+        public void ADaySectionSavedWithAnotherDayLengthIsRejected()
+        {
+            RunSeconds(100);
+            Host.Set(scene.dayManager, "targetLength", DayLength * 2f);
+            Assert.True(SaveOrLoad(save: true));
+            Host.Set(scene.dayManager, "targetLength", DayLength);
+            RunSeconds(100);
+            float before = scene.dayManager.CurrentTimeOfDay;
+
+            Assert.False(SaveOrLoad(save: false));
+            Assert.Equal(before, scene.dayManager.CurrentTimeOfDay, 3);
+        }
+
+        [Fact]
+        public void ADamagedSaveFileFailsTheLoad()
+        {
+            Assert.True(SaveOrLoad(save: true));
+            string path = Path.Combine(Application.persistentDataPath, "slot.world");
+            byte[] bytes = File.ReadAllBytes(path);
+            File.WriteAllBytes(path, bytes[..(bytes.Length - 4)]);
+
+            Assert.False(SaveOrLoad(save: false));
+            Assert.False(scene.worldSerializer.isLoadingInProgress);
+        }
+    }
+}
