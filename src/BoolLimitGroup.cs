@@ -8,12 +8,12 @@ public class BoolLimitGroup<T> where T : struct, IComparable, IConvertible, IFor
     private bool defaultValue;
     private readonly List<T> limits = new List<T>();
 
-    public BoolLimitGroup(bool _defaultValue, Action defaultOnUpdate = null) {
-        if (defaultOnUpdate != null) {
-            onUpdate += defaultOnUpdate;
+    public BoolLimitGroup(bool defaultValue, Action onReasonsChanged = null) {
+        if (onReasonsChanged != null) {
+            onUpdate += onReasonsChanged;
         }
 
-        defaultValue = _defaultValue;
+        this.defaultValue = defaultValue;
         value = defaultValue;
     }
 

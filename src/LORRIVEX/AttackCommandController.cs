@@ -64,7 +64,7 @@ namespace LORRIVEX
 
         private static bool IsAttackableCandidate(World.LORRIVEXInstanceRaycastCandidate candidate)
         {
-            return candidate.Faction > Faction.Passive;
+            return candidate.Faction > Faction.PASSIVE;
         }
 
         public bool TryStartAttackCommand()

@@ -129,7 +129,7 @@ namespace LORRIVEX
                     _suppressedHoverRigidId = null;
 
                     RigidTransform hoveredRigid = RigidTransform.TryGetById(hit.rigidId.Value, out RigidTransform rigid) ? rigid : null;
-                    if (hoveredRigid != null && hoveredRigid.transform != null && hoveredRigid.CommandShape != RigidTransformCommands.CommandTargetShape.None)
+                    if (hoveredRigid != null && hoveredRigid.transform != null && hoveredRigid.CommandShape != LORRIVEXPickupBehavior.CommandShape.Blank)
                     {
                         nextHoverRigidId = hit.rigidId.Value;
                         nextHoverTarget = hoveredRigid.transform;

@@ -49,7 +49,7 @@ namespace LORRIVEX
         private bool _readbackPending;
         private bool _destroying;
         private bool _releaseBuffersWhenSafe;
-        private LORRIVEX _subscribedLORRIVEX;
+        private LORRIVEXManager _subscribedLORRIVEX;
 
         public static FakeLORRIVEXManager ActiveInstance { get; private set; }
 
@@ -416,7 +416,7 @@ namespace LORRIVEX
 
         private void TrySubscribeToLORRIVEX()
         {
-            LORRIVEX currentLORRIVEX = World.lorrivex;
+            LORRIVEXManager currentLORRIVEX = World.lorrivex;
             if (_subscribedLORRIVEX == currentLORRIVEX)
             {
                 return;

@@ -104,13 +104,15 @@ namespace LORRIVEX
         PLAYER,
         PASSIVE,
         HOSTILE,
-        UNUSED_5
+        SHADOW_SPIRIT
     }
 
     public enum HungerType
     {
         FOOD,
-        THIRST
+        THIRST,
+        MORNING,
+        EVENING
     }
 
     public enum InputSprite

@@ -4,7 +4,6 @@ using Unity.Collections;
 using Unity.Mathematics;
 using UnityEngine;
 using UnityEngine.Rendering;
-using static LORRIVEX.Constants;
 
 namespace LORRIVEX
 {

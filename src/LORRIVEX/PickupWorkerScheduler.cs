@@ -1319,7 +1319,7 @@ namespace LORRIVEX {
 
                 var kind = worker.job != null ? worker.job.OutlineKind :
                     worker.dropoffCommand != null || (worker.pickupCommand != null && worker.pickupCommand.pickedUpScreenIcon == ScreenIcon.DELIVERING) ?
-                    CommandVisuals.PrimaryOutlineKind.Delivering : CommandVisuals.PrimaryOutlineKind.Pickup;
+                    CommandVisuals.PrimaryOutlineKind.Dropoff : CommandVisuals.PrimaryOutlineKind.Primary;
                 _outlineScratch.Add(new CommandVisuals.PrimaryOutlineEntry(transform, kind));
             }
             _visuals.RefreshPrimaryOutline(_outlineScratch);

@@ -10,6 +10,9 @@ using TMPro;
 
 namespace LORRIVEX
 {
+	using RenderMode = LORRIVEXInstanceInfo.RenderMode;
+	using BodyType = LORRIVEXInstanceInfo.BodyType;
+
 	// First-person controller that uses LORRIVEX handles instead of Transform objects.
 	public class PlayerController : MonoBehaviour, IWorldSerializationParticipant
 	{

@@ -147,7 +147,7 @@ namespace LORRIVEX
                     TryStartPendingCommands();
                 },
                 () => StopStationSession(session, stopCommand: true),
-                allowLateJoin: true);
+                countsTowardWorkerAvailability: true);
             session.group = group;
             if (session.stopping)
             {

@@ -328,7 +328,7 @@ namespace LORRIVEX {
 
         public void RunOvernight()
         {
-            LORRIVEX.DayManager dayManager = LORRIVEX.World.dayManager;
+            DayManager dayManager = LORRIVEX.World.dayManager;
             if (dayManager == null || dayManager.Day < 3) {
                 if (isRaining)
                     StopRain(instant: false);

@@ -11,7 +11,7 @@ using Object = UnityEngine.Object;
 
 namespace StandIn
 {
-    public static class Host
+    public static partial class Host
     {
         private static readonly List<GameObject> gameObjects = new List<GameObject>();
         private static readonly List<(Object obj, float at)> pendingDestroy = new List<(Object, float)>();
@@ -391,7 +391,7 @@ namespace StandIn
                 clone = CloneHierarchy(source, map);
                 clone.name = source.name + "(Clone)";
                 foreach (var pair in map)
-                    if (pair.Key is Component src && !(src is Transform))
+                    if (pair.Key is Component src && (!(src is Transform) || src is RectTransform))
                         CopyFields(src, (Component)pair.Value, map);
                 if (parent != null) clone.transform.SetParent(parent, worldPositionStays);
                 if (position.HasValue) clone.transform.position = position.Value;

@@ -50,6 +50,7 @@ namespace UnityEngine
         public Vector4 GetRow(int i) => new Vector4(this[i, 0], this[i, 1], this[i, 2], this[i, 3]);
         public void SetColumn(int i, Vector4 c) { this[0, i] = c.x; this[1, i] = c.y; this[2, i] = c.z; this[3, i] = c.w; }
         public void SetRow(int i, Vector4 r) { this[i, 0] = r.x; this[i, 1] = r.y; this[i, 2] = r.z; this[i, 3] = r.w; }
+        public Vector3 GetPosition() => new Vector3(m03, m13, m23);
 
         public static Matrix4x4 operator *(Matrix4x4 a, Matrix4x4 b)
         {

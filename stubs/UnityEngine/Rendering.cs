@@ -58,6 +58,8 @@ namespace UnityEngine
         public Shader shader { get; set; }
         public int renderQueue { get; set; } = -1;
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
+        /// <summary>The main texture: _BaseMap, the property URP's shaders mark as main.</summary>
+        public Texture mainTexture { get => GetTexture(Shader.PropertyToID("_BaseMap")); set => SetTexture("_BaseMap", value); }
 
         public Material(Shader shader) { this.shader = shader; }
         public Material(Material source)

@@ -44,4 +44,65 @@ namespace UnityEngine
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
         public bool Reinitialize(int w, int h) { width = w; height = h; pixels = new Color[w * h]; return true; }
     }
+
+    public enum RenderTextureFormat { ARGB32 = 0, Depth = 1, ARGBHalf = 2, Default = 7, DefaultHDR = 9, ARGBFloat = 11, RGFloat = 12, RGHalf = 13, RFloat = 14, RHalf = 15, R8 = 16, RInt = 19, RG16 = 25, R16 = 28 }
+
+    public struct RenderTextureDescriptor
+    {
+        public int width { get; set; }
+        public int height { get; set; }
+        public RenderTextureFormat colorFormat { get; set; }
+        public int depthBufferBits { get; set; }
+        public bool sRGB { get; set; }
+        public bool useMipMap { get; set; }
+        public bool autoGenerateMips { get; set; }
+
+        public RenderTextureDescriptor(int width, int height, RenderTextureFormat colorFormat, int depthBufferBits)
+        {
+            this.width = width;
+            this.height = height;
+            this.colorFormat = colorFormat;
+            this.depthBufferBits = depthBufferBits;
+            sRGB = false;
+            useMipMap = false;
+            autoGenerateMips = true;
+        }
+    }
+
+    /// <summary>GPU memory: it keeps its size and format and whether it was created, and no pixels.</summary>
+    public class RenderTexture : Texture
+    {
+        private bool created;
+
+        public RenderTexture(RenderTextureDescriptor desc)
+        {
+            width = desc.width;
+            height = desc.height;
+            format = desc.colorFormat;
+            depth = desc.depthBufferBits;
+        }
+
+        /// <summary>The render target that GL and Graphics.DrawTexture would draw into.</summary>
+        public static RenderTexture active { get; set; }
+
+        public RenderTextureFormat format { get; set; }
+        public int depth { get; set; }
+
+        public bool Create() { created = true; return true; }
+        public void Release() => created = false;
+        public bool IsCreated() => created;
+
+        internal static int BytesPerPixel(RenderTextureFormat f)
+        {
+            switch (f)
+            {
+                case RenderTextureFormat.R8: return 1;
+                case RenderTextureFormat.RHalf: case RenderTextureFormat.R16: case RenderTextureFormat.RG16: return 2;
+                case RenderTextureFormat.RFloat: case RenderTextureFormat.RInt: case RenderTextureFormat.RGHalf: return 4;
+                case RenderTextureFormat.ARGBHalf: case RenderTextureFormat.RGFloat: case RenderTextureFormat.DefaultHDR: return 8;
+                case RenderTextureFormat.ARGBFloat: return 16;
+                default: return 4;
+            }
+        }
+    }
 }

@@ -1,0 +1,46 @@
+using System;
+using UnityEngine;
+
+namespace LORRIVEX
+{
+    /// <summary>
+    /// GPU helpers that act on groups of creature instances: screen icons, the player's jump, fleeing, and hunger changes.
+    /// </summary>
+    public class LORRIVEXUtilities : MonoBehaviour
+    {
+        /// <summary>The answer to a request that changed an instance's info.</summary>
+        public struct InfoDeltaResult
+        {
+            public bool requestSucceeded;
+            public Faction faction;
+        }
+
+        /// <summary>Raised when a hunger change has been applied on the GPU.</summary>
+        public event Action<InfoDeltaResult> onHungerChanged;
+
+        /// <summary>Shows <paramref name="icon"/> over each instance; null handles do nothing.</summary>
+        public void SetInstancesScreenIconIndex(Handle[] handles, ScreenIcon icon)
+        {
+            throw new NotImplementedException("Command mode: the command service, children following the player, attack commands, hover outlines and HUD markers");
+        }
+
+        /// <summary>Shows <paramref name="icon"/> over every instance that <paramref name="owner"/> holds.</summary>
+        public void SetInstancesScreenIconIndex(CommandOwnershipToken owner, ScreenIcon icon)
+        {
+            throw new NotImplementedException("Command mode: the command service, children following the player, attack commands, hover outlines and HUD markers");
+        }
+
+        /// <summary>
+        /// Makes the possessed instance jump; false when the jump cannot start this frame, so the caller tries again.
+        /// </summary>
+        public bool TryDispatchPlayerJump(Handle handle, float impulse, Action onJumped)
+        {
+            throw new NotImplementedException("World, the creature instance manager, and the start of a singleplayer game: the player's body, walking, looking and jumping");
+        }
+
+        public void SetInstancesMoveAwayFromPointImmediate(Handle[] handles, Vector3 point)
+        {
+            throw new NotImplementedException("Wolf Mama protects the children; creature names; voice lines and face animation; the rest of the files");
+        }
+    }
+}

@@ -1,0 +1,43 @@
+using System;
+using UnityEngine;
+
+namespace LORRIVEX
+{
+    /// <summary>
+    /// The navigation grid: walkable cells, the flow-field slots commands path with, and the roof heights the rain reads.
+    /// </summary>
+    public class NavManager : MonoBehaviour
+    {
+        private const string IssueTitle = "World, the creature instance manager, and the start of a singleplayer game: the player's body, walking, looking and jumping";
+
+        /// <summary>Raised with a horizontal chunk key (<see cref="PackHorizontalChunk"/>) whose roof heights changed.</summary>
+        public event Action<uint> onRainRoofHeightsChanged;
+
+        public bool HasAvailableFlowFieldSlot => throw new NotImplementedException(IssueTitle);
+
+        /// <summary>Packs a horizontal chunk coordinate into one key: x in the low 16 bits, z in the high 16 bits.</summary>
+        public static uint PackHorizontalChunk(int chunkX, int chunkZ)
+        {
+            return (uint)(ushort)chunkX | ((uint)(ushort)chunkZ << 16);
+        }
+
+        /// <summary>
+        /// Copies a chunk's 64 roof height bytes into <paramref name="dst"/> at <paramref name="dstOffset"/>, with the two
+        /// mask words.
+        /// </summary>
+        public void CopyRainRoofData(uint chunkKey, byte[] dst, int dstOffset, out uint mask0, out uint mask1)
+        {
+            throw new NotImplementedException(IssueTitle);
+        }
+
+        public bool IsWalkableNavPrevent(Vector3Int cell)
+        {
+            throw new NotImplementedException(IssueTitle);
+        }
+
+        public bool IsWalkableSurface(Vector3Int cell)
+        {
+            throw new NotImplementedException(IssueTitle);
+        }
+    }
+}

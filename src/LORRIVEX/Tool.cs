@@ -1,0 +1,37 @@
+using UnityEngine;
+
+namespace LORRIVEX
+{
+    /// <summary>
+    /// A tool the player holds. The player enables the selected tool and forwards its input; a tool that does not use an
+    /// input leaves it alone.
+    /// </summary>
+    public abstract class Tool : MonoBehaviour
+    {
+        public enum ToolEnum
+        {
+            AXE,
+            SHOVEL,
+            HEADPAT
+        }
+
+        public abstract ToolEnum toolEnum { get; }
+
+        public virtual void UseToolPrimary(bool started)
+        {
+        }
+
+        public virtual void UseToolSecondary(bool started)
+        {
+        }
+
+        public virtual void OnAltToolKey()
+        {
+        }
+
+        /// <summary>Ends whatever the tool is doing, when it is the modal tool.</summary>
+        public virtual void Stop()
+        {
+        }
+    }
+}

@@ -1,0 +1,187 @@
+// Stand-in for Unity: Bounds, Mesh, Renderer, SkinnedMeshRenderer and MaterialPropertyBlock. Meshes keep their arrays and
+// blend shapes on the CPU; renderers keep their materials, enabled flag, bounds and blend-shape weights and draw nothing.
+using System;
+using System.Collections.Generic;
+using UnityEngine.Rendering;
+
+namespace UnityEngine
+{
+    [Serializable]
+    public struct Bounds : IEquatable<Bounds>
+    {
+        [SerializeField] private Vector3 m_Center, m_Extents;
+
+        public Bounds(Vector3 center, Vector3 size) { m_Center = center; m_Extents = size * 0.5f; }
+
+        public Vector3 center { get => m_Center; set => m_Center = value; }
+        public Vector3 extents { get => m_Extents; set => m_Extents = value; }
+        public Vector3 size { get => m_Extents * 2f; set => m_Extents = value * 0.5f; }
+        public Vector3 min => m_Center - m_Extents;
+        public Vector3 max => m_Center + m_Extents;
+
+        public void SetMinMax(Vector3 min, Vector3 max) { m_Extents = (max - min) * 0.5f; m_Center = min + m_Extents; }
+        public void Encapsulate(Vector3 point) => SetMinMax(Vector3.Min(min, point), Vector3.Max(max, point));
+        public void Encapsulate(Bounds bounds) { Encapsulate(bounds.min); Encapsulate(bounds.max); }
+
+        /// <summary>Not Unity API: the axis-aligned box around these bounds transformed by <paramref name="m"/>.</summary>
+        internal Bounds Transformed(Matrix4x4 m)
+        {
+            Vector3 c = m.MultiplyPoint3x4(m_Center);
+            Vector3 e = Vector3.zero;
+            for (int axis = 0; axis < 3; axis++)
+            {
+                Vector3 column = m.GetColumn(axis);
+                e += new Vector3(Mathf.Abs(column.x), Mathf.Abs(column.y), Mathf.Abs(column.z)) * m_Extents[axis];
+            }
+            return new Bounds(c, e * 2f);
+        }
+
+        public static bool operator ==(Bounds a, Bounds b) => a.m_Center == b.m_Center && a.m_Extents == b.m_Extents;
+        public static bool operator !=(Bounds a, Bounds b) => !(a == b);
+        public bool Equals(Bounds o) => m_Center.Equals(o.m_Center) && m_Extents.Equals(o.m_Extents);
+        public override bool Equals(object o) => o is Bounds b && Equals(b);
+        public override int GetHashCode() => HashCode.Combine(m_Center, m_Extents);
+        public override string ToString() => $"Center: {m_Center}, Extents: {m_Extents}";
+    }
+
+    public enum MeshTopology { Triangles = 0, Quads = 2, Lines = 3, LineStrip = 4, Points = 5 }
+
+    public sealed class Mesh : Object
+    {
+        private sealed class BlendShape
+        {
+            public string name;
+            public readonly List<(float weight, Vector3[] vertices, Vector3[] normals, Vector3[] tangents)> frames
+                = new List<(float, Vector3[], Vector3[], Vector3[])>();
+        }
+
+        private Vector3[] vertexArray = Array.Empty<Vector3>();
+        private int[] triangleArray = Array.Empty<int>();
+        private readonly List<BlendShape> blendShapes = new List<BlendShape>();
+
+        public Mesh() { name = ""; }
+
+        /// <summary>Setting the vertices recalculates the bounds, as Unity does.</summary>
+        public Vector3[] vertices { get => (Vector3[])vertexArray.Clone(); set { vertexArray = (Vector3[])(value ?? Array.Empty<Vector3>()).Clone(); RecalculateBounds(); } }
+        public int[] triangles { get => (int[])triangleArray.Clone(); set => triangleArray = (int[])(value ?? Array.Empty<int>()).Clone(); }
+        public int vertexCount => vertexArray.Length;
+        public Bounds bounds { get; set; }
+
+        public void RecalculateBounds()
+        {
+            if (vertexArray.Length == 0) { bounds = default; return; }
+            Vector3 lo = vertexArray[0], hi = vertexArray[0];
+            foreach (Vector3 v in vertexArray) { lo = Vector3.Min(lo, v); hi = Vector3.Max(hi, v); }
+            var b = new Bounds();
+            b.SetMinMax(lo, hi);
+            bounds = b;
+        }
+
+        public int blendShapeCount => blendShapes.Count;
+        public int GetBlendShapeIndex(string blendShapeName) => blendShapes.FindIndex(s => s.name == blendShapeName);
+        public int GetBlendShapeFrameCount(int shapeIndex) => blendShapes[shapeIndex].frames.Count;
+
+        public void AddBlendShapeFrame(string shapeName, float frameWeight, Vector3[] deltaVertices, Vector3[] deltaNormals, Vector3[] deltaTangents)
+        {
+            if (deltaVertices == null || deltaVertices.Length != vertexArray.Length)
+                throw new ArgumentException("AddBlendShapeFrame needs one delta per vertex.", nameof(deltaVertices));
+            int index = GetBlendShapeIndex(shapeName);
+            BlendShape shape = index >= 0 ? blendShapes[index] : new BlendShape { name = shapeName };
+            if (index < 0) blendShapes.Add(shape);
+            shape.frames.Add((frameWeight, (Vector3[])deltaVertices.Clone(), (Vector3[])deltaNormals?.Clone(), (Vector3[])deltaTangents?.Clone()));
+        }
+
+        /// <summary>Copies a frame's deltas into the arrays that are not null (each as long as the vertex count).</summary>
+        public void GetBlendShapeFrameVertices(int shapeIndex, int frameIndex, Vector3[] deltaVertices, Vector3[] deltaNormals, Vector3[] deltaTangents)
+        {
+            var frame = blendShapes[shapeIndex].frames[frameIndex];
+            CopyDeltas(frame.vertices, deltaVertices);
+            CopyDeltas(frame.normals, deltaNormals);
+            CopyDeltas(frame.tangents, deltaTangents);
+        }
+
+        private void CopyDeltas(Vector3[] source, Vector3[] destination)
+        {
+            if (destination == null) return;
+            if (destination.Length < vertexArray.Length) throw new ArgumentException("The delta array is shorter than the vertex count.");
+            if (source != null) Array.Copy(source, destination, vertexArray.Length);
+            else Array.Clear(destination, 0, vertexArray.Length);
+        }
+    }
+
+    public class Renderer : Component
+    {
+        [SerializeField] private bool m_Enabled = true;
+        [SerializeField] private Material[] m_Materials = Array.Empty<Material>();
+        [SerializeField] private bool m_HasBounds;
+        [SerializeField] private Bounds m_Bounds;
+        private bool materialsInstanced;
+
+        public bool enabled { get => m_Enabled; set => m_Enabled = value; }
+
+        public Material[] sharedMaterials { get => (Material[])m_Materials.Clone(); set { m_Materials = (Material[])(value ?? Array.Empty<Material>()).Clone(); materialsInstanced = false; } }
+
+        /// <summary>The renderer's own copies of its materials, made on first use, as Unity does.</summary>
+        public Material[] materials { get { InstanceMaterials(); return sharedMaterials; } set => sharedMaterials = value; }
+
+        private void InstanceMaterials()
+        {
+            if (materialsInstanced) return;
+            materialsInstanced = true;
+            for (int i = 0; i < m_Materials.Length; i++)
+                if (m_Materials[i] != null) m_Materials[i] = new Material(m_Materials[i]) { name = m_Materials[i].name + " (Instance)" };
+        }
+
+        /// <summary>World-space bounds: as set, else the mesh's bounds around the transform.</summary>
+        public Bounds bounds
+        {
+            get
+            {
+                if (m_HasBounds) return m_Bounds;
+                Mesh mesh = RenderedMesh;
+                return mesh != null ? mesh.bounds.Transformed(transform.localToWorldMatrix) : new Bounds(transform.position, Vector3.zero);
+            }
+            set { m_Bounds = value; m_HasBounds = true; }
+        }
+
+        internal virtual Mesh RenderedMesh => null;
+    }
+
+    public class SkinnedMeshRenderer : Renderer
+    {
+        [SerializeField] private Mesh m_Mesh;
+        [SerializeField] private float[] m_BlendShapeWeights = Array.Empty<float>();
+
+        public Mesh sharedMesh { get => m_Mesh; set => m_Mesh = value; }
+        internal override Mesh RenderedMesh => m_Mesh;
+
+        public float GetBlendShapeWeight(int index)
+            => index >= 0 && index < m_BlendShapeWeights.Length ? m_BlendShapeWeights[index] : 0f;
+
+        /// <summary>Stores the weight of one of the mesh's blend shapes; an index the mesh doesn't have is ignored.</summary>
+        public void SetBlendShapeWeight(int index, float value)
+        {
+            int count = m_Mesh != null ? m_Mesh.blendShapeCount : 0;
+            if (index < 0 || index >= count) return;
+            if (m_BlendShapeWeights.Length < count) Array.Resize(ref m_BlendShapeWeights, count);
+            m_BlendShapeWeights[index] = value;
+        }
+    }
+
+    public sealed class MaterialPropertyBlock
+    {
+        private readonly Dictionary<int, object> properties = new Dictionary<int, object>();
+
+        public void Clear() => properties.Clear();
+        public void SetFloat(int id, float v) => properties[id] = v;
+        public void SetInt(int id, int v) => properties[id] = v;
+        public void SetBuffer(int id, ComputeBuffer v) => properties[id] = v;
+        public float GetFloat(int id) => properties.TryGetValue(id, out object v) && v is float f ? f : v is int i ? i : 0f;
+        public int GetInt(int id) => properties.TryGetValue(id, out object v) && v is int i ? i : v is float f ? (int)f : 0;
+    }
+}
+
+namespace UnityEngine.Rendering
+{
+    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
+}

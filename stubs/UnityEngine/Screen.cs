@@ -1,0 +1,22 @@
+// Stand-in for Unity: Screen and Cursor. There is no window; the values are stored so they can be read back.
+namespace UnityEngine
+{
+    public static class Screen
+    {
+        static Screen() { StandIn.Host.OnReset += () => { width = 1920; height = 1080; }; }
+
+        public static int width { get; private set; } = 1920;
+        public static int height { get; private set; } = 1080;
+        public static void SetResolution(int width, int height, bool fullscreen) { Screen.width = width; Screen.height = height; }
+    }
+
+    public enum CursorLockMode { None, Locked, Confined }
+
+    public static class Cursor
+    {
+        static Cursor() { StandIn.Host.OnReset += () => { lockState = CursorLockMode.None; visible = true; }; }
+
+        public static CursorLockMode lockState { get; set; } = CursorLockMode.None;
+        public static bool visible { get; set; } = true;
+    }
+}

@@ -1,0 +1,56 @@
+// Stand-in for Unity: URP's renderer features and passes; nothing renders, so features add passes only when called.
+using UnityEngine.Rendering;
+using UnityEngine.Rendering.RenderGraphModule;
+
+namespace UnityEngine.Rendering.Universal
+{
+    public enum RenderPassEvent
+    {
+        BeforeRendering = 0,
+        BeforeRenderingOpaques = 250,
+        AfterRenderingOpaques = 300,
+        AfterRenderingSkybox = 400,
+        BeforeRenderingTransparents = 450,
+        AfterRenderingTransparents = 500,
+        BeforeRenderingPostProcessing = 550,
+        AfterRenderingPostProcessing = 600,
+        AfterRendering = 1000,
+    }
+
+    public struct RenderingData { }
+
+    /// <summary>The camera's color and depth targets; the handles are valid and have no texture behind them.</summary>
+    public class UniversalResourceData
+    {
+        public TextureHandle activeColorTexture { get; } = new TextureHandle(1);
+        public TextureHandle activeDepthTexture { get; } = new TextureHandle(2);
+    }
+
+    public class UniversalCameraData
+    {
+        public Camera camera;
+    }
+
+    public abstract class ScriptableRenderPass
+    {
+        public RenderPassEvent renderPassEvent { get; set; } = RenderPassEvent.AfterRenderingOpaques;
+
+        public virtual void RecordRenderGraph(RenderGraph renderGraph, ContextContainer frameData) { }
+    }
+
+    public abstract class ScriptableRenderer
+    {
+        public void EnqueuePass(ScriptableRenderPass pass) { }
+    }
+
+    public abstract class ScriptableRendererFeature : ScriptableObject, System.IDisposable
+    {
+        public bool isActive { get; private set; } = true;
+
+        public abstract void Create();
+        public abstract void AddRenderPasses(ScriptableRenderer renderer, ref RenderingData renderingData);
+        public void SetActive(bool active) => isActive = active;
+        public void Dispose() => Dispose(true);
+        protected virtual void Dispose(bool disposing) { }
+    }
+}
