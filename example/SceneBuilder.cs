@@ -1,3 +1,4 @@
+using Box3d.Hybrid;
 using family;
 using LORRIVEX;
 using StandIn;
@@ -16,6 +17,22 @@ namespace Example
         public SkySettings skySettings;
         public Wind wind;
         public WorldSerializer worldSerializer;
+
+        public World world;
+        public LORRIVEXManager lorrivex;
+        public Template playerTemplate;
+        public Template childTemplate;
+        public Heightfield heightfield;
+        public NavManager navManager;
+        public Camera mainCamera;
+        public PlayerController playerController;
+        public HandService handService;
+        public AudioGroup jumpAudioGroup;
+        public Singleplayer singleplayer;
+
+        /// <summary>Side of the heightfield in corners: the world spans -64..63 here.</summary>
+        public const int HeightfieldSize = 128;
+        public const int ChildCountStart = 6;
 
         /// <summary>Builds the scene; Awake and OnEnable run once everything is in place.</summary>
         public static SceneBuilder Build()
@@ -51,6 +68,95 @@ namespace Example
             wind = new GameObject("Wind").AddComponent<Wind>();
 
             worldSerializer = new GameObject("WorldSerializer").AddComponent<WorldSerializer>();
+
+            BuildWorld();
+            BuildPlayer();
+            BuildSingleplayer();
+        }
+
+        private void BuildWorld()
+        {
+            world = new GameObject("World").AddComponent<World>();
+            new GameObject("Box3dWorld").AddComponent<Box3dWorld>();
+            new GameObject("Box3DManager").AddComponent<Box3DManager>();
+
+            playerTemplate = CreateTemplate("Player", Faction.PLAYER);
+            childTemplate = CreateTemplate("Child", Faction.PLAYER);
+            var lorrivexObject = new GameObject("LORRIVEX");
+            lorrivex = lorrivexObject.AddComponent<LORRIVEXManager>();
+            Host.Set(lorrivex, "templates", new[]
+            {
+                new LORRIVEXTemplateEntry { template = playerTemplate },
+                new LORRIVEXTemplateEntry { template = childTemplate },
+            });
+            lorrivexObject.AddComponent<LORRIVEXUtilities>();
+            lorrivexObject.AddComponent<LORRIVEXHungerBehavior>();
+
+            var fake = new GameObject("FakeLORRIVEX").AddComponent<FakeLORRIVEXManager>();
+            Host.Set(fake, "defaultTemplate", childTemplate);
+
+            var terrain = new GameObject("Terrain");
+            heightfield = terrain.AddComponent<Heightfield>();
+            Host.Set(heightfield, "size", HeightfieldSize);
+            navManager = terrain.AddComponent<NavManager>();
+
+            new GameObject("Sound").AddComponent<SoundManager>();
+        }
+
+        private void BuildPlayer()
+        {
+            var cameraObject = new GameObject("Main Camera") { tag = "MainCamera" };
+            cameraObject.transform.position = new Vector3(0.5f, 16f, 0.5f);
+            mainCamera = cameraObject.AddComponent<Camera>();
+
+            jumpAudioGroup = ScriptableObject.CreateInstance<AudioGroup>();
+            jumpAudioGroup.name = "Jump";
+            jumpAudioGroup.clips = new[] { AudioClip.Create("jump", 4410, 1, 44100, false) };
+
+            var player = new GameObject("Player");
+            player.SetActive(false);
+            handService = player.AddComponent<HandService>();
+            Host.Set(handService, "handCamera", mainCamera);
+            playerController = player.AddComponent<PlayerController>();
+            Host.Set(playerController, "handService", handService);
+            Host.Set(playerController, "jumpAudioGroup", jumpAudioGroup);
+        }
+
+        private void BuildSingleplayer()
+        {
+            singleplayer = new GameObject("Singleplayer").AddComponent<Singleplayer>();
+            Host.Set(singleplayer, "seed", 7);
+            Host.Set(singleplayer, "playerTemplate", playerTemplate);
+            Host.Set(singleplayer, "spawnTemplate", childTemplate);
+            Host.Set(singleplayer, "childCountStart", ChildCountStart);
+            Host.Set(singleplayer, "radius", 20);
+            Host.Set(singleplayer, "navManager", navManager);
+            Host.Set(singleplayer, "heightfield", heightfield);
+            Host.Set(singleplayer, "heightfieldTexture", GentleSlope());
+        }
+
+        private static Template CreateTemplate(string name, Faction faction)
+        {
+            var template = ScriptableObject.CreateInstance<Template>();
+            template.name = name;
+            template.faction = faction;
+            return template;
+        }
+
+        /// <summary>A height texture rising gently towards +x: raw heights 40..71 (10..17.75 world units).</summary>
+        private static Texture2D GentleSlope()
+        {
+            var texture = new Texture2D(HeightfieldSize, HeightfieldSize, TextureFormat.R8, false);
+            for (int z = 0; z < HeightfieldSize; z++)
+            {
+                for (int x = 0; x < HeightfieldSize; x++)
+                {
+                    float raw = 40f + x / 4;
+                    texture.SetPixel(x, z, new Color(raw / 255f, 0f, 0f, 1f));
+                }
+            }
+
+            return texture;
         }
 
         private static SkySettings.SkyFrame Frame(int hour, Color skyTint, Color fogColor, float fogEnd)

@@ -112,7 +112,7 @@ public class Singleplayer : MonoBehaviour, IRunOvernight {
     }
 
     bool TryGetTemplateIndex(Template template, out int templateIndex, string templateLabel) {
-        templateIndex = template == null ? 0 : World.lorrivex != null ? World.lorrivex.GetTemplateIndex(template) : -1;
+        templateIndex = template == null ? -1 : World.lorrivex != null ? World.lorrivex.GetTemplateIndex(template) : -1;
         var templates = World.lorrivex?.GetTemplateEntries();
         if (World.lorrivex == null || templates == null || templateIndex < 0 || templateIndex >= templates.Count) {
             Debug.LogWarning($"[Singleplayer] {templateLabel} is not configured.");

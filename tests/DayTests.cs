@@ -66,6 +66,7 @@ namespace Tests
         [Fact]
         public void SleepingThroughTheNightStartsANewDayAndRunsTheOvernightPassOnce()
         {
+            Host.Step(0.25f);
             var first = new GameObject("probe").AddComponent<OvernightProbe>();
             var second = new GameObject("probe").AddComponent<OvernightProbe>();
             scene.dayManager.SetDaytimeTarget(false);

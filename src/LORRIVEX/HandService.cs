@@ -94,7 +94,10 @@ namespace LORRIVEX
         /// <summary>Drops every carried thing without side effects, before a world load.</summary>
         public void ClearForWorldLoad()
         {
-            throw new NotImplementedException(HandIssueTitle);
+            IsGrabLocked = false;
+            IsHandCarrying = false;
+            HasLastWorldHit = false;
+            LastWorldHit = default;
         }
 
         /// <summary>Shows the current tool's crosshair, turned by <paramref name="rotation"/> degrees when given.</summary>

@@ -6,71 +6,249 @@ namespace LORRIVEX
 {
     /// <summary>
     /// The terrain: one raw byte height per grid corner, and the effects texture (cull and mask per cell) that grass and
-    /// digging write.
+    /// digging write. The grid is square and centred on the origin: corners and cells run from -size/2 to size/2 - 1.
     /// </summary>
     public class Heightfield : MonoBehaviour
     {
-        private const string IssueTitle = "World, the creature instance manager, and the start of a singleplayer game: the player's body, walking, looking and jumping";
+        /// <summary>World units per raw height step.</summary>
+        private const float HeightScale = 0.25f;
+
+        /// <summary>Corners per side; the full world spans -2048..2047.</summary>
+        [SerializeField] private int size = 4096;
+
+        private byte[] _heights;
+        private float[] _effectsCull;
+        private float[] _effectsMask;
 
         /// <summary>Raised when an effects texture pixel was written.</summary>
         public event Action<int2> OnEffectsTexturePixelChange;
 
         public RenderTexture EffectsTexture { get; private set; }
 
+        private int HalfSize => size / 2;
+
+        private void Awake()
+        {
+            _heights = new byte[size * size];
+        }
+
         public static byte WorldHeightToRawHeight(float worldY)
         {
-            throw new NotImplementedException(IssueTitle);
+            return (byte)Mathf.Clamp(Mathf.RoundToInt(worldY / HeightScale), 0, 255);
+        }
+
+        /// <summary>True when the quad (cell) at <paramref name="x"/>, <paramref name="z"/> has all four corners on the grid.</summary>
+        public bool ContainsQuad(int x, int z)
+        {
+            return x >= -HalfSize && z >= -HalfSize && x < HalfSize - 1 && z < HalfSize - 1;
         }
 
         public float GetScaledHeight(int x, int z)
         {
-            throw new NotImplementedException(IssueTitle);
+            return GetRawHeight(x, z) * HeightScale;
         }
 
+        /// <summary>The raw height of a corner; corners off the grid read the nearest edge corner.</summary>
         public byte GetRawHeight(int x, int z)
         {
-            throw new NotImplementedException(IssueTitle);
+            return _heights[CornerIndex(Mathf.Clamp(x, -HalfSize, HalfSize - 1), Mathf.Clamp(z, -HalfSize, HalfSize - 1))];
         }
 
+        /// <summary>Sets the raw height of a corner; corners off the grid are ignored.</summary>
         public void SetRawHeight(int x, int z, byte height)
         {
-            throw new NotImplementedException(IssueTitle);
+            if (x >= -HalfSize && z >= -HalfSize && x < HalfSize && z < HalfSize)
+            {
+                _heights[CornerIndex(x, z)] = height;
+            }
         }
 
+        /// <summary>The world height at the middle of the quad whose lowest corner is <paramref name="x"/>, <paramref name="z"/>.</summary>
         public float GetWorldHeightAtQuadCenter(int x, int z)
         {
-            throw new NotImplementedException(IssueTitle);
+            return (GetScaledHeight(x, z) + GetScaledHeight(x + 1, z) + GetScaledHeight(x, z + 1) + GetScaledHeight(x + 1, z + 1)) * 0.25f;
+        }
+
+        /// <summary>
+        /// Casts a ray of <paramref name="maxDistance"/> along the unit <paramref name="direction"/> against the surface,
+        /// each quad as two triangles, and gives the distance to the nearest hit.
+        /// </summary>
+        public bool Raycast(Vector3 origin, Vector3 direction, float maxDistance, out float distance)
+        {
+            distance = 0f;
+            float tMin = 0f;
+            float tMax = maxDistance;
+            if (!ClipToSlab(origin.x, direction.x, ref tMin, ref tMax) || !ClipToSlab(origin.z, direction.z, ref tMin, ref tMax))
+            {
+                return false;
+            }
+
+            // Walk the quads the ray crosses in x and z, nearest first.
+            Vector3 start = origin + direction * tMin;
+            int x = Mathf.Clamp(Mathf.FloorToInt(start.x), -HalfSize, HalfSize - 2);
+            int z = Mathf.Clamp(Mathf.FloorToInt(start.z), -HalfSize, HalfSize - 2);
+            int stepX = direction.x > 0f ? 1 : -1;
+            int stepZ = direction.z > 0f ? 1 : -1;
+            float tDeltaX = direction.x != 0f ? Mathf.Abs(1f / direction.x) : float.PositiveInfinity;
+            float tDeltaZ = direction.z != 0f ? Mathf.Abs(1f / direction.z) : float.PositiveInfinity;
+            float tNextX = direction.x != 0f ? tMin + (direction.x > 0f ? x + 1 - start.x : start.x - x) * tDeltaX : float.PositiveInfinity;
+            float tNextZ = direction.z != 0f ? tMin + (direction.z > 0f ? z + 1 - start.z : start.z - z) * tDeltaZ : float.PositiveInfinity;
+            while (true)
+            {
+                if (RaycastQuad(x, z, origin, direction, tMax, out distance))
+                {
+                    return true;
+                }
+
+                if (tNextX < tNextZ)
+                {
+                    if (tNextX > tMax)
+                    {
+                        return false;
+                    }
+
+                    x += stepX;
+                    tNextX += tDeltaX;
+                }
+                else
+                {
+                    if (tNextZ > tMax)
+                    {
+                        return false;
+                    }
+
+                    z += stepZ;
+                    tNextZ += tDeltaZ;
+                }
+
+                if (!ContainsQuad(x, z))
+                {
+                    return false;
+                }
+            }
         }
 
         public void SetEffectsTexturePixel(int x, int z, float cull, float mask)
         {
-            throw new NotImplementedException(IssueTitle);
+            throw new NotImplementedException("Tools: chop trees with the axe, dig and raise terrain with the shovel, rip grass by hand");
         }
 
         /// <summary>Reads an effects pixel; <paramref name="callback"/> gets (success, cull, mask) once it is read back.</summary>
         public void GetEffectsTexturePixel(int x, int z, Action<bool, float, float> callback)
         {
-            throw new NotImplementedException(IssueTitle);
+            throw new NotImplementedException("Tools: chop trees with the axe, dig and raise terrain with the shovel, rip grass by hand");
         }
 
         public void BindToComputeShader(ComputeShader computeShader, int kernel)
         {
-            throw new NotImplementedException(IssueTitle);
+            throw new NotImplementedException("Sleep in the bed, the overnight pass, the children's HUD, and the weather");
         }
 
         public void EnsureHeightfieldChunk(float worldX, float worldZ)
         {
-            throw new NotImplementedException(IssueTitle);
+            throw new NotImplementedException("Physics items and the hand: rigid items, props, grabbing, carrying, throwing, holstering, and using objects");
         }
 
+        /// <summary>Copies raw heights from the texture's red channel; its centre pixel is world (0, 0), one pixel per corner.</summary>
         public void CopyHeightTexture(Texture2D source)
         {
-            throw new NotImplementedException(IssueTitle);
+            for (int z = -HalfSize; z < HalfSize; z++)
+            {
+                for (int x = -HalfSize; x < HalfSize; x++)
+                {
+                    _heights[CornerIndex(x, z)] = (byte)Mathf.RoundToInt(Mathf.Clamp01(ReadPixel(source, x, z).r) * 255f);
+                }
+            }
         }
 
+        /// <summary>Copies the effects from the texture, one pixel per cell: red is the cull value, green the mask.</summary>
         public void CopyEffectsTexture(Texture2D source)
         {
-            throw new NotImplementedException(IssueTitle);
+            _effectsCull ??= new float[size * size];
+            _effectsMask ??= new float[size * size];
+            for (int z = -HalfSize; z < HalfSize; z++)
+            {
+                for (int x = -HalfSize; x < HalfSize; x++)
+                {
+                    Color pixel = ReadPixel(source, x, z);
+                    _effectsCull[CornerIndex(x, z)] = pixel.r;
+                    _effectsMask[CornerIndex(x, z)] = pixel.g;
+                }
+            }
+        }
+
+        /// <summary>Narrows [tMin, tMax] to where the ray is over the grid's quads along one axis; false when it never is.</summary>
+        private bool ClipToSlab(float origin, float direction, ref float tMin, ref float tMax)
+        {
+            float min = -HalfSize;
+            float max = HalfSize - 1;
+            if (direction == 0f)
+            {
+                return origin >= min && origin <= max && tMin <= tMax;
+            }
+
+            float t0 = (min - origin) / direction;
+            float t1 = (max - origin) / direction;
+            tMin = Mathf.Max(tMin, Mathf.Min(t0, t1));
+            tMax = Mathf.Min(tMax, Mathf.Max(t0, t1));
+            return tMin <= tMax;
+        }
+
+        /// <summary>The nearer hit of the ray on the quad's two triangles, split along its (x, z)-(x+1, z+1) diagonal.</summary>
+        private bool RaycastQuad(int x, int z, Vector3 origin, Vector3 direction, float maxDistance, out float distance)
+        {
+            Vector3 c00 = new Vector3(x, GetScaledHeight(x, z), z);
+            Vector3 c10 = new Vector3(x + 1, GetScaledHeight(x + 1, z), z);
+            Vector3 c11 = new Vector3(x + 1, GetScaledHeight(x + 1, z + 1), z + 1);
+            Vector3 c01 = new Vector3(x, GetScaledHeight(x, z + 1), z + 1);
+            bool hitA = RaycastTriangle(origin, direction, c00, c10, c11, out float distanceA) && distanceA <= maxDistance;
+            bool hitB = RaycastTriangle(origin, direction, c00, c11, c01, out float distanceB) && distanceB <= maxDistance;
+            distance = hitA && (!hitB || distanceA <= distanceB) ? distanceA : distanceB;
+            return hitA || hitB;
+        }
+
+        /// <summary>Ray against a triangle from either side (Moller-Trumbore); the distance is along the ray.</summary>
+        private static bool RaycastTriangle(Vector3 origin, Vector3 direction, Vector3 a, Vector3 b, Vector3 c, out float distance)
+        {
+            distance = 0f;
+            Vector3 edge1 = b - a;
+            Vector3 edge2 = c - a;
+            Vector3 p = Vector3.Cross(direction, edge2);
+            float determinant = Vector3.Dot(edge1, p);
+            if (Mathf.Abs(determinant) < 1e-8f)
+            {
+                return false;
+            }
+
+            float inverse = 1f / determinant;
+            Vector3 toOrigin = origin - a;
+            float u = Vector3.Dot(toOrigin, p) * inverse;
+            if (u < 0f || u > 1f)
+            {
+                return false;
+            }
+
+            Vector3 q = Vector3.Cross(toOrigin, edge1);
+            float v = Vector3.Dot(direction, q) * inverse;
+            if (v < 0f || u + v > 1f)
+            {
+                return false;
+            }
+
+            distance = Vector3.Dot(edge2, q) * inverse;
+            return distance >= 0f;
+        }
+
+        private int CornerIndex(int x, int z)
+        {
+            return (z + HalfSize) * size + x + HalfSize;
+        }
+
+        private static Color ReadPixel(Texture2D source, int x, int z)
+        {
+            return source.GetPixel(
+                Mathf.Clamp(x + source.width / 2, 0, source.width - 1),
+                Mathf.Clamp(z + source.height / 2, 0, source.height - 1));
         }
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using UnityEngine;
 
 namespace LORRIVEX
@@ -8,29 +9,110 @@ namespace LORRIVEX
     /// </summary>
     public class LORRIVEXHungerBehavior : MonoBehaviour
     {
-        private const string IssueTitle = "World, the creature instance manager, and the start of a singleplayer game: the player's body, walking, looking and jumping";
-
         public event Action onHungerIncreased;
         public event Action onDrinkSucceeded;
         public event Action onHungerTypeChanged;
 
+        private HungerType _hungerType;
+        /// <summary>How hungry each child is, by handle; a child without an entry is at zero.</summary>
+        private readonly Dictionary<Handle, int> _hungerLevels = new Dictionary<Handle, int>();
+
         /// <summary>How the current hunger type is shown.</summary>
-        public HungerTypeInfo CurrentHungerTypeInfo => throw new NotImplementedException(IssueTitle);
+        public HungerTypeInfo CurrentHungerTypeInfo => throw new NotImplementedException("Sleep in the bed, the overnight pass, the children's HUD, and the weather");
 
         /// <summary>Counts the hungry instances of <paramref name="faction"/>; <paramref name="onCount"/> gets the count once it is read back.</summary>
         public void GetHungryInstanceCount(Faction faction, Action<uint> onCount)
         {
-            throw new NotImplementedException(IssueTitle);
+            throw new NotImplementedException("Sleep in the bed, the overnight pass, the children's HUD, and the weather");
         }
 
         public void SetHungerType(HungerType hungerType)
         {
-            throw new NotImplementedException(IssueTitle);
+            if (hungerType == _hungerType)
+            {
+                return;
+            }
+
+            _hungerType = hungerType;
+            onHungerTypeChanged?.Invoke();
         }
 
+        /// <summary>Makes every child one step hungrier.</summary>
         public void IncreaseHunger()
         {
-            throw new NotImplementedException(IssueTitle);
+            LORRIVEXManager lorrivex = World.lorrivex;
+            if (lorrivex != null)
+            {
+                IReadOnlyList<LORRIVEXTemplateEntry> entries = lorrivex.GetTemplateEntries();
+                bool[] childTemplates = GetChildTemplates(lorrivex, entries);
+                int remaining = 0;
+                foreach (LORRIVEXTemplateEntry entry in entries)
+                {
+                    remaining += entry != null ? entry.count : 0;
+                }
+
+                // Walk the stable indices until every resident instance has been met.
+                for (int stableIndex = 0; stableIndex < ushort.MaxValue && remaining > 0; stableIndex++)
+                {
+                    Handle handle = new Handle { stableIndex = (ushort)stableIndex };
+                    int templateIndex = lorrivex.GetTemplateIndexFromPhysical(lorrivex.ResolveHandle(handle));
+                    if (templateIndex < 0)
+                    {
+                        continue;
+                    }
+
+                    remaining--;
+                    if (childTemplates[templateIndex])
+                    {
+                        _hungerLevels.TryGetValue(handle, out int level);
+                        _hungerLevels[handle] = level + 1;
+                    }
+                }
+            }
+
+            onHungerIncreased?.Invoke();
+        }
+
+        private void OnEnable()
+        {
+            if (World.lorrivex != null)
+            {
+                World.lorrivex.onHandleDeleted += OnHandleDeleted;
+            }
+        }
+
+        private void OnDisable()
+        {
+            if (World.lorrivex != null)
+            {
+                World.lorrivex.onHandleDeleted -= OnHandleDeleted;
+            }
+        }
+
+        private void OnHandleDeleted(Handle handle, DeletionReason reason)
+        {
+            _hungerLevels.Remove(handle);
+        }
+
+        /// <summary>
+        /// The children's templates: the command template when command mode has one, otherwise every PLAYER template
+        /// but the possessed body's.
+        /// </summary>
+        private static bool[] GetChildTemplates(LORRIVEXManager lorrivex, IReadOnlyList<LORRIVEXTemplateEntry> entries)
+        {
+            Template commandTemplate = World.commandService?.CommandTemplate;
+            Handle body = World.playerController != null ? World.playerController.PossessedHandle : Handle.Null;
+            int bodyTemplateIndex = body.isNull ? -1 : lorrivex.GetTemplateIndexFromPhysical(lorrivex.ResolveHandle(body));
+            bool[] childTemplates = new bool[entries.Count];
+            for (int i = 0; i < entries.Count; i++)
+            {
+                Template template = entries[i]?.template;
+                childTemplates[i] = template != null && (commandTemplate != null
+                    ? template == commandTemplate
+                    : template.faction == Faction.PLAYER && i != bodyTemplateIndex);
+            }
+
+            return childTemplates;
         }
     }
 }

@@ -1,3 +1,4 @@
+using System.Runtime.InteropServices;
 using UnityEngine;
 
 namespace LORRIVEX
@@ -27,6 +28,7 @@ namespace LORRIVEX
         public byte data1;
         public byte data2;
         public byte bodyType;
+        [MarshalAs(UnmanagedType.U1)]
         public bool flag;
 
         public LORRIVEXInstanceInfo(byte renderMode, Faction faction, Vector2 vector, byte data0, byte data1, byte data2, byte bodyType, bool flag)

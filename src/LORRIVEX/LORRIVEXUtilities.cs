@@ -8,6 +8,9 @@ namespace LORRIVEX
     /// </summary>
     public class LORRIVEXUtilities : MonoBehaviour
     {
+        /// <summary>Applies the jump globals to the possessed instance; the scene may leave it empty.</summary>
+        [SerializeField] private ComputeShader jumpShader;
+
         /// <summary>The answer to a request that changed an instance's info.</summary>
         public struct InfoDeltaResult
         {
@@ -35,7 +38,21 @@ namespace LORRIVEX
         /// </summary>
         public bool TryDispatchPlayerJump(Handle handle, float impulse, Action onJumped)
         {
-            throw new NotImplementedException("World, the creature instance manager, and the start of a singleplayer game: the player's body, walking, looking and jumping");
+            ushort physicalIndex = World.lorrivex != null ? World.lorrivex.ResolveHandle(handle) : ushort.MaxValue;
+            if (physicalIndex == ushort.MaxValue)
+            {
+                return false;
+            }
+
+            Shader.SetGlobalInt(Constants.jumpPhysicalIndexID, physicalIndex);
+            Shader.SetGlobalFloat(Constants.jumpVelocityID, impulse);
+            if (jumpShader != null)
+            {
+                jumpShader.Dispatch(jumpShader.FindKernel("PlayerJump"), 1, 1, 1);
+            }
+
+            onJumped?.Invoke();
+            return true;
         }
 
         public void SetInstancesMoveAwayFromPointImmediate(Handle[] handles, Vector3 point)

@@ -8,12 +8,10 @@ namespace LORRIVEX
     /// </summary>
     public class NavManager : MonoBehaviour
     {
-        private const string IssueTitle = "World, the creature instance manager, and the start of a singleplayer game: the player's body, walking, looking and jumping";
-
         /// <summary>Raised with a horizontal chunk key (<see cref="PackHorizontalChunk"/>) whose roof heights changed.</summary>
         public event Action<uint> onRainRoofHeightsChanged;
 
-        public bool HasAvailableFlowFieldSlot => throw new NotImplementedException(IssueTitle);
+        public bool HasAvailableFlowFieldSlot => throw new NotImplementedException("Command mode: send children to stations such as beds and seats");
 
         /// <summary>Packs a horizontal chunk coordinate into one key: x in the low 16 bits, z in the high 16 bits.</summary>
         public static uint PackHorizontalChunk(int chunkX, int chunkZ)
@@ -27,17 +25,24 @@ namespace LORRIVEX
         /// </summary>
         public void CopyRainRoofData(uint chunkKey, byte[] dst, int dstOffset, out uint mask0, out uint mask1)
         {
-            throw new NotImplementedException(IssueTitle);
+            throw new NotImplementedException("Sleep in the bed, the overnight pass, the children's HUD, and the weather");
         }
 
         public bool IsWalkableNavPrevent(Vector3Int cell)
         {
-            throw new NotImplementedException(IssueTitle);
+            throw new NotImplementedException("Sleep in the bed, the overnight pass, the children's HUD, and the weather");
         }
 
+        /// <summary>
+        /// True for the block a creature stands in on bare terrain: the one whose y is the floor of the terrain height at
+        /// the middle of the cell's quad.
+        /// </summary>
         public bool IsWalkableSurface(Vector3Int cell)
         {
-            throw new NotImplementedException(IssueTitle);
+            Heightfield heightfield = World.heightfield;
+            return heightfield != null
+                && heightfield.ContainsQuad(cell.x, cell.z)
+                && cell.y == Mathf.FloorToInt(heightfield.GetWorldHeightAtQuadCenter(cell.x, cell.z));
         }
     }
 }

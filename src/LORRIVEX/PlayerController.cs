@@ -648,7 +648,7 @@ namespace LORRIVEX
 
 		private void OnDestroy()
 		{
-			_input.Dispose();
+			_input?.Dispose();
 		}
 
 		public void Possess(Handle handle)

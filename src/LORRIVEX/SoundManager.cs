@@ -6,10 +6,26 @@ namespace LORRIVEX
     /// <summary>Plays the game's sounds (<see cref="World.soundManager"/>): audio groups in 2D or in the world, and one-shot clips.</summary>
     public class SoundManager : MonoBehaviour
     {
+        private AudioSource _source2D;
+
         /// <summary>Plays a clip of <paramref name="group"/> in 2D; a null group plays nothing.</summary>
         public void PlayAudioGroup(AudioGroup group)
         {
-            throw new NotImplementedException("World, the creature instance manager, and the start of a singleplayer game: the player's body, walking, looking and jumping");
+            if (group == null || group.clips == null || group.clips.Length == 0)
+            {
+                return;
+            }
+
+            if (_source2D == null)
+            {
+                _source2D = gameObject.AddComponent<AudioSource>();
+                _source2D.playOnAwake = false;
+            }
+
+            _source2D.clip = group.clips[UnityEngine.Random.Range(0, group.clips.Length)];
+            _source2D.volume = group.volume;
+            _source2D.pitch = 1f + UnityEngine.Random.Range(-group.pitchRandom, group.pitchRandom);
+            _source2D.Play();
         }
 
         /// <summary>

@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -74,6 +73,8 @@ namespace LORRIVEX
         public static WaterWellLogicManager waterWellLogicManager { get; private set; }
         public static WorldSerializer worldSerializer { get; private set; }
 
+        private static readonly List<Box3DManager.Hit> _boxHits = new List<Box3DManager.Hit>();
+
         private void Awake()
         {
             if (Instance != null && Instance != this)
@@ -107,19 +108,77 @@ namespace LORRIVEX
 
         /// <summary>
         /// Casts a ray of <paramref name="maxDistance"/> along the unit <paramref name="direction"/> against terrain, blocks,
-        /// boxes and interactive objects in <paramref name="mask"/>.
+        /// boxes and interactive objects in <paramref name="mask"/>, and gives the nearest hit. The terrain counts as
+        /// <see cref="CPUCollisionMask.DEFAULT"/>.
         /// </summary>
         public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance, out HitInfo hit, CPUCollisionMask mask)
         {
-            throw new NotImplementedException("World, the creature instance manager, and the start of a singleplayer game: the player's body, walking, looking and jumping");
+            bool hasHit = TryRaycastTerrain(origin, direction, maxDistance, mask, out hit);
+            if (box3DManager != null
+                && box3DManager.TryRaycast(origin, direction * maxDistance, mask, out Box3DManager.Hit boxHit)
+                && (!hasHit || boxHit.fraction * maxDistance < hit.distance))
+            {
+                hit = ToHitInfo(boxHit, maxDistance);
+                hasHit = true;
+            }
+
+            return hasHit;
         }
 
         /// <summary>
-        /// Casts a ray and returns every hit, nearest first.
+        /// Casts a ray against everything and returns every hit, nearest first: each box once, and the terrain once where
+        /// the ray first meets it.
         /// </summary>
         public static bool RaycastAll(Vector3 origin, Vector3 direction, float maxDistance, out IReadOnlyList<HitInfo> hits)
         {
-            throw new NotImplementedException("World, the creature instance manager, and the start of a singleplayer game: the player's body, walking, looking and jumping");
+            const CPUCollisionMask everything = CPUCollisionMask.DEFAULT | CPUCollisionMask.BUILD_PLAN | CPUCollisionMask.LORRIVEX_STATION;
+            List<HitInfo> list = new List<HitInfo>();
+            if (TryRaycastTerrain(origin, direction, maxDistance, everything, out HitInfo terrainHit))
+            {
+                list.Add(terrainHit);
+            }
+
+            if (box3DManager != null)
+            {
+                box3DManager.RaycastAll(origin, direction * maxDistance, everything, _boxHits);
+                foreach (Box3DManager.Hit boxHit in _boxHits)
+                {
+                    list.Add(ToHitInfo(boxHit, maxDistance));
+                }
+            }
+
+            list.Sort((a, b) => a.distance.CompareTo(b.distance));
+            hits = list;
+            return list.Count > 0;
+        }
+
+        /// <summary>Bare terrain: the point and distance, every id null.</summary>
+        private static bool TryRaycastTerrain(Vector3 origin, Vector3 direction, float maxDistance, CPUCollisionMask mask, out HitInfo hit)
+        {
+            hit = default;
+            if ((mask & CPUCollisionMask.DEFAULT) == 0
+                || heightfield == null
+                || !heightfield.Raycast(origin, direction, maxDistance, out float distance))
+            {
+                return false;
+            }
+
+            hit.point = origin + direction * distance;
+            hit.distance = distance;
+            return true;
+        }
+
+        /// <summary>A Box3DManager shape: its shape id as the box id, and as the rigid id when it is a rigid's.</summary>
+        private static HitInfo ToHitInfo(Box3DManager.Hit boxHit, float maxDistance)
+        {
+            return new HitInfo
+            {
+                point = boxHit.point,
+                distance = boxHit.fraction * maxDistance,
+                boxId = boxHit.shapeId,
+                rigidId = boxHit.entity is RigidTransform ? boxHit.shapeId : (int?)null,
+                cpuCollisionType = boxHit.type
+            };
         }
 
         /// <summary>
