@@ -10,7 +10,7 @@ namespace Example
     /// What the game's scene holds, made in code with plain values, as Unity would load it from the scene file.
     /// The program and the tests build the same scene through it.
     /// </summary>
-    public class SceneBuilder
+    public partial class SceneBuilder
     {
         public DayManager dayManager;
         public SkyManager skyManager;
@@ -72,6 +72,8 @@ namespace Example
             BuildWorld();
             BuildPlayer();
             BuildSingleplayer();
+            BuildPlayerActions();
+            BuildItems();
         }
 
         private void BuildWorld()
