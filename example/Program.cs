@@ -72,7 +72,11 @@ for (int second = 0; second <= 600; second++)
 
 bool? saved = null;
 scene.worldSerializer.Save("example", ok => saved = ok);
-Host.Step(frame);
+while (saved == null)
+{
+    Host.Step(frame);
+}
+
 Console.WriteLine($"[save] saved: {saved}");
 
 scene.dayManager.SetDaytimeTarget(false);
@@ -84,6 +88,10 @@ PrintDay("new day");
 
 bool? loaded = null;
 scene.worldSerializer.Load("example", ok => loaded = ok);
-Host.Step(frame);
+while (loaded == null)
+{
+    Host.Step(frame);
+}
+
 Console.WriteLine($"[load] loaded: {loaded}");
 PrintDay("loaded");

@@ -74,6 +74,8 @@ namespace Example
             BuildSingleplayer();
             BuildPlayerActions();
             BuildItems();
+            BuildSleepAndWeather();
+            BuildCommandMode();
         }
 
         private void BuildWorld()

@@ -25,6 +25,7 @@ public class DayManager : MonoBehaviour, IWorldSerializationParticipant
     [SerializeField] private float timer = 0f;
     private bool isMoving = true;
     private float currentTimeOfDay = 6f;
+    private bool newDayBegunAtMidnight; // the moving night already began its new day (C.1-11)
 
     /// <summary>
     /// Gets the current simulated hour in the range of <c>0</c>–<c>24</c>.
@@ -72,6 +73,7 @@ public class DayManager : MonoBehaviour, IWorldSerializationParticipant
         if (startTimeOfDay > endTimeOfDay && previousTimeOfDay > currentTimeOfDay)
         {
             BeginNewDay();
+            newDayBegunAtMidnight = true;
         }
     }
 
@@ -164,6 +166,15 @@ public class DayManager : MonoBehaviour, IWorldSerializationParticipant
         if (skyManager == null)
         {
             Debug.LogWarning("DayManager: No SkyManager assigned.", this);
+            return;
+        }
+
+        // A night whose new day already began at midnight ends by starting that day over, not by another new day.
+        bool newDayAlreadyBegun = newDayBegunAtMidnight;
+        newDayBegunAtMidnight = false;
+        if (!day && instant && newDayAlreadyBegun)
+        {
+            SetDaytimeTarget(day: true);
             return;
         }
 

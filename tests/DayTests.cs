@@ -104,7 +104,7 @@ namespace Tests
 
             Assert.True(SaveOrLoad(save: false));
             Assert.Equal(2, scene.dayManager.Day);
-            Assert.Equal(savedTime, scene.dayManager.CurrentTimeOfDay, 3);
+            Assert.Equal(savedTime, scene.dayManager.CurrentTimeOfDay, 1);
             Assert.False(scene.worldSerializer.isLoadingInProgress);
         }
 

@@ -162,7 +162,7 @@ namespace Tests
                 Host.Set(scene.singleplayer, "playerTemplate", ScriptableObject.CreateInstance<Template>());
                 Host.Run(3);
                 Assert.Contains("[Singleplayer] playerTemplate is not configured.", warnings);
-                Assert.Equal(0, Lorrivex.instanceCount);
+                Assert.Equal(0, Lorrivex.GetTemplateEntries()[0].count + Lorrivex.GetTemplateEntries()[1].count);
                 Assert.False(Player.IsPossessing);
             }
             finally
@@ -183,7 +183,8 @@ namespace Tests
                 Host.Run(3);
                 Assert.Contains("[Singleplayer] spawnTemplate is not configured.", warnings);
                 Assert.True(Player.IsPossessing);
-                Assert.Equal(1, Lorrivex.instanceCount);
+                Assert.Equal(1, Lorrivex.GetTemplateEntries()[0].count);
+                Assert.Equal(0, Lorrivex.GetTemplateEntries()[1].count);
             }
             finally
             {

@@ -111,6 +111,7 @@ namespace LORRIVEX
             if (index >= 0)
             {
                 _targets.RemoveAt(index);
+                UnregisterTargetPosition(targetHandle);
                 CommandAudio.Play(_queueRemoveAudio);
                 return;
             }
@@ -273,6 +274,8 @@ namespace LORRIVEX
         {
             StopAll();
             _hasStartedCommand = false;
+            for (var i = 0; i < _targets.Count; i++)
+                UnregisterTargetPosition(_targets[i].handle);
             _targets.Clear();
         }
 
@@ -340,6 +343,7 @@ namespace LORRIVEX
             _hasStartedCommand = false;
             _targets.Clear();
             _sessions.Clear();
+            _positionRegisteredTargets.Clear();
         }
     }
 }

@@ -10,7 +10,8 @@ namespace LORRIVEX
     /// </summary>
     public class HandService : MonoBehaviour
     {
-        private const string HandIssueTitle = "Physics items and the hand: rigid items, props, grabbing, carrying, throwing, holstering, and using objects";
+        private const int HandSlot = 0;
+        private const int HolsterSlot = 1;
 
         /// <summary>What a carry slot holds.</summary>
         public enum WorldCarryKind : byte
@@ -31,12 +32,26 @@ namespace LORRIVEX
         [SerializeField] private Camera handCamera;
         [SerializeField] private float reachDistance = 3f;
         [SerializeField] private float farMaxDistance = 50f;
+        [Tooltip("How far from the view ray a creature still counts as hovered.")]
+        [SerializeField] private float distantHoverRadius = 0.5f;
+        [SerializeField] private float throwSpeed = 8f;
+        [Tooltip("Where a carried creature is held, in the camera's space.")]
+        [SerializeField] private Vector3 creatureCarryPosition = new Vector3(0f, -0.3f, 0.8f);
 
         /// <summary>Raised when the far hovered creature changes.</summary>
         public event Action onDistantHoverChanged;
         public event Action<RigidTransform> onRigidHoverEnter;
         public event Action<RigidTransform> onRigidHoverExit;
         public event Action<RigidTransform> onRigidGrabAttempted;
+
+        /// <summary>Slot 0 is the hand, slot 1 the holster.</summary>
+        private readonly WorldCarryAssignment[] _slots = new WorldCarryAssignment[2];
+        private RigidTransform _hoveredRigid;
+        private Handle _distantHover = Handle.Null;
+        private float _distantBlockDistance;
+        private CrosshairStyle? _handStyle;
+        private CrosshairStyle _toolStyle = CrosshairStyle.DEFAULT;
+        private float _toolRotation;
 
         public Camera Camera => handCamera;
         /// <summary>How far the hand reaches to grab.</summary>
@@ -46,14 +61,112 @@ namespace LORRIVEX
 
         public bool HasLastWorldHit { get; private set; }
         public World.HitInfo LastWorldHit { get; private set; }
+        /// <summary>True from the Primary press that put something in the hand until its release.</summary>
         public bool IsGrabLocked { get; private set; }
-        public bool IsHandCarrying { get; private set; }
-        public int WorldCarrySlotCount { get; private set; }
+        public bool IsHandCarrying => _slots[HandSlot].kind != WorldCarryKind.None;
+        public int WorldCarrySlotCount => _slots.Length;
+
+        /// <summary>
+        /// Aims along the camera: the nearest world hit, the hovered rigid, and the far hovered creature, which is hidden by
+        /// terrain and blocks but not by boxes.
+        /// </summary>
+        private void Update()
+        {
+            ClearDeadSlots();
+            if (handCamera == null)
+            {
+                return;
+            }
+
+            Transform view = handCamera.transform;
+            HasLastWorldHit = World.Raycast(view.position, view.forward, farMaxDistance, out World.HitInfo hit, CPUCollisionMask.DEFAULT);
+            LastWorldHit = hit;
+
+            _distantBlockDistance = farMaxDistance;
+            if (World.RaycastAll(view.position, view.forward, farMaxDistance, out IReadOnlyList<World.HitInfo> hits))
+            {
+                foreach (World.HitInfo each in hits)
+                {
+                    if (each.blockId.HasValue || !each.cpuCollisionType.HasValue)
+                    {
+                        _distantBlockDistance = each.distance;
+                        break;
+                    }
+                }
+            }
+
+            RigidTransform hovered = HasLastWorldHit && hit.rigidId.HasValue && RigidTransform.TryGetById(hit.rigidId.Value, out RigidTransform rigid) ? rigid : null;
+            if (hovered != _hoveredRigid)
+            {
+                RigidTransform previous = _hoveredRigid;
+                _hoveredRigid = hovered;
+                if (previous != null)
+                {
+                    onRigidHoverExit?.Invoke(previous);
+                }
+
+                if (hovered != null)
+                {
+                    onRigidHoverEnter?.Invoke(hovered);
+                }
+            }
+
+            FindDistantHover(null, null, out Handle distant, out _, out _);
+            if (distant != _distantHover)
+            {
+                _distantHover = distant;
+                onDistantHoverChanged?.Invoke();
+            }
+
+            if (GetHandStyle() != _handStyle)
+            {
+                RefreshCrosshair();
+            }
+        }
+
+        /// <summary>Holds what the hand and the holster carry in front of the camera.</summary>
+        private void LateUpdate()
+        {
+            if (handCamera == null)
+            {
+                return;
+            }
+
+            Transform view = handCamera.transform;
+            for (int slot = 0; slot < _slots.Length; slot++)
+            {
+                WorldCarryAssignment carried = _slots[slot];
+                if (carried.kind == WorldCarryKind.LORRIVEXInstance)
+                {
+                    World.lorrivex?.SetInstanceMatrix(carried.handle, Matrix4x4.TRS(view.TransformPoint(creatureCarryPosition), Quaternion.Euler(0f, view.eulerAngles.y, 0f), Vector3.one));
+                }
+                else if (carried.kind == WorldCarryKind.Rigid && carried.rigid != null)
+                {
+                    CarryInfo info = slot == HandSlot ? carried.rigid.HandCarryInfo : carried.rigid.HolsterCarryInfo;
+                    Vector3 local = info != null ? info.localPosition : Vector3.zero;
+                    Quaternion turn = Quaternion.Euler(info != null ? info.localEulerAngles : Vector3.zero);
+                    if (info != null && info.scaleLocalXByAspectRatio)
+                    {
+                        local.x *= handCamera.aspect;
+                    }
+
+                    if (slot == HandSlot)
+                    {
+                        local.z += carried.rigid.CarryOffset;
+                        turn *= Quaternion.Euler(carried.rigid.CarryRotationOffset);
+                    }
+
+                    carried.rigid.SetPosition(view.TransformPoint(local));
+                    carried.rigid.SetRotation(view.rotation * turn);
+                }
+            }
+        }
 
         /// <summary>The last aim hit, when it is within <paramref name="maxDistance"/>.</summary>
         public bool TryGetLastWorldHit(float maxDistance, out World.HitInfo hit)
         {
-            throw new NotImplementedException(HandIssueTitle);
+            hit = LastWorldHit;
+            return HasLastWorldHit && hit.distance <= maxDistance;
         }
 
         /// <summary>
@@ -61,7 +174,7 @@ namespace LORRIVEX
         /// </summary>
         public bool TryGetDistantHoverHandle(out Handle handle, out Vector3 lastKnownPosHint, out World.LORRIVEXInstanceRaycastCandidate candidate, Func<World.LORRIVEXInstanceRaycastCandidate, bool> filter)
         {
-            throw new NotImplementedException("Command mode: the command service, children following the player, attack commands, hover outlines and HUD markers");
+            return FindDistantHover(filter, null, out handle, out lastKnownPosHint, out candidate);
         }
 
         /// <summary>
@@ -69,61 +182,321 @@ namespace LORRIVEX
         /// </summary>
         public bool TryGetNextDistantHoverHandle(HashSet<Handle> processed, out Handle handle, out Vector3 lastKnownPosHint, Func<World.LORRIVEXInstanceRaycastCandidate, bool> filter)
         {
-            throw new NotImplementedException("Command mode: the command service, children following the player, attack commands, hover outlines and HUD markers");
+            return FindDistantHover(filter, processed, out handle, out lastKnownPosHint, out _);
         }
 
         /// <summary>
-        /// The hovered prop among <paramref name="candidates"/>; <paramref name="fraction"/> is measured along
-        /// <paramref name="maxDistance"/>.
+        /// The hovered prop among <paramref name="candidates"/>: the nearest whose trunk passes within
+        /// <paramref name="maxCutDistance"/> of the view ray. <paramref name="fraction"/> is measured along
+        /// <paramref name="maxDistance"/>, <paramref name="heightFraction"/> up the trunk.
         /// </summary>
         public bool TryGetHoveredProp(float maxDistance, EnvironmentMesh[] candidates, float maxCutDistance, out PropChunkManager.PropCollisionInstance prop, out float fraction, out float heightFraction)
         {
-            throw new NotImplementedException("Tools: chop trees with the axe, dig and raise terrain with the shovel, rip grass by hand");
+            prop = default;
+            fraction = 0f;
+            heightFraction = 0f;
+            PropChunkManager props = World.propChunkManager;
+            if (props == null || handCamera == null || candidates == null || maxDistance <= 0f)
+            {
+                return false;
+            }
+
+            Vector3 origin = handCamera.transform.position;
+            Vector3 direction = handCamera.transform.forward;
+            Vector3 end = origin + direction * maxDistance;
+            Vector2 flat = new Vector2(direction.x, direction.z);
+            float best = float.MaxValue;
+            for (int x = Mathf.FloorToInt(Mathf.Min(origin.x, end.x) - maxCutDistance); x <= Mathf.FloorToInt(Mathf.Max(origin.x, end.x) + maxCutDistance); x++)
+            {
+                for (int z = Mathf.FloorToInt(Mathf.Min(origin.z, end.z) - maxCutDistance); z <= Mathf.FloorToInt(Mathf.Max(origin.z, end.z) + maxCutDistance); z++)
+                {
+                    if (!props.TryGetProp(x, z, out PropChunkManager.PropCollisionInstance candidate)
+                        || candidate.collisionHeight <= 0f
+                        || Array.IndexOf(candidates, candidate.prop) < 0)
+                    {
+                        continue;
+                    }
+
+                    // The point of the ray nearest the trunk's axis seen from above, and the trunk's height beside it.
+                    Vector2 toRoot = new Vector2(candidate.rootPos.x - origin.x, candidate.rootPos.z - origin.z);
+                    float along = flat.sqrMagnitude > 1e-8f ? Mathf.Clamp(Vector2.Dot(toRoot, flat) / flat.sqrMagnitude, 0f, maxDistance) : 0f;
+                    Vector3 point = origin + direction * along;
+                    float height = Mathf.Clamp(point.y - candidate.rootPos.y, 0f, candidate.collisionHeight);
+                    if (along >= best || (point - (candidate.rootPos + Vector3.up * height)).magnitude > maxCutDistance)
+                    {
+                        continue;
+                    }
+
+                    best = along;
+                    prop = candidate;
+                    fraction = along / maxDistance;
+                    heightFraction = height / candidate.collisionHeight;
+                }
+            }
+
+            return best < float.MaxValue;
         }
 
         public bool TryGetWorldCarryAssignment(int slot, out WorldCarryAssignment assignment)
         {
-            throw new NotImplementedException(HandIssueTitle);
+            ClearDeadSlots();
+            bool valid = slot >= 0 && slot < _slots.Length;
+            assignment = valid ? _slots[slot] : default;
+            return valid;
         }
 
+        /// <summary>Puts a loaded assignment into a slot; false when the slot or what it names is not valid.</summary>
         public bool RestoreWorldCarryAssignment(int slot, WorldCarryAssignment assignment)
         {
-            throw new NotImplementedException(HandIssueTitle);
+            if (slot < 0 || slot >= _slots.Length
+                || (assignment.kind == WorldCarryKind.Rigid && assignment.rigid == null)
+                || (assignment.kind == WorldCarryKind.LORRIVEXInstance && (World.lorrivex == null || !World.lorrivex.IsHandleValid(assignment.handle))))
+            {
+                return false;
+            }
+
+            if (assignment.kind == WorldCarryKind.Rigid)
+            {
+                assignment.rigid.SetCarriedState(true);
+            }
+
+            _slots[slot] = assignment.kind == WorldCarryKind.None ? default : assignment;
+            OnCarryChanged();
+            return true;
         }
 
         /// <summary>Drops every carried thing without side effects, before a world load.</summary>
         public void ClearForWorldLoad()
         {
             IsGrabLocked = false;
-            IsHandCarrying = false;
             HasLastWorldHit = false;
             LastWorldHit = default;
+            Array.Clear(_slots, 0, _slots.Length);
+            _hoveredRigid = null;
+            OnCarryChanged();
         }
 
         /// <summary>Shows the current tool's crosshair, turned by <paramref name="rotation"/> degrees when given.</summary>
         public void SetToolCrosshair(CrosshairStyle style, float? rotation = null)
         {
-            throw new NotImplementedException("Player actions: tool selection and use, quick save and load of the whole game, knock-out, pause menu, screen icons, cursor");
+            _toolStyle = style;
+            _toolRotation = rotation ?? 0f;
+            RefreshCrosshair();
         }
 
+        /// <summary>Shows the hand's crosshair while the hand has something to do, else the tool's.</summary>
         public void RefreshCrosshair()
         {
-            throw new NotImplementedException("Tools: chop trees with the axe, dig and raise terrain with the shovel, rip grass by hand");
+            _handStyle = GetHandStyle();
+            World.crosshair?.SetCrosshair(_handStyle ?? _toolStyle, _handStyle.HasValue ? 0f : _toolRotation);
         }
 
+        /// <summary>
+        /// A press throws what the hand holds, else grabs the rigid or the creature within reach, else uses the object
+        /// within reach. A release ends the grab lock.
+        /// </summary>
         public void UseHandPrimary(bool started)
         {
-            throw new NotImplementedException(HandIssueTitle);
+            if (!started)
+            {
+                IsGrabLocked = false;
+                RefreshCrosshair();
+                return;
+            }
+
+            if (IsGrabLocked)
+            {
+                return;
+            }
+
+            WorldCarryAssignment held = _slots[HandSlot];
+            if (held.kind != WorldCarryKind.None)
+            {
+                _slots[HandSlot] = default;
+                if (held.kind == WorldCarryKind.Rigid && held.rigid != null)
+                {
+                    held.rigid.SetCarriedState(false);
+                    held.rigid.SetLinearVelocity(handCamera.transform.forward * throwSpeed);
+                }
+
+                OnCarryChanged();
+                return;
+            }
+
+            bool inReach = TryGetLastWorldHit(reachDistance, out World.HitInfo hit);
+            if (inReach && hit.rigidId.HasValue && RigidTransform.TryGetById(hit.rigidId.Value, out RigidTransform rigid))
+            {
+                onRigidGrabAttempted?.Invoke(rigid);
+                Grab(new WorldCarryAssignment { kind = WorldCarryKind.Rigid, rigid = rigid });
+            }
+            else if (FindDistantHover(null, null, out Handle creature, out Vector3 position, out _)
+                     && Vector3.Distance(handCamera.transform.position, position) <= reachDistance)
+            {
+                Grab(new WorldCarryAssignment { kind = WorldCarryKind.LORRIVEXInstance, handle = creature });
+            }
+            else if (inReach && hit.interactivityData?.manager != null)
+            {
+                hit.interactivityData.manager.OnPrimary(hit.interactivityData);
+            }
         }
 
+        /// <summary>A press swaps the hand and the holster; a creature, or an item without a holster pose, stays in the hand.</summary>
         public void UseHandSecondary(bool started)
         {
-            throw new NotImplementedException(HandIssueTitle);
+            WorldCarryAssignment inHand = _slots[HandSlot];
+            WorldCarryAssignment holstered = _slots[HolsterSlot];
+            if (!started
+                || inHand.kind == WorldCarryKind.LORRIVEXInstance
+                || (inHand.kind == WorldCarryKind.Rigid && inHand.rigid.HolsterCarryInfo == null)
+                || (inHand.kind == WorldCarryKind.None && holstered.kind == WorldCarryKind.None))
+            {
+                return;
+            }
+
+            _slots[HandSlot] = holstered;
+            _slots[HolsterSlot] = inHand;
+            OnCarryChanged();
         }
 
+        /// <summary>Puts <paramref name="rigid"/> straight into the empty hand, locked until the Primary release.</summary>
         public void GrabRigidImmediately(RigidTransform rigid)
         {
-            throw new NotImplementedException(HandIssueTitle);
+            if (rigid != null && !IsHandCarrying)
+            {
+                Grab(new WorldCarryAssignment { kind = WorldCarryKind.Rigid, rigid = rigid });
+            }
+        }
+
+        private void Grab(WorldCarryAssignment assignment)
+        {
+            if (assignment.rigid != null)
+            {
+                assignment.rigid.SetCarriedState(true);
+            }
+
+            _slots[HandSlot] = assignment;
+            IsGrabLocked = true;
+            OnCarryChanged();
+        }
+
+        /// <summary>An item that prevents running slows the player while it is in the hand.</summary>
+        private void OnCarryChanged()
+        {
+            RigidTransform held = _slots[HandSlot].rigid;
+            BoolLimitGroup<PlayerController.SlowPlayerReasons> preventSprinting = World.playerController != null ? World.playerController.preventSprinting : null;
+            if (_slots[HandSlot].kind == WorldCarryKind.Rigid && held != null && held.PreventPlayerRunningWhileHolding)
+            {
+                preventSprinting?.Add(PlayerController.SlowPlayerReasons.HEAVY_RIGID_TRANSFORM);
+            }
+            else
+            {
+                preventSprinting?.Remove(PlayerController.SlowPlayerReasons.HEAVY_RIGID_TRANSFORM);
+            }
+
+            RefreshCrosshair();
+        }
+
+        /// <summary>Empties the slots whose rigid was destroyed or whose creature was deleted.</summary>
+        private void ClearDeadSlots()
+        {
+            for (int slot = 0; slot < _slots.Length; slot++)
+            {
+                WorldCarryAssignment carried = _slots[slot];
+                if ((carried.kind == WorldCarryKind.Rigid && carried.rigid == null)
+                    || (carried.kind == WorldCarryKind.LORRIVEXInstance && (World.lorrivex == null || !World.lorrivex.IsHandleValid(carried.handle))))
+                {
+                    _slots[slot] = default;
+                    OnCarryChanged();
+                }
+            }
+        }
+
+        private CrosshairStyle? GetHandStyle()
+        {
+            if (IsGrabLocked)
+            {
+                return CrosshairStyle.GRABBING;
+            }
+
+            if (IsHandCarrying)
+            {
+                return CrosshairStyle.THROWING;
+            }
+
+            if (!TryGetLastWorldHit(reachDistance, out World.HitInfo hit))
+            {
+                return null;
+            }
+
+            return hit.rigidId.HasValue ? CrosshairStyle.GRAB_AVAILABLE
+                : hit.interactivityData != null ? CrosshairStyle.INTERACTIVE
+                : (CrosshairStyle?)null;
+        }
+
+        /// <summary>
+        /// The creature nearest along the view ray within <see cref="distantHoverRadius"/> of it and before the first
+        /// terrain or block hit, passing <paramref name="filter"/> and not in <paramref name="processed"/>; never the
+        /// player's body or a carried creature.
+        /// </summary>
+        private bool FindDistantHover(Func<World.LORRIVEXInstanceRaycastCandidate, bool> filter, HashSet<Handle> processed, out Handle handle, out Vector3 position, out World.LORRIVEXInstanceRaycastCandidate candidate)
+        {
+            handle = Handle.Null;
+            position = default;
+            candidate = default;
+            LORRIVEXManager lorrivex = World.lorrivex;
+            if (lorrivex == null || handCamera == null)
+            {
+                return false;
+            }
+
+            Transform view = handCamera.transform;
+            Handle possessed = World.playerController != null ? World.playerController.PossessedHandle : Handle.Null;
+            float best = float.MaxValue;
+            for (int i = 0, seen = 0; seen < lorrivex.instanceCount && i < ushort.MaxValue; i++)
+            {
+                Handle each = new Handle { stableIndex = (ushort)i };
+                if (!lorrivex.IsHandleValid(each))
+                {
+                    continue;
+                }
+
+                seen++;
+                Vector3 at = lorrivex.GetInstanceMatrixImmediate(each).Value.GetColumn(3);
+                float along = Vector3.Dot(at - view.position, view.forward);
+                if (each == possessed || IsCarriedInstance(each) || along < 0f || along >= best
+                    || along > _distantBlockDistance + distantHoverRadius
+                    || (view.position + view.forward * along - at).sqrMagnitude > distantHoverRadius * distantHoverRadius)
+                {
+                    continue;
+                }
+
+                Template template = lorrivex.GetTemplateFromHandle(each);
+                var found = new World.LORRIVEXInstanceRaycastCandidate { Faction = template != null ? template.faction : default };
+                if ((filter != null && !filter(found)) || (processed != null && processed.Contains(each)))
+                {
+                    continue;
+                }
+
+                best = along;
+                handle = each;
+                position = at;
+                candidate = found;
+            }
+
+            return !handle.isNull;
+        }
+
+        private bool IsCarriedInstance(Handle handle)
+        {
+            foreach (WorldCarryAssignment carried in _slots)
+            {
+                if (carried.kind == WorldCarryKind.LORRIVEXInstance && carried.handle == handle)
+                {
+                    return true;
+                }
+            }
+
+            return false;
         }
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using Unity.Mathematics;
 using UnityEngine;
 
@@ -16,6 +17,10 @@ namespace LORRIVEX
         /// <summary>Corners per side; the full world spans -2048..2047.</summary>
         [SerializeField] private int size = 4096;
 
+        /// <summary>Quads per side of a ground chunk that <see cref="EnsureHeightfieldChunk"/> readies.</summary>
+        private const int GroundChunkSize = 16;
+
+        private readonly HashSet<int2> _groundChunks = new HashSet<int2>();
         private byte[] _heights;
         private float[] _effectsCull;
         private float[] _effectsMask;
@@ -144,9 +149,34 @@ namespace LORRIVEX
             throw new NotImplementedException("Sleep in the bed, the overnight pass, the children's HUD, and the weather");
         }
 
+        /// <summary>
+        /// Readies the ground under a rigid: once per chunk of <see cref="GroundChunkSize"/> quads, a static Box3d box from
+        /// the world floor up to the chunk's mean corner height.
+        /// </summary>
         public void EnsureHeightfieldChunk(float worldX, float worldZ)
         {
-            throw new NotImplementedException("Physics items and the hand: rigid items, props, grabbing, carrying, throwing, holstering, and using objects");
+            int chunkX = Mathf.FloorToInt(worldX / GroundChunkSize);
+            int chunkZ = Mathf.FloorToInt(worldZ / GroundChunkSize);
+            if (World.box3DManager == null || _groundChunks.Contains(new int2(chunkX, chunkZ)))
+            {
+                return;
+            }
+
+            float heightSum = 0f;
+            for (int z = 0; z <= GroundChunkSize; z++)
+            {
+                for (int x = 0; x <= GroundChunkSize; x++)
+                {
+                    heightSum += GetScaledHeight(chunkX * GroundChunkSize + x, chunkZ * GroundChunkSize + z);
+                }
+            }
+
+            float top = Mathf.Max(HeightScale, heightSum / ((GroundChunkSize + 1) * (GroundChunkSize + 1)));
+            Vector3 center = new Vector3((chunkX + 0.5f) * GroundChunkSize, top * 0.5f, (chunkZ + 0.5f) * GroundChunkSize);
+            if (World.box3DManager.CreateGroundBox(center, new Vector3(GroundChunkSize, top, GroundChunkSize)))
+            {
+                _groundChunks.Add(new int2(chunkX, chunkZ));
+            }
         }
 
         /// <summary>Copies raw heights from the texture's red channel; its centre pixel is world (0, 0), one pixel per corner.</summary>

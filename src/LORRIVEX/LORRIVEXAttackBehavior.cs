@@ -1,13 +1,17 @@
 using System;
+using System.Collections.Generic;
 using UnityEngine;
 
 namespace LORRIVEX
 {
-    /// <summary>The command behaviour that sends a group of creatures to attack a target creature.</summary>
+    /// <summary>
+    /// The command behaviour that sends a group of creatures to attack a target creature. The attackers are held in an
+    /// attack <see cref="CommandAgentGroup"/> that looks at the target, and fight as a combat group of
+    /// <see cref="LORRIVEXSmartCombatBehavior"/>. An attack ends when its target is gone, when one of its attackers is
+    /// deleted (the others are freed), or when it is stopped.
+    /// </summary>
     public class LORRIVEXAttackBehavior : MonoBehaviour
     {
-        private const string IssueTitle = "Command mode: the command service, children following the player, attack commands, hover outlines and HUD markers";
-
         /// <summary>One attack order.</summary>
         public class AttackCommand
         {
@@ -19,26 +23,115 @@ namespace LORRIVEX
 
             /// <summary>Raised once when the attack ends.</summary>
             public event Action onStopped;
+
+            internal Handle[] attackers;
+            internal CommandAgentGroup group;
+            internal bool isActive;
+
+            internal void RaiseStopped()
+            {
+                onStopped?.Invoke();
+            }
         }
+
+        private readonly List<AttackCommand> _commands = new List<AttackCommand>();
 
         /// <summary>
         /// Sends <paramref name="agents"/> (of template <paramref name="workerTemplateIndex"/>) to attack
-        /// <paramref name="target"/>, last seen near <paramref name="lastKnownTargetPosHint"/>.
+        /// <paramref name="target"/>, last seen near <paramref name="lastKnownTargetPosHint"/>; the approach and the fight
+        /// are the GPU's. The command is not active when the agents cannot be claimed or cannot fight.
         /// </summary>
         public AttackCommand CommandAttack(Handle[] agents, Handle target, int workerTemplateIndex, Vector3 lastKnownTargetPosHint)
         {
-            throw new NotImplementedException(IssueTitle);
+            var command = new AttackCommand { targetHandle = target, attackers = FilterByTemplate(agents, workerTemplateIndex) };
+            if (command.attackers.Length == 0)
+            {
+                return command;
+            }
+
+            command.group = CommandAgentGroup.Create(
+                CommandOwnershipKind.Attack,
+                command.attackers,
+                target,
+                null,
+                () => StopAttack(command),
+                countsTowardWorkerAvailability: true);
+            if (command.group.AgentCount == 0
+                || World.lorrivexSmartCombatBehavior == null
+                || !World.lorrivexSmartCombatBehavior.StartAttacking(command.attackers, target))
+            {
+                command.group.Dispose();
+                return command;
+            }
+
+            command.isActive = true;
+            command.group.SetScreenIcon(ScreenIcon.ATTACKING);
+            _commands.Add(command);
+            return command;
         }
 
         /// <summary>True while <paramref name="command"/> runs; false for null.</summary>
         public bool IsCommandActive(AttackCommand command)
         {
-            throw new NotImplementedException(IssueTitle);
+            return command != null && command.isActive;
         }
 
         public void StopAllAttacks()
         {
-            throw new NotImplementedException(IssueTitle);
+            foreach (AttackCommand command in _commands.ToArray())
+            {
+                StopAttack(command);
+            }
+        }
+
+        private void Update()
+        {
+            foreach (AttackCommand command in _commands.ToArray())
+            {
+                if (World.lorrivex == null || !World.lorrivex.IsHandleValid(command.targetHandle))
+                {
+                    StopAttack(command);
+                }
+            }
+        }
+
+        /// <summary>Ends <paramref name="command"/> once: its live attackers stop fighting and are freed, then onStopped.</summary>
+        private void StopAttack(AttackCommand command)
+        {
+            if (!command.isActive)
+            {
+                return;
+            }
+
+            command.isActive = false;
+            _commands.Remove(command);
+            World.lorrivexSmartCombatBehavior?.StopAttacking(command.attackers);
+            World.lorrivexUtilities?.SetInstancesScreenIconIndex(command.attackers, ScreenIcon.NONE);
+            command.group.Dispose();
+            command.FreedAgentHandles = FilterByTemplate(command.attackers, -1);
+            command.RaiseStopped();
+        }
+
+        /// <summary>The live handles of <paramref name="agents"/>, of template <paramref name="templateIndex"/> unless it is negative.</summary>
+        private static Handle[] FilterByTemplate(Handle[] agents, int templateIndex)
+        {
+            LORRIVEXManager lorrivex = World.lorrivex;
+            if (agents == null || lorrivex == null)
+            {
+                return Array.Empty<Handle>();
+            }
+
+            var result = new List<Handle>(agents.Length);
+            foreach (Handle agent in agents)
+            {
+                if (lorrivex.IsHandleValid(agent)
+                    && (templateIndex < 0 || lorrivex.GetTemplateIndexFromPhysical(lorrivex.ResolveHandle(agent)) == templateIndex))
+                {
+                    result.Add(agent);
+                }
+            }
+
+            return result.ToArray();
         }
     }
 }

@@ -13,17 +13,56 @@ namespace LORRIVEX
         public event Action onDrinkSucceeded;
         public event Action onHungerTypeChanged;
 
+        /// <summary>How each hunger type is shown, in the order of <see cref="HungerType"/>.</summary>
+        [SerializeField] private HungerTypeInfo[] hungerTypeInfos;
+
         private HungerType _hungerType;
         /// <summary>How hungry each child is, by handle; a child without an entry is at zero.</summary>
         private readonly Dictionary<Handle, int> _hungerLevels = new Dictionary<Handle, int>();
+        /// <summary>Count requests with the frame they were made on; each is answered on a later frame.</summary>
+        private readonly List<(int frame, Faction faction, Action<uint> onCount)> _pendingCounts = new List<(int, Faction, Action<uint>)>();
 
         /// <summary>How the current hunger type is shown.</summary>
-        public HungerTypeInfo CurrentHungerTypeInfo => throw new NotImplementedException("Sleep in the bed, the overnight pass, the children's HUD, and the weather");
+        public HungerTypeInfo CurrentHungerTypeInfo =>
+            hungerTypeInfos != null && (int)_hungerType < hungerTypeInfos.Length ? hungerTypeInfos[(int)_hungerType] : null;
 
         /// <summary>Counts the hungry instances of <paramref name="faction"/>; <paramref name="onCount"/> gets the count once it is read back.</summary>
         public void GetHungryInstanceCount(Faction faction, Action<uint> onCount)
         {
-            throw new NotImplementedException("Sleep in the bed, the overnight pass, the children's HUD, and the weather");
+            _pendingCounts.Add((Time.frameCount, faction, onCount));
+        }
+
+        /// <summary>Answers the count requests made on earlier frames, as the read-back would.</summary>
+        private void Update()
+        {
+            int ready = 0;
+            while (ready < _pendingCounts.Count && _pendingCounts[ready].frame < Time.frameCount)
+            {
+                ready++;
+            }
+
+            var due = _pendingCounts.GetRange(0, ready);
+            _pendingCounts.RemoveRange(0, ready);
+            foreach (var request in due)
+            {
+                request.onCount?.Invoke(CountHungry(request.faction));
+            }
+        }
+
+        /// <summary>The resident instances of <paramref name="faction"/> whose hunger is above zero.</summary>
+        private uint CountHungry(Faction faction)
+        {
+            uint count = 0;
+            foreach (KeyValuePair<Handle, int> level in _hungerLevels)
+            {
+                Template template = World.lorrivex != null ? World.lorrivex.GetTemplateFromHandle(level.Key) : null;
+                if (level.Value > 0 && template != null && template.faction == faction)
+                {
+                    count++;
+                }
+            }
+
+            return count;
         }
 
         public void SetHungerType(HungerType hungerType)

@@ -1,6 +1,9 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
+using System.IO;
 using System.Runtime.InteropServices;
+using System.Text;
 using UnityEngine;
 
 namespace LORRIVEX
@@ -10,8 +13,9 @@ namespace LORRIVEX
     /// infos and flags, and the GPU buffers that hold them. Physical indices are grouped by template in entry order and
     /// stay compact: creating or deleting an instance moves the ones after it.
     /// </summary>
-    public class LORRIVEXManager : MonoBehaviour
+    public class LORRIVEXManager : MonoBehaviour, IWorldSerializationParticipant
     {
+        private const string WorldSerializationSectionId = "lorrivex.instances";
         private const int MatrixStride = 64;
         private const int InitialCapacity = 64;
         private static readonly int InfoStride = Marshal.SizeOf<LORRIVEXInstanceInfo>();
@@ -242,6 +246,198 @@ namespace LORRIVEX
         public ComputeBuffer GetInstanceInfoBuffer()
         {
             return _infoBuffer;
+        }
+
+        public void RegisterWorldSerialization(WorldSerializer serializer)
+        {
+            serializer?.Register(WorldSerializationSectionId, this, WorldSerializationOrder.LORRIVEXInstances, SaveWorldSerialization, LoadWorldSerialization);
+        }
+
+        /// <summary>
+        /// Writes every instance in physical order (stable index, template, matrix, info, flags), then the free stable
+        /// indices in the order they are reused.
+        /// </summary>
+        private IEnumerator SaveWorldSerialization(MemoryStream stream)
+        {
+            using (var writer = new BinaryWriter(stream, Encoding.UTF8, leaveOpen: true))
+            {
+                Tools.WriteSerializationMagic(writer, 'L', 'X', 'I');
+                writer.Write(templates.Length);
+                writer.Write(_stableToPhysical.Count);
+                writer.Write(instanceCount);
+                for (int physical = 0; physical < instanceCount; physical++)
+                {
+                    writer.Write(_physicalToStable[physical]);
+                    writer.Write(GetTemplateIndexFromPhysical((ushort)physical));
+                    for (int i = 0; i < 16; i++)
+                    {
+                        writer.Write(_matrices[physical][i]);
+                    }
+
+                    LORRIVEXInstanceInfo info = _infos[physical];
+                    writer.Write(info.renderMode);
+                    writer.Write((byte)info.faction);
+                    writer.Write(info.vector.x);
+                    writer.Write(info.vector.y);
+                    writer.Write(info.data0);
+                    writer.Write(info.data1);
+                    writer.Write(info.data2);
+                    writer.Write(info.bodyType);
+                    writer.Write(info.flag);
+                    writer.Write((int)_flags[physical]);
+                }
+
+                writer.Write(_freeStableIndices.Count);
+                foreach (ushort free in _freeStableIndices)
+                {
+                    writer.Write(free);
+                }
+            }
+
+            yield break;
+        }
+
+        /// <summary>
+        /// Reads and checks the whole section, then replaces the current instances with the saved ones, so that every saved
+        /// handle is valid again. The replaced instances are reported deleted; the layout and the count are reported changed.
+        /// </summary>
+        private IEnumerator LoadWorldSerialization(MemoryStream stream)
+        {
+            using (var reader = new BinaryReader(stream, Encoding.UTF8, leaveOpen: true))
+            {
+                Tools.ReadSerializationMagic(reader, stream, 'L', 'X', 'I', "instance section");
+                if (reader.ReadInt32() != templates.Length)
+                {
+                    throw new InvalidDataException("The instance section was saved with other templates.");
+                }
+
+                int stableCount = reader.ReadInt32();
+                int count = reader.ReadInt32();
+                if (stableCount < 0 || stableCount > ushort.MaxValue || count < 0 || count > stableCount)
+                {
+                    throw new InvalidDataException("The instance section has invalid counts.");
+                }
+
+                var stableToPhysical = new ushort[stableCount];
+                Array.Fill(stableToPhysical, ushort.MaxValue);
+                var physicalToStable = new ushort[count];
+                var templateCounts = new int[templates.Length];
+                var matrices = new Matrix4x4[count];
+                var infos = new LORRIVEXInstanceInfo[count];
+                var flags = new InstanceFlags[count];
+                int previousTemplate = 0;
+                for (int physical = 0; physical < count; physical++)
+                {
+                    ushort stableIndex = reader.ReadUInt16();
+                    int templateIndex = reader.ReadInt32();
+                    if (stableIndex >= stableCount || stableToPhysical[stableIndex] != ushort.MaxValue
+                        || templateIndex < previousTemplate || templateIndex >= templates.Length || templates[templateIndex] == null)
+                    {
+                        throw new InvalidDataException("The instance section holds an invalid instance.");
+                    }
+
+                    previousTemplate = templateIndex;
+                    templateCounts[templateIndex]++;
+                    stableToPhysical[stableIndex] = (ushort)physical;
+                    physicalToStable[physical] = stableIndex;
+                    for (int i = 0; i < 16; i++)
+                    {
+                        matrices[physical][i] = reader.ReadSingle();
+                    }
+
+                    infos[physical] = new LORRIVEXInstanceInfo(
+                        reader.ReadByte(), (Faction)reader.ReadByte(), new Vector2(reader.ReadSingle(), reader.ReadSingle()),
+                        reader.ReadByte(), reader.ReadByte(), reader.ReadByte(), reader.ReadByte(), reader.ReadBoolean());
+                    flags[physical] = (InstanceFlags)reader.ReadInt32();
+                }
+
+                int freeCount = reader.ReadInt32();
+                if (freeCount != stableCount - count)
+                {
+                    throw new InvalidDataException("The instance section has an invalid free list.");
+                }
+
+                var free = new ushort[freeCount];
+                var isFree = new bool[stableCount];
+                for (int i = 0; i < freeCount; i++)
+                {
+                    free[i] = reader.ReadUInt16();
+                    if (free[i] >= stableCount || stableToPhysical[free[i]] != ushort.MaxValue || isFree[free[i]])
+                    {
+                        throw new InvalidDataException("The instance section has an invalid free list.");
+                    }
+
+                    isFree[free[i]] = true;
+                }
+
+                if (stream.Position != stream.Length)
+                {
+                    throw new InvalidDataException("The instance section contains trailing data.");
+                }
+
+                ReplaceInstances(stableToPhysical, physicalToStable, templateCounts, matrices, infos, flags, free);
+            }
+
+            yield break;
+        }
+
+        /// <summary>
+        /// Drops every instance and reports each deleted while no handle is valid, then takes the given ones.
+        /// </summary>
+        private void ReplaceInstances(ushort[] stableToPhysical, ushort[] physicalToStable, int[] templateCounts,
+            Matrix4x4[] matrices, LORRIVEXInstanceInfo[] infos, InstanceFlags[] flags, ushort[] free)
+        {
+            var replaced = new Handle[instanceCount];
+            for (int physical = 0; physical < instanceCount; physical++)
+            {
+                replaced[physical] = new Handle { stableIndex = _physicalToStable[physical] };
+            }
+
+            _stableToPhysical.Clear();
+            _freeStableIndices.Clear();
+            instanceCount = 0;
+            foreach (LORRIVEXTemplateEntry entry in templates)
+            {
+                if (entry != null)
+                {
+                    entry.startIndex = 0;
+                    entry.count = 0;
+                }
+            }
+
+            foreach (Handle handle in replaced)
+            {
+                onHandleDeleted?.Invoke(handle, DeletionReason.NONE);
+            }
+
+            int count = physicalToStable.Length;
+            EnsureCapacity(count);
+            _stableToPhysical.AddRange(stableToPhysical);
+            foreach (ushort stableIndex in free)
+            {
+                _freeStableIndices.Enqueue(stableIndex);
+            }
+
+            Array.Copy(physicalToStable, _physicalToStable, count);
+            Array.Copy(matrices, _matrices, count);
+            Array.Copy(infos, _infos, count);
+            Array.Copy(flags, _flags, count);
+            instanceCount = count;
+            int start = 0;
+            for (int i = 0; i < templates.Length; i++)
+            {
+                if (templates[i] != null)
+                {
+                    templates[i].startIndex = start;
+                    templates[i].count = templateCounts[i];
+                    start += templateCounts[i];
+                }
+            }
+
+            _matricesBuffer.SetData(_matrices, 0, 0, count);
+            _infoBuffer.SetData(_infos, 0, 0, count);
+            onLORRIVEXInstanceLayoutChanged?.Invoke();
+            onLORRIVEXInstanceCountChanged?.Invoke();
         }
 
         /// <summary>

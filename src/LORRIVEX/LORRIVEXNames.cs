@@ -248,8 +248,12 @@ namespace LORRIVEX
             using (var writer = new BinaryWriter(stream, Encoding.UTF8, leaveOpen: true))
             {
                 Tools.WriteSerializationMagic(writer, (byte)'N', (byte)'A', (byte)'M');
-                writer.Write(_names.Count);
+                var saved = new List<KeyValuePair<ushort, string>>();
                 foreach (KeyValuePair<ushort, string> pair in _names)
+                    if (World.lorrivex && World.lorrivex.IsHandleValid(new Handle { stableIndex = pair.Key }))
+                        saved.Add(pair);
+                writer.Write(saved.Count);
+                foreach (KeyValuePair<ushort, string> pair in saved)
                 {
                     writer.Write(pair.Key);
                     byte[] nameBytes = Encoding.UTF8.GetBytes(pair.Value ?? string.Empty);

@@ -1,26 +1,114 @@
-using System;
+using System.Collections.Generic;
 using UnityEngine;
 
 namespace LORRIVEX
 {
     /// <summary>
-    /// Points creature instances' gaze at a target instance (<see cref="World.lorrivexSightBehavior"/>).
+    /// Points creature instances' gaze at a target instance (<see cref="World.lorrivexSightBehavior"/>). It keeps each
+    /// instance's look target, which the GPU's look pass turns heads towards; a locked target is not replaced by idle glances.
     /// </summary>
     public class LORRIVEXSightBehavior : MonoBehaviour
     {
+        private struct LookTarget
+        {
+            public Handle target;
+            public bool locked;
+        }
+
+        private readonly Dictionary<ushort, LookTarget> _lookTargets = new Dictionary<ushort, LookTarget>();
+        private LORRIVEXManager _subscribedLORRIVEX;
+
+        private void OnEnable()
+        {
+            _subscribedLORRIVEX = World.lorrivex;
+            if (_subscribedLORRIVEX != null)
+            {
+                _subscribedLORRIVEX.onHandleDeleted += OnHandleDeleted;
+            }
+        }
+
+        private void OnDisable()
+        {
+            if (_subscribedLORRIVEX != null)
+            {
+                _subscribedLORRIVEX.onHandleDeleted -= OnHandleDeleted;
+                _subscribedLORRIVEX = null;
+            }
+        }
+
         /// <summary>
         /// Makes <paramref name="agents"/> look at <paramref name="target"/>, or stop looking when it is null; false when the
-        /// target could not be set.
+        /// target could not be set because it is not a live instance.
         /// </summary>
         public bool SetLookTarget(Handle[] agents, Handle? target, bool lockTarget)
         {
-            throw new NotImplementedException("Command mode: the command service, children following the player, attack commands, hover outlines and HUD markers");
+            if (!CanTarget(target))
+            {
+                return false;
+            }
+
+            if (agents != null)
+            {
+                foreach (Handle agent in agents)
+                {
+                    Apply(agent.stableIndex, target, lockTarget);
+                }
+            }
+
+            return true;
         }
 
         /// <summary>As <see cref="SetLookTarget(Handle[], Handle?, bool)"/>, for every instance <paramref name="owner"/> holds.</summary>
         public bool SetLookTarget(CommandOwnershipToken owner, Handle? target, bool lockTarget)
         {
-            throw new NotImplementedException("Command mode: the command service, children following the player, attack commands, hover outlines and HUD markers");
+            if (!CanTarget(target))
+            {
+                return false;
+            }
+
+            if (owner != null)
+            {
+                foreach (ushort stableIndex in owner.StableIndices)
+                {
+                    Apply(stableIndex, target, lockTarget);
+                }
+            }
+
+            return true;
+        }
+
+        /// <summary>The instance <paramref name="agent"/> looks at, or null.</summary>
+        public Handle? GetLookTarget(Handle agent)
+        {
+            return _lookTargets.TryGetValue(agent.stableIndex, out LookTarget look) ? look.target : (Handle?)null;
+        }
+
+        /// <summary>A deleted instance looks at nothing, so that a new one with its stable index starts afresh.</summary>
+        private void OnHandleDeleted(Handle handle, DeletionReason reason)
+        {
+            _lookTargets.Remove(handle.stableIndex);
+        }
+
+        private static bool CanTarget(Handle? target)
+        {
+            return World.lorrivex != null && (!target.HasValue || World.lorrivex.IsHandleValid(target.Value));
+        }
+
+        private void Apply(ushort stableIndex, Handle? target, bool lockTarget)
+        {
+            if (stableIndex == Handle.Null.stableIndex)
+            {
+                return;
+            }
+
+            if (target.HasValue)
+            {
+                _lookTargets[stableIndex] = new LookTarget { target = target.Value, locked = lockTarget };
+            }
+            else
+            {
+                _lookTargets.Remove(stableIndex);
+            }
         }
     }
 }

@@ -1,14 +1,26 @@
-using System;
+using TMPro;
 using UnityEngine;
+using UnityEngine.UI;
 
 namespace LORRIVEX
 {
     /// <summary>One line of the children's HUD: an icon and a count.</summary>
     public class LORRIVEXStateDisplayEntry : MonoBehaviour
     {
+        [SerializeField] private Image thumbnailImage;
+        [SerializeField] private TMP_Text countText;
+
         public void SetDisplay(Sprite thumbnail, int count)
         {
-            throw new NotImplementedException("Sleep in the bed, the overnight pass, the children's HUD, and the weather");
+            if (thumbnailImage != null)
+            {
+                thumbnailImage.sprite = thumbnail;
+            }
+
+            if (countText != null)
+            {
+                countText.text = count.ToString();
+            }
         }
     }
 }

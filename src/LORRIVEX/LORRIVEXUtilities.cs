@@ -18,19 +18,61 @@ namespace LORRIVEX
             public Faction faction;
         }
 
+        /// <summary>The screen icon of each instance that shows one, by stable index.</summary>
+        private readonly System.Collections.Generic.Dictionary<ushort, ScreenIcon> _screenIcons = new System.Collections.Generic.Dictionary<ushort, ScreenIcon>();
+
         /// <summary>Raised when a hunger change has been applied on the GPU.</summary>
         public event Action<InfoDeltaResult> onHungerChanged;
 
         /// <summary>Shows <paramref name="icon"/> over each instance; null handles do nothing.</summary>
         public void SetInstancesScreenIconIndex(Handle[] handles, ScreenIcon icon)
         {
-            throw new NotImplementedException("Command mode: the command service, children following the player, attack commands, hover outlines and HUD markers");
+            if (handles == null)
+            {
+                return;
+            }
+
+            foreach (Handle handle in handles)
+            {
+                SetScreenIcon(handle.stableIndex, icon);
+            }
         }
 
         /// <summary>Shows <paramref name="icon"/> over every instance that <paramref name="owner"/> holds.</summary>
         public void SetInstancesScreenIconIndex(CommandOwnershipToken owner, ScreenIcon icon)
         {
-            throw new NotImplementedException("Command mode: the command service, children following the player, attack commands, hover outlines and HUD markers");
+            if (owner == null)
+            {
+                return;
+            }
+
+            foreach (ushort stableIndex in owner.StableIndices)
+            {
+                SetScreenIcon(stableIndex, icon);
+            }
+        }
+
+        /// <summary>The icon shown over <paramref name="handle"/>, which the screen-icon pass draws.</summary>
+        public ScreenIcon GetScreenIcon(Handle handle)
+        {
+            return _screenIcons.TryGetValue(handle.stableIndex, out ScreenIcon icon) ? icon : ScreenIcon.NONE;
+        }
+
+        private void SetScreenIcon(ushort stableIndex, ScreenIcon icon)
+        {
+            if (stableIndex == Handle.Null.stableIndex)
+            {
+                return;
+            }
+
+            if (icon == ScreenIcon.NONE)
+            {
+                _screenIcons.Remove(stableIndex);
+            }
+            else
+            {
+                _screenIcons[stableIndex] = icon;
+            }
         }
 
         /// <summary>

@@ -1,4 +1,5 @@
 using System;
+using Unity.Mathematics;
 using UnityEngine;
 
 namespace LORRIVEX
@@ -8,10 +9,37 @@ namespace LORRIVEX
     /// </summary>
     public class NavManager : MonoBehaviour
     {
+        /// <summary>Cells per side of a horizontal chunk of the rain's roof data.</summary>
+        private const int RoofChunkSize = 8;
+
         /// <summary>Raised with a horizontal chunk key (<see cref="PackHorizontalChunk"/>) whose roof heights changed.</summary>
         public event Action<uint> onRainRoofHeightsChanged;
 
-        public bool HasAvailableFlowFieldSlot => throw new NotImplementedException("Command mode: send children to stations such as beds and seats");
+        /// <summary>How many flow fields can be flooded at once; a flow field's id is a byte.</summary>
+        [SerializeField] private int flowFieldSlotCount = 16;
+
+        private readonly System.Collections.Generic.Stack<byte> _freeFlowFieldIds = new System.Collections.Generic.Stack<byte>();
+        private int _allocatedFlowFieldIds;
+
+        /// <summary>True while a flow field can be requested.</summary>
+        public bool HasAvailableFlowFieldSlot => _freeFlowFieldIds.Count > 0 || _allocatedFlowFieldIds < flowFieldSlotCount;
+
+        /// <summary>
+        /// Takes a flow-field slot and floods it towards <paramref name="destination"/>; null when every slot is in use.
+        /// The slot is freed when the request is disposed.
+        /// </summary>
+        public FloodPathRequest RequestFloodPath(Vector3 destination, int goalRadius)
+        {
+            if (!HasAvailableFlowFieldSlot)
+            {
+                return null;
+            }
+
+            byte id = _freeFlowFieldIds.Count > 0 ? _freeFlowFieldIds.Pop() : (byte)_allocatedFlowFieldIds++;
+            var flowField = new FlowField(id, FlowField.FLOW_BUCKET_COUNT * FlowField.FLOW_BUCKET_MAX);
+            flowField.OnDisposed += disposed => _freeFlowFieldIds.Push(disposed.id);
+            return new FloodPathRequest(flowField, destination, goalRadius);
+        }
 
         /// <summary>Packs a horizontal chunk coordinate into one key: x in the low 16 bits, z in the high 16 bits.</summary>
         public static uint PackHorizontalChunk(int chunkX, int chunkZ)
@@ -19,18 +47,62 @@ namespace LORRIVEX
             return (uint)(ushort)chunkX | ((uint)(ushort)chunkZ << 16);
         }
 
+        private void OnEnable()
+        {
+            if (World.heightfield != null)
+            {
+                World.heightfield.OnEffectsTexturePixelChange += OnTerrainCellChanged;
+            }
+        }
+
+        private void OnDisable()
+        {
+            if (World.heightfield != null)
+            {
+                World.heightfield.OnEffectsTexturePixelChange -= OnTerrainCellChanged;
+            }
+        }
+
+        /// <summary>The terrain marks each cell it digs, raises or builds on: that chunk's roof heights may have changed.</summary>
+        private void OnTerrainCellChanged(int2 cell)
+        {
+            onRainRoofHeightsChanged?.Invoke(PackHorizontalChunk(cell.x >> 3, cell.y >> 3));
+        }
+
         /// <summary>
         /// Copies a chunk's 64 roof height bytes into <paramref name="dst"/> at <paramref name="dstOffset"/>, with the two
-        /// mask words.
+        /// mask words. A cell's roof is the first block above its ground, row by row along x (cell = z * 8 + x); its mask
+        /// bit (cells 0-31 in <paramref name="mask0"/>, 32-63 in <paramref name="mask1"/>) is set when the cell is on the grid.
         /// </summary>
         public void CopyRainRoofData(uint chunkKey, byte[] dst, int dstOffset, out uint mask0, out uint mask1)
         {
-            throw new NotImplementedException("Sleep in the bed, the overnight pass, the children's HUD, and the weather");
+            int originX = (short)(chunkKey & 0xFFFF) * RoofChunkSize;
+            int originZ = (short)(chunkKey >> 16) * RoofChunkSize;
+            Heightfield heightfield = World.heightfield;
+            ulong mask = 0;
+            for (int cell = 0; cell < RoofChunkSize * RoofChunkSize; cell++)
+            {
+                int x = originX + cell % RoofChunkSize;
+                int z = originZ + cell / RoofChunkSize;
+                bool onGrid = heightfield != null && heightfield.ContainsQuad(x, z);
+                dst[dstOffset + cell] = onGrid
+                    ? (byte)Mathf.Clamp(Mathf.CeilToInt(heightfield.GetWorldHeightAtQuadCenter(x, z)), 0, 255)
+                    : (byte)0;
+                if (onGrid)
+                {
+                    mask |= 1UL << cell;
+                }
+            }
+
+            mask0 = (uint)mask;
+            mask1 = (uint)(mask >> 32);
         }
 
+        /// <summary>True for a walkable cell that navigation keeps creatures off because water stands on it.</summary>
         public bool IsWalkableNavPrevent(Vector3Int cell)
         {
-            throw new NotImplementedException("Sleep in the bed, the overnight pass, the children's HUD, and the weather");
+            WaterManager water = World.waterManager;
+            return water != null && water.GetWaterAtCell(new Vector2Int(cell.x, cell.z)) > 0f && IsWalkableSurface(cell);
         }
 
         /// <summary>

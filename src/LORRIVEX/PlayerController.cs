@@ -166,6 +166,7 @@ namespace LORRIVEX
 
 		private Coroutine _knockoutCoroutine;
 		private bool _knockoutMovieFinished;
+		private int _maxHealth;
 		private PauseMenuBook _pauseMenuBook;
 
 		public void SetAllowCyclingTools(bool allow) => allowCyclingTools = allow;
@@ -228,7 +229,7 @@ namespace LORRIVEX
 			using (BinaryWriter writer = new BinaryWriter(stream, Encoding.UTF8, leaveOpen: true))
 			{
 				global::Tools.WriteSerializationMagic(writer, (byte)'P', (byte)'L', (byte)'Y');
-				writer.Write(possessOnEnable.stableIndex);
+				writer.Write(World.lorrivex != null && World.lorrivex.IsHandleValid(possessOnEnable) ? possessOnEnable.stableIndex : ushort.MaxValue);
 				writer.Write(yaw);
 				writer.Write(pitch);
 
@@ -406,6 +407,11 @@ namespace LORRIVEX
 				{
 					_currentToolIndex = -1;
 				}
+
+				if (isActiveAndEnabled && !possessOnEnable.isNull)
+				{
+					Possess(possessOnEnable);
+				}
 			}
 
 			yield break;
@@ -414,6 +420,7 @@ namespace LORRIVEX
 		private void Awake()
 		{
 			preventSprinting = new BoolLimitGroup<SlowPlayerReasons>(defaultValue: false, onReasonsChanged: null);
+			_maxHealth = health;
 
 			if (tools == null)
 			{
@@ -744,6 +751,11 @@ namespace LORRIVEX
 			{
 				_subscribedFakeLORRIVEXManager?.UnregisterHandle(handle);
 				ClearPossessionState();
+			}
+
+			if (possessOnEnable == handle)
+			{
+				possessOnEnable = Handle.Null;
 			}
 		}
 
@@ -1379,6 +1391,7 @@ namespace LORRIVEX
 			DizzyRenderFeature.Disable();
 			disableAllControls.Remove(ReasonToDisableAllControls.KNOCKED_OUT);
 			_knockoutCoroutine = null;
+			health = _maxHealth;
 		}
 
 		private void OnKnockoutMovieFinished()
@@ -1403,6 +1416,7 @@ namespace LORRIVEX
 			{
 				StopCoroutine(_knockoutCoroutine);
 				_knockoutCoroutine = null;
+				health = _maxHealth;
 			}
 			_knockoutMovieFinished = true;
 			DizzyRenderFeature.Disable();

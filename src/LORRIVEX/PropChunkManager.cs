@@ -23,23 +23,107 @@ namespace LORRIVEX
             public int worldZ;
         }
 
+        /// <summary>A prop placed in the scene, in the cell <see cref="worldX"/>, <see cref="worldZ"/>.</summary>
+        [Serializable]
+        public struct PlacedProp
+        {
+            public EnvironmentMesh prop;
+            public int worldX;
+            public int worldZ;
+        }
+
+        [SerializeField] private PlacedProp[] placedProps = Array.Empty<PlacedProp>();
+        [Tooltip("Collision per EnvironmentMesh.collisionType: entry 0 is type 1.")]
+        [SerializeField] private PropCollisionDefinition[] collisionDefinitions = Array.Empty<PropCollisionDefinition>();
+
+        /// <summary>The props by cell key (<see cref="Cell.Pack"/> with y = 0).</summary>
+        private readonly Dictionary<uint, PlacedProp> _props = new Dictionary<uint, PlacedProp>();
+        private readonly List<(int frame, List<uint> cells, EnvironmentMesh[] meshes, Action<PropCollisionInstance[]> onReady)> _queries =
+            new List<(int, List<uint>, EnvironmentMesh[], Action<PropCollisionInstance[]>)>();
+
+        private void Awake()
+        {
+            foreach (PlacedProp placed in placedProps)
+            {
+                _props[Key(placed.worldX, placed.worldZ)] = placed;
+            }
+        }
+
+        private void Update()
+        {
+            // Queries made on an earlier frame are answered now, as the GPU readback would answer them.
+            int ready = 0;
+            while (ready < _queries.Count && _queries[ready].frame < Time.frameCount)
+            {
+                ready++;
+            }
+
+            var due = _queries.GetRange(0, ready);
+            _queries.RemoveRange(0, ready);
+            foreach (var query in due)
+            {
+                var found = new List<PropCollisionInstance>();
+                foreach (uint packed in query.cells)
+                {
+                    if (_props.TryGetValue(packed & 0xFFFFFFu, out PlacedProp placed)
+                        && query.meshes != null
+                        && Array.IndexOf(query.meshes, placed.prop) >= 0)
+                    {
+                        found.Add(ToInstance(placed));
+                    }
+                }
+
+                query.onReady?.Invoke(found.ToArray());
+            }
+        }
+
         /// <summary>
         /// Finds the props of the kinds in <paramref name="meshes"/> standing in <paramref name="packedCells"/>
         /// (<see cref="Cell.Pack"/>); <paramref name="onReady"/> gets them once they are read back.
         /// </summary>
         public void GetPropCollisionInstances(List<uint> packedCells, EnvironmentMesh[] meshes, Action<PropCollisionInstance[]> onReady)
         {
-            throw new NotImplementedException(IssueTitle);
+            _queries.Add((Time.frameCount, new List<uint>(packedCells), meshes, onReady));
         }
 
+        /// <summary>The prop standing in the cell, at once.</summary>
+        public bool TryGetProp(int worldX, int worldZ, out PropCollisionInstance prop)
+        {
+            bool found = _props.TryGetValue(Key(worldX, worldZ), out PlacedProp placed);
+            prop = found ? ToInstance(placed) : default;
+            return found;
+        }
+
+        /// <summary>Removes the prop of a cell given as unsigned x and z, where negative coordinates have wrapped.</summary>
         public void RemoveProp(uint2 cell)
         {
-            throw new NotImplementedException(IssueTitle);
+            _props.Remove(Key(unchecked((int)cell.x), unchecked((int)cell.y)));
         }
 
         public void FlushPendingChanges()
         {
             throw new NotImplementedException(IssueTitle);
+        }
+
+        private static uint Key(int worldX, int worldZ)
+        {
+            return Cell.Pack(new Vector3Int(worldX, 0, worldZ));
+        }
+
+        /// <summary>The prop on the ground of its cell: its root at the quad's centre, raised by its collision's base offset.</summary>
+        private PropCollisionInstance ToInstance(PlacedProp placed)
+        {
+            int type = placed.prop != null ? placed.prop.collisionType : 0;
+            PropCollisionDefinition collision = type > 0 && type <= collisionDefinitions.Length ? collisionDefinitions[type - 1] : default;
+            float ground = World.heightfield != null ? World.heightfield.GetWorldHeightAtQuadCenter(placed.worldX, placed.worldZ) : 0f;
+            return new PropCollisionInstance
+            {
+                prop = placed.prop,
+                rootPos = new Vector3(placed.worldX + 0.5f, ground + collision.baseOffset, placed.worldZ + 0.5f),
+                collisionHeight = collision.height,
+                worldX = placed.worldX,
+                worldZ = placed.worldZ
+            };
         }
     }
 }

@@ -34,6 +34,12 @@ namespace LORRIVEX
             rigidTransform.SetFrozen(true);
         }
 
+        private void LateUpdate()
+        {
+            // Frozen again once a carry ends or the rigid is enabled again, which both unfreeze it.
+            if (!rigidTransform.IsCarried) rigidTransform.SetFrozen(true);
+        }
+
         private void OnDisable()
         {
             Unsubscribe();

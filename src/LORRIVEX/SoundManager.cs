@@ -1,4 +1,3 @@
-using System;
 using UnityEngine;
 
 namespace LORRIVEX
@@ -34,13 +33,46 @@ namespace LORRIVEX
         /// </summary>
         public void PlayAudioGroup(Vector3 position, AudioGroup group, float maxDistance = 500f, float minDistance = 1f)
         {
-            throw new NotImplementedException("Tools: chop trees with the axe, dig and raise terrain with the shovel, rip grass by hand");
+            if (group == null || group.clips == null || group.clips.Length == 0)
+            {
+                return;
+            }
+
+            // The stand-in's AudioSource has no 3D settings, so minDistance and maxDistance have nothing to go to here.
+            GameObject emitter = new GameObject("AudioGroup " + group.name);
+            emitter.transform.position = position;
+            AudioSource source = emitter.AddComponent<AudioSource>();
+            float pitch = 1f + UnityEngine.Random.Range(-group.pitchRandom, group.pitchRandom);
+            PlayOnce(source, group.clips[UnityEngine.Random.Range(0, group.clips.Length)], group.volume, pitch);
+            Destroy(emitter, EndTime(source));
         }
 
         /// <summary>Plays <paramref name="clip"/> once in 2D at <paramref name="volume"/>; a null clip plays nothing.</summary>
         public void PlayOneShot(AudioClip clip, float volume)
         {
-            throw new NotImplementedException("Sleep in the bed, the overnight pass, the children's HUD, and the weather");
+            if (clip == null)
+            {
+                return;
+            }
+
+            AudioSource source = gameObject.AddComponent<AudioSource>();
+            PlayOnce(source, clip, volume, 1f);
+            Destroy(source, EndTime(source));
+        }
+
+        private static void PlayOnce(AudioSource source, AudioClip clip, float volume, float pitch)
+        {
+            source.playOnAwake = false;
+            source.clip = clip;
+            source.volume = volume;
+            source.pitch = pitch;
+            source.Play();
+        }
+
+        /// <summary>Seconds until the source's clip has played to its end.</summary>
+        private static float EndTime(AudioSource source)
+        {
+            return source.clip.length / Mathf.Max(0.01f, Mathf.Abs(source.pitch));
         }
     }
 }

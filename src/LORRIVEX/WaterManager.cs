@@ -1,35 +1,163 @@
-using System;
+using System.Collections.Generic;
 using UnityEngine;
 
 namespace LORRIVEX
 {
     /// <summary>
     /// The water simulation: a window of simulated cells around the player and the ledger that keeps water outside it.
+    /// Each cell holds an amount of water from 0 to 1. The simulation's flow is the GPU's; this keeps the amounts.
     /// </summary>
     public class WaterManager : MonoBehaviour
     {
-        private const string IssueTitle = "Sleep in the bed, the overnight pass, the children's HUD, and the weather";
+        /// <summary>Cells per side of the whole map, centred on the origin like the heightfield.</summary>
+        [SerializeField] private int size = 4096;
+        /// <summary>Cells per side of the simulated window.</summary>
+        [SerializeField] private int windowSize = 64;
 
+        private float[] _window;
+        private Vector2Int _windowOrigin;
+        private bool _hasWindow;
+        /// <summary>The water of every cell outside the window, by cell; dry cells have no entry.</summary>
+        private readonly Dictionary<Vector2Int, float> _ledger = new Dictionary<Vector2Int, float>();
+
+        /// <summary>The ledger on the GPU, one texel per cell of the map, as the overnight kernels read it.</summary>
         public RenderTexture WaterLedgerTexture { get; private set; }
+
+        private void Awake()
+        {
+            WaterLedgerTexture = new RenderTexture(new RenderTextureDescriptor(size, size, RenderTextureFormat.RFloat, 0))
+            {
+                name = "WaterLedger"
+            };
+            WaterLedgerTexture.Create();
+        }
+
+        private void OnDestroy()
+        {
+            WaterLedgerTexture?.Release();
+        }
+
+        /// <summary>Keeps the window around the camera: it moves once the camera is a quarter window from its centre.</summary>
+        private void Update()
+        {
+            Camera camera = Camera.main;
+            if (camera == null)
+            {
+                return;
+            }
+
+            Vector3 position = camera.transform.position;
+            int half = windowSize / 2;
+            Vector2Int origin = new Vector2Int(
+                Mathf.Clamp(Mathf.FloorToInt(position.x) - half, -size / 2, size / 2 - windowSize),
+                Mathf.Clamp(Mathf.FloorToInt(position.z) - half, -size / 2, size / 2 - windowSize));
+            if (_hasWindow
+                && Mathf.Abs(origin.x - _windowOrigin.x) <= windowSize / 4
+                && Mathf.Abs(origin.y - _windowOrigin.y) <= windowSize / 4)
+            {
+                return;
+            }
+
+            if (_hasWindow)
+            {
+                StoreWindowInLedger();
+            }
+
+            _window ??= new float[windowSize * windowSize];
+            _windowOrigin = origin;
+            _hasWindow = true;
+            RefreshSimulationWindowFromLedger();
+        }
 
         public bool TryGetWaterWindowBounds(out int minX, out int minZ, out int maxX, out int maxZ)
         {
-            throw new NotImplementedException(IssueTitle);
+            minX = _windowOrigin.x;
+            minZ = _windowOrigin.y;
+            maxX = _windowOrigin.x + windowSize;
+            maxZ = _windowOrigin.y + windowSize;
+            return _hasWindow;
         }
 
+        /// <summary>Adds <paramref name="amount01"/> of water to a cell of the window; false outside it.</summary>
         public bool SpawnWaterAtCell(Vector2Int cell, float amount01)
         {
-            throw new NotImplementedException(IssueTitle);
+            if (!TryGetWindowIndex(cell, out int index))
+            {
+                return false;
+            }
+
+            _window[index] = Mathf.Clamp01(_window[index] + Mathf.Clamp01(amount01));
+            return true;
         }
 
+        /// <summary>The water of a cell, in the window or in the ledger.</summary>
+        public float GetWaterAtCell(Vector2Int cell)
+        {
+            if (TryGetWindowIndex(cell, out int index))
+            {
+                return _window[index];
+            }
+
+            return _ledger.TryGetValue(cell, out float amount) ? amount : 0f;
+        }
+
+        /// <summary>Moves the window's water into the ledger so that the overnight pass sees all water; false without a ledger.</summary>
         public bool PrepareLedgerForOvernight()
         {
-            throw new NotImplementedException(IssueTitle);
+            if (WaterLedgerTexture == null || !WaterLedgerTexture.IsCreated())
+            {
+                return false;
+            }
+
+            if (_hasWindow)
+            {
+                StoreWindowInLedger();
+            }
+
+            return true;
         }
 
+        /// <summary>Reloads the window's cells from the ledger.</summary>
         public void RefreshSimulationWindowFromLedger()
         {
-            throw new NotImplementedException(IssueTitle);
+            if (!_hasWindow)
+            {
+                return;
+            }
+
+            for (int z = 0; z < windowSize; z++)
+            {
+                for (int x = 0; x < windowSize; x++)
+                {
+                    Vector2Int cell = new Vector2Int(_windowOrigin.x + x, _windowOrigin.y + z);
+                    _window[z * windowSize + x] = _ledger.TryGetValue(cell, out float amount) ? amount : 0f;
+                    _ledger.Remove(cell);
+                }
+            }
+        }
+
+        private void StoreWindowInLedger()
+        {
+            for (int z = 0; z < windowSize; z++)
+            {
+                for (int x = 0; x < windowSize; x++)
+                {
+                    float amount = _window[z * windowSize + x];
+                    if (amount > 0f)
+                    {
+                        _ledger[new Vector2Int(_windowOrigin.x + x, _windowOrigin.y + z)] = amount;
+                    }
+                }
+            }
+        }
+
+        private bool TryGetWindowIndex(Vector2Int cell, out int index)
+        {
+            int x = cell.x - _windowOrigin.x;
+            int z = cell.y - _windowOrigin.y;
+            bool inside = _hasWindow && x >= 0 && z >= 0 && x < windowSize && z < windowSize;
+            index = inside ? z * windowSize + x : -1;
+            return inside;
         }
     }
 }

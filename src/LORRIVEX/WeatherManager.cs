@@ -218,7 +218,7 @@ namespace LORRIVEX {
             }
 
             subscribed = false;
-            LORRIVEX.World.navManager.onRainRoofHeightsChanged -= OnRainRoofHeightsChanged;
+            if (LORRIVEX.World.navManager != null) LORRIVEX.World.navManager.onRainRoofHeightsChanged -= OnRainRoofHeightsChanged;
             ReleaseBuffers();
             slotByChunk.Clear();
             visibleChunkCount = 0;
@@ -274,6 +274,10 @@ namespace LORRIVEX {
 
                 pendingState = state;
                 hasPendingSerializedState = true;
+                if (isActiveAndEnabled) {
+                    ApplyActiveState(pendingState, true);
+                    hasPendingSerializedState = false;
+                }
             }
 
             yield break;

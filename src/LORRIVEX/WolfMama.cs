@@ -11,6 +11,19 @@ namespace LORRIVEX
         /// <summary>The wolf in the scene, or null.</summary>
         public static WolfMama ActiveInstance { get; private set; }
 
+        private void OnEnable()
+        {
+            ActiveInstance = this;
+        }
+
+        private void OnDisable()
+        {
+            if (ActiveInstance == this)
+            {
+                ActiveInstance = null;
+            }
+        }
+
         /// <summary>How much the wolf is moving, from 0 (still) to 1.</summary>
         public float MovementAlpha => throw new NotImplementedException(IssueTitle);
 

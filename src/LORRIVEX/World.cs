@@ -177,7 +177,8 @@ namespace LORRIVEX
                 distance = boxHit.fraction * maxDistance,
                 boxId = boxHit.shapeId,
                 rigidId = boxHit.entity is RigidTransform ? boxHit.shapeId : (int?)null,
-                cpuCollisionType = boxHit.type
+                cpuCollisionType = boxHit.type,
+                interactivityData = boxHit.entity as LogicData
             };
         }
 

@@ -6,5 +6,8 @@ namespace LORRIVEX
     public static class WorldSerializationOrder
     {
         public const int Day = 10;
+
+        /// <summary>The creature instances: before names (110) and the player (160), whose handles point at them.</summary>
+        public const int LORRIVEXInstances = 100;
     }
 }

@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
+using System.Security.Cryptography;
 using System.Text;
 using UnityEngine;
 
@@ -9,12 +10,13 @@ namespace LORRIVEX
 {
     /// <summary>
     /// Saves and loads the world: each participant registers a section, and the sections are written into one file per
-    /// slot and read back in their order.
+    /// slot, closed by a SHA-256 of the rest, and read back in their order.
     /// </summary>
     [DisallowMultipleComponent]
     public class WorldSerializer : MonoBehaviour
     {
-        private const int FileVersion = 1;
+        private const int FileVersion = 2;
+        private const int HashLength = 32;
 
         private sealed class Section
         {
@@ -28,6 +30,7 @@ namespace LORRIVEX
         private readonly List<Section> _sections = new List<Section>();
         private bool _isSavingInProgress;
         private bool _sectionFailed;
+        private readonly List<Section> _loadedSections = new List<Section>();
 
         public bool isLoadingInProgress { get; private set; }
 
@@ -92,21 +95,9 @@ namespace LORRIVEX
         private IEnumerator SaveRoutine(string slot, Action<bool> onDone)
         {
             _isSavingInProgress = true;
-            bool success = true;
             var payloads = new List<(string id, byte[] bytes)>();
-
-            foreach (Section section in CollectSections())
-            {
-                var stream = new MemoryStream();
-                yield return RunSection(section, section.save(stream), "Saving");
-                if (_sectionFailed)
-                {
-                    success = false;
-                    break;
-                }
-
-                payloads.Add((section.id, stream.ToArray()));
-            }
+            yield return SaveSections(CollectSections(), payloads);
+            bool success = !_sectionFailed;
 
             if (success)
             {
@@ -115,8 +106,8 @@ namespace LORRIVEX
                     string path = GetSlotPath(slot);
                     Directory.CreateDirectory(Path.GetDirectoryName(path));
                     string tempPath = path + ".tmp";
-                    using (var file = new FileStream(tempPath, FileMode.Create, FileAccess.Write))
-                    using (var writer = new BinaryWriter(file, Encoding.UTF8))
+                    var body = new MemoryStream();
+                    using (var writer = new BinaryWriter(body, Encoding.UTF8, leaveOpen: true))
                     {
                         Tools.WriteSerializationMagic(writer, 'W', 'L', 'D');
                         writer.Write(FileVersion);
@@ -127,6 +118,13 @@ namespace LORRIVEX
                             writer.Write(bytes.Length);
                             writer.Write(bytes);
                         }
+                    }
+
+                    using (var file = new FileStream(tempPath, FileMode.Create, FileAccess.Write))
+                    {
+                        body.WriteTo(file);
+                        byte[] hash = Hash(body.GetBuffer(), (int)body.Length);
+                        file.Write(hash, 0, hash.Length);
                     }
 
                     File.Move(tempPath, path, true);
@@ -171,10 +169,28 @@ namespace LORRIVEX
             }
         }
 
+        private static byte[] Hash(byte[] bytes, int length)
+        {
+            using (SHA256 sha = SHA256.Create())
+            {
+                return sha.ComputeHash(bytes, 0, length);
+            }
+        }
+
+        /// <summary>
+        /// Reads the sections of a slot file; a file whose hash does not match, or that is not well formed, throws.
+        /// </summary>
         private static Dictionary<string, byte[]> ReadSlotFile(string path)
         {
             var result = new Dictionary<string, byte[]>();
-            using (var file = new FileStream(path, FileMode.Open, FileAccess.Read))
+            byte[] bytes = File.ReadAllBytes(path);
+            int bodyLength = bytes.Length - HashLength;
+            if (bodyLength < 0 || !Hash(bytes, bodyLength).AsSpan().SequenceEqual(bytes.AsSpan(bodyLength)))
+            {
+                throw new InvalidDataException("The world file is damaged.");
+            }
+
+            using (var file = new MemoryStream(bytes, 0, bodyLength, false))
             using (var reader = new BinaryReader(file, Encoding.UTF8))
             {
                 Tools.ReadSerializationMagic(reader, file, 'W', 'L', 'D', "world file");
@@ -213,9 +229,74 @@ namespace LORRIVEX
             return result;
         }
 
+        /// <summary>
+        /// Runs every section's save into <paramref name="payloads"/>, in order, and stops at the first that fails.
+        /// </summary>
+        private IEnumerator SaveSections(List<Section> sections, List<(string id, byte[] bytes)> payloads)
+        {
+            _sectionFailed = false;
+            foreach (Section section in sections)
+            {
+                var stream = new MemoryStream();
+                yield return RunSection(section, section.save(stream), "Saving");
+                if (_sectionFailed)
+                {
+                    yield break;
+                }
+
+                payloads.Add((section.id, stream.ToArray()));
+            }
+        }
+
+        /// <summary>
+        /// Clears the carried and commanded state, then runs the load of every section found in
+        /// <paramref name="payloads"/>, in order, and stops at the first that fails. The sections it ran, the failed one
+        /// included, are kept in <see cref="_loadedSections"/>.
+        /// </summary>
+        private IEnumerator LoadSections(List<Section> sections, Dictionary<string, byte[]> payloads)
+        {
+            _sectionFailed = false;
+            _loadedSections.Clear();
+            ClearForWorldLoad();
+            foreach (Section section in sections)
+            {
+                if (!payloads.TryGetValue(section.id, out byte[] bytes))
+                {
+                    continue;
+                }
+
+                _loadedSections.Add(section);
+                yield return RunSection(section, section.load(new MemoryStream(bytes, false)), "Loading");
+                if (_sectionFailed)
+                {
+                    yield break;
+                }
+            }
+        }
+
+        /// <summary>
+        /// The one place where carried and commanded state is dropped before a load is applied: the player's carries
+        /// (the hand, and through it the grass rip). The command controllers join here through CommandMode.
+        /// </summary>
+        private static void ClearForWorldLoad()
+        {
+            World.playerController?.ClearCarriedStateForWorldLoad();
+        }
+
+        /// <summary>True for the sections that give back what <see cref="ClearForWorldLoad"/> drops: the player's.</summary>
+        private static bool RestoresClearedState(Section section)
+        {
+            return section.owner != null && section.owner == World.playerController;
+        }
+
+        /// <summary>
+        /// Reads and checks the whole file first, so a damaged file changes nothing. The running game is then saved in
+        /// memory; when a section still fails half way (a save this game cannot take), the sections that had run, and
+        /// those that give back what the clearing dropped, load that copy again, so the game is as it was.
+        /// </summary>
         private IEnumerator LoadRoutine(string slot, Action<bool> onDone)
         {
-            bool success = true;
+            bool success = false;
             Dictionary<string, byte[]> payloads = null;
             try
             {
@@ -224,23 +305,37 @@ namespace LORRIVEX
             catch (Exception e)
             {
                 Debug.LogError($"[WorldSerializer] Reading slot '{slot}' failed: {e.Message}");
-                success = false;
             }
 
-            if (success)
+            if (payloads != null)
             {
-                foreach (Section section in CollectSections())
+                List<Section> sections = CollectSections();
+                var running = new List<(string id, byte[] bytes)>();
+                yield return SaveSections(sections, running);
+                if (_sectionFailed)
                 {
-                    if (!payloads.TryGetValue(section.id, out byte[] bytes))
+                    Debug.LogError($"[WorldSerializer] Loading slot '{slot}' refused: the running game could not be kept to return to.");
+                }
+                else
+                {
+                    yield return LoadSections(sections, payloads);
+                    success = !_sectionFailed;
+                    if (!success)
                     {
-                        continue;
-                    }
+                        var restore = new Dictionary<string, byte[]>();
+                        for (int i = 0; i < sections.Count; i++)
+                        {
+                            if (_loadedSections.Contains(sections[i]) || RestoresClearedState(sections[i]))
+                            {
+                                restore.Add(running[i].id, running[i].bytes);
+                            }
+                        }
 
-                    yield return RunSection(section, section.load(new MemoryStream(bytes, false)), "Loading");
-                    if (_sectionFailed)
-                    {
-                        success = false;
-                        break;
+                        yield return LoadSections(sections, restore);
+                        if (_sectionFailed)
+                        {
+                            Debug.LogError($"[WorldSerializer] Returning to the game as it was before loading slot '{slot}' failed.");
+                        }
                     }
                 }
             }

@@ -1,4 +1,3 @@
-using System;
 using UnityEngine;
 
 namespace family
@@ -8,15 +7,34 @@ namespace family
     /// </summary>
     public class CloudManager : MonoBehaviour
     {
-        private const string IssueTitle = "Sleep in the bed, the overnight pass, the children's HUD, and the weather";
+        [SerializeField] Material cloudMaterial;
+        [SerializeField] float cloudHeight = 200f;
 
         public static CloudManager ActiveInstance { get; private set; }
 
-        public float CloudHeight => throw new NotImplementedException(IssueTitle);
+        /// <summary>The world height of the cloud layer.</summary>
+        public float CloudHeight => cloudHeight;
 
+        void OnEnable()
+        {
+            ActiveInstance = this;
+        }
+
+        void OnDisable()
+        {
+            if (ActiveInstance == this)
+            {
+                ActiveInstance = null;
+            }
+        }
+
+        /// <summary>Turns the culling of the cloud mesh's triangles on or off in the cloud material.</summary>
         public void SetCloudTriCullEnabled(bool cullEnabled)
         {
-            throw new NotImplementedException(IssueTitle);
+            if (cloudMaterial != null)
+            {
+                cloudMaterial.SetFloat(Constants.enableCloudTriCullID, cullEnabled ? 1f : 0f);
+            }
         }
     }
 }
