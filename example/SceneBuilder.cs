@@ -86,13 +86,16 @@ namespace Example
 
             playerTemplate = CreateTemplate("Player", Faction.PLAYER);
             childTemplate = CreateTemplate("Child", Faction.PLAYER);
+            Template ghostTemplate = CreateTemplate("CommandGhost", Faction.UNUSED_1);
             var lorrivexObject = new GameObject("LORRIVEX");
             lorrivex = lorrivexObject.AddComponent<LORRIVEXManager>();
             Host.Set(lorrivex, "templates", new[]
             {
                 new LORRIVEXTemplateEntry { template = playerTemplate },
                 new LORRIVEXTemplateEntry { template = childTemplate },
+                new LORRIVEXTemplateEntry { template = ghostTemplate },
             });
+            Host.Set(lorrivex, "ghostTemplate", ghostTemplate);
             lorrivexObject.AddComponent<LORRIVEXUtilities>();
             lorrivexObject.AddComponent<LORRIVEXHungerBehavior>();
 

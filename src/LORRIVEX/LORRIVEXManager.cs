@@ -21,6 +21,7 @@ namespace LORRIVEX
         private static readonly int InfoStride = Marshal.SizeOf<LORRIVEXInstanceInfo>();
 
         [SerializeField] private LORRIVEXTemplateEntry[] templates;
+        [SerializeField] private Template ghostTemplate;
 
         /// <summary>Raised when an instance is deleted.</summary>
         public event Action<Handle, DeletionReason> onHandleDeleted;
@@ -31,7 +32,7 @@ namespace LORRIVEX
 
         public int instanceCount { get; private set; }
         /// <summary>The template index of command ghosts; below zero when there is none.</summary>
-        public int ghostTemplateIndex { get; private set; } = -1;
+        public int ghostTemplateIndex => GetTemplateIndex(ghostTemplate);
 
         private readonly List<ushort> _stableToPhysical = new List<ushort>();
         private readonly Queue<ushort> _freeStableIndices = new Queue<ushort>();
