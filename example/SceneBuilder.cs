@@ -76,6 +76,10 @@ namespace Example
             BuildItems();
             BuildSleepAndWeather();
             BuildCommandMode();
+            BuildTools();
+            BuildStations();
+            BuildPickupWork();
+            BuildWolfNamesAndFaces();
         }
 
         private void BuildWorld()
