@@ -1,10 +1,73 @@
+using System.Collections.Generic;
+using LORRIVEX;
+using StandIn;
+using UnityEngine;
+using CommandShape = LORRIVEX.LORRIVEXPickupBehavior.CommandShape;
+
 namespace Example
 {
     public partial class SceneBuilder
     {
-        /// <summary>A well with its LogicData, the empty and water bucket prefabs, and a commandable log.</summary>
+        public LORRIVEXPickupBehavior pickupBehavior;
+        public LORRIVEXDropoffBehavior dropoffBehavior;
+        public WaterWellLogicManager well;
+        public GameObject waterBucketPrefab;
+        public EnvironmentMesh fallenLogMesh;
+
+        /// <summary>The cell of the fallen log, a prop that children pick up as a log.</summary>
+        public static readonly Vector2Int FallenLogCell = new Vector2Int(-9, -3);
+
+        /// <summary>
+        /// The pickup and drop-off behaviours; logs (two children) and buckets (one) made commandable, the bucket serving
+        /// as the empty bucket; a water-bucket prefab; a well with its LogicData; and a fallen log prop.
+        /// </summary>
         private void BuildPickupWork()
         {
+            pickupBehavior = commandManager.gameObject.AddComponent<LORRIVEXPickupBehavior>();
+            dropoffBehavior = commandManager.gameObject.AddComponent<LORRIVEXDropoffBehavior>();
+
+            Host.Set(logPrefab.GetComponent<RigidTransform>(), "commandShape", CommandShape.Pair);
+            RigidTransform bucket = bucketPrefab.GetComponent<RigidTransform>();
+            Host.Set(bucket, "commandShape", CommandShape.Single);
+            waterBucketPrefab = ItemPrefab("Water bucket", bucketPrefab.transform.parent, new Vector3(0.4f, 0.4f, 0.4f), 0.6f);
+            RigidTransform water = waterBucketPrefab.GetComponent<RigidTransform>();
+            Host.Set(water, "commandShape", CommandShape.Single);
+            Host.Set(water, "handCarryInfo", bucket.HandCarryInfo);
+            Host.Set(water, "holsterCarryInfo", bucket.HolsterCarryInfo);
+            Host.Get<List<GameObject>>(rigidTransformManager, "prefabs").Add(waterBucketPrefab);
+
+            var wellObject = new GameObject("Well");
+            wellObject.transform.position = new Vector3(-4.5f, 14.5f, -12.5f);
+            well = wellObject.AddComponent<WaterWellLogicManager>();
+            wellObject.AddComponent<WellBox>();
+            Host.Set(well, "emptyBucketPrefab", bucketPrefab);
+            Host.Set(well, "waterBucketPrefab", waterBucketPrefab);
+
+            fallenLogMesh = ScriptableObject.CreateInstance<EnvironmentMesh>();
+            fallenLogMesh.name = "Fallen log";
+            fallenLogMesh.collisionType = 1;
+            fallenLogMesh.pickupRigidPrefab = logPrefab.GetComponent<RigidTransform>();
+            var props = new List<PropChunkManager.PlacedProp>(Host.Get<PropChunkManager.PlacedProp[]>(propChunkManager, "placedProps"))
+            {
+                new PropChunkManager.PlacedProp { prop = fallenLogMesh, worldX = FallenLogCell.x, worldZ = FallenLogCell.y }
+            };
+            Host.Set(propChunkManager, "placedProps", props.ToArray());
+            Host.Set(commandMode, "pickupProps", new[] { fallenLogMesh });
+        }
+    }
+
+    /// <summary>
+    /// The well's box in the world, carrying the well's <see cref="LogicData"/>, made at the start as a loaded scene
+    /// would hold it.
+    /// </summary>
+    public class WellBox : MonoBehaviour
+    {
+        public Vector3 size = new Vector3(1.5f, 2f, 1.5f);
+
+        private void Start()
+        {
+            World.box3DManager.CreateStaticBox(transform.position, transform.rotation, size, CPUCollisionType.DEFAULT,
+                new LogicData { manager = GetComponent<WaterWellLogicManager>() });
         }
     }
 }

@@ -80,6 +80,7 @@ namespace Example
             BuildStations();
             BuildPickupWork();
             BuildWolfNamesAndFaces();
+            BuildBuildParts();
         }
 
         private void BuildWorld()
@@ -103,8 +104,7 @@ namespace Example
             lorrivexObject.AddComponent<LORRIVEXUtilities>();
             lorrivexObject.AddComponent<LORRIVEXHungerBehavior>();
 
-            var fake = new GameObject("FakeLORRIVEX").AddComponent<FakeLORRIVEXManager>();
-            Host.Set(fake, "defaultTemplate", childTemplate);
+            new GameObject("FakeLORRIVEX").AddComponent<FakeLORRIVEXManager>();
 
             var terrain = new GameObject("Terrain");
             heightfield = terrain.AddComponent<Heightfield>();

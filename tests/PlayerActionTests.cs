@@ -284,14 +284,6 @@ namespace Tests
             return handle;
         }
 
-        /// <summary>Names live on an inactive object: an active one needs the hand's far hover, which is not here yet.</summary>
-        private static LORRIVEXNames CreateNames()
-        {
-            var names = new GameObject("Names");
-            names.SetActive(false);
-            return names.AddComponent<LORRIVEXNames>();
-        }
-
         /// <summary>Taps F5 or F9, runs until the load is done and one frame more for the view, and returns the log.</summary>
         private List<string> Quick(Key key)
         {
@@ -327,7 +319,7 @@ namespace Tests
         [Fact]
         public void QuickSaveAndQuickLoadRestoreTheWholeGame()
         {
-            LORRIVEXNames names = CreateNames();
+            LORRIVEXNames names = scene.names;
             StartGame();
             Handle body = Player.PossessedHandle;
             Handle first = new Handle { stableIndex = 1 };
@@ -361,7 +353,7 @@ namespace Tests
         [Fact]
         public void AQuickSaveWritesNoDeadHandleOfTheBodyOrOfANamedCreature()
         {
-            LORRIVEXNames names = CreateNames();
+            LORRIVEXNames names = scene.names;
             StartGame();
             Handle named = new Handle { stableIndex = 2 };
             names.SetName(named, "Pip");
@@ -378,7 +370,7 @@ namespace Tests
         [Fact]
         public void ALoadOfADamagedSaveLeavesTheRunningGameAsItWas()
         {
-            LORRIVEXNames names = CreateNames();
+            LORRIVEXNames names = scene.names;
             StartGame();
             names.SetName(new Handle { stableIndex = 2 }, "Pip");
             Quick(Key.F5);

@@ -111,7 +111,7 @@ namespace LORRIVEX
 
             if (_activeLine != null)
             {
-                ApplyMouthBlendshape(defaultMouthBlendshape);
+                ApplyBlendshape(defaultMouthBlendshape);
             }
 
             if (audioSource != null)
@@ -178,7 +178,7 @@ namespace LORRIVEX
             if (IsDefaultMouthFiltered())
                 return;
 
-            ApplyMouthBlendshape(defaultMouthBlendshape);
+            ApplyBlendshape(defaultMouthBlendshape);
         }
 
         private bool IsDefaultMouthFiltered()

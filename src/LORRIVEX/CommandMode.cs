@@ -41,6 +41,8 @@ namespace LORRIVEX
         [Header("Commands")]
         [SerializeField] private int followGoalRadius = 2;
         [SerializeField] private float stationCommandRadius = 8f;
+        [Tooltip("The props that children can pick up, each turning into its pickupRigidPrefab.")]
+        [SerializeField] private EnvironmentMesh[] pickupProps = new EnvironmentMesh[0];
 
         private CommandVisuals _visuals;
         private FollowController _follow;
@@ -62,6 +64,7 @@ namespace LORRIVEX
             return isActiveAndEnabled
                 && (_visuals.HoveredRigid != null
                     || TryGetHoveredStation(out _)
+                    || TryGetHoveredPickupProp(out _)
                     || _pickups.HasActivePickup()
                     || _pickups.SelectedCount > 0
                     || _attack.TryGetAttackCommandTarget(out _, out _));
@@ -86,10 +89,11 @@ namespace LORRIVEX
             }
         }
 
-        /// <summary>Stops every command that sends children to stations.</summary>
+        /// <summary>Stops every command that sends children to stations and takes every child out of its station.</summary>
         public void StopAllLORRIVEXStations()
         {
             _stations?.StopAll();
+            LORRIVEXStation.RemoveInstancesFromAllStations();
         }
 
         /// <summary>Drops every command and selection before a world load is applied; the children follow again after it.</summary>
@@ -108,7 +112,33 @@ namespace LORRIVEX
         /// </summary>
         public void MoveUnassignedAgentsTo(Handle anchor, Vector3 position, float radius)
         {
-            throw new NotImplementedException("Wolf Mama protects the children; creature names; voice lines and face animation; the rest of the files");
+            _follow.StopAvailableFollowSessions();
+            Handle[] agents = World.commandOwnershipService.FindAvailableWorkers(int.MaxValue);
+            FloodPathRequest path = agents.Length > 0 && World.navManager != null
+                ? World.navManager.RequestFloodPath(position, Mathf.CeilToInt(radius))
+                : null;
+            if (path == null)
+            {
+                return;
+            }
+
+            // Held while they run, looking at the anchor, so that following takes them back only once they have arrived.
+            CommandAgentGroup group = CommandAgentGroup.Create(CommandOwnershipKind.Follow, agents, anchor, null, null,
+                countsTowardWorkerAvailability: true);
+            path.AddToFlowField(agents);
+            StartCoroutine(RunToAnchor());
+
+            System.Collections.IEnumerator RunToAnchor()
+            {
+                Handle[] running;
+                while ((running = group.GetAgentSnapshot()).Length > 0 && !Array.TrueForAll(running, path.HasArrived))
+                {
+                    yield return null;
+                }
+
+                path.Dispose();
+                group.Dispose();
+            }
         }
 
         private void Awake()
@@ -182,7 +212,8 @@ namespace LORRIVEX
 
         /// <summary>
         /// A click with command lock: toggles the aimed hostile creature as an attack target, sends children to the aimed
-        /// station, toggles the pickup of the aimed item, or else sends the carried items to the aimed spot.
+        /// station, toggles the pickup of the aimed item or prop, fetches water at the aimed well, or else sends the carried
+        /// items to the aimed spot.
         /// </summary>
         private void OnCommandLockClick()
         {
@@ -203,6 +234,18 @@ namespace LORRIVEX
             {
                 _attack.CancelForExclusiveCommand();
                 _pickups.TryTogglePrimaryPickup(rigid);
+                return;
+            }
+
+            if (TryGetHoveredPickupProp(out PropChunkManager.PropCollisionInstance prop))
+            {
+                _attack.CancelForExclusiveCommand();
+                _pickups.TryTogglePrimaryPickup(prop, prop.prop.pickupRigidPrefab);
+                return;
+            }
+
+            if (_pickups.TryStartWaterCollection())
+            {
                 return;
             }
 
@@ -270,6 +313,14 @@ namespace LORRIVEX
             station = null;
             int? boxId = _visuals?.HoveredBoxId;
             return boxId.HasValue && World.box3DManager != null && World.box3DManager.TryGetStation(boxId.Value, out station);
+        }
+
+        /// <summary>The prop of a <see cref="pickupProps"/> kind that the hand aims at, within reach.</summary>
+        private bool TryGetHoveredPickupProp(out PropChunkManager.PropCollisionInstance prop)
+        {
+            prop = default;
+            return PlayerController.hand != null
+                && PlayerController.hand.TryGetHoveredProp(commandReachDistance, pickupProps, 0.5f, out prop, out _, out _);
         }
 
         /// <summary>The point of the world the command camera aims at, within reach.</summary>

@@ -52,6 +52,7 @@ namespace LORRIVEX
         private CrosshairStyle? _handStyle;
         private CrosshairStyle _toolStyle = CrosshairStyle.DEFAULT;
         private float _toolRotation;
+        private GrassHarvestController _grass;
 
         public Camera Camera => handCamera;
         /// <summary>How far the hand reaches to grab.</summary>
@@ -65,6 +66,11 @@ namespace LORRIVEX
         public bool IsGrabLocked { get; private set; }
         public bool IsHandCarrying => _slots[HandSlot].kind != WorldCarryKind.None;
         public int WorldCarrySlotCount => _slots.Length;
+
+        private void Awake()
+        {
+            _grass = GetComponent<GrassHarvestController>();
+        }
 
         /// <summary>
         /// Aims along the camera: the nearest world hit, the hovered rigid, and the far hovered creature, which is hidden by
@@ -118,6 +124,8 @@ namespace LORRIVEX
                 onDistantHoverChanged?.Invoke();
             }
 
+            _grass?.UpdateGrassAvailability();
+            _grass?.UpdateGrassRip();
             if (GetHandStyle() != _handStyle)
             {
                 RefreshCrosshair();
@@ -273,6 +281,7 @@ namespace LORRIVEX
             LastWorldHit = default;
             Array.Clear(_slots, 0, _slots.Length);
             _hoveredRigid = null;
+            _grass?.ClearForWorldLoad();
             OnCarryChanged();
         }
 
@@ -293,13 +302,14 @@ namespace LORRIVEX
 
         /// <summary>
         /// A press throws what the hand holds, else grabs the rigid or the creature within reach, else uses the object
-        /// within reach. A release ends the grab lock.
+        /// within reach, else starts ripping the grass aimed at. A release ends the grab lock and the rip.
         /// </summary>
         public void UseHandPrimary(bool started)
         {
             if (!started)
             {
                 IsGrabLocked = false;
+                _grass?.CancelGrassRip();
                 RefreshCrosshair();
                 return;
             }
@@ -337,6 +347,10 @@ namespace LORRIVEX
             else if (inReach && hit.interactivityData?.manager != null)
             {
                 hit.interactivityData.manager.OnPrimary(hit.interactivityData);
+            }
+            else
+            {
+                _grass?.TryBeginGrassRip();
             }
         }
 
@@ -430,6 +444,7 @@ namespace LORRIVEX
 
             return hit.rigidId.HasValue ? CrosshairStyle.GRAB_AVAILABLE
                 : hit.interactivityData != null ? CrosshairStyle.INTERACTIVE
+                : _grass != null && _grass.HasGrassAvailable ? CrosshairStyle.GRASS_AVAILABLE
                 : (CrosshairStyle?)null;
         }
 

@@ -24,10 +24,14 @@ namespace LORRIVEX
         private byte[] _heights;
         private float[] _effectsCull;
         private float[] _effectsMask;
+        /// <summary>Effects readbacks not answered yet: the frame asked and the answer as the pixel was then.</summary>
+        private readonly List<(int frame, Action<bool, float, float> callback, bool success, float cull, float mask)> _readbacks =
+            new List<(int, Action<bool, float, float>, bool, float, float)>();
 
         /// <summary>Raised when an effects texture pixel was written.</summary>
         public event Action<int2> OnEffectsTexturePixelChange;
 
+        /// <summary>The effects on the GPU (red cull, green mask), for the compute shaders.</summary>
         public RenderTexture EffectsTexture { get; private set; }
 
         private int HalfSize => size / 2;
@@ -35,6 +39,27 @@ namespace LORRIVEX
         private void Awake()
         {
             _heights = new byte[size * size];
+            _effectsCull = new float[size * size];
+            _effectsMask = new float[size * size];
+            EffectsTexture = new RenderTexture(new RenderTextureDescriptor(size, size, RenderTextureFormat.RGHalf, 0)) { name = "Effects" };
+            EffectsTexture.Create();
+        }
+
+        private void Update()
+        {
+            // Readbacks asked for on an earlier frame are answered now, as the GPU would answer them.
+            int due = _readbacks.FindIndex(readback => readback.frame >= Time.frameCount);
+            var answered = _readbacks.GetRange(0, due < 0 ? _readbacks.Count : due);
+            _readbacks.RemoveRange(0, answered.Count);
+            foreach (var readback in answered)
+            {
+                readback.callback?.Invoke(readback.success, readback.cull, readback.mask);
+            }
+        }
+
+        private void OnDestroy()
+        {
+            EffectsTexture.Release();
         }
 
         public static byte WorldHeightToRawHeight(float worldY)
@@ -62,7 +87,7 @@ namespace LORRIVEX
         /// <summary>Sets the raw height of a corner; corners off the grid are ignored.</summary>
         public void SetRawHeight(int x, int z, byte height)
         {
-            if (x >= -HalfSize && z >= -HalfSize && x < HalfSize && z < HalfSize)
+            if (OnGrid(x, z))
             {
                 _heights[CornerIndex(x, z)] = height;
             }
@@ -133,20 +158,34 @@ namespace LORRIVEX
             }
         }
 
+        /// <summary>Writes the effects of a cell (cull <= 0 is grass) and raises <see cref="OnEffectsTexturePixelChange"/>; cells off the grid are ignored.</summary>
         public void SetEffectsTexturePixel(int x, int z, float cull, float mask)
         {
-            throw new NotImplementedException("Tools: chop trees with the axe, dig and raise terrain with the shovel, rip grass by hand");
+            if (!OnGrid(x, z))
+            {
+                return;
+            }
+
+            _effectsCull[CornerIndex(x, z)] = cull;
+            _effectsMask[CornerIndex(x, z)] = mask;
+            OnEffectsTexturePixelChange?.Invoke(new int2(x, z));
         }
 
-        /// <summary>Reads an effects pixel; <paramref name="callback"/> gets (success, cull, mask) once it is read back.</summary>
+        /// <summary>Reads an effects pixel; <paramref name="callback"/> gets (success, cull, mask) on a later frame, once it is read back.</summary>
         public void GetEffectsTexturePixel(int x, int z, Action<bool, float, float> callback)
         {
-            throw new NotImplementedException("Tools: chop trees with the axe, dig and raise terrain with the shovel, rip grass by hand");
+            bool success = OnGrid(x, z);
+            _readbacks.Add((Time.frameCount, callback, success, success ? _effectsCull[CornerIndex(x, z)] : 0f, success ? _effectsMask[CornerIndex(x, z)] : 0f));
         }
 
+        /// <summary>Binds the effects texture and the grid's extent to <paramref name="kernel"/>.</summary>
         public void BindToComputeShader(ComputeShader computeShader, int kernel)
         {
-            throw new NotImplementedException("Sleep in the bed, the overnight pass, the children's HUD, and the weather");
+            computeShader.SetTexture(kernel, Constants.heightfieldEffectsTexID, EffectsTexture);
+            computeShader.SetInt(Constants.heightfieldMapWidthID, size);
+            computeShader.SetInt(Constants.heightfieldMapDepthID, size);
+            computeShader.SetInt(Constants.heightfieldMinXID, -HalfSize);
+            computeShader.SetInt(Constants.heightfieldMinZID, -HalfSize);
         }
 
         /// <summary>
@@ -194,8 +233,6 @@ namespace LORRIVEX
         /// <summary>Copies the effects from the texture, one pixel per cell: red is the cull value, green the mask.</summary>
         public void CopyEffectsTexture(Texture2D source)
         {
-            _effectsCull ??= new float[size * size];
-            _effectsMask ??= new float[size * size];
             for (int z = -HalfSize; z < HalfSize; z++)
             {
                 for (int x = -HalfSize; x < HalfSize; x++)
@@ -267,6 +304,11 @@ namespace LORRIVEX
 
             distance = Vector3.Dot(edge2, q) * inverse;
             return distance >= 0f;
+        }
+
+        private bool OnGrid(int x, int z)
+        {
+            return x >= -HalfSize && z >= -HalfSize && x < HalfSize && z < HalfSize;
         }
 
         private int CornerIndex(int x, int z)

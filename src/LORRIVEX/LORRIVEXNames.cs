@@ -309,6 +309,7 @@ namespace LORRIVEX
         private void OnDistantHoverChanged()
         {
             HandService hand = PlayerController.hand;
+            _distantHoverHandle = Handle.Null;
             if (hand == null || !hand.TryGetDistantHoverHandle(out Handle handle, out _, out _, null))
                 return;
 

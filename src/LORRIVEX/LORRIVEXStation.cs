@@ -277,28 +277,9 @@ namespace LORRIVEX
                     continue;
                 }
 
-                float elapsed = Mathf.Min(transition.elapsed, jumpTransitionTime);
-                float normalisedTime = Mathf.Clamp01(elapsed / jumpTransitionTime);
-                Vector3 linearPosition = Vector3.Lerp(transition.worldStart, transition.worldEnd, normalisedTime);
-                Vector3 verticalOffset = new Vector3(0f, -4.905f, 0f) *
-                                         elapsed *
-                                         (elapsed - jumpTransitionTime);
-                Quaternion worldRotation = Quaternion.Lerp(
-                    transition.worldStartRotation,
-                    transition.worldEndRotation,
-                    normalisedTime);
-
-                var slot = slots[slotIndex];
-                slot.position = Quaternion.Inverse(rotation) * (linearPosition + verticalOffset - position);
-                slot.rotation = (Quaternion.Inverse(rotation) * worldRotation).eulerAngles;
-                slots[slotIndex] = slot;
-
                 transition.elapsed += Time.deltaTime;
                 if (transition.elapsed >= jumpTransitionTime)
                 {
-                    slot.position = Quaternion.Inverse(rotation) * (transition.worldEnd - position);
-                    slot.rotation = (Quaternion.Inverse(rotation) * transition.worldEndRotation).eulerAngles;
-                    slots[slotIndex] = slot;
                     activeJumpTransitions[slotIndex] = false;
                     activeJumpTransitionCount--;
                 }

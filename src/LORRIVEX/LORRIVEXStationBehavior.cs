@@ -57,6 +57,7 @@ namespace LORRIVEX
                 return;
             }
 
+            stationCommand.nextSlotIdx = 0;
             while (stationCommand.nextSlotIdx < stationCommand.station.SlotCount)
             {
                 if (stationCommand.station.AddInstance(agentHandle, stationCommand.nextSlotIdx++))

@@ -1,4 +1,7 @@
+using System.Collections;
 using System.Collections.Generic;
+using System.IO;
+using System.Text;
 using UnityEngine;
 
 namespace LORRIVEX
@@ -7,8 +10,10 @@ namespace LORRIVEX
     /// Authoritative script-side registry for LORRIVEX instances that are currently assigned to stations.
     /// Station-specific world placement is GPU work; CPU logic keeps only handle-keyed assignment registries.
     /// </summary>
-    public class LORRIVEXStationManager : MonoBehaviour
+    public class LORRIVEXStationManager : MonoBehaviour, IWorldSerializationParticipant
     {
+        private const string WorldSerializationSectionId = "lorrivex.stations";
+
         [SerializeField]
         private ComputeShader stationPlacementShader;
 
@@ -99,6 +104,76 @@ namespace LORRIVEX
             => !handle.isNull && assignmentsByHandle.TryGetValue(handle, out var info) && info.station.IsSleepStation;
 
         public int GetSleepingInstanceCount(Faction faction) => sleepingCountsByFaction[(int)faction];
+
+        public void RegisterWorldSerialization(WorldSerializer serializer)
+        {
+            serializer.Register(WorldSerializationSectionId, this, WorldSerializationOrder.LORRIVEXInstances + 20,
+                SaveWorldSerialization, LoadWorldSerialization);
+        }
+
+        /// <summary>Writes each station of the world by its position, with each occupant's stable index and slot.</summary>
+        private IEnumerator SaveWorldSerialization(MemoryStream stream)
+        {
+            var stations = new List<LORRIVEXStation>();
+            World.box3DManager?.GetStations(stations);
+            var assignments = new List<LORRIVEXStation.SlotAssignment>();
+            using (var writer = new BinaryWriter(stream, Encoding.UTF8, leaveOpen: true))
+            {
+                Tools.WriteSerializationMagic(writer, 'S', 'T', 'A');
+                writer.Write(stations.Count);
+                foreach (LORRIVEXStation station in stations)
+                {
+                    station.GetSlotAssignments(assignments);
+                    Tools.WriteVector3(writer, station.Position);
+                    writer.Write(assignments.Count);
+                    foreach (LORRIVEXStation.SlotAssignment assignment in assignments)
+                    {
+                        writer.Write(assignment.handle.stableIndex);
+                        writer.Write(assignment.slotIndex);
+                    }
+                }
+            }
+
+            yield break;
+        }
+
+        /// <summary>Reads the whole section, then empties every station and gives each saved occupant its slot again.</summary>
+        private IEnumerator LoadWorldSerialization(MemoryStream stream)
+        {
+            var stations = new List<LORRIVEXStation>();
+            World.box3DManager?.GetStations(stations);
+            var restored = new List<(LORRIVEXStation station, Handle handle, int slotIndex)>();
+            using (var reader = new BinaryReader(stream, Encoding.UTF8, leaveOpen: true))
+            {
+                Tools.ReadSerializationMagic(reader, stream, 'S', 'T', 'A', "station section");
+                int stationCount = reader.ReadInt32();
+                for (int i = 0; i < stationCount; i++)
+                {
+                    Vector3 position = Tools.ReadVector3(reader);
+                    LORRIVEXStation station = stations.Find(s => (s.Position - position).sqrMagnitude < 1e-6f);
+                    int count = reader.ReadInt32();
+                    if (station == null || count < 0 || count > station.SlotCount)
+                        throw new InvalidDataException("The station section names a station that is not in the world.");
+
+                    for (int j = 0; j < count; j++)
+                        restored.Add((station, new Handle { stableIndex = reader.ReadUInt16() }, reader.ReadInt32()));
+                }
+
+                if (stream.Position != stream.Length)
+                    throw new InvalidDataException("The station section contains trailing data.");
+            }
+
+            foreach (LORRIVEXStation station in stations)
+                station.ClearAssignmentsForRestore();
+
+            foreach (var (station, handle, slotIndex) in restored)
+            {
+                if (!station.RestoreAssignment(handle, slotIndex))
+                    throw new InvalidDataException("The station section holds an assignment that cannot be restored.");
+            }
+
+            yield break;
+        }
 
         // ── Monobehaviour ─────────────────────────────────────────────────────────
 

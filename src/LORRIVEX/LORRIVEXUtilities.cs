@@ -11,6 +11,11 @@ namespace LORRIVEX
         /// <summary>Applies the jump globals to the possessed instance; the scene may leave it empty.</summary>
         [SerializeField] private ComputeShader jumpShader;
 
+        /// <summary>Sends instances away from a point; the scene may leave it empty.</summary>
+        [SerializeField] private ComputeShader moveAwayShader;
+
+        private ComputeBuffer _moveAwayIndices;
+
         /// <summary>The answer to a request that changed an instance's info.</summary>
         public struct InfoDeltaResult
         {
@@ -97,9 +102,38 @@ namespace LORRIVEX
             return true;
         }
 
+        /// <summary>Sends each instance running away from <paramref name="point"/> at once; the walking is the GPU's.</summary>
         public void SetInstancesMoveAwayFromPointImmediate(Handle[] handles, Vector3 point)
         {
-            throw new NotImplementedException("Wolf Mama protects the children; creature names; voice lines and face animation; the rest of the files");
+            if (moveAwayShader == null || handles == null || handles.Length == 0 || World.lorrivex == null)
+            {
+                return;
+            }
+
+            uint[] physicalIndices = new uint[handles.Length];
+            for (int i = 0; i < handles.Length; i++)
+            {
+                physicalIndices[i] = World.lorrivex.ResolveHandle(handles[i]);
+            }
+
+            if (_moveAwayIndices == null || _moveAwayIndices.count < physicalIndices.Length)
+            {
+                _moveAwayIndices?.Release();
+                _moveAwayIndices = new ComputeBuffer(physicalIndices.Length, sizeof(uint));
+            }
+
+            _moveAwayIndices.SetData(physicalIndices);
+            int kernel = moveAwayShader.FindKernel("MoveAwayFromPoint");
+            moveAwayShader.SetBuffer(kernel, Constants.lorrivexInstanceMatricesID, World.lorrivex.GetInstanceMatricesBuffer());
+            moveAwayShader.SetBuffer(kernel, Constants.instanceIndicesID, _moveAwayIndices);
+            moveAwayShader.SetInt(Constants.instanceCountID, physicalIndices.Length);
+            moveAwayShader.SetVector(Constants.moveAwayFromPointID, point);
+            moveAwayShader.Dispatch(kernel, (physicalIndices.Length + 63) / 64, 1, 1);
+        }
+
+        private void OnDestroy()
+        {
+            _moveAwayIndices?.Release();
         }
     }
 }

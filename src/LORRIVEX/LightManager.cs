@@ -1,16 +1,27 @@
-using System;
+using System.Collections.Generic;
 using UnityEngine;
 
 namespace LORRIVEX
 {
     /// <summary>
-    /// Point lights placed by id.
+    /// Point lights placed by id, each made under this object the first time its id is placed.
     /// </summary>
     public class LightManager : MonoBehaviour
     {
+        private readonly Dictionary<int, Light> _lights = new Dictionary<int, Light>();
+
         public void UpdateLight(int id, Vector3 position, Color color)
         {
-            throw new NotImplementedException("Wolf Mama protects the children; creature names; voice lines and face animation; the rest of the files");
+            if (!_lights.TryGetValue(id, out Light light) || light == null)
+            {
+                light = new GameObject("Light " + id).AddComponent<Light>();
+                light.type = LightType.Point;
+                light.transform.SetParent(transform, false);
+                _lights[id] = light;
+            }
+
+            light.transform.position = position;
+            light.color = color;
         }
     }
 }

@@ -751,7 +751,7 @@ namespace LORRIVEX {
             var rigid = worker.rigid;
             var job = worker.job;
             CompleteWorkerClaim(worker);
-            if (job != null && rigid == null) {
+            if (job != null) {
                 worker.job = null;
             }
             StopPickupWorker(worker, disposeBehavior: false);
@@ -778,7 +778,7 @@ namespace LORRIVEX {
             worker != null && !worker.stopping && worker.creationGeneration == _ownershipService.Generation;
 
         private bool IsAssignmentCurrent(PickupWorker worker, int assignment) =>
-            IsCurrent(worker) && worker.assignment == assignment && (worker.rigid != null || worker.pickupCommand != null);
+            IsCurrent(worker) && worker.assignment == assignment && (worker.rigid != null || worker.pickupCommand != null || worker.primary != null);
 
         private void StartPickup(PickupWorker worker, PrimaryTarget target, bool suppressStartAudio = false) {
             if (!IsCurrent(worker) || !worker.ready) {
@@ -1067,6 +1067,10 @@ namespace LORRIVEX {
             }
 
             worker.stopping = true;
+            var job = worker.job;
+            var rigid = worker.rigid != null ? worker.rigid : worker.primary?.rigid;
+            bool wasCarrying = rigid != null && rigid.IsCarried;
+            worker.job = null;
             CompleteWorkerClaim(worker);
             DetachWorkerEvents(worker);
             StopWorkerCommands(worker);
@@ -1078,6 +1082,7 @@ namespace LORRIVEX {
             if (disposeBehavior) {
                 worker.group?.Dispose();
             }
+            job?.OnCancelled?.Invoke(rigid, wasCarrying);
         }
 
         public void StopAllPickupWorkers() {
@@ -1103,6 +1108,7 @@ namespace LORRIVEX {
                 }
                 worker.pickupCommand.pickedUpScreenIcon = ScreenIcon.CARRYING;
                 World.lorrivexUtilities?.SetInstancesScreenIconIndex(worker.pickupCommand.agentHandles, ScreenIcon.CARRYING);
+                worker.job?.OnCancelled?.Invoke(worker.rigid, true);
                 worker.job = null;
                 worker.followingPickup = true;
             }

@@ -10,7 +10,7 @@ namespace LORRIVEX
     /// </summary>
     public class PropChunkManager : MonoBehaviour
     {
-        private const string IssueTitle = "Tools: chop trees with the axe, dig and raise terrain with the shovel, rip grass by hand";
+        private const int MatrixStride = 64;
 
         /// <summary>One prop standing in a cell.</summary>
         public struct PropCollisionInstance
@@ -40,6 +40,9 @@ namespace LORRIVEX
         private readonly Dictionary<uint, PlacedProp> _props = new Dictionary<uint, PlacedProp>();
         private readonly List<(int frame, List<uint> cells, EnvironmentMesh[] meshes, Action<PropCollisionInstance[]> onReady)> _queries =
             new List<(int, List<uint>, EnvironmentMesh[], Action<PropCollisionInstance[]>)>();
+        /// <summary>The props' root matrices on the GPU, which the prop draw reads; rewritten when props were removed.</summary>
+        private ComputeBuffer _propMatrices;
+        private bool _hasPendingChanges = true;
 
         private void Awake()
         {
@@ -77,6 +80,16 @@ namespace LORRIVEX
             }
         }
 
+        private void LateUpdate()
+        {
+            FlushPendingChanges();
+        }
+
+        private void OnDestroy()
+        {
+            _propMatrices?.Release();
+        }
+
         /// <summary>
         /// Finds the props of the kinds in <paramref name="meshes"/> standing in <paramref name="packedCells"/>
         /// (<see cref="Cell.Pack"/>); <paramref name="onReady"/> gets them once they are read back.
@@ -97,12 +110,29 @@ namespace LORRIVEX
         /// <summary>Removes the prop of a cell given as unsigned x and z, where negative coordinates have wrapped.</summary>
         public void RemoveProp(uint2 cell)
         {
-            _props.Remove(Key(unchecked((int)cell.x), unchecked((int)cell.y)));
+            _hasPendingChanges |= _props.Remove(Key(unchecked((int)cell.x), unchecked((int)cell.y)));
         }
 
+        /// <summary>Writes the props left after removals to the GPU-side matrices buffer, when any were removed since.</summary>
         public void FlushPendingChanges()
         {
-            throw new NotImplementedException(IssueTitle);
+            if (!_hasPendingChanges)
+            {
+                return;
+            }
+
+            _hasPendingChanges = false;
+            var matrices = new List<Matrix4x4>();
+            foreach (PlacedProp placed in _props.Values)
+            {
+                matrices.Add(Matrix4x4.Translate(ToInstance(placed).rootPos));
+            }
+
+            _propMatrices?.Release();
+            _propMatrices = new ComputeBuffer(Mathf.Max(1, matrices.Count), MatrixStride);
+            _propMatrices.SetData(matrices);
+            Shader.SetGlobalBuffer(Constants.matricesID, _propMatrices);
+            Shader.SetGlobalInt(Constants.instanceCountID, matrices.Count);
         }
 
         private static uint Key(int worldX, int worldZ)

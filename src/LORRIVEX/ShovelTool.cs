@@ -53,6 +53,7 @@ public class ShovelTool : Tool {
     private Coroutine crosshairAnimationCoroutine;
     private bool handPrimaryActive;
     private bool handSecondaryActive;
+    private bool secondaryPressOnTerrain;
     private readonly List<uint> queryCells = new List<uint>(16);
     private readonly byte[] actionCurrentHeights = new byte[cornerOffsets.Length];
     private readonly int[] actionCornerStates = new int[cornerOffsets.Length];
@@ -78,6 +79,7 @@ public class ShovelTool : Tool {
         }
         handPrimaryActive = false;
         handSecondaryActive = false;
+        secondaryPressOnTerrain = false;
         operationPending = false;
         previewCollisionQueryPending = false;
         latestPreviewInstances = Array.Empty<PropChunkManager.PropCollisionInstance>();
@@ -155,6 +157,7 @@ public class ShovelTool : Tool {
                 }
                 return;
             }
+            secondaryPressOnTerrain = true;
             return;
         } else {
             if (handSecondaryActive) {
@@ -163,6 +166,11 @@ public class ShovelTool : Tool {
                 return;
             }
         }
+
+        if (!secondaryPressOnTerrain) {
+            return;
+        }
+        secondaryPressOnTerrain = false;
 
         if (operationPending || previewCollisionQueryPending) {
             return;

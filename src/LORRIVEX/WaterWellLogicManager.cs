@@ -4,28 +4,41 @@ using UnityEngine;
 namespace LORRIVEX
 {
     /// <summary>
-    /// The wells: where children stand to draw water, and filling and emptying buckets.
+    /// A well, on the well's object: where children stand to draw water, and filling and emptying buckets. A well's
+    /// <see cref="LogicData"/> names the well's own manager, so any well answers for every well.
     /// </summary>
     public class WaterWellLogicManager : LogicManagerBase
     {
-        private const string IssueTitle = "Command mode: children carry items (pickup workers), deliver them, and fetch water";
+        [SerializeField] private GameObject emptyBucketPrefab;
+        [SerializeField] private GameObject waterBucketPrefab;
+        [Tooltip("How many children can draw water at once.")]
+        [SerializeField] private int handCount = 2;
+        [Tooltip("Where the children stand to draw water, in the well's space.")]
+        [SerializeField] private Vector3 routeOffset = new Vector3(0f, 0f, -1.5f);
+        [Tooltip("The water a dumped bucket pours on its cell, 0..1.")]
+        [SerializeField] private float dumpedWater = 0.25f;
 
         /// <summary>Where <paramref name="well"/> is and how many children can draw from it.</summary>
         public bool TryGetWaterCollectionTarget(LogicData well, out Vector3 wellPosition, out int availableHandCount)
         {
-            throw new NotImplementedException(IssueTitle);
+            WaterWellLogicManager manager = well?.manager as WaterWellLogicManager;
+            wellPosition = manager != null ? manager.transform.position : Vector3.zero;
+            availableHandCount = manager != null ? manager.handCount : 0;
+            return manager != null;
         }
 
         /// <summary>Where children walk to reach <paramref name="well"/>.</summary>
         public bool TryGetWaterCollectionRouteTarget(LogicData well, out Vector3 routePosition)
         {
-            throw new NotImplementedException(IssueTitle);
+            WaterWellLogicManager manager = well?.manager as WaterWellLogicManager;
+            routePosition = manager != null ? manager.transform.TransformPoint(manager.routeOffset) : Vector3.zero;
+            return manager != null;
         }
 
         /// <summary>Whether <paramref name="rigid"/> is an empty bucket; false for null.</summary>
         public bool IsEmptyBucket(RigidTransform rigid)
         {
-            throw new NotImplementedException(IssueTitle);
+            return IsInstanceOf(rigid, emptyBucketPrefab);
         }
 
         /// <summary>
@@ -34,13 +47,31 @@ namespace LORRIVEX
         /// </summary>
         public bool TryFillBucket(LogicData well, RigidTransform bucket, Func<RigidTransform, RigidTransform, bool> replaceCarried)
         {
-            throw new NotImplementedException(IssueTitle);
+            return TryGetWaterCollectionTarget(well, out _, out _) && IsEmptyBucket(bucket)
+                && World.rigidTransformManager.TryReplace(bucket, waterBucketPrefab, replacement => replaceCarried(bucket, replacement), out _);
         }
 
-        /// <summary>Empties <paramref name="bucket"/> at <paramref name="position"/>.</summary>
+        /// <summary>Empties a water <paramref name="bucket"/> at <paramref name="position"/>: the water goes to its cell.</summary>
         public bool TryDumpBucket(RigidTransform bucket, Vector3 position, Func<RigidTransform, RigidTransform, bool> replaceCarried)
         {
-            throw new NotImplementedException(IssueTitle);
+            if (!IsInstanceOf(bucket, waterBucketPrefab)
+                || !World.rigidTransformManager.TryReplace(bucket, emptyBucketPrefab, replacement => replaceCarried(bucket, replacement), out _))
+            {
+                return false;
+            }
+
+            World.waterManager?.SpawnWaterAtCell(new Vector2Int(Mathf.FloorToInt(position.x), Mathf.FloorToInt(position.z)), dumpedWater);
+            return true;
+        }
+
+        private static bool IsInstanceOf(RigidTransform rigid, GameObject prefab)
+        {
+            RigidTransformManager items = World.rigidTransformManager;
+            return rigid != null && prefab != null && items != null
+                && items.TryGetManagedIndex(rigid, out int index)
+                && items.TryGetManagedRigid(index, out _, out int prefabIndex)
+                && items.TryGetPrefab(prefabIndex, out GameObject instancePrefab)
+                && instancePrefab == prefab;
         }
     }
 }

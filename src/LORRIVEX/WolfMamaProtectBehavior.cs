@@ -432,6 +432,10 @@ namespace LORRIVEX
             {
                 ClearTrackedAttacker();
             }
+            else
+            {
+                _scareScanRequested = false;
+            }
 
             return false;
         }

@@ -281,6 +281,7 @@ namespace LORRIVEX
         private static void ClearForWorldLoad()
         {
             World.playerController?.ClearCarriedStateForWorldLoad();
+            World.commandService?.ClearForWorldLoad();
         }
 
         /// <summary>True for the sections that give back what <see cref="ClearForWorldLoad"/> drops: the player's.</summary>
