@@ -60,6 +60,77 @@ Host.Release(Key.W);
 Host.Run(2, frame);
 PrintPlayer("stand");
 
+Vector3 head = new Vector3(0f, 1.7f, 0f);
+
+// Selects a tool with its digit key and stands the player so that the view looks from `view` at `target`
+// (where the GPU would have walked the body).
+void Aim(Key tool, Vector3 view, Vector3 target)
+{
+    Host.Press(tool);
+    Host.SetMousePosition(new Vector2(Screen.width / 2f, Screen.height / 2f));
+    Host.Step(1f / 60f);
+    Host.Release(tool);
+    scene.playerController.TeleportTo(view - head, target - view);
+    Host.Run(3, 1f / 60f);
+}
+
+void Click(MouseButton button)
+{
+    Host.PressMouse(button);
+    Host.Step(1f / 60f);
+    Host.ReleaseMouse(button);
+    Host.Step(1f / 60f);
+}
+
+Vector2Int treeCell = SceneBuilder.TreeCells[0];
+scene.propChunkManager.TryGetProp(treeCell.x, treeCell.y, out PropChunkManager.PropCollisionInstance tree);
+Aim(Key.Digit1, tree.rootPos + new Vector3(-1.5f, 1.5f, 0f), tree.rootPos + Vector3.up * 1.5f);
+Host.PressMouse(MouseButton.Left);
+Host.Run(100, 1f / 60f);
+Host.ReleaseMouse(MouseButton.Left);
+Host.Step(1f / 60f);
+Console.WriteLine($"[axe] tree at {treeCell} standing={scene.propChunkManager.TryGetProp(treeCell.x, treeCell.y, out _)} items={scene.rigidTransformManager.Count}");
+
+byte before = scene.heightfield.GetRawHeight(20, 20);
+Vector3 ground = new Vector3(20.3f, scene.heightfield.GetScaledHeight(20, 20), 20.3f);
+Aim(Key.Digit2, ground + new Vector3(0f, 1.5f, -0.8f), ground);
+Click(MouseButton.Left);
+Host.Run(30, 1f / 60f);
+byte dug = scene.heightfield.GetRawHeight(20, 20);
+Click(MouseButton.Right);
+Host.Run(30, 1f / 60f);
+Console.WriteLine($"[shovel] corner (20, 20) raw height {before} -> dug {dug} -> raised {scene.heightfield.GetRawHeight(20, 20)}");
+
+Host.Press(Key.F5);
+Host.Run(3, frame);
+Host.Release(Key.F5);
+int itemsSaved = scene.rigidTransformManager.Count;
+scene.lorrivex.DeleteInstance(scene.playerController.PossessedHandle);
+Host.Press(Key.F9);
+Host.Run(5, frame);
+Host.Release(Key.F9);
+Console.WriteLine($"[quick load] possessing again={scene.playerController.IsPossessing} items={scene.rigidTransformManager.Count}/{itemsSaved}");
+
+for (int night = 0; night < 2; night++)
+{
+    Aim(Key.Digit1, scene.bed.transform.position - new Vector3(0f, 0f, 2.5f), scene.bed.transform.position);
+    Click(MouseButton.Left);
+    if (scene.promptUI.IsShowing)
+    {
+        Host.Click(scene.promptYesButton);
+    }
+
+    Host.Step(frame);
+    if (scene.promptUI.IsShowing)
+    {
+        Host.Click(scene.promptYesButton);
+    }
+
+    Host.Run(400, frame);
+    PrintDay("after sleep");
+    Console.WriteLine($"[after sleep] children={scene.singleplayer.GetCurrentChildCount()} raining={scene.weatherManager.IsRaining}");
+}
+
 for (int second = 0; second <= 600; second++)
 {
     if (second % 100 == 0)

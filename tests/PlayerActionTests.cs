@@ -99,7 +99,7 @@ namespace Tests
             Assert.Null(Player.ModalTool);
             Assert.False(PlayerController.showCursor.Has(ReasonToShowCursor.HEADPAT));
             StartHeadpatMode();
-            Tap(Key.Digit4);
+            Tap(Key.Digit6);
             Assert.Null(Player.ModalTool);
             Assert.Equal(new[] { true, false, true, false }, headpatModes);
 

@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -10,11 +9,33 @@ namespace LORRIVEX
         /// <summary>
         /// True when the box at <paramref name="center"/>, turned by <paramref name="rotation"/>, overlaps one of
         /// <paramref name="blocks"/> by <paramref name="overlapVolumePercent"/> of its volume or more.
-        /// <paramref name="size"/> is the box's full size; the blocks keep half extents.
+        /// <paramref name="size"/> is the box's full size; the blocks keep half extents. The box is measured in each block's
+        /// space as the axis-aligned box around it there, which is exact for boxes turned by quarter turns against the block.
         /// </summary>
         public static bool BoxEncapsulatesAny(Vector3 center, Quaternion rotation, Vector3 size, float overlapVolumePercent, List<Block> blocks)
         {
-            throw new NotImplementedException("Build plans: the blueprint menu, placing and removing plans, constructing them");
+            foreach (Block block in blocks)
+            {
+                Quaternion toBlock = Quaternion.Inverse(block.rotation);
+                Vector3 offset = toBlock * (center - block.center);
+                Quaternion turn = toBlock * rotation;
+                Vector3 right = turn * Vector3.right * (size.x * 0.5f);
+                Vector3 up = turn * Vector3.up * (size.y * 0.5f);
+                Vector3 forward = turn * Vector3.forward * (size.z * 0.5f);
+                float overlap = 1f;
+                for (int axis = 0; axis < 3; axis++)
+                {
+                    float half = Mathf.Abs(right[axis]) + Mathf.Abs(up[axis]) + Mathf.Abs(forward[axis]);
+                    overlap *= Mathf.Max(0f, Mathf.Min(offset[axis] + half, block.halfExtents[axis]) - Mathf.Max(offset[axis] - half, -block.halfExtents[axis]));
+                }
+
+                if (overlap > 0f && overlap * 100f >= overlapVolumePercent * size.x * size.y * size.z)
+                {
+                    return true;
+                }
+            }
+
+            return false;
         }
     }
 }

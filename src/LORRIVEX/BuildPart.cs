@@ -11,7 +11,8 @@ namespace LORRIVEX
     /// </summary>
     public class BuildPart : ScriptableObject
     {
-        private const string IssueTitle = "Build plans: the blueprint menu, placing and removing plans, constructing them";
+        /// <summary>World units per grid step up: the terrain's raw height step.</summary>
+        private const float HeightStep = 0.25f;
 
         /// <summary>The part's turn about the vertical axis, in quarter turns.</summary>
         public enum Rotation
@@ -25,6 +26,9 @@ namespace LORRIVEX
         public string displayName;
         public Texture2D thumbnailAsset;
         public bool hideFromBlueprintTool;
+
+        /// <summary>The part's object, cloned where the part is built; a station part's carries its <see cref="LORRIVEXStationObject"/>.</summary>
+        public GameObject prefab;
 
         /// <summary>When set, a finished plan spawns this rigid instead of a static part.</summary>
         public RigidTransform rigidTransformPrefab;
@@ -66,16 +70,37 @@ namespace LORRIVEX
             return meshes[materialIndex]?.mesh;
         }
 
-        /// <summary>The part's world matrix at <paramref name="gridPosition"/> turned by <paramref name="rotation"/>.</summary>
+        /// <summary>The material of mesh <paramref name="materialIndex"/>, or null.</summary>
+        public Material GetMaterial(int materialIndex)
+        {
+            return meshes[materialIndex]?.material;
+        }
+
+        /// <summary>
+        /// The part's world matrix at <paramref name="gridPosition"/> (cells in x and z, raw terrain height steps in y),
+        /// turned by <paramref name="rotation"/> about that grid corner.
+        /// </summary>
         public Matrix4x4 GetPlacementMatrix(Vector3Int gridPosition, Rotation rotation)
         {
-            throw new NotImplementedException(IssueTitle);
+            return Matrix4x4.TRS(new Vector3(gridPosition.x, gridPosition.y * HeightStep, gridPosition.z),
+                Quaternion.Euler(0f, 90f * (int)rotation, 0f), Vector3.one);
         }
 
         /// <summary>The bounds of all the part's meshes together, in the part's space.</summary>
         public Bounds GetCombinedMeshBounds()
         {
-            throw new NotImplementedException(IssueTitle);
+            Bounds? combined = null;
+            foreach (MeshMaterialPair pair in meshes ?? Array.Empty<MeshMaterialPair>())
+            {
+                if (pair?.mesh == null)
+                    continue;
+
+                Bounds bounds = combined ?? pair.mesh.bounds;
+                bounds.Encapsulate(pair.mesh.bounds);
+                combined = bounds;
+            }
+
+            return combined ?? default;
         }
     }
 }

@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -12,10 +11,18 @@ namespace LORRIVEX
         /// <summary>Every buildable part; a build plan names one by its index here.</summary>
         public IReadOnlyList<BuildPart> BuildPartTemplates => buildPartTemplates;
 
-        /// <summary>Builds the static part of template <paramref name="templateIndex"/> at <paramref name="gridPosition"/>.</summary>
+        /// <summary>The index of <paramref name="part"/> among the templates, or -1.</summary>
+        public int IndexOf(BuildPart part) => buildPartTemplates.IndexOf(part);
+
+        /// <summary>
+        /// Builds the static part of template <paramref name="templateIndex"/> at <paramref name="gridPosition"/>: a clone of
+        /// its prefab under this manager, whose <see cref="LORRIVEXStationObject"/>, if any, makes its station.
+        /// </summary>
         public void CreateBuildPart(int templateIndex, Vector3Int gridPosition, BuildPart.Rotation rotation)
         {
-            throw new NotImplementedException("Build plans: the blueprint menu, placing and removing plans, constructing them");
+            BuildPart part = buildPartTemplates[templateIndex];
+            Matrix4x4 placement = part.GetPlacementMatrix(gridPosition, rotation);
+            Instantiate(part.prefab, placement.GetPosition(), placement.rotation, transform);
         }
     }
 }

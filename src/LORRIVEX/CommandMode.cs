@@ -147,6 +147,8 @@ namespace LORRIVEX
             _visuals = new CommandVisuals(gameObject, commandCamera, commandReachDistance, hudQuadMesh,
                 dropoffHudMaterial, gotoHudMaterial, constructionHudMaterial, attackHudMaterial, pickupHudMaterial,
                 lockedHudMaterial, pickupHoverColor, selectionColor, constructionColor);
+            _visuals.onHoverChanged += () => World.buildPartIcons?.DisplayConstructionRequirements(_visuals.HoveredBuildPlan != null
+                ? World.buildPartManager.BuildPartTemplates[_visuals.HoveredBuildPlan.templateIndex] : null);
             _follow = new FollowController(ownership, followGoalRadius);
             _attack = new AttackCommandController(ownership, commandAttackAudio, queueAddAudio, queueRemoveAudio)
             {

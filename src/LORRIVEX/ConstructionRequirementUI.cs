@@ -1,14 +1,19 @@
-using System;
+using TMPro;
 using UnityEngine;
+using UnityEngine.UI;
 
 namespace LORRIVEX
 {
     /// <summary>One construction requirement in the blueprint menu: a material icon and an amount.</summary>
     public class ConstructionRequirementUI : MonoBehaviour
     {
+        [SerializeField] private Image iconImage;
+        [SerializeField] private TMP_Text amountText;
+
         public void Initialize(Sprite icon, int amount)
         {
-            throw new NotImplementedException("Build plans: the blueprint menu, placing and removing plans, constructing them");
+            iconImage.sprite = icon;
+            amountText.text = amount.ToString();
         }
     }
 }

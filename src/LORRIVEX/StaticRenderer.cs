@@ -1,4 +1,4 @@
-using System;
+using System.Collections.Generic;
 using UnityEngine;
 
 namespace LORRIVEX
@@ -6,25 +6,44 @@ namespace LORRIVEX
     /// <summary>Draws many static meshes of build-part templates, such as build-plan previews.</summary>
     public class StaticRenderer : MonoBehaviour
     {
-        private const string IssueTitle = "Build plans: the blueprint menu, placing and removing plans, constructing them";
-
         [SerializeField] private bool supportsRigidTransformPreviews;
+        [Tooltip("How many meshes its instance buffer holds.")]
+        [SerializeField] private int capacity = 4096;
+
+        private readonly Dictionary<int, (int templateIndex, int materialIndex, Matrix4x4 matrix)> _meshes =
+            new Dictionary<int, (int, int, Matrix4x4)>();
+        private int _nextRenderId;
 
         /// <summary>True when it also draws previews of parts that become rigids.</summary>
         public bool SupportsRigidTransformPreviews => supportsRigidTransformPreviews;
 
         /// <summary>
         /// Adds the mesh of material <paramref name="materialIndex"/> of template <paramref name="templateIndex"/> at
-        /// <paramref name="matrix"/>; returns its render id, or a negative number on failure.
+        /// <paramref name="matrix"/>; returns its render id, or a negative number when the buffer is full.
         /// </summary>
         public int AddMesh(int templateIndex, int materialIndex, Matrix4x4 matrix)
         {
-            throw new NotImplementedException(IssueTitle);
+            if (_meshes.Count >= capacity)
+            {
+                return -1;
+            }
+
+            _meshes.Add(_nextRenderId, (templateIndex, materialIndex, matrix));
+            return _nextRenderId++;
         }
 
         public void RemoveMesh(int renderId)
         {
-            throw new NotImplementedException(IssueTitle);
+            _meshes.Remove(renderId);
+        }
+
+        private void LateUpdate()
+        {
+            foreach ((int templateIndex, int materialIndex, Matrix4x4 matrix) in _meshes.Values)
+            {
+                BuildPart part = World.buildPartManager.BuildPartTemplates[templateIndex];
+                Graphics.DrawMesh(part.GetMesh(materialIndex), matrix, part.GetMaterial(materialIndex), 0, null);
+            }
         }
     }
 }

@@ -12,7 +12,9 @@ namespace LORRIVEX
         {
             AXE,
             SHOVEL,
-            HEADPAT
+            HEADPAT,
+            BLUEPRINT,
+            MALLET
         }
 
         public abstract ToolEnum toolEnum { get; }

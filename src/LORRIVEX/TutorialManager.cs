@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using UnityEngine;
 
 namespace LORRIVEX
@@ -5,7 +6,30 @@ namespace LORRIVEX
     /// <summary>The tutorial steps (<see cref="World.tutorialManager"/>).</summary>
     public class TutorialManager : MonoBehaviour
     {
+        [SerializeField] private BuildPartUI buildPartUI;
+        [Tooltip("The steps still to do, in order; the first one is shown.")]
+        [SerializeField] private List<TutorialEnum> steps = new List<TutorialEnum>();
+
         /// <summary>The tutorial step being shown, or null when none is.</summary>
-        public TutorialEnum? ActiveTutorial { get; private set; }
+        public TutorialEnum? ActiveTutorial => steps.Count > 0 ? steps[0] : (TutorialEnum?)null;
+
+        private void OnEnable()
+        {
+            buildPartUI.onBuildPartSelected += OnBuildPartSelected;
+        }
+
+        private void OnDisable()
+        {
+            buildPartUI.onBuildPartSelected -= OnBuildPartSelected;
+        }
+
+        /// <summary>Picking a part in the blueprint menu completes the menu step.</summary>
+        private void OnBuildPartSelected(BuildPart part)
+        {
+            if (ActiveTutorial == TutorialEnum.BLUEPRINT_MENU)
+            {
+                steps.RemoveAt(0);
+            }
+        }
     }
 }
