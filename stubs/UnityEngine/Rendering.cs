@@ -47,8 +47,6 @@ namespace UnityEngine
         public static Vector4 GetGlobalVector(string name) => GetGlobalVector(PropertyToID(name));
         public static Matrix4x4 GetGlobalMatrix(int id) => globals.TryGetValue(id, out object v) && v is Matrix4x4 m ? m : Matrix4x4.identity;
         public static Texture GetGlobalTexture(int id) => globals.TryGetValue(id, out object v) ? v as Texture : null;
-        /// <summary>Not Unity API: whether a global was ever set, for the host to read.</summary>
-        public static bool HasGlobal(int id) => globals.ContainsKey(id);
     }
 
     public class Material : Object
