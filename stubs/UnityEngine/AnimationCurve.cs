@@ -7,7 +7,6 @@ namespace UnityEngine
     public struct Keyframe
     {
         public float time, value, inTangent, outTangent;
-        public Keyframe(float time, float value) { this.time = time; this.value = value; inTangent = 0f; outTangent = 0f; }
         public Keyframe(float time, float value, float inTangent, float outTangent) { this.time = time; this.value = value; this.inTangent = inTangent; this.outTangent = outTangent; }
     }
 
@@ -17,8 +16,6 @@ namespace UnityEngine
         public Keyframe[] keys;
         public AnimationCurve(params Keyframe[] keys) { this.keys = keys ?? Array.Empty<Keyframe>(); Array.Sort(this.keys, (a, b) => a.time.CompareTo(b.time)); }
         public AnimationCurve() : this(Array.Empty<Keyframe>()) { }
-        public int length => keys.Length;
-        public Keyframe this[int index] => keys[index];
 
         public static AnimationCurve EaseInOut(float timeStart, float valueStart, float timeEnd, float valueEnd)
             => new AnimationCurve(new Keyframe(timeStart, valueStart, 0f, 0f), new Keyframe(timeEnd, valueEnd, 0f, 0f));
@@ -27,17 +24,6 @@ namespace UnityEngine
         {
             float slope = timeEnd != timeStart ? (valueEnd - valueStart) / (timeEnd - timeStart) : 0f;
             return new AnimationCurve(new Keyframe(timeStart, valueStart, 0f, slope), new Keyframe(timeEnd, valueEnd, slope, 0f));
-        }
-
-        public static AnimationCurve Constant(float timeStart, float timeEnd, float value)
-            => new AnimationCurve(new Keyframe(timeStart, value), new Keyframe(timeEnd, value));
-
-        public int AddKey(float time, float value)
-        {
-            var list = new System.Collections.Generic.List<Keyframe>(keys) { new Keyframe(time, value) };
-            keys = list.ToArray();
-            Array.Sort(keys, (a, b) => a.time.CompareTo(b.time));
-            return Array.FindIndex(keys, k => k.time == time);
         }
 
         public float Evaluate(float time)

@@ -27,9 +27,6 @@ namespace UnityEngine
         }
 
         public float GetFloat(int id) => floats.TryGetValue(id, out float v) ? v : 0f;
-        public float GetFloat(string name) => GetFloat(StringToHash(name));
-        public void SetFloat(int id, float value) => floats[id] = value;
-        public void SetFloat(string name, float value) => SetFloat(StringToHash(name), value);
 
         public void Play(string stateName, int layer = -1) => Play(StringToHash(stateName), layer);
         public void Play(int stateNameHash, int layer = -1) => layerStates[layer < 0 ? 0 : layer] = stateNameHash;

@@ -1,4 +1,4 @@
-// Stand-in for Unity: compute and graphics buffers keep their data in a CPU array, so SetData and GetData are real.
+// Stand-in for Unity: compute buffers keep their data in a CPU array, so SetData and GetData are real.
 using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
@@ -14,7 +14,6 @@ namespace UnityEngine
         internal byte[] data;
         public int count { get; }
         public int stride { get; }
-        public string name { get; set; }
         internal ComputeBufferType bufferType;
         private bool released;
 
@@ -36,56 +35,10 @@ namespace UnityEngine
         public void SetData(Array source) => BufferData.Copy(source, 0, data, 0, source.Length, stride);
         public void SetData<T>(List<T> source) where T : struct => SetData(source.ToArray());
         public void SetData(Array source, int managedBufferStartIndex, int computeBufferStartIndex, int count) => BufferData.Copy(source, managedBufferStartIndex, data, computeBufferStartIndex, count, stride);
-        public void SetData<T>(List<T> source, int managedBufferStartIndex, int computeBufferStartIndex, int count) where T : struct => SetData(source.ToArray(), managedBufferStartIndex, computeBufferStartIndex, count);
         public void GetData(Array destination) => BufferData.CopyOut(data, 0, destination, 0, destination.Length, stride);
         public void GetData(Array destination, int managedBufferStartIndex, int computeBufferStartIndex, int count) => BufferData.CopyOut(data, computeBufferStartIndex, destination, managedBufferStartIndex, count, stride);
         public void SetCounterValue(uint counterValue) { }
         public static void CopyCount(ComputeBuffer src, ComputeBuffer dst, int dstOffsetBytes) { }
-    }
-
-    public class GraphicsBuffer : IDisposable
-    {
-        [Flags]
-        public enum Target { Vertex = 1, Index = 2, CopySource = 4, CopyDestination = 8, Structured = 16, Raw = 32, Append = 64, Counter = 128, IndirectArguments = 256, Constant = 512 }
-
-        [StructLayout(LayoutKind.Sequential)]
-        public struct IndirectDrawIndexedArgs
-        {
-            public const int size = 20;
-            public uint indexCountPerInstance, instanceCount, startIndex, baseVertexIndex, startInstance;
-        }
-
-        [StructLayout(LayoutKind.Sequential)]
-        public struct IndirectDrawArgs
-        {
-            public const int size = 16;
-            public uint vertexCountPerInstance, instanceCount, startVertex, startInstance;
-        }
-
-        internal byte[] data;
-        public int count { get; }
-        public int stride { get; }
-        public Target target { get; }
-        public string name { get; set; }
-        private bool released;
-
-        public GraphicsBuffer(Target target, int count, int stride)
-        {
-            this.target = target;
-            this.count = count;
-            this.stride = stride;
-            data = new byte[(long)Math.Max(0, count) * stride];
-        }
-
-        public bool IsValid() => !released;
-        public void Release() { released = true; }
-        public void Dispose() => Release();
-        public void SetData(Array source) => BufferData.Copy(source, 0, data, 0, source.Length, stride);
-        public void SetData(Array source, int managedBufferStartIndex, int graphicsBufferStartIndex, int count) => BufferData.Copy(source, managedBufferStartIndex, data, graphicsBufferStartIndex, count, stride);
-        public void SetData<T>(List<T> source) where T : struct => SetData(source.ToArray());
-        public void GetData(Array destination) => BufferData.CopyOut(data, 0, destination, 0, destination.Length, stride);
-        public void GetData(Array destination, int managedBufferStartIndex, int computeBufferStartIndex, int count) => BufferData.CopyOut(data, computeBufferStartIndex, destination, managedBufferStartIndex, count, stride);
-        public void SetCounterValue(uint counterValue) { }
     }
 
     internal static class BufferData

@@ -18,17 +18,12 @@ namespace UnityEngine
     {
         [SerializeField] private float m_FieldOfView = 60f;
         [SerializeField] private float m_NearClip = 0.3f;
-        [SerializeField] private float m_FarClip = 1000f;
         [SerializeField] private float m_Aspect = -1f;
 
         /// <summary>The first enabled camera on an active object tagged "MainCamera".</summary>
         public static Camera main
             => StandIn.Host.AllComponents(false).OfType<Camera>().FirstOrDefault(c => c.isActiveAndEnabled && c.CompareTag("MainCamera"));
 
-        /// <summary>Vertical field of view in degrees.</summary>
-        public float fieldOfView { get => m_FieldOfView; set => m_FieldOfView = value; }
-        public float nearClipPlane { get => m_NearClip; set => m_NearClip = value; }
-        public float farClipPlane { get => m_FarClip; set => m_FarClip = value; }
         /// <summary>Width over height: the screen's, unless set.</summary>
         public float aspect { get => m_Aspect > 0f ? m_Aspect : (float)pixelWidth / pixelHeight; set => m_Aspect = value; }
         public int pixelWidth => Screen.width;

@@ -57,7 +57,6 @@ namespace UnityEngine.Rendering
         private readonly State state;
         internal AsyncGPUReadbackRequest(State state) { this.state = state; }
 
-        public bool done => state.done;
         public bool hasError => state.hasError;
 
         /// <summary>The read bytes seen as elements of <typeparamref name="T"/>, in a new array.</summary>
@@ -85,21 +84,6 @@ namespace UnityEngine.Rendering
             => Start(src.IsValid() ? src.data : null, 0, src.IsValid() ? src.data.Length : 0, callback);
         public static AsyncGPUReadbackRequest Request(ComputeBuffer src, int size, int offset, Action<AsyncGPUReadbackRequest> callback = null)
             => Start(src.IsValid() ? src.data : null, offset, size, callback);
-        public static AsyncGPUReadbackRequest Request(GraphicsBuffer src, Action<AsyncGPUReadbackRequest> callback = null)
-            => Start(src.IsValid() ? src.data : null, 0, src.IsValid() ? src.data.Length : 0, callback);
-        public static AsyncGPUReadbackRequest Request(GraphicsBuffer src, int size, int offset, Action<AsyncGPUReadbackRequest> callback = null)
-            => Start(src.IsValid() ? src.data : null, offset, size, callback);
-
-        /// <summary>A texture's GPU copy is not kept: a RenderTexture reads as zeros; a Texture2D gives its pixels as
-        /// RGBA floats.</summary>
-        public static AsyncGPUReadbackRequest Request(Texture src, int mipIndex = 0, Action<AsyncGPUReadbackRequest> callback = null)
-        {
-            byte[] bytes;
-            if (src is Texture2D t2d) bytes = MemoryMarshal.AsBytes(t2d.GetPixels().AsSpan()).ToArray();
-            else if (src is RenderTexture rt) bytes = new byte[Math.Max(1, rt.width >> mipIndex) * Math.Max(1, rt.height >> mipIndex) * RenderTexture.BytesPerPixel(rt.format)];
-            else bytes = null;
-            return Start(bytes, 0, bytes?.Length ?? 0, callback);
-        }
 
         private static AsyncGPUReadbackRequest Start(byte[] source, int offset, int size, Action<AsyncGPUReadbackRequest> callback)
         {

@@ -203,7 +203,6 @@ namespace UnityEngine.InputSystem
         public InputActionType type { get; }
         public string expectedControlType { get; }
         public InputActionMap actionMap { get; }
-        public ReadOnlyArray<InputBinding> bindings => bindingArray;
         public InputActionPhase phase { get; private set; } = InputActionPhase.Disabled;
         public bool enabled => phase != InputActionPhase.Disabled;
 
@@ -537,7 +536,6 @@ namespace UnityEngine.InputSystem.Controls
 
         public bool isPressed => ReadValue() >= InputAction.PressPoint;
         public bool wasPressedThisFrame => pressedFrame == Time.frameCount;
-        public bool wasReleasedThisFrame => releasedFrame == Time.frameCount;
 
         internal override void Write(float v)
         {

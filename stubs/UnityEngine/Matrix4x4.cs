@@ -49,7 +49,6 @@ namespace UnityEngine
         public Vector4 GetColumn(int i) => new Vector4(this[0, i], this[1, i], this[2, i], this[3, i]);
         public Vector4 GetRow(int i) => new Vector4(this[i, 0], this[i, 1], this[i, 2], this[i, 3]);
         public void SetColumn(int i, Vector4 c) { this[0, i] = c.x; this[1, i] = c.y; this[2, i] = c.z; this[3, i] = c.w; }
-        public void SetRow(int i, Vector4 r) { this[i, 0] = r.x; this[i, 1] = r.y; this[i, 2] = r.z; this[i, 3] = r.w; }
         public Vector3 GetPosition() => new Vector3(m03, m13, m23);
 
         public static Matrix4x4 operator *(Matrix4x4 a, Matrix4x4 b)
@@ -61,42 +60,17 @@ namespace UnityEngine
             return r;
         }
 
-        public static Vector4 operator *(Matrix4x4 m, Vector4 v) => new Vector4(
-            m.m00 * v.x + m.m01 * v.y + m.m02 * v.z + m.m03 * v.w,
-            m.m10 * v.x + m.m11 * v.y + m.m12 * v.z + m.m13 * v.w,
-            m.m20 * v.x + m.m21 * v.y + m.m22 * v.z + m.m23 * v.w,
-            m.m30 * v.x + m.m31 * v.y + m.m32 * v.z + m.m33 * v.w);
-
         public Vector3 MultiplyPoint3x4(Vector3 p) => new Vector3(
             m00 * p.x + m01 * p.y + m02 * p.z + m03,
             m10 * p.x + m11 * p.y + m12 * p.z + m13,
             m20 * p.x + m21 * p.y + m22 * p.z + m23);
 
-        public Vector3 MultiplyPoint(Vector3 p)
-        {
-            Vector3 r = MultiplyPoint3x4(p);
-            float w = m30 * p.x + m31 * p.y + m32 * p.z + m33;
-            return w != 0f && w != 1f ? r / w : r;
-        }
-
-        public Vector3 MultiplyVector(Vector3 v) => new Vector3(
-            m00 * v.x + m01 * v.y + m02 * v.z,
-            m10 * v.x + m11 * v.y + m12 * v.z,
-            m20 * v.x + m21 * v.y + m22 * v.z);
-
         public static Matrix4x4 Translate(Vector3 v) { Matrix4x4 m = identity; m.m03 = v.x; m.m13 = v.y; m.m23 = v.z; return m; }
-        public static Matrix4x4 Scale(Vector3 v) { Matrix4x4 m = identity; m.m00 = v.x; m.m11 = v.y; m.m22 = v.z; return m; }
-        public static Matrix4x4 Rotate(Quaternion q)
-        {
-            Vector3 r = q * Vector3.right, u = q * Vector3.up, f = q * Vector3.forward;
-            return new Matrix4x4(new Vector4(r.x, r.y, r.z, 0), new Vector4(u.x, u.y, u.z, 0), new Vector4(f.x, f.y, f.z, 0), new Vector4(0, 0, 0, 1));
-        }
         public static Matrix4x4 TRS(Vector3 pos, Quaternion q, Vector3 s)
         {
             Vector3 r = q * Vector3.right * s.x, u = q * Vector3.up * s.y, f = q * Vector3.forward * s.z;
             return new Matrix4x4(new Vector4(r.x, r.y, r.z, 0), new Vector4(u.x, u.y, u.z, 0), new Vector4(f.x, f.y, f.z, 0), new Vector4(pos.x, pos.y, pos.z, 1));
         }
-        public void SetTRS(Vector3 pos, Quaternion q, Vector3 s) { this = TRS(pos, q, s); }
 
         public Vector3 lossyScale => new Vector3(((Vector3)GetColumn(0)).magnitude, ((Vector3)GetColumn(1)).magnitude, ((Vector3)GetColumn(2)).magnitude);
 
@@ -107,21 +81,6 @@ namespace UnityEngine
                 Vector3 f = GetColumn(2), u = GetColumn(1);
                 if (f.sqrMagnitude < 1E-12f || u.sqrMagnitude < 1E-12f) return Quaternion.identity;
                 return Quaternion.LookRotation(f, u);
-            }
-        }
-
-        public bool ValidTRS()
-        {
-            for (int i = 0; i < 16; i++) if (float.IsNaN(this[i]) || float.IsInfinity(this[i])) return false;
-            return m30 == 0f && m31 == 0f && m32 == 0f && m33 == 1f;
-        }
-
-        public float determinant
-        {
-            get
-            {
-                float[] inv = new float[16];
-                return Invert(this, inv);
             }
         }
 
@@ -137,13 +96,6 @@ namespace UnityEngine
                 return r;
             }
         }
-
-        public Matrix4x4 transpose
-        {
-            get { Matrix4x4 r = default; for (int i = 0; i < 4; i++) for (int j = 0; j < 4; j++) r[i, j] = this[j, i]; return r; }
-        }
-
-        public static Matrix4x4 Inverse(Matrix4x4 m) => m.inverse;
 
         // General 4x4 inverse by cofactors; writes the inverse (column-major, as the indexer) and returns the determinant.
         private static float Invert(Matrix4x4 m, float[] inv)

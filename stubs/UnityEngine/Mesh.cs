@@ -1,5 +1,5 @@
-// Stand-in for Unity: Bounds, Mesh, Renderer, SkinnedMeshRenderer and MaterialPropertyBlock. Meshes keep their arrays and
-// blend shapes on the CPU; renderers keep their materials, enabled flag, bounds and blend-shape weights and draw nothing.
+// Stand-in for Unity: Bounds, Mesh, Renderer, SkinnedMeshRenderer and MaterialPropertyBlock. Meshes keep their
+// blend shapes on the CPU; renderers keep their materials and blend-shape weights and draw nothing.
 using System;
 using System.Collections.Generic;
 using UnityEngine.Rendering;
@@ -23,21 +23,6 @@ namespace UnityEngine
         public void Encapsulate(Vector3 point) => SetMinMax(Vector3.Min(min, point), Vector3.Max(max, point));
         public void Encapsulate(Bounds bounds) { Encapsulate(bounds.min); Encapsulate(bounds.max); }
 
-        /// <summary>Not Unity API: the axis-aligned box around these bounds transformed by <paramref name="m"/>.</summary>
-        internal Bounds Transformed(Matrix4x4 m)
-        {
-            Vector3 c = m.MultiplyPoint3x4(m_Center);
-            Vector3 e = Vector3.zero;
-            for (int axis = 0; axis < 3; axis++)
-            {
-                Vector3 column = m.GetColumn(axis);
-                e += new Vector3(Mathf.Abs(column.x), Mathf.Abs(column.y), Mathf.Abs(column.z)) * m_Extents[axis];
-            }
-            return new Bounds(c, e * 2f);
-        }
-
-        public static bool operator ==(Bounds a, Bounds b) => a.m_Center == b.m_Center && a.m_Extents == b.m_Extents;
-        public static bool operator !=(Bounds a, Bounds b) => !(a == b);
         public bool Equals(Bounds o) => m_Center.Equals(o.m_Center) && m_Extents.Equals(o.m_Extents);
         public override bool Equals(object o) => o is Bounds b && Equals(b);
         public override int GetHashCode() => HashCode.Combine(m_Center, m_Extents);
@@ -56,26 +41,12 @@ namespace UnityEngine
         }
 
         private Vector3[] vertexArray = Array.Empty<Vector3>();
-        private int[] triangleArray = Array.Empty<int>();
         private readonly List<BlendShape> blendShapes = new List<BlendShape>();
 
         public Mesh() { name = ""; }
 
-        /// <summary>Setting the vertices recalculates the bounds, as Unity does.</summary>
-        public Vector3[] vertices { get => (Vector3[])vertexArray.Clone(); set { vertexArray = (Vector3[])(value ?? Array.Empty<Vector3>()).Clone(); RecalculateBounds(); } }
-        public int[] triangles { get => (int[])triangleArray.Clone(); set => triangleArray = (int[])(value ?? Array.Empty<int>()).Clone(); }
         public int vertexCount => vertexArray.Length;
         public Bounds bounds { get; set; }
-
-        public void RecalculateBounds()
-        {
-            if (vertexArray.Length == 0) { bounds = default; return; }
-            Vector3 lo = vertexArray[0], hi = vertexArray[0];
-            foreach (Vector3 v in vertexArray) { lo = Vector3.Min(lo, v); hi = Vector3.Max(hi, v); }
-            var b = new Bounds();
-            b.SetMinMax(lo, hi);
-            bounds = b;
-        }
 
         public int blendShapeCount => blendShapes.Count;
         public int GetBlendShapeIndex(string blendShapeName) => blendShapes.FindIndex(s => s.name == blendShapeName);
@@ -111,13 +82,8 @@ namespace UnityEngine
 
     public class Renderer : Component
     {
-        [SerializeField] private bool m_Enabled = true;
         [SerializeField] private Material[] m_Materials = Array.Empty<Material>();
-        [SerializeField] private bool m_HasBounds;
-        [SerializeField] private Bounds m_Bounds;
         private bool materialsInstanced;
-
-        public bool enabled { get => m_Enabled; set => m_Enabled = value; }
 
         public Material[] sharedMaterials { get => (Material[])m_Materials.Clone(); set { m_Materials = (Material[])(value ?? Array.Empty<Material>()).Clone(); materialsInstanced = false; } }
 
@@ -131,20 +97,6 @@ namespace UnityEngine
             for (int i = 0; i < m_Materials.Length; i++)
                 if (m_Materials[i] != null) m_Materials[i] = new Material(m_Materials[i]) { name = m_Materials[i].name + " (Instance)" };
         }
-
-        /// <summary>World-space bounds: as set, else the mesh's bounds around the transform.</summary>
-        public Bounds bounds
-        {
-            get
-            {
-                if (m_HasBounds) return m_Bounds;
-                Mesh mesh = RenderedMesh;
-                return mesh != null ? mesh.bounds.Transformed(transform.localToWorldMatrix) : new Bounds(transform.position, Vector3.zero);
-            }
-            set { m_Bounds = value; m_HasBounds = true; }
-        }
-
-        internal virtual Mesh RenderedMesh => null;
     }
 
     public class SkinnedMeshRenderer : Renderer
@@ -153,7 +105,6 @@ namespace UnityEngine
         [SerializeField] private float[] m_BlendShapeWeights = Array.Empty<float>();
 
         public Mesh sharedMesh { get => m_Mesh; set => m_Mesh = value; }
-        internal override Mesh RenderedMesh => m_Mesh;
 
         public float GetBlendShapeWeight(int index)
             => index >= 0 && index < m_BlendShapeWeights.Length ? m_BlendShapeWeights[index] : 0f;
@@ -176,8 +127,6 @@ namespace UnityEngine
         public void SetFloat(int id, float v) => properties[id] = v;
         public void SetInt(int id, int v) => properties[id] = v;
         public void SetBuffer(int id, ComputeBuffer v) => properties[id] = v;
-        public float GetFloat(int id) => properties.TryGetValue(id, out object v) && v is float f ? f : v is int i ? i : 0f;
-        public int GetInt(int id) => properties.TryGetValue(id, out object v) && v is int i ? i : v is float f ? (int)f : 0;
     }
 }
 

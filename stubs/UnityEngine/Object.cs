@@ -8,8 +8,6 @@ using StandIn;
 
 namespace UnityEngine
 {
-    [Flags]
-    public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
     public enum FindObjectsInactive { Exclude, Include }
     public enum FindObjectsSortMode { None, InstanceID }
 
@@ -21,7 +19,6 @@ namespace UnityEngine
         internal bool destroyed;
 
         public virtual string name { get => objectName; set => objectName = value; }
-        public HideFlags hideFlags { get; set; }
         public int GetInstanceID() => instanceId;
         public override string ToString() => $"{name} ({GetType().Name})";
 
@@ -40,14 +37,10 @@ namespace UnityEngine
         public static T Instantiate<T>(T original) where T : Object => (T)Host.Clone(original, null, null, null, false);
         public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Host.Clone(original, parent, null, null, false);
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object => (T)Host.Clone(original, parent, null, null, worldPositionStays);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)Host.Clone(original, null, position, rotation, true);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => (T)Host.Clone(original, parent, position, rotation, true);
-        public static Object Instantiate(Object original) => Host.Clone(original, null, null, null, false);
 
         public static void Destroy(Object obj) => Host.QueueDestroy(obj, 0f);
         public static void Destroy(Object obj, float t) => Host.QueueDestroy(obj, t);
-        public static void DestroyImmediate(Object obj) => Host.DestroyNow(obj);
-        public static void DontDestroyOnLoad(Object target) { }
 
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object => FindObjectsByType<T>(FindObjectsInactive.Exclude, sortMode);
         public static T[] FindObjectsByType<T>(FindObjectsInactive findObjectsInactive, FindObjectsSortMode sortMode) where T : Object
@@ -60,10 +53,6 @@ namespace UnityEngine
         }
         public static T FindFirstObjectByType<T>() where T : Object => FindObjectsByType<T>(FindObjectsSortMode.InstanceID).FirstOrDefault();
         public static T FindFirstObjectByType<T>(FindObjectsInactive inactive) where T : Object => FindObjectsByType<T>(inactive, FindObjectsSortMode.InstanceID).FirstOrDefault();
-        public static T FindAnyObjectByType<T>() where T : Object => FindFirstObjectByType<T>();
-        public static T FindAnyObjectByType<T>(FindObjectsInactive inactive) where T : Object => FindFirstObjectByType<T>(inactive);
-        public static T FindObjectOfType<T>() where T : Object => FindFirstObjectByType<T>();
-        public static T[] FindObjectsOfType<T>() where T : Object => FindObjectsByType<T>(FindObjectsSortMode.None);
     }
 
     public class Component : Object
@@ -72,19 +61,12 @@ namespace UnityEngine
         public GameObject gameObject => ownerObject;
         public Transform transform => ownerObject?.transform;
         public override string name { get => ownerObject?.name; set { if (ownerObject != null) ownerObject.name = value; } }
-        public string tag { get => ownerObject.tag; set => ownerObject.tag = value; }
         public bool CompareTag(string t) => ownerObject.CompareTag(t);
         public T GetComponent<T>() => ownerObject.GetComponent<T>();
-        public Component GetComponent(Type type) => ownerObject.GetComponent(type);
-        public bool TryGetComponent<T>(out T component) => ownerObject.TryGetComponent(out component);
-        public T[] GetComponents<T>() => ownerObject.GetComponents<T>();
-        public void GetComponents<T>(List<T> results) => ownerObject.GetComponents(results);
         public T GetComponentInChildren<T>(bool includeInactive = false) => ownerObject.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => ownerObject.GetComponentsInChildren<T>(includeInactive);
-        public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) => ownerObject.GetComponentsInChildren(includeInactive, results);
         public void GetComponentsInChildren<T>(List<T> results) => ownerObject.GetComponentsInChildren(false, results);
         public T GetComponentInParent<T>(bool includeInactive = false) => ownerObject.GetComponentInParent<T>(includeInactive);
-        public T[] GetComponentsInParent<T>(bool includeInactive = false) => ownerObject.GetComponentsInParent<T>(includeInactive);
     }
 
     public class Behaviour : Component
@@ -125,21 +107,7 @@ namespace UnityEngine
         }
 
         public void StopCoroutine(Coroutine routine) { if (routine != null) { routine.done = true; coroutines.Remove(routine); } }
-        public void StopCoroutine(IEnumerator routine)
-        {
-            foreach (Coroutine c in coroutines.ToArray())
-                if (c.root == routine) StopCoroutine(c);
-        }
         public void StopAllCoroutines() { foreach (Coroutine c in coroutines.ToArray()) StopCoroutine(c); }
-
-        public void Invoke(string methodName, float time) => StartCoroutine(InvokeLater(methodName, time));
-        private IEnumerator InvokeLater(string methodName, float time)
-        {
-            yield return new WaitForSeconds(time);
-            Host.SendMessage(this, methodName);
-        }
-
-        public static void print(object message) => Debug.Log(message);
     }
 
     public class ScriptableObject : Object
@@ -161,7 +129,6 @@ namespace UnityEngine
         internal bool activeSelfFlag = true;
         internal readonly Transform transformComponent;
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name) : this(name, null) { }
         public GameObject(string name, params Type[] components)
         {
@@ -177,10 +144,8 @@ namespace UnityEngine
         }
 
         public Transform transform => transformComponent;
-        public GameObject gameObject => this;
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
-        public bool isStatic { get; set; }
         public bool CompareTag(string t) => tag == t;
         public bool activeSelf => activeSelfFlag;
         public bool activeInHierarchy => !destroyed && activeSelfFlag && (transformComponent.parent == null || transformComponent.parent.gameObject.activeInHierarchy);
@@ -208,9 +173,7 @@ namespace UnityEngine
 
         public T GetComponent<T>() { foreach (Component c in components) if (!c.destroyed && c is T t) return t; return default; }
         public Component GetComponent(Type type) { foreach (Component c in components) if (!c.destroyed && type.IsInstanceOfType(c)) return c; return null; }
-        public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
         public T[] GetComponents<T>() => components.Where(c => !c.destroyed).OfType<T>().ToArray();
-        public void GetComponents<T>(List<T> results) { results.Clear(); results.AddRange(GetComponents<T>()); }
 
         internal IEnumerable<GameObject> SelfAndDescendants()
         {
@@ -223,7 +186,6 @@ namespace UnityEngine
         public T[] GetComponentsInChildren<T>(bool includeInactive = false)
             => SelfAndDescendants().Where(g => includeInactive || g.activeInHierarchy).SelectMany(g => g.GetComponents<T>()).ToArray();
         public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) { results.Clear(); results.AddRange(GetComponentsInChildren<T>(includeInactive)); }
-        public void GetComponentsInChildren<T>(List<T> results) => GetComponentsInChildren(false, results);
         public T GetComponentInChildren<T>(bool includeInactive = false) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
 
         public T[] GetComponentsInParent<T>(bool includeInactive = false)

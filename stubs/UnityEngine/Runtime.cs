@@ -10,14 +10,10 @@ namespace UnityEngine
         public static float unscaledDeltaTime { get; internal set; }
         public static float time { get; internal set; }
         public static float unscaledTime { get; internal set; }
-        public static double timeAsDouble => time;
         public static float fixedTime { get; internal set; }
         public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float fixedUnscaledDeltaTime => fixedDeltaTime;
         public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; internal set; }
-        public static float realtimeSinceStartup => unscaledTime;
-        public static float smoothDeltaTime => deltaTime;
         public static float maximumDeltaTime { get; set; } = 0.3333333f;
         internal static bool inFixedTimeStep;
 
@@ -34,8 +30,6 @@ namespace UnityEngine
 
     public static class Debug
     {
-        public static bool isDebugBuild => true;
-
         private static void Write(LogType type, object message, Object context)
         {
             string text = message?.ToString() ?? "Null";
@@ -45,23 +39,12 @@ namespace UnityEngine
         }
 
         public static void Log(object message) => Write(LogType.Log, message, null);
-        public static void Log(object message, Object context) => Write(LogType.Log, message, context);
         public static void LogWarning(object message) => Write(LogType.Warning, message, null);
         public static void LogWarning(object message, Object context) => Write(LogType.Warning, message, context);
         public static void LogError(object message) => Write(LogType.Error, message, null);
         public static void LogError(object message, Object context) => Write(LogType.Error, message, context);
         public static void LogException(Exception exception) => Write(LogType.Exception, exception, null);
-        public static void LogException(Exception exception, Object context) => Write(LogType.Exception, exception, context);
-        public static void LogFormat(string format, params object[] args) => Write(LogType.Log, string.Format(format, args), null);
-        public static void LogWarningFormat(string format, params object[] args) => Write(LogType.Warning, string.Format(format, args), null);
-        public static void LogErrorFormat(string format, params object[] args) => Write(LogType.Error, string.Format(format, args), null);
-        public static void Assert(bool condition) { if (!condition) Write(LogType.Assert, "Assertion failed", null); }
-        public static void Assert(bool condition, object message) { if (!condition) Write(LogType.Assert, message, null); }
-        public static void Assert(bool condition, object message, Object context) { if (!condition) Write(LogType.Assert, message, context); }
-        public static void DrawLine(Vector3 start, Vector3 end) { }
         public static void DrawLine(Vector3 start, Vector3 end, Color color, float duration = 0f, bool depthTest = true) { }
-        public static void DrawRay(Vector3 start, Vector3 dir) { }
-        public static void DrawRay(Vector3 start, Vector3 dir, Color color, float duration = 0f, bool depthTest = true) { }
     }
 
     public static class Random
@@ -92,12 +75,7 @@ namespace UnityEngine
             return minInclusive + (int)(Next() % (uint)(maxExclusive - minInclusive));
         }
         public static Vector2 insideUnitCircle { get { while (true) { Vector2 v = new Vector2(Range(-1f, 1f), Range(-1f, 1f)); if (v.sqrMagnitude <= 1f) return v; } } }
-        public static Vector3 insideUnitSphere { get { while (true) { Vector3 v = new Vector3(Range(-1f, 1f), Range(-1f, 1f), Range(-1f, 1f)); if (v.sqrMagnitude <= 1f) return v; } } }
-        public static Vector3 onUnitSphere { get { while (true) { Vector3 v = insideUnitSphere; if (v.sqrMagnitude > 1E-6f) return v.normalized; } } }
-        public static Quaternion rotation => Quaternion.Normalize(new Quaternion(Range(-1f, 1f), Range(-1f, 1f), Range(-1f, 1f), Range(-1f, 1f)));
     }
-
-    public enum RuntimePlatform { WindowsPlayer, OSXPlayer, LinuxPlayer, WindowsEditor, OSXEditor, LinuxEditor }
 
     public static class Application
     {
@@ -105,15 +83,7 @@ namespace UnityEngine
         public static event LogCallback logMessageReceived;
         public static event Action quitting;
         public static bool isPlaying => true;
-        public static bool isEditor => false;
-        public static bool isFocused => true;
-        public static RuntimePlatform platform => RuntimePlatform.LinuxPlayer;
-        public static int targetFrameRate { get; set; } = -1;
-        public static bool runInBackground { get; set; } = true;
-        public static string version => "stand-in";
         public static string persistentDataPath { get; internal set; } = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "lorrivex-save");
-        public static string dataPath => AppContext.BaseDirectory;
-        public static string streamingAssetsPath => System.IO.Path.Combine(AppContext.BaseDirectory, "StreamingAssets");
 
         /// <summary>True once Quit was called; the host's loop reads it.</summary>
         public static bool quitRequested { get; internal set; }
@@ -132,15 +102,8 @@ namespace UnityEngine
     public static class PlayerPrefs
     {
         private static readonly Dictionary<string, object> values = new Dictionary<string, object>();
-        public static void SetInt(string key, int value) => values[key] = value;
-        public static void SetFloat(string key, float value) => values[key] = value;
-        public static void SetString(string key, string value) => values[key] = value;
-        public static int GetInt(string key, int defaultValue = 0) => values.TryGetValue(key, out object v) && v is int i ? i : defaultValue;
         public static float GetFloat(string key, float defaultValue = 0f) => values.TryGetValue(key, out object v) && v is float f ? f : defaultValue;
         public static string GetString(string key, string defaultValue = "") => values.TryGetValue(key, out object v) && v is string s ? s : defaultValue;
         public static bool HasKey(string key) => values.ContainsKey(key);
-        public static void DeleteKey(string key) => values.Remove(key);
-        public static void DeleteAll() => values.Clear();
-        public static void Save() { }
     }
 }

@@ -1,5 +1,4 @@
 // Stand-in for Unity: textures. Texture2D keeps its pixels on the CPU; a RenderTexture is GPU memory and holds none.
-using System;
 
 namespace UnityEngine
 {
@@ -13,14 +12,12 @@ namespace UnityEngine
         public virtual int height { get; set; }
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
         public TextureWrapMode wrapMode { get; set; } = TextureWrapMode.Repeat;
-        public int anisoLevel { get; set; }
     }
 
     public class Texture2D : Texture
     {
         private Color[] pixels;
         public TextureFormat format { get; }
-        public bool isReadable => true;
 
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) : this(width, height, textureFormat, mipChain, false) { }
@@ -34,15 +31,6 @@ namespace UnityEngine
 
         public Color GetPixel(int x, int y) => pixels[Mathf.Clamp(y, 0, height - 1) * width + Mathf.Clamp(x, 0, width - 1)];
         public void SetPixel(int x, int y, Color c) { if (x >= 0 && y >= 0 && x < width && y < height) pixels[y * width + x] = c; }
-        public Color[] GetPixels() => (Color[])pixels.Clone();
-        public void SetPixels(Color[] colors) { if (colors.Length != pixels.Length) throw new ArgumentException("SetPixels size mismatch"); pixels = (Color[])colors.Clone(); }
-        public Color32[] GetPixels32() { var r = new Color32[pixels.Length]; for (int i = 0; i < r.Length; i++) r[i] = pixels[i]; return r; }
-        public void SetPixels32(Color32[] colors) { for (int i = 0; i < pixels.Length && i < colors.Length; i++) pixels[i] = colors[i]; }
-        public Color GetPixelBilinear(float u, float v) => GetPixel(Mathf.FloorToInt(u * width), Mathf.FloorToInt(v * height));
-        public void Apply() { }
-        public void Apply(bool updateMipmaps) { }
-        public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
-        public bool Reinitialize(int w, int h) { width = w; height = h; pixels = new Color[w * h]; return true; }
     }
 
     public enum RenderTextureFormat { ARGB32 = 0, Depth = 1, ARGBHalf = 2, Default = 7, DefaultHDR = 9, ARGBFloat = 11, RGFloat = 12, RGHalf = 13, RFloat = 14, RHalf = 15, R8 = 16, RInt = 19, RG16 = 25, R16 = 28 }
@@ -91,18 +79,5 @@ namespace UnityEngine
         public bool Create() { created = true; return true; }
         public void Release() => created = false;
         public bool IsCreated() => created;
-
-        internal static int BytesPerPixel(RenderTextureFormat f)
-        {
-            switch (f)
-            {
-                case RenderTextureFormat.R8: return 1;
-                case RenderTextureFormat.RHalf: case RenderTextureFormat.R16: case RenderTextureFormat.RG16: return 2;
-                case RenderTextureFormat.RFloat: case RenderTextureFormat.RInt: case RenderTextureFormat.RGHalf: return 4;
-                case RenderTextureFormat.ARGBHalf: case RenderTextureFormat.RGFloat: case RenderTextureFormat.DefaultHDR: return 8;
-                case RenderTextureFormat.ARGBFloat: return 16;
-                default: return 4;
-            }
-        }
     }
 }

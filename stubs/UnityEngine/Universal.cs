@@ -45,11 +45,8 @@ namespace UnityEngine.Rendering.Universal
 
     public abstract class ScriptableRendererFeature : ScriptableObject, System.IDisposable
     {
-        public bool isActive { get; private set; } = true;
-
         public abstract void Create();
         public abstract void AddRenderPasses(ScriptableRenderer renderer, ref RenderingData renderingData);
-        public void SetActive(bool active) => isActive = active;
         public void Dispose() => Dispose(true);
         protected virtual void Dispose(bool disposing) { }
     }
