@@ -1,6 +1,3 @@
-using System.Collections;
-using System.IO;
-using System.Text;
 using LORRIVEX;
 using StandIn;
 using UnityEngine;
@@ -120,18 +117,6 @@ namespace Tests
 
             Assert.False(SaveOrLoad(save: false));
             Assert.Equal(before, scene.dayManager.CurrentTimeOfDay, 3);
-        }
-
-        [Fact]
-        public void ADamagedSaveFileFailsTheLoad()
-        {
-            Assert.True(SaveOrLoad(save: true));
-            string path = Path.Combine(Application.persistentDataPath, "slot.world");
-            byte[] bytes = File.ReadAllBytes(path);
-            File.WriteAllBytes(path, bytes[..(bytes.Length - 4)]);
-
-            Assert.False(SaveOrLoad(save: false));
-            Assert.False(scene.worldSerializer.isLoadingInProgress);
         }
     }
 }

@@ -396,7 +396,6 @@ namespace LORRIVEX
             public InputActionMap Get() { return m_Wrapper.m_User; }
             public void Enable() { Get().Enable(); }
             public void Disable() { Get().Disable(); }
-            public bool enabled => Get().enabled;
         }
 
         public UserActions @User => new UserActions(this);
