@@ -127,6 +127,12 @@ for (int night = 0; night < 2; night++)
     }
 
     Host.Run(400, frame);
+    if (Application.quitRequested)
+    {
+        Console.WriteLine("[quit] the episode ended");
+        return;
+    }
+
     PrintDay("after sleep");
     Console.WriteLine($"[after sleep] children={scene.singleplayer.GetCurrentChildCount()} raining={scene.weatherManager.IsRaining}");
 }
@@ -139,6 +145,10 @@ for (int second = 0; second <= 600; second++)
     }
 
     Host.Run(5, frame);
+    if (Application.quitRequested)
+    {
+        return;
+    }
 }
 
 bool? saved = null;
