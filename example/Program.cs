@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using Example;
 using LORRIVEX;
 using StandIn;
@@ -110,6 +111,27 @@ Host.Press(Key.F9);
 Host.Run(5, frame);
 Host.Release(Key.F9);
 Console.WriteLine($"[quick load] possessing again={scene.playerController.IsPossessing} items={scene.rigidTransformManager.Count}/{itemsSaved}");
+
+// Command mode: the children follow; commanding at the bed sends as many as it has slots. Their walk is the GPU's, so
+// the run places them beside the bed where the simulation would have brought them.
+Handle[] Children() => Enumerable.Range(0, 64).Select(i => new Handle { stableIndex = (ushort)i })
+    .Where(h => scene.lorrivex.GetTemplateFromHandle(h) == scene.childTemplate).ToArray();
+LORRIVEXStation bed = scene.bedStation.Station;
+Console.WriteLine($"[command] available children={World.commandOwnershipService.AvailableWorkerCount}");
+scene.playerController.TeleportTo(bed.Position - new Vector3(0f, 0f, 2.5f) - head, Vector3.forward);
+Host.Run(2, 1f / 60f);
+Click(MouseButton.Right);
+Host.Run(3, 1f / 60f);
+Handle[] sent = Children().Where(c => World.lorrivexUtilities.GetScreenIcon(c) == ScreenIcon.DELIVERING).ToArray();
+Console.WriteLine($"[command] sent to the bed={sent.Length} available while they go={World.commandOwnershipService.AvailableWorkerCount}");
+foreach (Handle child in sent)
+{
+    scene.lorrivex.SetInstanceMatrix(child, Matrix4x4.TRS(bed.Position + new Vector3(0.5f, -0.5f, -1f), Quaternion.identity, Vector3.one));
+    Host.Step(0.1f);
+}
+
+Host.Run(3, frame);
+Console.WriteLine($"[command] in the bed's slots={bed.AssignedCount} sleeping={scene.stationManager.GetSleepingInstanceCount(Faction.PLAYER)}");
 
 for (int night = 0; night < 2; night++)
 {
