@@ -22,22 +22,6 @@ namespace Tests
             Assert.Equal(3, scene.hostileCreatures.handles.Length);
         }
 
-        private Handle[] Children()
-        {
-            int childTemplate = Lorrivex.GetTemplateIndex(scene.childTemplate);
-            var children = new List<Handle>();
-            for (int i = 0; children.Count < Lorrivex.GetTemplateEntries()[childTemplate].count; i++)
-            {
-                var handle = new Handle { stableIndex = (ushort)i };
-                if (Lorrivex.IsHandleValid(handle) && Lorrivex.GetTemplateIndexFromPhysical(Lorrivex.ResolveHandle(handle)) == childTemplate)
-                {
-                    children.Add(handle);
-                }
-            }
-
-            return children.ToArray();
-        }
-
         private Handle?[] LookTargets() => Children().Select(child => scene.sightBehavior.GetLookTarget(child)).ToArray();
 
         [Fact]

@@ -77,15 +77,6 @@ namespace Tests
             Assert.Equal(6f, scene.dayManager.CurrentTimeOfDay, 3);
         }
 
-        private bool? SaveOrLoad(bool save)
-        {
-            bool? result = null;
-            if (save) scene.worldSerializer.Save("slot", ok => result = ok);
-            else scene.worldSerializer.Load("slot", ok => result = ok);
-            for (int i = 0; i < 5 && result == null; i++) Host.Step(0.1f);
-            return result;
-        }
-
         [Fact]
         public void DayStateIsSavedAndLoadedBack()
         {

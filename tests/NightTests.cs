@@ -18,15 +18,6 @@ namespace Tests
             public void RunOvernight() => runs++;
         }
 
-        /// <summary>The children the start spawned, by walking the stable indices as the hunger pass does.</summary>
-        private Handle[] Children()
-        {
-            return Enumerable.Range(0, 256)
-                .Select(i => new Handle { stableIndex = (ushort)i })
-                .Where(h => scene.lorrivex.GetTemplateFromHandle(h) == scene.childTemplate)
-                .ToArray();
-        }
-
         /// <summary>A bed station with a slot per child, beside the bed.</summary>
         private LORRIVEXStation SleepStation(int slots)
         {

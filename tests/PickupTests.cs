@@ -16,13 +16,6 @@ namespace Tests
         private PickupWorkerScheduler Pickups => Host.Get<PickupWorkerScheduler>(scene.commandMode, "_pickups");
         private FollowController Follow => Host.Get<FollowController>(scene.commandMode, "_follow");
 
-        private Handle[] Children()
-        {
-            int template = Lorrivex.GetTemplateIndex(scene.childTemplate);
-            return Enumerable.Range(0, 64).Select(i => new Handle { stableIndex = (ushort)i })
-                .Where(h => Lorrivex.IsHandleValid(h) && Lorrivex.GetTemplateIndexFromPhysical(Lorrivex.ResolveHandle(h)) == template).ToArray();
-        }
-
         private Handle[] WithIcon(ScreenIcon icon) => Children().Where(c => World.lorrivexUtilities.GetScreenIcon(c) == icon).ToArray();
 
         private Vector3 Ground(float x, float z) => new Vector3(x, scene.heightfield.GetWorldHeightAtQuadCenter(Mathf.FloorToInt(x), Mathf.FloorToInt(z)), z);

@@ -299,23 +299,6 @@ namespace Tests
             });
         }
 
-        private static List<string> CollectLog(Action run)
-        {
-            var log = new List<string>();
-            Application.LogCallback collect = (text, stack, type) => log.Add(text);
-            Application.logMessageReceived += collect;
-            try
-            {
-                run();
-            }
-            finally
-            {
-                Application.logMessageReceived -= collect;
-            }
-
-            return log;
-        }
-
         [Fact]
         public void QuickSaveAndQuickLoadRestoreTheWholeGame()
         {

@@ -154,42 +154,22 @@ namespace Tests
         [Fact]
         public void AnUnconfiguredTemplateMakesTheStartWarnAndSpawnNothing()
         {
-            var warnings = new List<string>();
-            Application.LogCallback log = (text, stack, type) => { if (type == LogType.Warning) warnings.Add(text); };
-            Application.logMessageReceived += log;
-            try
-            {
-                Host.Set(scene.singleplayer, "playerTemplate", ScriptableObject.CreateInstance<Template>());
-                Host.Run(3);
-                Assert.Contains("[Singleplayer] playerTemplate is not configured.", warnings);
-                Assert.Equal(0, Lorrivex.GetTemplateEntries()[0].count + Lorrivex.GetTemplateEntries()[1].count);
-                Assert.False(Player.IsPossessing);
-            }
-            finally
-            {
-                Application.logMessageReceived -= log;
-            }
+            Host.Set(scene.singleplayer, "playerTemplate", ScriptableObject.CreateInstance<Template>());
+            List<string> warnings = CollectLog(() => Host.Run(3), LogType.Warning);
+            Assert.Contains("[Singleplayer] playerTemplate is not configured.", warnings);
+            Assert.Equal(0, Lorrivex.GetTemplateEntries()[0].count + Lorrivex.GetTemplateEntries()[1].count);
+            Assert.False(Player.IsPossessing);
         }
 
         [Fact]
         public void AMissingChildTemplateWarnsAndSpawnsOnlyThePlayer()
         {
-            var warnings = new List<string>();
-            Application.LogCallback log = (text, stack, type) => { if (type == LogType.Warning) warnings.Add(text); };
-            Application.logMessageReceived += log;
-            try
-            {
-                Host.Set(scene.singleplayer, "spawnTemplate", null);
-                Host.Run(3);
-                Assert.Contains("[Singleplayer] spawnTemplate is not configured.", warnings);
-                Assert.True(Player.IsPossessing);
-                Assert.Equal(1, Lorrivex.GetTemplateEntries()[0].count);
-                Assert.Equal(0, Lorrivex.GetTemplateEntries()[1].count);
-            }
-            finally
-            {
-                Application.logMessageReceived -= log;
-            }
+            Host.Set(scene.singleplayer, "spawnTemplate", null);
+            List<string> warnings = CollectLog(() => Host.Run(3), LogType.Warning);
+            Assert.Contains("[Singleplayer] spawnTemplate is not configured.", warnings);
+            Assert.True(Player.IsPossessing);
+            Assert.Equal(1, Lorrivex.GetTemplateEntries()[0].count);
+            Assert.Equal(0, Lorrivex.GetTemplateEntries()[1].count);
         }
     }
 }

@@ -1,7 +1,11 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using Example;
+using LORRIVEX;
 using StandIn;
+using UnityEngine;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -21,6 +25,43 @@ namespace Tests
             Host.Reset();
             Host.SetPersistentDataPath(saveFolder);
             scene = SceneBuilder.Build();
+        }
+
+        /// <summary>The living children, found by walking the stable indices.</summary>
+        protected Handle[] Children()
+        {
+            return Enumerable.Range(0, 256)
+                .Select(i => new Handle { stableIndex = (ushort)i })
+                .Where(h => scene.lorrivex.GetTemplateFromHandle(h) == scene.childTemplate)
+                .ToArray();
+        }
+
+        /// <summary>Saves or loads slot "slot" through the WorldSerializer, stepping until it answers.</summary>
+        protected bool? SaveOrLoad(bool save)
+        {
+            bool? result = null;
+            if (save) scene.worldSerializer.Save("slot", ok => result = ok);
+            else scene.worldSerializer.Load("slot", ok => result = ok);
+            for (int i = 0; i < 5 && result == null; i++) Host.Step(0.1f);
+            return result;
+        }
+
+        /// <summary>The log lines written while <paramref name="run"/> runs, of one type or of all.</summary>
+        protected static List<string> CollectLog(Action run, LogType? only = null)
+        {
+            var log = new List<string>();
+            Application.LogCallback collect = (text, stack, type) => { if (only == null || type == only) log.Add(text); };
+            Application.logMessageReceived += collect;
+            try
+            {
+                run();
+            }
+            finally
+            {
+                Application.logMessageReceived -= collect;
+            }
+
+            return log;
         }
 
         public void Dispose()

@@ -14,9 +14,6 @@ namespace Tests
         private FollowController Follow => Host.Get<FollowController>(scene.commandMode, "_follow");
         private int Sleeping => scene.stationManager.GetSleepingInstanceCount(Faction.PLAYER);
 
-        private Handle[] Children() => Enumerable.Range(0, 64).Select(i => new Handle { stableIndex = (ushort)i })
-            .Where(h => Lorrivex.GetTemplateFromHandle(h) == scene.childTemplate).ToArray();
-
         private Handle[] OnBedCommand() => Children().Where(c => World.lorrivexUtilities.GetScreenIcon(c) == ScreenIcon.DELIVERING).ToArray();
 
         private bool Collides(Handle child) => (Host.Get<InstanceFlags[]>(Lorrivex, "_flags")[Lorrivex.ResolveHandle(child)] & InstanceFlags.Collision) != 0;
@@ -184,15 +181,6 @@ namespace Tests
             Assert.False(SaveOrLoad(save: false));
             Assert.Equal(0, Sleeping);
             Assert.True(Collides(children[0]));
-        }
-
-        private bool? SaveOrLoad(bool save)
-        {
-            bool? result = null;
-            if (save) scene.worldSerializer.Save("slot", ok => result = ok);
-            else scene.worldSerializer.Load("slot", ok => result = ok);
-            for (int i = 0; i < 5 && result == null; i++) Host.Step(0.1f);
-            return result;
         }
     }
 }
