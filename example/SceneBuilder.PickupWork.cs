@@ -39,7 +39,7 @@ namespace Example
             var wellObject = new GameObject("Well");
             wellObject.transform.position = new Vector3(-4.5f, 14.5f, -12.5f);
             well = wellObject.AddComponent<WaterWellLogicManager>();
-            wellObject.AddComponent<WellBox>();
+            Host.Set(wellObject.AddComponent<LogicObject>(), "boxSize", new Vector3(1.5f, 2f, 1.5f));
             Host.Set(well, "emptyBucketPrefab", bucketPrefab);
             Host.Set(well, "waterBucketPrefab", waterBucketPrefab);
 
@@ -53,21 +53,6 @@ namespace Example
             };
             Host.Set(propChunkManager, "placedProps", props.ToArray());
             Host.Set(commandMode, "pickupProps", new[] { fallenLogMesh });
-        }
-    }
-
-    /// <summary>
-    /// The well's box in the world, carrying the well's <see cref="LogicData"/>, made at the start as a loaded scene
-    /// would hold it.
-    /// </summary>
-    public class WellBox : MonoBehaviour
-    {
-        public Vector3 size = new Vector3(1.5f, 2f, 1.5f);
-
-        private void Start()
-        {
-            World.box3DManager.CreateStaticBox(transform.position, transform.rotation, size, CPUCollisionType.DEFAULT,
-                new LogicData { manager = GetComponent<WaterWellLogicManager>() });
         }
     }
 }

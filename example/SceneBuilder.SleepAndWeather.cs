@@ -50,7 +50,7 @@ namespace Example
             var bedObject = new GameObject("Bed");
             bedObject.transform.position = new Vector3(30.5f, 16.5f, 30.5f);
             bed = bedObject.AddComponent<BedManager>();
-            bedObject.AddComponent<BedBox>();
+            Host.Set(bedObject.AddComponent<LogicObject>(), "boxSize", new Vector3(2f, 1f, 2f));
             Host.Set(bed, "missingChildPrefab", NightMovie("Missing child movie", prefabs.transform));
             Host.Set(bed, "hungryChildPrefab", NightMovie("Hungry child movie", prefabs.transform));
             Host.Set(bed, "angryPrefab", NightMovie("Angry movie", prefabs.transform));
@@ -196,21 +196,6 @@ namespace Example
             group.name = name;
             group.clips = new[] { AudioClip.Create(name, 22050, 1, 44100, false) };
             return group;
-        }
-    }
-
-    /// <summary>
-    /// The bed's box in the world, carrying the bed's <see cref="LogicData"/> so that the hand can use it. Boxes exist once
-    /// the physics manager is awake, so it is made at the start, as a loaded scene would hold it.
-    /// </summary>
-    public class BedBox : MonoBehaviour
-    {
-        public Vector3 size = new Vector3(2f, 1f, 2f);
-
-        private void Start()
-        {
-            World.box3DManager.CreateStaticBox(transform.position, transform.rotation, size, CPUCollisionType.DEFAULT,
-                new LogicData { manager = GetComponent<BedManager>() });
         }
     }
 }

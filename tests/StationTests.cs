@@ -182,5 +182,22 @@ namespace Tests
             Assert.Equal(0, Sleeping);
             Assert.True(Collides(children[0]));
         }
+
+        [Fact]
+        public void UsingTheBedWhileChildrenWalkToItAsksToSleepAndNeverTakesTheGhost()
+        {
+            Host.Run(4);
+            CommandAtBed();
+            Assert.NotEmpty(OnBedCommand());
+            Host.PressMouse(MouseButton.Left);
+            Host.Run(1);
+            Assert.False(scene.handService.IsHandCarrying);
+            Assert.True(scene.promptUI.IsShowing);
+            Assert.Equal("Still early in the day, sleep?", scene.promptText.text);
+
+            Object.Destroy(scene.bed.GetComponent<LogicObject>());
+            Host.Run(2);
+            Assert.Null(scene.handService.LastWorldHit.interactivityData);
+        }
     }
 }

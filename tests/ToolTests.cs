@@ -148,5 +148,22 @@ namespace Tests
             Host.Run(1);
             Assert.Equal(1f, Cull(-4, 2));
         }
+
+        [Fact]
+        public void TheCrosshairShowsTheSelectedToolAndTheShovelsOverTheGrassItWouldDig()
+        {
+            string Shown() => scene.crosshairImage.sprite.texture.name;
+            Vector3 view = Ground(-3.5f, 1.5f) + Vector3.up * 1.5f;
+            AimWith(Key.Digit1, view, view + new Vector3(0f, 1f, 1f));
+            Assert.Equal("AXE", Shown());
+            AimWith(Key.Digit2, view, view + new Vector3(0f, 1f, 1f));
+            Assert.Equal("SHOVEL", Shown());
+            AimWith(Key.Digit3, view, view + new Vector3(0f, 1f, 1f));
+            Assert.Equal("HEADPAT", Shown());
+
+            AimWith(Key.Digit2, view, Ground(-3.5f, 2.5f));
+            Assert.True(scene.grassHarvest.HasGrassAvailable);
+            Assert.Equal("SHOVEL", Shown());
+        }
     }
 }

@@ -42,6 +42,7 @@ namespace LORRIVEX
         [SerializeField] private float chopAnimDuration = 0.2f;
 
         public override Tool.ToolEnum toolEnum => Tool.ToolEnum.AXE;
+        public override bool HasTarget => HasChopTarget();
         public event System.Action<TreeTargetData> onTreeAvailableChange;
         public event System.Action onTreeChopped;
 

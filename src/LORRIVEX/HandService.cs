@@ -66,6 +66,7 @@ namespace LORRIVEX
         public bool IsGrabLocked { get; private set; }
         public bool IsHandCarrying => _slots[HandSlot].kind != WorldCarryKind.None;
         public int WorldCarrySlotCount => _slots.Length;
+        private Tool SelectedTool => World.playerController != null ? World.playerController.CurrentTool : null;
 
         private void Awake()
         {
@@ -288,6 +289,12 @@ namespace LORRIVEX
         /// <summary>Shows the current tool's crosshair, turned by <paramref name="rotation"/> degrees when given.</summary>
         public void SetToolCrosshair(CrosshairStyle style, float? rotation = null)
         {
+            // The selected tool is put away before the next one is selected: what it resets then is no longer shown.
+            if (SelectedTool != null && !SelectedTool.isActiveAndEnabled)
+            {
+                return;
+            }
+
             _toolStyle = style;
             _toolRotation = rotation ?? 0f;
             RefreshCrosshair();
@@ -437,7 +444,7 @@ namespace LORRIVEX
                 return CrosshairStyle.THROWING;
             }
 
-            if (!TryGetLastWorldHit(reachDistance, out World.HitInfo hit))
+            if ((SelectedTool != null && SelectedTool.HasTarget) || !TryGetLastWorldHit(reachDistance, out World.HitInfo hit))
             {
                 return null;
             }
@@ -451,7 +458,7 @@ namespace LORRIVEX
         /// <summary>
         /// The creature nearest along the view ray within <see cref="distantHoverRadius"/> of it and before the first
         /// terrain or block hit, passing <paramref name="filter"/> and not in <paramref name="processed"/>; never the
-        /// player's body or a carried creature.
+        /// player's body, a carried creature or a command's ghost, which is only a look target.
         /// </summary>
         private bool FindDistantHover(Func<World.LORRIVEXInstanceRaycastCandidate, bool> filter, HashSet<Handle> processed, out Handle handle, out Vector3 position, out World.LORRIVEXInstanceRaycastCandidate candidate)
         {
@@ -487,7 +494,8 @@ namespace LORRIVEX
 
                 Template template = lorrivex.GetTemplateFromHandle(each);
                 var found = new World.LORRIVEXInstanceRaycastCandidate { Faction = template != null ? template.faction : default };
-                if ((filter != null && !filter(found)) || (processed != null && processed.Contains(each)))
+                if ((template != null && lorrivex.GetTemplateIndex(template) == lorrivex.ghostTemplateIndex)
+                    || (filter != null && !filter(found)) || (processed != null && processed.Contains(each)))
                 {
                     continue;
                 }

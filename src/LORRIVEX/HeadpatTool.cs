@@ -49,6 +49,11 @@ namespace LORRIVEX
             onHeadpatModeChanged?.Invoke(false);
         }
 
+        private void OnEnable()
+        {
+            PlayerController.hand?.SetToolCrosshair(CrosshairStyle.HEADPAT);
+        }
+
         private void OnDisable()
         {
             Stop();

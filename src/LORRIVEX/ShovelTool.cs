@@ -9,6 +9,7 @@ namespace LORRIVEX {
 [DefaultExecutionOrder(-100)]
 public class ShovelTool : Tool {
     public override ToolEnum toolEnum => ToolEnum.SHOVEL;
+    public override bool HasTarget => TryGetTargetTerrainCell(out _, out _, out _);
 
     private enum CornerModificationState {
         Stay,
@@ -63,6 +64,7 @@ public class ShovelTool : Tool {
     private PropChunkManager.PropCollisionInstance[] latestPreviewInstances = Array.Empty<PropChunkManager.PropCollisionInstance>();
 
     private void OnEnable() {
+        PlayerController.hand?.SetToolCrosshair(CrosshairStyle.SHOVEL);
         if (gridHelper != null) {
             gridHelper.SetVisible(true);
             gridHelper.SetEnableHeightLines(true);

@@ -19,6 +19,9 @@ namespace LORRIVEX
 
         public abstract ToolEnum toolEnum { get; }
 
+        /// <summary>True while Primary would work on something the tool aims at, rather than pass to the hand.</summary>
+        public virtual bool HasTarget => false;
+
         public virtual void UseToolPrimary(bool started)
         {
         }
