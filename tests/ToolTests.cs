@@ -154,11 +154,12 @@ namespace Tests
         {
             string Shown() => scene.crosshairImage.sprite.texture.name;
             Vector3 view = Ground(-3.5f, 1.5f) + Vector3.up * 1.5f;
-            AimWith(Key.Digit1, view, view + new Vector3(0f, 1f, 1f));
+            Vector3 sky = view + new Vector3(0f, 1f, 1f);
+            AimWith(Key.Digit1, view, sky);
             Assert.Equal("AXE", Shown());
-            AimWith(Key.Digit2, view, view + new Vector3(0f, 1f, 1f));
+            AimWith(Key.Digit2, view, sky);
             Assert.Equal("SHOVEL", Shown());
-            AimWith(Key.Digit3, view, view + new Vector3(0f, 1f, 1f));
+            AimWith(Key.Digit3, view, sky);
             Assert.Equal("HEADPAT", Shown());
 
             AimWith(Key.Digit2, view, Ground(-3.5f, 2.5f));
