@@ -41,6 +41,8 @@ namespace LORRIVEX
         [Header("Commands")]
         [SerializeField] private int followGoalRadius = 2;
         [SerializeField] private float stationCommandRadius = 8f;
+        [Tooltip("How near the player build plans are handed to idle children, and how near a plan its materials are looked for.")]
+        [SerializeField] private float autoBuildRadius = 12f;
         [Tooltip("The props that children can pick up, each turning into its pickupRigidPrefab.")]
         [SerializeField] private EnvironmentMesh[] pickupProps = new EnvironmentMesh[0];
 
@@ -49,6 +51,7 @@ namespace LORRIVEX
         private AttackCommandController _attack;
         private PickupWorkerScheduler _pickups;
         private StationCommandController _stations;
+        private AutoBuildScheduler _autoBuild;
         private PlayerController _subscribedPlayer;
 
         /// <summary>The template of the player's children, the creatures this service commands.</summary>
@@ -160,6 +163,7 @@ namespace LORRIVEX
                 Attack = _attack,
                 Follow = _follow
             };
+            _autoBuild = new AutoBuildScheduler(_pickups, autoBuildRadius);
             _stations = new StationCommandController(World.lorrivexSmartCombatBehavior, ownership, commandStationAudio,
                 commandStopAudio, stationCommandRadius)
             {
@@ -201,6 +205,11 @@ namespace LORRIVEX
             _follow.Tick();
             _pickups.Tick();
             _stations.Tick();
+            if (commandCamera != null)
+            {
+                _autoBuild.Tick(commandCamera.transform.position);
+            }
+
             _pickups.UpdateContinuousSelection();
             _attack.UpdateContinuousSelection();
             if (_follow.IsFollowing && _pickups.AnyFollowingPickupWithoutSession(_follow.HasFollowSession))
@@ -277,7 +286,7 @@ namespace LORRIVEX
             }
         }
 
-        /// <summary>Draws the HUD marker over each attack target, each item being fetched, and each commanded spot.</summary>
+        /// <summary>Draws the HUD marker over each attack target, each item being fetched, each plan being built, and each commanded spot.</summary>
         private void DrawHudMarkers()
         {
             Vector3 up = Vector3.up * hudHeight;
@@ -301,6 +310,11 @@ namespace LORRIVEX
             if (dropoff.HasValue)
             {
                 _visuals.DrawHud(CommandVisuals.HudKind.Dropoff, dropoff.Value + up);
+            }
+
+            for (int i = 0; i < _autoBuild.JobCount; i++)
+            {
+                _visuals.DrawHud(CommandVisuals.HudKind.Construction, _autoBuild.GetJobHudPosition(i) + up);
             }
 
             Vector3? water = _pickups.ActiveWaterCollectionTargetPosition;
