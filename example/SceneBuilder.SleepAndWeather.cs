@@ -27,6 +27,7 @@ namespace Example
         public HeightfieldMeshes heightfieldMeshes;
         public TerrainLifecycle terrainLifecycle;
         public WeatherRainRenderFeature rainRenderFeature;
+        public PauseMenuBookRenderFeature bookRenderFeature;
 
         /// <summary>The bed, the prompt, the fade, the movies, the children's HUD, the weather and what it runs on.</summary>
         private void BuildSleepAndWeather()
@@ -141,6 +142,8 @@ namespace Example
             Host.Set(weatherManager, "thunderClose", NightAudio("Thunder close"));
             rainRenderFeature = ScriptableObject.CreateInstance<WeatherRainRenderFeature>();
             rainRenderFeature.Create();
+            bookRenderFeature = ScriptableObject.CreateInstance<PauseMenuBookRenderFeature>();
+            bookRenderFeature.Create();
 
             cloudMaterial = new Material(Shader.Find("LORRIVEX/Clouds")) { name = "Clouds" };
             cloudMaterial.SetFloat(Constants.enableCloudTriCullID, 1f);

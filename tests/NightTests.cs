@@ -180,7 +180,7 @@ namespace Tests
             Host.Run(10, Frame);
             Assert.True(scene.waterManager.TryGetWaterWindowBounds(out int minX, out int minZ, out int maxX, out int maxZ));
             var peak = new Vector2Int(minX + 3, minZ + 3);
-            scene.heightfield.SetRawHeight(peak.x, peak.y, 201);
+            scene.heightfield.SetRawHeight(peak.x, peak.y, 208);
             scene.heightfield.SetRawHeight(peak.x + 1, peak.y, 200);
             scene.heightfield.SetRawHeight(peak.x, peak.y + 1, 200);
             scene.heightfield.SetRawHeight(peak.x + 1, peak.y + 1, 200);

@@ -106,15 +106,23 @@ namespace LORRIVEX
         }
 
         /// <summary>
-        /// True for the block a creature stands in on bare terrain: the one whose y is the floor of the terrain height at
-        /// the middle of the cell's quad.
+        /// True for a block that the bare terrain of the cell's quad passes through: its y lies between the floors of the
+        /// quad's lowest and highest corners, so it holds both the quad's middle and each of its corners.
         /// </summary>
         public bool IsWalkableSurface(Vector3Int cell)
         {
             Heightfield heightfield = World.heightfield;
-            return heightfield != null
-                && heightfield.ContainsQuad(cell.x, cell.z)
-                && cell.y == Mathf.FloorToInt(heightfield.GetWorldHeightAtQuadCenter(cell.x, cell.z));
+            if (heightfield == null || !heightfield.ContainsQuad(cell.x, cell.z))
+            {
+                return false;
+            }
+
+            float[] corners =
+            {
+                heightfield.GetScaledHeight(cell.x, cell.z), heightfield.GetScaledHeight(cell.x + 1, cell.z),
+                heightfield.GetScaledHeight(cell.x, cell.z + 1), heightfield.GetScaledHeight(cell.x + 1, cell.z + 1),
+            };
+            return cell.y >= Mathf.FloorToInt(Mathf.Min(corners)) && cell.y <= Mathf.FloorToInt(Mathf.Max(corners));
         }
     }
 }

@@ -38,10 +38,12 @@ namespace LORRIVEX
                 return;
             }
 
-            // The stand-in's AudioSource has no 3D settings, so minDistance and maxDistance have nothing to go to here.
             GameObject emitter = new GameObject("AudioGroup " + group.name);
             emitter.transform.position = position;
             AudioSource source = emitter.AddComponent<AudioSource>();
+            source.spatialBlend = 1f;
+            source.minDistance = minDistance;
+            source.maxDistance = maxDistance;
             float pitch = 1f + UnityEngine.Random.Range(-group.pitchRandom, group.pitchRandom);
             PlayOnce(source, group.clips[UnityEngine.Random.Range(0, group.clips.Length)], group.volume, pitch);
             Destroy(emitter, EndTime(source));

@@ -28,6 +28,28 @@ namespace family
             }
         }
 
+        void LateUpdate()
+        {
+            if (cloudMaterial == null)
+            {
+                return;
+            }
+
+            cloudMaterial.SetFloat(Constants.cloudDensityID, SkyManager.currentCloudDensity);
+            cloudMaterial.SetFloat(Constants.cloudVolumetricID, SkyManager.currentCloudVolumetric);
+            cloudMaterial.SetColor(Constants.cloudColor1ID, SkyManager.currentCloudColor1);
+            cloudMaterial.SetColor(Constants.cloudColor2ID, SkyManager.currentCloudColor2);
+
+            LORRIVEX.WeatherManager weather = LORRIVEX.WeatherManager.ActiveInstance;
+            bool flash = weather != null && weather.IsLightningActive;
+            cloudMaterial.SetFloat(Constants.lightningID, flash ? weather.LightningIntensity : 0f);
+            if (flash)
+            {
+                cloudMaterial.SetVector(Constants.lightningWorldPosID, weather.LightningWorldPosition);
+                cloudMaterial.SetFloat(Constants.lightningSizeID, weather.LightningSize);
+            }
+        }
+
         /// <summary>Turns the culling of the cloud mesh's triangles on or off in the cloud material.</summary>
         public void SetCloudTriCullEnabled(bool cullEnabled)
         {

@@ -23,6 +23,9 @@ namespace UnityEngine
         [SerializeField] private float m_Pitch = 1f;
         [SerializeField] private bool m_Loop;
         [SerializeField] private bool m_PlayOnAwake = true;
+        [SerializeField] private float m_SpatialBlend;
+        [SerializeField] private float m_MinDistance = 1f;
+        [SerializeField] private float m_MaxDistance = 500f;
         private bool playing;
         private float startedAt;   // Time.unscaledTime at which playback time 0 was (or would have been) played
         private float stoppedTime; // playback time while not playing
@@ -32,6 +35,9 @@ namespace UnityEngine
         public float pitch { get => m_Pitch; set { float t = time; m_Pitch = value; time = t; } }
         public bool loop { get => m_Loop; set => m_Loop = value; }
         public bool playOnAwake { get => m_PlayOnAwake; set => m_PlayOnAwake = value; }
+        public float spatialBlend { get => m_SpatialBlend; set => m_SpatialBlend = Mathf.Clamp01(value); }
+        public float minDistance { get => m_MinDistance; set => m_MinDistance = value; }
+        public float maxDistance { get => m_MaxDistance; set => m_MaxDistance = value; }
 
         private float Elapsed => (Time.unscaledTime - startedAt) * m_Pitch;
         private float ClipLength => m_Clip != null ? m_Clip.length : 0f;
