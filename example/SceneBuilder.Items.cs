@@ -9,6 +9,7 @@ namespace Example
     {
         public RigidTransformManager rigidTransformManager;
         public GameObject logPrefab;
+        public GameObject plankPrefab;
         public GameObject bucketPrefab;
         public GameObject signPrefab;
         public PropChunkManager propChunkManager;
@@ -29,10 +30,16 @@ namespace Example
             Host.Set(log, "preventPlayerRunningWhileHolding", true);
             Host.Set(log, "handCarryInfo", CarryPose("Log in hand", new Vector3(0.3f, -0.5f, 0f), new Vector3(0f, 80f, 0f), false));
 
+            // The axe splits a log into two planks.
+            plankPrefab = ItemPrefab("Plank", prefabs.transform, new Vector3(0.3f, 0.1f, 1.6f), 1.2f);
+            Host.Set(plankPrefab.GetComponent<RigidTransform>(), "selfMaterial", ConstructionMaterial.PLANK);
+            log.axeSpawnGroups = new[] { new RigidItemSpawn { prefab = plankPrefab }, new RigidItemSpawn { prefab = plankPrefab, posOffset = new Vector3(0f, 0.2f, 0f) } };
+
             bucketPrefab = ItemPrefab("Bucket", prefabs.transform, new Vector3(0.4f, 0.4f, 0.4f), 0.6f);
             RigidTransform bucket = bucketPrefab.GetComponent<RigidTransform>();
             Host.Set(bucket, "handCarryInfo", CarryPose("Bucket in hand", new Vector3(0.3f, -0.3f, 0f), Vector3.zero, false));
             Host.Set(bucket, "holsterCarryInfo", CarryPose("Bucket holstered", new Vector3(-0.25f, -0.6f, 0.3f), new Vector3(0f, 0f, 20f), true));
+            Host.Set(bucket, "selfMaterial", ConstructionMaterial.EMPTY_BUCKET);
 
             signPrefab = ItemPrefab("Sign", prefabs.transform, new Vector3(0.8f, 0.6f, 0.1f), 0.8f);
             var signCanvas = new GameObject("Sign canvas");
@@ -41,9 +48,10 @@ namespace Example
             RigidWorldCanvas sign = signPrefab.AddComponent<RigidWorldCanvas>();
             Host.Set(sign, "worldCanvas", signCanvas.AddComponent<Canvas>());
             Host.Set(sign, "rigidTransform", signPrefab.GetComponent<RigidTransform>());
+            Host.Set(signPrefab.GetComponent<RigidTransform>(), "selfMaterial", ConstructionMaterial.NONE);
 
             rigidTransformManager = new GameObject("Rigid items").AddComponent<RigidTransformManager>();
-            Host.Set(rigidTransformManager, "prefabs", new List<GameObject> { logPrefab, bucketPrefab, signPrefab });
+            Host.Set(rigidTransformManager, "prefabs", new List<GameObject> { logPrefab, bucketPrefab, signPrefab, plankPrefab });
 
             treeMesh = ScriptableObject.CreateInstance<EnvironmentMesh>();
             treeMesh.name = "Tree";

@@ -34,6 +34,7 @@ namespace Example
             Host.Set(water, "commandShape", CommandShape.Single);
             Host.Set(water, "handCarryInfo", bucket.HandCarryInfo);
             Host.Set(water, "holsterCarryInfo", bucket.HolsterCarryInfo);
+            Host.Set(water, "selfMaterial", ConstructionMaterial.WATER_BUCKET);
             Host.Get<List<GameObject>>(rigidTransformManager, "prefabs").Add(waterBucketPrefab);
 
             var wellObject = new GameObject("Well");

@@ -33,6 +33,7 @@ namespace Example
 
             GameObject meadowGrassPrefab = ItemPrefab("Meadow grass", logPrefab.transform.parent, new Vector3(0.3f, 0.3f, 0.3f), 0.6f);
             Host.Get<List<GameObject>>(rigidTransformManager, "prefabs").Add(meadowGrassPrefab);
+            Host.Set(meadowGrassPrefab.GetComponent<RigidTransform>(), "selfMaterial", ConstructionMaterial.GRASS);
             grassHarvest = playerController.gameObject.AddComponent<GrassHarvestController>();
             Host.Set(grassHarvest, "meadowGrassPrefab", meadowGrassPrefab);
             Host.Set(grassHarvest, "grassRipAudioGroup", NightAudio("Grass rip"));

@@ -164,5 +164,57 @@ namespace Tests
             Assert.Equal(0, Previews);
             Assert.True(Plan(WallCell, BuildPart.Rotation.Deg0, 10f));
         }
+
+        [Fact]
+        public void RTurnsTheNextPlanAQuarterTurnAndEndsTheRotateTutorial()
+        {
+            Host.Set(scene.tutorialManager, "steps", new List<TutorialEnum> { TutorialEnum.BLUEPRINT_ROTATE });
+            AimBlueprintAtWallCell();
+            Host.Press(Key.R);
+            Host.Run(1);
+            Host.Release(Key.R);
+            Host.Run(1);
+            Assert.Null(scene.tutorialManager.ActiveTutorial);
+
+            PickFromMenu(0);
+            Assert.Equal(BuildPart.Rotation.Deg90, Assert.Single(_created).rotation);
+        }
+
+        [Fact]
+        public void ABuiltWallIsABlockInTheWorldThatTheShovelDoesNotDigAt()
+        {
+            Assert.True(Plan(WallCell, BuildPart.Rotation.Deg0, 10f));
+            Assert.True(Plans.CompleteBuildPlan(_created[0]));
+            Host.SetMousePosition(new Vector2(Screen.width / 2f, Screen.height / 2f));
+            AimWith(Key.Digit2, new Vector3(3.5f, 15.2f, -4.6f), new Vector3(3.5f, 14f, -3.2f));
+            Assert.True(scene.handService.TryGetLastWorldHit(2f, out World.HitInfo hit) && hit.blockId.HasValue);
+
+            Click(MouseButton.Left);
+            Host.Run(2);
+            Assert.All(WallHeights(), height => Assert.Equal(56, height));
+        }
+
+        [Fact]
+        public void ABuiltBedPartAndAPlanComeBackWhenAFreshSceneLoadsTheSave()
+        {
+            Assert.True(Plans.CreateBuildPlan(1, new Vector3Int(-6, 50, -4), BuildPart.Rotation.Deg0, 10f));
+            Assert.True(Plans.CompleteBuildPlan(_created[0]));
+            Assert.True(Plan(WallCell, BuildPart.Rotation.Deg90, 10f));
+            Host.Run(1);
+            Assert.True(SaveOrLoad(save: true));
+
+            Host.Reset();
+            Example.SceneBuilder fresh = Example.SceneBuilder.Build();
+            Host.Run(3);
+            bool? loaded = null;
+            fresh.worldSerializer.Load("slot", ok => loaded = ok);
+            Host.Run(5);
+            Assert.True(loaded);
+            var stations = new List<LORRIVEXStation>();
+            World.box3DManager.GetStations(stations);
+            Assert.Contains(stations, station => station.Position == new Vector3(-5f, 13.1f, -3f));
+            BuildPlanManager.BuildPlan wall = Assert.Single(fresh.buildPlanManager.ActiveBuildPlans);
+            Assert.Equal((0, WallCell, BuildPart.Rotation.Deg90), (wall.templateIndex, wall.gridPosition, wall.rotation));
+        }
     }
 }

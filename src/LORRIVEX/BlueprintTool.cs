@@ -4,7 +4,8 @@ namespace LORRIVEX
 {
     /// <summary>
     /// The blueprint: Primary on the ground opens the blueprint menu and marks the picked part's plan at the aimed cell;
-    /// Secondary removes the aimed plan. Elsewhere the press is the hand's.
+    /// Secondary removes the aimed plan; R turns the next plan a quarter turn. Elsewhere the press is the hand's.
+    /// Putting the blueprint away closes its menu.
     /// </summary>
     public class BlueprintTool : Tool
     {
@@ -12,11 +13,18 @@ namespace LORRIVEX
         [Tooltip("The share of a part's volume, in percent, that other plans may overlap before its plan is refused.")]
         [SerializeField] private float overlapVolumePercent = 10f;
 
+        private BuildPart.Rotation _rotation;
+
         public override ToolEnum toolEnum => ToolEnum.BLUEPRINT;
 
         private void OnEnable()
         {
             PlayerController.hand?.SetToolCrosshair(CrosshairStyle.DEFAULT);
+        }
+
+        private void OnDisable()
+        {
+            buildPartUI.Close();
         }
 
         public override void UseToolPrimary(bool started)
@@ -32,7 +40,7 @@ namespace LORRIVEX
             int z = Mathf.FloorToInt(hit.point.z);
             var cell = new Vector3Int(x, World.heightfield.GetRawHeight(x, z), z);
             buildPartUI.PickBuildPartFor(part => World.buildPlanManager.CreateBuildPlan(
-                World.buildPartManager.IndexOf(part), cell, BuildPart.Rotation.Deg0, overlapVolumePercent));
+                World.buildPartManager.IndexOf(part), cell, _rotation, overlapVolumePercent));
         }
 
         public override void UseToolSecondary(bool started)
@@ -46,6 +54,12 @@ namespace LORRIVEX
             }
 
             hand.UseHandSecondary(started);
+        }
+
+        public override void OnAltToolKey()
+        {
+            _rotation = (BuildPart.Rotation)(((int)_rotation + 1) % 4);
+            World.tutorialManager?.Complete(TutorialEnum.BLUEPRINT_ROTATE);
         }
     }
 }

@@ -31,6 +31,7 @@ namespace LORRIVEX
         public event Action<BuildPlan> onBuildPlanRemoved;
         public event Action<BuildPlan> onBuildPlanConstructed;
         public int ActiveBuildPlanVersion { get; private set; }
+        public IReadOnlyList<BuildPlan> ActiveBuildPlans => activeBuildPlans;
 
         private void Awake()
         {
@@ -175,7 +176,7 @@ namespace LORRIVEX
             return true;
         }
 
-        private static Block CreateCollisionBlock(Matrix4x4 collision)
+        internal static Block CreateCollisionBlock(Matrix4x4 collision)
         {
             return new Block
             {

@@ -26,7 +26,13 @@ namespace LORRIVEX
         /// <summary>Picking a part in the blueprint menu completes the menu step.</summary>
         private void OnBuildPartSelected(BuildPart part)
         {
-            if (ActiveTutorial == TutorialEnum.BLUEPRINT_MENU)
+            Complete(TutorialEnum.BLUEPRINT_MENU);
+        }
+
+        /// <summary>Ends <paramref name="step"/> when it is the one shown.</summary>
+        public void Complete(TutorialEnum step)
+        {
+            if (ActiveTutorial == step)
             {
                 steps.RemoveAt(0);
             }

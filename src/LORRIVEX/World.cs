@@ -168,13 +168,14 @@ namespace LORRIVEX
             return true;
         }
 
-        /// <summary>A Box3DManager shape: its shape id as the box id, and as the rigid id when it is a rigid's.</summary>
+        /// <summary>A Box3DManager shape: its shape id as the box id, and as the rigid or block id when it is a rigid's or a block's.</summary>
         private static HitInfo ToHitInfo(Box3DManager.Hit boxHit, float maxDistance)
         {
             return new HitInfo
             {
                 point = boxHit.point,
                 distance = boxHit.fraction * maxDistance,
+                blockId = boxHit.entity is Block ? boxHit.shapeId : (int?)null,
                 boxId = boxHit.shapeId,
                 rigidId = boxHit.entity is RigidTransform ? boxHit.shapeId : (int?)null,
                 cpuCollisionType = boxHit.type,

@@ -9,5 +9,8 @@ namespace LORRIVEX
 
         /// <summary>The creature instances: before names (110) and the player (160), whose handles point at them.</summary>
         public const int LORRIVEXInstances = 100;
+
+        /// <summary>The built parts and the build plans: before the stations (120), which stand on the parts.</summary>
+        public const int BuildParts = 115;
     }
 }
