@@ -243,5 +243,22 @@ namespace Tests
             CommandClick();
             Assert.Equal(3, WithIcon(ScreenIcon.NAVIGATING).Length);
         }
+
+        [Fact]
+        public void APickupClaimedWhileALoadDropsTheCommandsDoesNotStart()
+        {
+            Host.Run(4);
+            RigidTransform log = Spawn(scene.logPrefab, Ground(10.5f, -4.5f));
+            Host.Run(1);
+
+            // The job asks for workers again, once, when the load drops its pickup.
+            PickupJobHandle job = null;
+            job = new PickupJobHandle { OnCancelled = (rigid, carrying) => { job.OnCancelled = null; Pickups.TryClaimNewWorkersForJobs(new[] { log }, new[] { job }); } };
+            Assert.Equal(1, Pickups.TryClaimNewWorkersForJobs(new[] { log }, new[] { job }));
+            scene.commandMode.ClearForWorldLoad();
+            Host.Run(3);
+            Assert.False(Pickups.HasActivePickup());
+            Assert.Empty(WithIcon(ScreenIcon.NAVIGATING));
+        }
     }
 }

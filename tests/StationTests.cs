@@ -182,5 +182,29 @@ namespace Tests
             Assert.Equal(0, Sleeping);
             Assert.True(Collides(children[0]));
         }
+
+        [Fact]
+        public void AChildInTheHandLeavesItsBedSlotAndNoCommandSendsIt()
+        {
+            Host.Run(4);
+            CommandAtBed();
+            Handle[] sent = OnBedCommand();
+            WalkToBed(sent[0]);
+            Assert.Equal(1, Sleeping);
+
+            Vector3 eye = Bed.GetWorldSlot(sent[0]).position + Vector3.up * 2f;
+            scene.playerController.TeleportTo(eye - Host.Get<Vector3>(scene.playerController, "headOffset"), Vector3.down);
+            Host.Run(2);
+            scene.handService.UseHandPrimary(true);
+            scene.handService.UseHandPrimary(false);
+            Assert.True(scene.handService.TryGetWorldCarryAssignment(0, out HandService.WorldCarryAssignment held) && held.handle == sent[0]);
+            Assert.Equal(0, Sleeping);
+            Assert.False(Bed.TryGetSlotIndex(sent[0], out _));
+            Assert.Empty(OnBedCommand());
+
+            CommandAtBed();
+            Assert.Equal(Bed.SlotCount, OnBedCommand().Length);
+            Assert.DoesNotContain(sent[0], OnBedCommand());
+        }
     }
 }

@@ -102,6 +102,7 @@ namespace LORRIVEX
             _pickups.ClearForWorldLoad();
             _attack.ClearForWorldLoad();
             _stations.ClearForWorldLoad();
+            World.commandOwnershipService?.AdvanceGeneration();
             _follow.StopFollowing(false);
             _follow.StartFollowingAvailableAgents();
         }

@@ -91,6 +91,32 @@ namespace LORRIVEX
         }
 
         /// <summary>
+        /// Locks <paramref name="handle"/> while something outside the commands holds it, so that no command can claim it,
+        /// and tells the command that owns it; or unlocks it.
+        /// </summary>
+        public void SetLocked(Handle handle, bool locked)
+        {
+            if (handle.isNull)
+            {
+                return;
+            }
+
+            SubscribeToLORRIVEX();
+            _ledger.SetLocked(handle.stableIndex, locked);
+            CommandOwnershipToken owner = _ledger.GetOwner(handle.stableIndex);
+            if (locked && owner != null)
+            {
+                onCommandOwnershipLocked?.Invoke(owner, handle);
+            }
+        }
+
+        /// <summary>Makes the worker claims and attack rebalances made so far stale, when a world load drops every command.</summary>
+        public void AdvanceGeneration()
+        {
+            Generation++;
+        }
+
+        /// <summary>
         /// Up to <paramref name="count"/> workers that no command holds, nearest to <paramref name="near"/> first, within
         /// <paramref name="maxDistance"/> of it when that is not negative, and passing <paramref name="filter"/> when it is set.
         /// Creatures held by a command that does not count toward worker availability (following) are available.

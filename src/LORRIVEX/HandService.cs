@@ -53,6 +53,7 @@ namespace LORRIVEX
         private CrosshairStyle _toolStyle = CrosshairStyle.DEFAULT;
         private float _toolRotation;
         private GrassHarvestController _grass;
+        private Handle _lockedCreature = Handle.Null;
 
         public Camera Camera => handCamera;
         /// <summary>How far the hand reaches to grab.</summary>
@@ -388,6 +389,11 @@ namespace LORRIVEX
                 assignment.rigid.SetCarriedState(true);
             }
 
+            if (assignment.kind == WorldCarryKind.LORRIVEXInstance)
+            {
+                LORRIVEXStation.RemoveInstancesFromAllStations(new[] { assignment.handle });
+            }
+
             _slots[HandSlot] = assignment;
             IsGrabLocked = true;
             OnCarryChanged();
@@ -396,6 +402,15 @@ namespace LORRIVEX
         /// <summary>An item that prevents running slows the player while it is in the hand.</summary>
         private void OnCarryChanged()
         {
+            // The creature in the hand is locked against every command until it leaves the hand.
+            Handle creature = _slots[HandSlot].kind == WorldCarryKind.LORRIVEXInstance ? _slots[HandSlot].handle : Handle.Null;
+            if (creature != _lockedCreature)
+            {
+                World.commandOwnershipService?.SetLocked(_lockedCreature, false);
+                World.commandOwnershipService?.SetLocked(creature, true);
+                _lockedCreature = creature;
+            }
+
             RigidTransform held = _slots[HandSlot].rigid;
             BoolLimitGroup<PlayerController.SlowPlayerReasons> preventSprinting = World.playerController != null ? World.playerController.preventSprinting : null;
             if (_slots[HandSlot].kind == WorldCarryKind.Rigid && held != null && held.PreventPlayerRunningWhileHolding)
