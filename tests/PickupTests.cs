@@ -245,20 +245,18 @@ namespace Tests
         }
 
         [Fact]
-        public void APickupClaimedWhileALoadDropsTheCommandsDoesNotStart()
+        public void APickupStartedBeforeALoadDoesNotSurviveIt()
         {
             Host.Run(4);
-            RigidTransform log = Spawn(scene.logPrefab, Ground(10.5f, -4.5f));
-            Host.Run(1);
+            Assert.True(SaveOrLoad(save: true));
+            RigidTransform log = SpawnAndCommand(scene.logPrefab, Ground(10.5f, -4.5f));
+            Assert.Equal(2, WithIcon(ScreenIcon.NAVIGATING).Length);
 
-            // The job asks for workers again, once, when the load drops its pickup.
-            PickupJobHandle job = null;
-            job = new PickupJobHandle { OnCancelled = (rigid, carrying) => { job.OnCancelled = null; Pickups.TryClaimNewWorkersForJobs(new[] { log }, new[] { job }); } };
-            Assert.Equal(1, Pickups.TryClaimNewWorkersForJobs(new[] { log }, new[] { job }));
-            scene.commandMode.ClearForWorldLoad();
+            Assert.True(SaveOrLoad(save: false));
             Host.Run(3);
-            Assert.False(Pickups.HasActivePickup());
-            Assert.Empty(WithIcon(ScreenIcon.NAVIGATING));
+            Assert.False(Pickups.HasActivePickup() || Pickups.HasPendingClaims());
+            Assert.Equal(6, WithIcon(ScreenIcon.FOLLOWING).Length);
+            Assert.Equal(6, Pickups.AvailableWorkerCount);
         }
     }
 }
