@@ -243,5 +243,20 @@ namespace Tests
             CommandClick();
             Assert.Equal(3, WithIcon(ScreenIcon.NAVIGATING).Length);
         }
+
+        [Fact]
+        public void APickupStartedBeforeALoadDoesNotSurviveIt()
+        {
+            Host.Run(4);
+            Assert.True(SaveOrLoad(save: true));
+            RigidTransform log = SpawnAndCommand(scene.logPrefab, Ground(10.5f, -4.5f));
+            Assert.Equal(2, WithIcon(ScreenIcon.NAVIGATING).Length);
+
+            Assert.True(SaveOrLoad(save: false));
+            Host.Run(3);
+            Assert.False(Pickups.HasActivePickup() || Pickups.HasPendingClaims());
+            Assert.Equal(6, WithIcon(ScreenIcon.FOLLOWING).Length);
+            Assert.Equal(6, Pickups.AvailableWorkerCount);
+        }
     }
 }
