@@ -156,7 +156,8 @@ for (int night = 0; night < 2; night++)
     }
 
     PrintDay("after sleep");
-    Console.WriteLine($"[after sleep] children={scene.singleplayer.GetCurrentChildCount()} raining={scene.weatherManager.IsRaining}");
+    Console.WriteLine($"[after sleep] children={scene.singleplayer.GetCurrentChildCount()} raining={scene.weatherManager.IsRaining} " +
+        $"cloud density={scene.cloudMaterial.GetFloat(Constants.cloudDensityID):F2}");
 }
 
 for (int second = 0; second <= 600; second++)
