@@ -11,7 +11,6 @@ namespace LORRIVEX
 
         private Box3dWorld cachedWorld;
 
-        /// <summary>The scene's Box3d world, found once and cached; false when the scene has none.</summary>
         private bool TryGetWorld(out Box3dWorld world)
         {
             if (cachedWorld == null)
@@ -22,9 +21,8 @@ namespace LORRIVEX
         }
 
         /// <summary>
-        /// Adds a static ground box for rigids to rest on. It touches <see cref="CPUCollisionMask.DEFAULT"/> shapes, but it
-        /// is not one of the manager's shapes and no query of the manager reports it: the terrain's hits come from the
-        /// heightfield.
+        /// The ground box is not one of the manager's shapes and no query of the manager reports it: the terrain's hits
+        /// come from the heightfield.
         /// </summary>
         public bool CreateGroundBox(Vector3 center, Vector3 size)
         {

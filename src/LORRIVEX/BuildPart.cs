@@ -5,16 +5,11 @@ using UnityEngine;
 
 namespace LORRIVEX
 {
-    /// <summary>
-    /// A buildable part (an entry of <see cref="BuildPartManager.BuildPartTemplates"/>): what it looks like, where it stands
-    /// on the grid, what blocks it and what it costs.
-    /// </summary>
     public class BuildPart : ScriptableObject
     {
         /// <summary>World units per grid step up: the terrain's raw height step.</summary>
         private const float HeightStep = 0.25f;
 
-        /// <summary>The part's turn about the vertical axis, in quarter turns.</summary>
         public enum Rotation
         {
             Deg0,
@@ -27,7 +22,6 @@ namespace LORRIVEX
         public Texture2D thumbnailAsset;
         public bool hideFromBlueprintTool;
 
-        /// <summary>The part's object, cloned where the part is built; a station part's carries its <see cref="LORRIVEXStationObject"/>.</summary>
         public GameObject prefab;
 
         /// <summary>When set, a finished plan spawns this rigid instead of a static part.</summary>
@@ -43,7 +37,6 @@ namespace LORRIVEX
 
         [SerializeField] private MeshMaterialPair[] meshes;
 
-        /// <summary>True when the part has at least one mesh to draw.</summary>
         public bool HasMesh
         {
             get
@@ -61,32 +54,25 @@ namespace LORRIVEX
             }
         }
 
-        /// <summary>The number of mesh/material pairs.</summary>
         public int MeshMaterialCount => meshes != null ? meshes.Length : 0;
 
-        /// <summary>The mesh drawn with material <paramref name="materialIndex"/>, or null.</summary>
         public Mesh GetMesh(int materialIndex)
         {
             return meshes[materialIndex]?.mesh;
         }
 
-        /// <summary>The material of mesh <paramref name="materialIndex"/>, or null.</summary>
         public Material GetMaterial(int materialIndex)
         {
             return meshes[materialIndex]?.material;
         }
 
-        /// <summary>
-        /// The part's world matrix at <paramref name="gridPosition"/> (cells in x and z, raw terrain height steps in y),
-        /// turned by <paramref name="rotation"/> about that grid corner.
-        /// </summary>
+        /// <summary>gridPosition is in cells in x and z and in raw terrain height steps in y.</summary>
         public Matrix4x4 GetPlacementMatrix(Vector3Int gridPosition, Rotation rotation)
         {
             return Matrix4x4.TRS(new Vector3(gridPosition.x, gridPosition.y * HeightStep, gridPosition.z),
                 Quaternion.Euler(0f, 90f * (int)rotation, 0f), Vector3.one);
         }
 
-        /// <summary>The bounds of all the part's meshes together, in the part's space.</summary>
         public Bounds GetCombinedMeshBounds()
         {
             Bounds? combined = null;

@@ -3,10 +3,6 @@ using UnityEngine;
 
 namespace LORRIVEX
 {
-    /// <summary>
-    /// A flow field towards one destination that a group of agents walks on. It holds one of
-    /// <see cref="NavManager"/>'s flow-field slots until it is disposed; the flood and the walking are the GPU's.
-    /// </summary>
     public class FloodPathRequest
     {
         private readonly FlowField _flowField;
@@ -19,7 +15,6 @@ namespace LORRIVEX
             GoalRadius = goalRadius;
         }
 
-        /// <summary>Where the flow field leads.</summary>
         public Vector3 Destination { get; private set; }
 
         /// <summary>How many cells from the destination cell an agent counts as arrived.</summary>
@@ -34,7 +29,6 @@ namespace LORRIVEX
             return _agents.Contains(handle);
         }
 
-        /// <summary>Puts <paramref name="handles"/> on this flow field; null handles do nothing.</summary>
         public void AddToFlowField(Handle[] handles)
         {
             if (handles == null || IsDisposed)
@@ -51,7 +45,6 @@ namespace LORRIVEX
             }
         }
 
-        /// <summary>Takes <paramref name="handles"/> off this flow field.</summary>
         public void RemoveFromFlowField(Handle[] handles)
         {
             if (handles == null)
@@ -65,16 +58,11 @@ namespace LORRIVEX
             }
         }
 
-        /// <summary>Moves the end of the path.</summary>
         public void SetDestination(Vector3 destination)
         {
             Destination = destination;
         }
 
-        /// <summary>
-        /// True when <paramref name="handle"/>'s current matrix puts it within <see cref="GoalRadius"/> cells of the
-        /// destination cell, horizontally.
-        /// </summary>
         public bool HasArrived(Handle handle)
         {
             Matrix4x4? matrix = World.lorrivex != null ? World.lorrivex.GetInstanceMatrixImmediate(handle) : null;
@@ -89,7 +77,6 @@ namespace LORRIVEX
             return Mathf.Max(dx, dz) <= GoalRadius;
         }
 
-        /// <summary>Takes every agent off and frees the flow-field slot.</summary>
         public void Dispose()
         {
             if (IsDisposed)

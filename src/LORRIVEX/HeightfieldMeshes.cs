@@ -3,11 +3,6 @@ using UnityEngine;
 
 namespace LORRIVEX
 {
-    /// <summary>
-    /// The ground cover drawn over the heightfield, one instanced set per <see cref="EnvironmentMesh"/>. The instances of
-    /// each visible chunk are placed on the GPU by the placement kernel; this keeps which chunks each definition covers
-    /// and dispatches the placement when they change or when the terrain asks for it.
-    /// </summary>
     public class HeightfieldMeshes : MonoBehaviour
     {
         private const int ThreadsPerGroup = 8;
@@ -63,7 +58,6 @@ namespace LORRIVEX
             _dirty.Clear();
         }
 
-        /// <summary>Places the instances of <paramref name="def"/> again, for instance after its settings changed.</summary>
         public void RegenerateForDef(EnvironmentMesh def)
         {
             if (def != null && meshes != null && System.Array.IndexOf(meshes, def) >= 0)
@@ -72,7 +66,6 @@ namespace LORRIVEX
             }
         }
 
-        /// <summary>Places every definition's instances again, for instance after the terrain changed overnight.</summary>
         public void RegenerateAllMeshes()
         {
             for (int i = 0; meshes != null && i < meshes.Length; i++)
@@ -96,7 +89,6 @@ namespace LORRIVEX
             }
         }
 
-        /// <summary>Dispatches the placement kernel over the visible chunks of <paramref name="def"/>'s listener.</summary>
         private void Place(EnvironmentMesh def)
         {
             CameraChunkChangeListener listener = def.useDistantChunks ? distantChunkListener : chunkListener;

@@ -5,23 +5,17 @@ using UnityEngine;
 namespace LORRIVEX
 {
     /// <summary>
-    /// The command behaviour that sends a group of creatures to attack a target creature. The attackers are held in an
-    /// attack <see cref="CommandAgentGroup"/> that looks at the target, and fight as a combat group of
-    /// <see cref="LORRIVEXSmartCombatBehavior"/>. An attack ends when its target is gone, when one of its attackers is
-    /// deleted (the others are freed), or when it is stopped.
+    /// An attack ends when its target is gone, when one of its attackers is deleted (the others are freed), or when
+    /// it is stopped.
     /// </summary>
     public class LORRIVEXAttackBehavior : MonoBehaviour
     {
-        /// <summary>One attack order.</summary>
         public class AttackCommand
         {
-            /// <summary>The creature under attack.</summary>
             public Handle targetHandle;
 
-            /// <summary>The attackers that this command let go when it stopped.</summary>
             public Handle[] FreedAgentHandles { get; internal set; }
 
-            /// <summary>Raised once when the attack ends.</summary>
             public event Action onStopped;
 
             internal Handle[] attackers;
@@ -36,11 +30,6 @@ namespace LORRIVEX
 
         private readonly List<AttackCommand> _commands = new List<AttackCommand>();
 
-        /// <summary>
-        /// Sends <paramref name="agents"/> (of template <paramref name="workerTemplateIndex"/>) to attack
-        /// <paramref name="target"/>, last seen near <paramref name="lastKnownTargetPosHint"/>; the approach and the fight
-        /// are the GPU's. The command is not active when the agents cannot be claimed or cannot fight.
-        /// </summary>
         public AttackCommand CommandAttack(Handle[] agents, Handle target, int workerTemplateIndex, Vector3 lastKnownTargetPosHint)
         {
             var command = new AttackCommand { targetHandle = target, attackers = FilterByTemplate(agents, workerTemplateIndex) };
@@ -70,7 +59,6 @@ namespace LORRIVEX
             return command;
         }
 
-        /// <summary>True while <paramref name="command"/> runs; false for null.</summary>
         public bool IsCommandActive(AttackCommand command)
         {
             return command != null && command.isActive;
@@ -95,7 +83,6 @@ namespace LORRIVEX
             }
         }
 
-        /// <summary>Ends <paramref name="command"/> once: its live attackers stop fighting and are freed, then onStopped.</summary>
         private void StopAttack(AttackCommand command)
         {
             if (!command.isActive)
@@ -112,7 +99,6 @@ namespace LORRIVEX
             command.RaiseStopped();
         }
 
-        /// <summary>The live handles of <paramref name="agents"/>, of template <paramref name="templateIndex"/> unless it is negative.</summary>
         private static Handle[] FilterByTemplate(Handle[] agents, int templateIndex)
         {
             LORRIVEXManager lorrivex = World.lorrivex;

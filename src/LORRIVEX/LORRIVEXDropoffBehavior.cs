@@ -3,17 +3,10 @@ using UnityEngine;
 
 namespace LORRIVEX
 {
-    /// <summary>
-    /// The command behaviour that walks creatures carrying an item to a place and puts it down there. The carriers leave
-    /// their pickup's flow field for the drop-off's; when the drop-off ends they put the item down, or, when the pickup is
-    /// kept, go back to the pickup's flow field still carrying it.
-    /// </summary>
     public class LORRIVEXDropoffBehavior : LORRIVEXGoToAndAct
     {
-        /// <summary>A drop-off order for the carriers of a pickup.</summary>
         public class DropoffCommand : Command
         {
-            /// <summary>When set, ending this command leaves the pickup (and the carried item) in place.</summary>
             public bool keepPickupOnCleanup;
 
             internal LORRIVEXPickupBehavior.PickupCommand pickup;
@@ -26,10 +19,7 @@ namespace LORRIVEX
 
         [SerializeField] private int goalRadius = 1;
 
-        /// <summary>
-        /// Walks the carriers of <paramref name="pickup"/> to <paramref name="position"/>, to within
-        /// <paramref name="goalRadius"/> cells when set, taking them off <paramref name="flowField"/>, where they walked.
-        /// </summary>
+        /// <summary><paramref name="flowField"/> is the one the carriers walked on; they are taken off it.</summary>
         public DropoffCommand CommandDropoff(LORRIVEXPickupBehavior.PickupCommand pickup, Vector3 position, int? goalRadius, FloodPathRequest flowField)
         {
             if (Pickups?.IsCommandActive(pickup) != true || !pickup.isCarrying)
@@ -66,7 +56,6 @@ namespace LORRIVEX
             Cleanup(command);
         }
 
-        /// <summary>Stops <paramref name="command"/> but keeps its pickup running.</summary>
         public void StopDropoffAndKeepPickup(DropoffCommand command)
         {
             if (command != null)

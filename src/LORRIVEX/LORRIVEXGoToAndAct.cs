@@ -4,15 +4,8 @@ using UnityEngine;
 
 namespace LORRIVEX
 {
-    /// <summary>
-    /// Base of the command behaviours that walk a group of creatures to a destination on a flow field and then act there.
-    /// A subclass makes its own <see cref="Command"/> type in <see cref="CreateCommand"/> and acts in the arrival hooks.
-    /// The walking is the GPU's; each tick reads arrival from the instance manager's matrices. A command's result (fail or
-    /// complete) is queued and raised at the end of the tick; the first result wins.
-    /// </summary>
     public abstract class LORRIVEXGoToAndAct : MonoBehaviour
     {
-        /// <summary>Why a command failed.</summary>
         public enum FailReason
         {
             NullTarget,
@@ -21,7 +14,6 @@ namespace LORRIVEX
             RestartRequired,
         }
 
-        /// <summary>One go-to order for a group of agents.</summary>
         public class Command
         {
             public Handle[] agentHandles;
@@ -53,19 +45,16 @@ namespace LORRIVEX
         private readonly List<Command> _activeCommands = new List<Command>();
         private readonly List<Command> _queuedResults = new List<Command>();
 
-        /// <summary>True while <paramref name="command"/> runs; false for null.</summary>
         public bool IsCommandActive(Command command)
         {
             return command != null && command.isActive;
         }
 
-        /// <summary>Makes a new, empty command of this behaviour's type.</summary>
         protected virtual Command CreateCommand()
         {
             return new Command();
         }
 
-        /// <summary>A command, made through <see cref="CreateCommand"/>, that has already failed for <paramref name="reason"/>.</summary>
         protected Command CreateFailedCommand(FailReason reason)
         {
             Command command = CreateCommand();
@@ -74,11 +63,6 @@ namespace LORRIVEX
             return command;
         }
 
-        /// <summary>
-        /// Starts walking <paramref name="agents"/> to <paramref name="destination"/> on a new flow field, arriving within
-        /// <paramref name="goalRadius"/> cells; the command is made through <see cref="CreateCommand"/> and shows
-        /// <paramref name="icon"/> over the agents.
-        /// </summary>
         protected Command BeginGoTo(Handle[] agents, int groupCount, Vector3 destination, int goalRadius, ScreenIcon icon)
         {
             if (agents == null || agents.Length == 0)
@@ -103,7 +87,6 @@ namespace LORRIVEX
             return command;
         }
 
-        /// <summary>Stops <paramref name="command"/> without a result: its agents leave the flow field and lose its icon.</summary>
         protected void StopCommand(Command command)
         {
             if (!IsCommandActive(command))
@@ -114,10 +97,6 @@ namespace LORRIVEX
             Finish(command);
         }
 
-        /// <summary>
-        /// Advances <paramref name="command"/> by one tick: each agent whose matrix puts it at the destination arrives once,
-        /// then, when every live agent has arrived, the whole command does. With no live agent left it fails.
-        /// </summary>
         protected virtual void TickCommand(Command command)
         {
             if (!IsCommandActive(command) || command.hasResult)
@@ -162,30 +141,25 @@ namespace LORRIVEX
             }
         }
 
-        /// <summary>Fails <paramref name="command"/> for <paramref name="reason"/> unless it already has a result.</summary>
         protected void QueueFail(Command command, FailReason reason)
         {
             QueueResult(command, reason);
         }
 
-        /// <summary>Completes <paramref name="command"/> unless it already has a result; the first result wins.</summary>
         protected void QueueComplete(Command command)
         {
             QueueResult(command, null);
         }
 
-        /// <summary>Moves the destination of <paramref name="command"/> to <paramref name="destination"/>.</summary>
         protected void UpdatePathEnd(Command command, Vector3 destination)
         {
             command?.floodPathRequest?.SetDestination(destination);
         }
 
-        /// <summary>Called when <paramref name="agentHandle"/> of <paramref name="command"/> reaches the destination.</summary>
         protected virtual void OnAgentReachedDestination(Command command, Handle agentHandle)
         {
         }
 
-        /// <summary>Called when every agent of <paramref name="command"/> has reached the destination; completes it.</summary>
         protected virtual void OnAllAgentsReachedDestination(Command command, FloodPathRequest request)
         {
             QueueComplete(command);

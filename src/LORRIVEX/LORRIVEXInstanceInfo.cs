@@ -9,13 +9,11 @@ namespace LORRIVEX
     /// </summary>
     public struct LORRIVEXInstanceInfo
     {
-        /// <summary>How an instance is drawn; the byte values are the shaders'.</summary>
         public enum RenderMode : byte
         {
             HIDDEN
         }
 
-        /// <summary>Which body an instance shows; the byte values are the shaders'.</summary>
         public enum BodyType : byte
         {
             HIDDEN

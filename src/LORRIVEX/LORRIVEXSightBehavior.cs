@@ -4,8 +4,7 @@ using UnityEngine;
 namespace LORRIVEX
 {
     /// <summary>
-    /// Points creature instances' gaze at a target instance (<see cref="World.lorrivexSightBehavior"/>). It keeps each
-    /// instance's look target, which the GPU's look pass turns heads towards; a locked target is not replaced by idle glances.
+    /// The GPU's look pass turns heads towards each instance's look target; a locked target is not replaced by idle glances.
     /// </summary>
     public class LORRIVEXSightBehavior : MonoBehaviour
     {
@@ -36,10 +35,6 @@ namespace LORRIVEX
             }
         }
 
-        /// <summary>
-        /// Makes <paramref name="agents"/> look at <paramref name="target"/>, or stop looking when it is null; false when the
-        /// target could not be set because it is not a live instance.
-        /// </summary>
         public bool SetLookTarget(Handle[] agents, Handle? target, bool lockTarget)
         {
             if (!CanTarget(target))
@@ -58,7 +53,6 @@ namespace LORRIVEX
             return true;
         }
 
-        /// <summary>As <see cref="SetLookTarget(Handle[], Handle?, bool)"/>, for every instance <paramref name="owner"/> holds.</summary>
         public bool SetLookTarget(CommandOwnershipToken owner, Handle? target, bool lockTarget)
         {
             if (!CanTarget(target))
@@ -77,7 +71,6 @@ namespace LORRIVEX
             return true;
         }
 
-        /// <summary>The instance <paramref name="agent"/> looks at, or null.</summary>
         public Handle? GetLookTarget(Handle agent)
         {
             return _lookTargets.TryGetValue(agent.stableIndex, out LookTarget look) ? look.target : (Handle?)null;

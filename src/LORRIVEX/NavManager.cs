@@ -4,12 +4,8 @@ using UnityEngine;
 
 namespace LORRIVEX
 {
-    /// <summary>
-    /// The navigation grid: walkable cells, the flow-field slots commands path with, and the roof heights the rain reads.
-    /// </summary>
     public class NavManager : MonoBehaviour
     {
-        /// <summary>Cells per side of a horizontal chunk of the rain's roof data.</summary>
         private const int RoofChunkSize = 8;
 
         /// <summary>Raised with a horizontal chunk key (<see cref="PackHorizontalChunk"/>) whose roof heights changed.</summary>
@@ -21,13 +17,8 @@ namespace LORRIVEX
         private readonly System.Collections.Generic.Stack<byte> _freeFlowFieldIds = new System.Collections.Generic.Stack<byte>();
         private int _allocatedFlowFieldIds;
 
-        /// <summary>True while a flow field can be requested.</summary>
         public bool HasAvailableFlowFieldSlot => _freeFlowFieldIds.Count > 0 || _allocatedFlowFieldIds < flowFieldSlotCount;
 
-        /// <summary>
-        /// Takes a flow-field slot and floods it towards <paramref name="destination"/>; null when every slot is in use.
-        /// The slot is freed when the request is disposed.
-        /// </summary>
         public FloodPathRequest RequestFloodPath(Vector3 destination, int goalRadius)
         {
             if (!HasAvailableFlowFieldSlot)
@@ -41,7 +32,6 @@ namespace LORRIVEX
             return new FloodPathRequest(flowField, destination, goalRadius);
         }
 
-        /// <summary>Packs a horizontal chunk coordinate into one key: x in the low 16 bits, z in the high 16 bits.</summary>
         public static uint PackHorizontalChunk(int chunkX, int chunkZ)
         {
             return (uint)(ushort)chunkX | ((uint)(ushort)chunkZ << 16);
@@ -69,11 +59,7 @@ namespace LORRIVEX
             onRainRoofHeightsChanged?.Invoke(PackHorizontalChunk(cell.x >> 3, cell.y >> 3));
         }
 
-        /// <summary>
-        /// Copies a chunk's 64 roof height bytes into <paramref name="dst"/> at <paramref name="dstOffset"/>, with the two
-        /// mask words. A cell's roof is the first block above its ground, row by row along x (cell = z * 8 + x); its mask
-        /// bit (cells 0-31 in <paramref name="mask0"/>, 32-63 in <paramref name="mask1"/>) is set when the cell is on the grid.
-        /// </summary>
+        /// <summary>A cell's roof is the first block above its ground; the masks mark the cells on the grid.</summary>
         public void CopyRainRoofData(uint chunkKey, byte[] dst, int dstOffset, out uint mask0, out uint mask1)
         {
             int originX = (short)(chunkKey & 0xFFFF) * RoofChunkSize;
@@ -105,10 +91,6 @@ namespace LORRIVEX
             return water != null && water.GetWaterAtCell(new Vector2Int(cell.x, cell.z)) > 0f && IsWalkableSurface(cell);
         }
 
-        /// <summary>
-        /// True for a block that the bare terrain of the cell's quad passes through: its y lies between the floors of the
-        /// quad's lowest and highest corners, so it holds both the quad's middle and each of its corners.
-        /// </summary>
         public bool IsWalkableSurface(Vector3Int cell)
         {
             Heightfield heightfield = World.heightfield;

@@ -5,7 +5,6 @@ using UnityEngine.UI;
 
 namespace LORRIVEX
 {
-    /// <summary>A yes/no question to the player (<see cref="World.promptUI"/>).</summary>
     public class PromptUI : MonoBehaviour
     {
         [SerializeField] private GameObject panel;
@@ -16,7 +15,6 @@ namespace LORRIVEX
 
         private Action<bool> _onAnswer;
 
-        /// <summary>True while a question is shown.</summary>
         public bool IsShowing { get; private set; }
 
         private void Awake()
@@ -42,11 +40,6 @@ namespace LORRIVEX
             }
         }
 
-        /// <summary>
-        /// Shows <paramref name="message"/> and calls <paramref name="onAnswer"/> with the player's answer;
-        /// <paramref name="warning"/> marks a question that cautions the player (the callers set it for "still early",
-        /// "not everyone is asleep" and the end of the episode).
-        /// </summary>
         public void Prompt(bool warning, string message, Action<bool> onAnswer)
         {
             _onAnswer = onAnswer;
@@ -61,7 +54,6 @@ namespace LORRIVEX
             PlayerController.showCursor.Add(PlayerController.ReasonToShowCursor.PROMPT_UI);
         }
 
-        /// <summary>Answers the shown question with <paramref name="consent"/>, as if the player had.</summary>
         public void Consent(bool consent)
         {
             if (!IsShowing)
@@ -74,7 +66,6 @@ namespace LORRIVEX
             onAnswer?.Invoke(consent);
         }
 
-        /// <summary>Replaces the text of the shown question.</summary>
         public void SetCurrentMessage(string message)
         {
             if (messageText != null)

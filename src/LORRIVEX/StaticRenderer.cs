@@ -3,7 +3,6 @@ using UnityEngine;
 
 namespace LORRIVEX
 {
-    /// <summary>Draws many static meshes of build-part templates, such as build-plan previews.</summary>
     public class StaticRenderer : MonoBehaviour
     {
         [SerializeField] private bool supportsRigidTransformPreviews;
@@ -14,13 +13,8 @@ namespace LORRIVEX
             new Dictionary<int, (int, int, Matrix4x4)>();
         private int _nextRenderId;
 
-        /// <summary>True when it also draws previews of parts that become rigids.</summary>
         public bool SupportsRigidTransformPreviews => supportsRigidTransformPreviews;
 
-        /// <summary>
-        /// Adds the mesh of material <paramref name="materialIndex"/> of template <paramref name="templateIndex"/> at
-        /// <paramref name="matrix"/>; returns its render id, or a negative number when the buffer is full.
-        /// </summary>
         public int AddMesh(int templateIndex, int materialIndex, Matrix4x4 matrix)
         {
             if (_meshes.Count >= capacity)

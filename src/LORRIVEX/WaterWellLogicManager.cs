@@ -4,8 +4,7 @@ using UnityEngine;
 namespace LORRIVEX
 {
     /// <summary>
-    /// A well, on the well's object: where children stand to draw water, and filling and emptying buckets. A well's
-    /// <see cref="LogicData"/> names the well's own manager, so any well answers for every well.
+    /// A well's <see cref="LogicData"/> names the well's own manager, so any well answers for every well.
     /// </summary>
     public class WaterWellLogicManager : LogicManagerBase
     {
@@ -18,7 +17,6 @@ namespace LORRIVEX
         [Tooltip("The water a dumped bucket pours on its cell, 0..1.")]
         [SerializeField] private float dumpedWater = 0.25f;
 
-        /// <summary>Where <paramref name="well"/> is and how many children can draw from it.</summary>
         public bool TryGetWaterCollectionTarget(LogicData well, out Vector3 wellPosition, out int availableHandCount)
         {
             WaterWellLogicManager manager = well?.manager as WaterWellLogicManager;
@@ -27,7 +25,6 @@ namespace LORRIVEX
             return manager != null;
         }
 
-        /// <summary>Where children walk to reach <paramref name="well"/>.</summary>
         public bool TryGetWaterCollectionRouteTarget(LogicData well, out Vector3 routePosition)
         {
             WaterWellLogicManager manager = well?.manager as WaterWellLogicManager;
@@ -35,23 +32,17 @@ namespace LORRIVEX
             return manager != null;
         }
 
-        /// <summary>Whether <paramref name="rigid"/> is an empty bucket; false for null.</summary>
         public bool IsEmptyBucket(RigidTransform rigid)
         {
             return IsInstanceOf(rigid, emptyBucketPrefab);
         }
 
-        /// <summary>
-        /// Fills <paramref name="bucket"/> at <paramref name="well"/>, swapping the carried item through
-        /// <paramref name="replaceCarried"/>(source, replacement).
-        /// </summary>
         public bool TryFillBucket(LogicData well, RigidTransform bucket, Func<RigidTransform, RigidTransform, bool> replaceCarried)
         {
             return TryGetWaterCollectionTarget(well, out _, out _) && IsEmptyBucket(bucket)
                 && World.rigidTransformManager.TryReplace(bucket, waterBucketPrefab, replacement => replaceCarried(bucket, replacement), out _);
         }
 
-        /// <summary>Empties a water <paramref name="bucket"/> at <paramref name="position"/>: the water goes to its cell.</summary>
         public bool TryDumpBucket(RigidTransform bucket, Vector3 position, Func<RigidTransform, RigidTransform, bool> replaceCarried)
         {
             if (!IsInstanceOf(bucket, waterBucketPrefab)
