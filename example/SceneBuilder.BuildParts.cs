@@ -21,7 +21,6 @@ namespace Example
         public BlueprintTool blueprintTool;
         public MalletTool malletTool;
 
-        /// <summary>A couple of build parts (a wall and a bed station part) and the blueprint and mallet tools on the player.</summary>
         private void BuildBuildParts()
         {
             // Prefabs live under an inactive root, as assets that are not in the scene; their clones are active.
@@ -46,7 +45,6 @@ namespace Example
             Host.Set(buildPlanManager, "staticRenderer", staticRenderer);
             Host.Set(buildPlanManager, "constructionAudioGroup", NightAudio("Construct"));
 
-            // The blueprint menu: a grid of part buttons, each with its thumbnail, title and requirements.
             var canvas = NightUi("Building canvas", null);
             canvas.AddComponent<Canvas>();
             var menu = NightUi("Blueprint menu", canvas.transform);
@@ -65,7 +63,6 @@ namespace Example
             Host.Set(requirement, "amountText", NightUi("Amount", requirement.transform).AddComponent<TMP_Text>());
             Host.Set(buildPartUI, "buildPartRequirementPrefab", requirement);
 
-            // The requirements of the hovered plan: an icon and an amount per material.
             buildPartIcons = NightUi("Plan requirements", canvas.transform).AddComponent<BuildPartIcons>();
             var hoverRequirement = NightUi("Plan requirement", prefabs.transform);
             NightUi("Icon", hoverRequirement.transform).AddComponent<Image>().gameObject.AddComponent<LayoutElement>();
@@ -82,7 +79,6 @@ namespace Example
             Host.Get<List<Tool>>(playerController, "tools").AddRange(new Tool[] { blueprintTool, malletTool });
         }
 
-        /// <summary>A part with one box-shaped mesh and collision shape, the cells under it, and its cost in one material.</summary>
         private static BuildPart Part(string name, Transform prefabs, Vector3 center, Vector3 size, ConstructionMaterial material, int amount)
         {
             var part = ScriptableObject.CreateInstance<BuildPart>();

@@ -15,10 +15,8 @@ namespace Example
         public PropChunkManager propChunkManager;
         public EnvironmentMesh treeMesh;
 
-        /// <summary>The cells of the trees placed in the scene.</summary>
         public static readonly Vector2Int[] TreeCells = { new Vector2Int(6, 4), new Vector2Int(-5, -7), new Vector2Int(-12, 9) };
 
-        /// <summary>The rigid item manager with its prefabs, the prop chunks with their trees, and the hand's setup.</summary>
         private void BuildItems()
         {
             // Prefabs live under an inactive root, as assets that are not in the scene; their clones are active.
@@ -30,7 +28,6 @@ namespace Example
             Host.Set(log, "preventPlayerRunningWhileHolding", true);
             Host.Set(log, "handCarryInfo", CarryPose("Log in hand", new Vector3(0.3f, -0.5f, 0f), new Vector3(0f, 80f, 0f), false));
 
-            // The axe splits a log into two planks.
             plankPrefab = ItemPrefab("Plank", prefabs.transform, new Vector3(0.3f, 0.1f, 1.6f), 1.2f);
             Host.Set(plankPrefab.GetComponent<RigidTransform>(), "selfMaterial", ConstructionMaterial.PLANK);
             log.axeSpawnGroups = new[] { new RigidItemSpawn { prefab = plankPrefab }, new RigidItemSpawn { prefab = plankPrefab, posOffset = new Vector3(0f, 0.2f, 0f) } };
@@ -75,7 +72,6 @@ namespace Example
             Host.Set(handService, "throwSpeed", 10f);
         }
 
-        /// <summary>An item prefab: a root with a box-shaped <see cref="RigidTransform"/>.</summary>
         private static GameObject ItemPrefab(string name, Transform parent, Vector3 size, float carryOffset)
         {
             var prefab = new GameObject(name);

@@ -29,7 +29,6 @@ namespace Example
         public WeatherRainRenderFeature rainRenderFeature;
         public PauseMenuBookRenderFeature bookRenderFeature;
 
-        /// <summary>The bed, the prompt, the fade, the movies, the children's HUD, the weather and what it runs on.</summary>
         private void BuildSleepAndWeather()
         {
             // Prefabs live under an inactive root, as assets that are not in the scene; their clones are active.
@@ -88,7 +87,6 @@ namespace Example
             Host.Set(promptUI, "noButton", promptNoButton);
         }
 
-        /// <summary>The HUD with its entry prefab, the hunger icons and the station registry whose sleepers it counts.</summary>
         private void BuildChildrenHud(Transform canvas, Transform prefabs)
         {
             var entry = NightUi("State entry", prefabs).AddComponent<LORRIVEXStateDisplayEntry>();
@@ -118,7 +116,6 @@ namespace Example
             stationManager = new GameObject("Stations").AddComponent<LORRIVEXStationManager>();
         }
 
-        /// <summary>Rain, lightning and floods, and the clouds, water, ground cover and overnight terrain pass they touch.</summary>
         private void BuildWeather()
         {
             rainSkyOverride = ScriptableObject.CreateInstance<SkyFrameOverride>();

@@ -21,7 +21,6 @@ namespace Example
         public CharacterVoice characterVoice;
         public AudioVoiceLine voiceLine;
 
-        /// <summary>Wolf Mama with her Animator and idle behaviours, the names canvas with its label prefab, and a character with a face.</summary>
         private void BuildWolfNamesAndFaces()
         {
             // Fake creatures, Wolf Mama's among them, are instances of her template.
@@ -45,7 +44,6 @@ namespace Example
             BuildFace();
         }
 
-        /// <summary>The names canvas: the label container, the naming field, and the label prefab (root, frame, text).</summary>
         private void BuildNames()
         {
             new GameObject("EventSystem").AddComponent<EventSystem>();
@@ -75,7 +73,6 @@ namespace Example
             return child;
         }
 
-        /// <summary>A character whose face has eye and mouth blendshapes, two eye materials, a head, and a voice line.</summary>
         private void BuildFace()
         {
             var mesh = new Mesh { name = "Face" };

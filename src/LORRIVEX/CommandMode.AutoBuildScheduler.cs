@@ -3,10 +3,6 @@ using UnityEngine;
 
 namespace LORRIVEX
 {
-    /// <summary>
-    /// Hands the build plans near the player to the idle children: a plan is handed out only when every material it needs
-    /// lies near it and can be claimed at once; its carriers bring the materials into it, and the last one in builds it.
-    /// </summary>
     public sealed class AutoBuildScheduler
     {
         private sealed class Job
@@ -75,7 +71,6 @@ namespace LORRIVEX
             }
         }
 
-        /// <summary>The items near <paramref name="center"/> that no build job holds: loose ones, and ones carried for a pickup.</summary>
         private void CollectCandidates(Vector3 center)
         {
             _candidates.Clear();

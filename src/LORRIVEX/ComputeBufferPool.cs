@@ -3,9 +3,6 @@ using UnityEngine;
 
 namespace LORRIVEX
 {
-    /// <summary>
-    /// Reuses compute buffers of one stride and type: released buffers are handed out again to requests of the same count.
-    /// </summary>
     public class ComputeBufferPool
     {
         private static readonly Dictionary<(int stride, ComputeBufferType type), ComputeBufferPool> Shared = new();
@@ -20,7 +17,6 @@ namespace LORRIVEX
             _type = type;
         }
 
-        /// <summary>The process-wide pool for <paramref name="stride"/> and <paramref name="type"/>.</summary>
         public static ComputeBufferPool GetShared(int stride, ComputeBufferType type)
         {
             if (!Shared.TryGetValue((stride, type), out ComputeBufferPool pool))
@@ -47,7 +43,6 @@ namespace LORRIVEX
             return new ComputeBuffer(count, _stride, _type);
         }
 
-        /// <summary>Returns a buffer to the pool; null is ignored.</summary>
         public void Release(ComputeBuffer buffer)
         {
             if (buffer == null || !buffer.IsValid() || _free.Contains(buffer))

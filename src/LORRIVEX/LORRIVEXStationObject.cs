@@ -2,10 +2,6 @@ using UnityEngine;
 
 namespace LORRIVEX
 {
-    /// <summary>
-    /// A station standing in the scene, such as a bed: it creates its <see cref="LORRIVEXStation"/> from its template, with
-    /// the <see cref="CPUCollisionType.LORRIVEX_STATION"/> box that commands aim at, and disposes both when it is removed.
-    /// </summary>
     public class LORRIVEXStationObject : MonoBehaviour
     {
         [SerializeField] private LORRIVEXStationTemplate template;

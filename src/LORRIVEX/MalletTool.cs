@@ -3,10 +3,6 @@ using UnityEngine;
 
 namespace LORRIVEX
 {
-    /// <summary>
-    /// The mallet: Primary on a build plan constructs it from the rigid items lying in its box, when they hold its
-    /// materials. Elsewhere the press is the hand's.
-    /// </summary>
     public class MalletTool : Tool
     {
         public override ToolEnum toolEnum => ToolEnum.MALLET;

@@ -330,7 +330,6 @@ namespace LORRIVEX
             ],
             ""controlSchemes"": []
         }");
-            // User
             m_User = asset.FindActionMap("User", throwIfNotFound: true);
             m_User_Move = m_User.FindAction("Move", throwIfNotFound: true);
             m_User_Look = m_User.FindAction("Look", throwIfNotFound: true);
@@ -358,7 +357,6 @@ namespace LORRIVEX
             set => asset.devices = value;
         }
 
-        // User
         private readonly InputActionMap m_User;
         private readonly InputAction m_User_Move;
         private readonly InputAction m_User_Look;

@@ -2,9 +2,6 @@ using UnityEngine;
 
 namespace LORRIVEX
 {
-    /// <summary>
-    /// The wolf's idle animations: now and then, while she walks, she plays one of them until it ends or is cancelled.
-    /// </summary>
     [RequireComponent(typeof(WolfMama))]
     public class WolfMamaIdleBehaviors : MonoBehaviour
     {
@@ -43,7 +40,6 @@ namespace LORRIVEX
             _wolfMama.PlayAnimation(_idleState, BodyState.OTHER);
         }
 
-        /// <summary>Stops the idle animation that is playing, if any.</summary>
         public void CancelIdleAnimation()
         {
             if (_idleState == null)
