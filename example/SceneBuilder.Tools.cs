@@ -10,10 +10,8 @@ namespace Example
         public GrassHarvestController grassHarvest;
         public GridHelper gridHelper;
 
-        /// <summary>Cells closer than this to the origin along both axes start as grass; the rest is bare ground.</summary>
         private const int MeadowHalfSize = 16;
 
-        /// <summary>The axe and the shovel on the player, a tree definition with its chopped items, the grid helper, and grass.</summary>
         private void BuildTools()
         {
             var choppable = new[] { treeMesh };

@@ -4,7 +4,6 @@ using UnityEngine.UI;
 
 namespace LORRIVEX
 {
-    /// <summary>One construction requirement in the blueprint menu: a material icon and an amount.</summary>
     public class ConstructionRequirementUI : MonoBehaviour
     {
         [SerializeField] private Image iconImage;

@@ -3,9 +3,6 @@ using UnityEngine;
 
 namespace LORRIVEX
 {
-    /// <summary>
-    /// How one <see cref="HungerType"/> is shown on the HUD.
-    /// </summary>
     [Serializable]
     public class HungerTypeInfo
     {

@@ -3,9 +3,6 @@ using UnityEngine.Rendering.Universal;
 
 namespace LORRIVEX
 {
-    /// <summary>
-    /// Draws the open pause book over the camera's image with a <see cref="PauseMenuBookRenderPass"/>.
-    /// </summary>
     public sealed class PauseMenuBookRenderFeature : ScriptableRendererFeature
     {
         [SerializeField] private RenderPassEvent renderPassEvent = RenderPassEvent.AfterRenderingPostProcessing;

@@ -3,7 +3,6 @@ using UnityEngine;
 
 namespace LORRIVEX
 {
-    /// <summary>An item to spawn, as a rigid prefab, at an offset from where something was chopped.</summary>
     [Serializable]
     public class RigidItemSpawn
     {
