@@ -25,7 +25,7 @@ public class DayManager : MonoBehaviour, IWorldSerializationParticipant
     [SerializeField] private float timer = 0f;
     private bool isMoving = true;
     private float currentTimeOfDay = 6f;
-    private bool newDayBegunAtMidnight; // the moving night already began its new day (C.1-11)
+    private bool newDayBegunAtMidnight; // the moving night already began its new day
 
     /// <summary>
     /// Gets the current simulated hour in the range of <c>0</c>–<c>24</c>.

@@ -111,7 +111,6 @@ namespace LORRIVEX
                 SaveWorldSerialization, LoadWorldSerialization);
         }
 
-        /// <summary>Writes each station of the world by its position, with each occupant's stable index and slot.</summary>
         private IEnumerator SaveWorldSerialization(MemoryStream stream)
         {
             var stations = new List<LORRIVEXStation>();
@@ -137,7 +136,6 @@ namespace LORRIVEX
             yield break;
         }
 
-        /// <summary>Reads the whole section, then empties every station and gives each saved occupant its slot again.</summary>
         private IEnumerator LoadWorldSerialization(MemoryStream stream)
         {
             var stations = new List<LORRIVEXStation>();
