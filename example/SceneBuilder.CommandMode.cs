@@ -16,7 +16,6 @@ namespace Example
         public Template hostileTemplate;
         public HostileCreatures hostileCreatures;
 
-        /// <summary>The command service with its audio groups, materials and colours, the behaviours, and hostile creatures.</summary>
         private void BuildCommandMode()
         {
             var behaviours = new GameObject("LORRIVEXBehaviours");
@@ -59,16 +58,12 @@ namespace Example
         }
     }
 
-    /// <summary>
-    /// Hostile creatures standing in the scene. The instance manager holds creatures only once it is awake, so they are
-    /// created at the start, as a loaded scene would hold them.
-    /// </summary>
+    // The instance manager takes creatures only once it is awake, so these are made in Start.
     public class HostileCreatures : MonoBehaviour
     {
         public Template template;
         public Vector3[] positions = new Vector3[0];
 
-        /// <summary>The creatures' handles, once the instance manager has created them.</summary>
         public Handle[] handles = new Handle[0];
 
         private void Start()

@@ -14,13 +14,8 @@ namespace Example
         public GameObject waterBucketPrefab;
         public EnvironmentMesh fallenLogMesh;
 
-        /// <summary>The cell of the fallen log, a prop that children pick up as a log.</summary>
         public static readonly Vector2Int FallenLogCell = new Vector2Int(-9, -3);
 
-        /// <summary>
-        /// The pickup and drop-off behaviours; logs (two children) and buckets (one) made commandable, the bucket serving
-        /// as the empty bucket; a water-bucket prefab; a well with its LogicData; and a fallen log prop.
-        /// </summary>
         private void BuildPickupWork()
         {
             pickupBehavior = commandManager.gameObject.AddComponent<LORRIVEXPickupBehavior>();

@@ -19,7 +19,6 @@ namespace Example
         public Crosshair crosshair;
         public Image crosshairImage;
 
-        /// <summary>The player's tools, the pause book prefab, Wolf Mama, the 3D movie manager and the crosshair.</summary>
         private void BuildPlayerActions()
         {
             // Prefabs live under an inactive root, as assets that are not in the scene; their clones are active.
@@ -58,7 +57,6 @@ namespace Example
             BuildCrosshair();
         }
 
-        /// <summary>The crosshair on its own canvas, with a blank 16x16 placeholder sprite per style.</summary>
         private void BuildCrosshair()
         {
             var canvas = new GameObject("Crosshair canvas", typeof(RectTransform));

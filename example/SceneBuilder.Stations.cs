@@ -10,7 +10,6 @@ namespace Example
         public LORRIVEXStationObject bedStation;
         public LORRIVEXAnimationManager animationManager;
 
-        /// <summary>A bed station with its template: four sleeping places on the bed, which children jump into.</summary>
         private void BuildStations()
         {
             animationManager = lorrivex.gameObject.AddComponent<LORRIVEXAnimationManager>();

@@ -2,9 +2,6 @@ using System;
 using System.IO;
 using UnityEngine;
 
-/// <summary>
-/// Small shared helpers: serialization magic and vector IO for the world sections, float checks, easing and a safe look rotation.
-/// </summary>
 public static class Tools
 {
     public static void WriteSerializationMagic(BinaryWriter writer, byte a, byte b, byte c)
@@ -19,9 +16,6 @@ public static class Tools
         WriteSerializationMagic(writer, (byte)a, (byte)b, (byte)c);
     }
 
-    /// <summary>
-    /// Reads three magic bytes and throws an <see cref="InvalidDataException"/> naming the section when they differ.
-    /// </summary>
     public static void ReadSerializationMagic(BinaryReader reader, Stream stream, byte a, byte b, byte c, string sectionName)
     {
         if (stream.Length - stream.Position < 3)
@@ -85,9 +79,6 @@ public static class Tools
         return t < 0.5f ? 2f * t * t : 1f - Mathf.Pow(-2f * t + 2f, 2f) / 2f;
     }
 
-    /// <summary>
-    /// A look rotation that falls back to a perpendicular up axis, or to identity, when the inputs are degenerate.
-    /// </summary>
     public static Quaternion SafeLookRotation(Vector3 forward, Vector3 up)
     {
         if (forward.sqrMagnitude < 1e-8f)

@@ -3,15 +3,10 @@ using UnityEngine;
 
 namespace LORRIVEX
 {
-    /// <summary>Overlap tests between oriented boxes and <see cref="Block"/>s.</summary>
     public static class BlockManager
     {
-        /// <summary>
-        /// True when the box at <paramref name="center"/>, turned by <paramref name="rotation"/>, overlaps one of
-        /// <paramref name="blocks"/> by <paramref name="overlapVolumePercent"/> of its volume or more.
-        /// <paramref name="size"/> is the box's full size; the blocks keep half extents. The box is measured in each block's
-        /// space as the axis-aligned box around it there, which is exact for boxes turned by quarter turns against the block.
-        /// </summary>
+        // size is the box's full size; the blocks keep half extents. The box is taken as its axis-aligned bound in each
+        // block's space, which is exact only for boxes turned by quarter turns against the block.
         public static bool BoxEncapsulatesAny(Vector3 center, Quaternion rotation, Vector3 size, float overlapVolumePercent, List<Block> blocks)
         {
             foreach (Block block in blocks)

@@ -2,11 +2,6 @@ using UnityEngine;
 
 namespace LORRIVEX
 {
-    /// <summary>
-    /// The blueprint: Primary on the ground opens the blueprint menu and marks the picked part's plan at the aimed cell;
-    /// Secondary removes the aimed plan; R turns the next plan a quarter turn. Elsewhere the press is the hand's.
-    /// Putting the blueprint away closes its menu.
-    /// </summary>
     public class BlueprintTool : Tool
     {
         [SerializeField] private BuildPartUI buildPartUI;

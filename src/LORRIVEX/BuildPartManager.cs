@@ -6,15 +6,10 @@ using UnityEngine;
 
 namespace LORRIVEX
 {
-    /// <summary>
-    /// The buildable parts (<see cref="World.buildPartManager"/>) and the static parts built from them. It saves the built
-    /// parts and the active build plans in the world.
-    /// </summary>
     public class BuildPartManager : MonoBehaviour, IWorldSerializationParticipant
     {
         private const string WorldSerializationSectionId = "build.parts";
 
-        /// <summary>A built part: where it stands, its clone and the Box3D ids of its blocks.</summary>
         private sealed class BuiltPart
         {
             public int templateIndex;
@@ -28,17 +23,10 @@ namespace LORRIVEX
 
         private readonly List<BuiltPart> _builtParts = new List<BuiltPart>();
 
-        /// <summary>Every buildable part; a build plan names one by its index here.</summary>
         public IReadOnlyList<BuildPart> BuildPartTemplates => buildPartTemplates;
 
-        /// <summary>The index of <paramref name="part"/> among the templates, or -1.</summary>
         public int IndexOf(BuildPart part) => buildPartTemplates.IndexOf(part);
 
-        /// <summary>
-        /// Builds the static part of template <paramref name="templateIndex"/> at <paramref name="gridPosition"/>: a clone of
-        /// its prefab under this manager, whose <see cref="LORRIVEXStationObject"/>, if any, makes its station, and a static
-        /// block for each of its collision shapes.
-        /// </summary>
         public void CreateBuildPart(int templateIndex, Vector3Int gridPosition, BuildPart.Rotation rotation)
         {
             BuildPart part = buildPartTemplates[templateIndex];
@@ -87,7 +75,6 @@ namespace LORRIVEX
             yield break;
         }
 
-        /// <summary>Reads the whole section, then replaces the built parts and the plans with the saved ones.</summary>
         private IEnumerator LoadWorldSerialization(MemoryStream stream)
         {
             List<BuildPlanManager.BuildPlan> parts;

@@ -2,9 +2,7 @@ using UnityEngine;
 
 namespace LORRIVEX
 {
-    /// <summary>
-    /// Packs a world cell into one key: x and z (-2048..2047) in 12 bits each, y (0..255) in the top 8 bits.
-    /// </summary>
+    // x and z (-2048..2047) in 12 bits each, y (0..255) in the top 8 bits.
     public static class Cell
     {
         public static uint Pack(Vector3Int cell)

@@ -2,13 +2,9 @@ using UnityEngine;
 
 namespace LORRIVEX
 {
-    /// <summary>
-    /// Control of the dizzy screen effect shown while the player is knocked out: the values go to the shader globals
-    /// that the effect's pass reads.
-    /// </summary>
     public static class DizzyRenderFeature
     {
-        /// <summary>Shows the effect with these values; <paramref name="time"/> is the effect's clock in seconds.</summary>
+        // time is the effect's clock, in seconds.
         public static void Enable(float strength, float radius, float speed, float time, float blink)
         {
             Shader.SetGlobalFloat(Constants.dizzyStrengthID, strength);
@@ -18,7 +14,6 @@ namespace LORRIVEX
             Shader.SetGlobalFloat(Constants.dizzyBlinkTransitionID, blink);
         }
 
-        /// <summary>Hides the effect: every value goes back to zero.</summary>
         public static void Disable()
         {
             Enable(0f, 0f, 0f, 0f, 0f);

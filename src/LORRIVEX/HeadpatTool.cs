@@ -2,16 +2,12 @@ using System;
 
 namespace LORRIVEX
 {
-    /// <summary>
-    /// The player's headpat mode. Primary starts it: the tool becomes the player's modal tool, so the next Primary comes
-    /// back to it wherever the hand is, and the cursor is freed for naming the creature in the hand. Primary again, a
-    /// stop or a tool switch ends it.
-    /// </summary>
+    // As the modal tool it gets the next Primary wherever the hand is; the cursor is freed for naming the creature in
+    // the hand.
     public class HeadpatTool : Tool
     {
         private bool _isHeadpatModeActive;
 
-        /// <summary>Raised when headpat mode starts (true) or ends (false).</summary>
         public event Action<bool> onHeadpatModeChanged;
 
         public override ToolEnum toolEnum => ToolEnum.HEADPAT;
@@ -35,7 +31,6 @@ namespace LORRIVEX
             onHeadpatModeChanged?.Invoke(true);
         }
 
-        /// <summary>Ends headpat mode.</summary>
         public override void Stop()
         {
             if (!_isHeadpatModeActive)

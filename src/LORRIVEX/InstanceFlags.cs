@@ -2,9 +2,6 @@ using System;
 
 namespace LORRIVEX
 {
-    /// <summary>
-    /// Per-instance switches set with <see cref="LORRIVEXManager.SetInstanceFlag"/>.
-    /// </summary>
     [Flags]
     public enum InstanceFlags
     {

@@ -4,13 +4,9 @@ using UnityEngine;
 
 namespace LORRIVEX
 {
-    /// <summary>
-    /// Plays animations and assigns motion sets on creature instances (<see cref="World.lorrivexAnimationManager"/>).
-    /// It keeps what each instance was told to play; the GPU animates it.
-    /// </summary>
+    // Keeps what each instance was told to play; the GPU animates it.
     public class LORRIVEXAnimationManager : MonoBehaviour
     {
-        /// <summary>One instance's motion set (0 is the default) and the last animation played on it.</summary>
         public struct InstanceAnimation
         {
             public int motionSet;
@@ -23,10 +19,7 @@ namespace LORRIVEX
 
         private ComputeBuffer _subAnimationInfos;
 
-        /// <summary>
-        /// The sub-animation state of each instance slot (16 bytes each), which the animation shaders (not in the repo)
-        /// write; it grows with the instance matrices buffer. Null while there is none.
-        /// </summary>
+        // 16 bytes per instance slot, written by the animation shaders (not in the repo).
         public ComputeBuffer GetSubAnimationInfosBuffer()
         {
             ComputeBuffer matrices = World.lorrivex != null ? World.lorrivex.GetInstanceMatricesBuffer() : null;
@@ -49,10 +42,6 @@ namespace LORRIVEX
             return _instances.TryGetValue(handle.stableIndex, out InstanceAnimation state) ? state : default;
         }
 
-        /// <summary>
-        /// Plays <paramref name="anim"/> on each instance; <paramref name="template"/> names the template when the caller
-        /// knows it.
-        /// </summary>
         public void PlayAnimations(Handle[] handles, AnimationEnum anim, int repeatCount = -1, Template template = null)
         {
             foreach (Handle handle in handles)
@@ -64,7 +53,6 @@ namespace LORRIVEX
             }
         }
 
-        /// <summary>Gives each instance motion set <paramref name="motionSetIndex"/> of template <paramref name="templateIndex"/>.</summary>
         public void SetInstanceMotionSets(Handle[] handles, int motionSetIndex, int templateIndex, bool alsoAssignAsIdleAnimation)
         {
             foreach (Handle handle in handles)

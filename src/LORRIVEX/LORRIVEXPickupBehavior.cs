@@ -5,14 +5,8 @@ using UnityEngine;
 
 namespace LORRIVEX
 {
-    /// <summary>
-    /// The command behaviour that walks a group of creatures to an item (a rigid or a prop), lifts it and carries it.
-    /// A prop is turned into its pickup rigid when the group reaches it. While carried, the item rides above the
-    /// carriers, wherever the GPU walks them; stopping or failing the command puts it down.
-    /// </summary>
     public class LORRIVEXPickupBehavior : LORRIVEXGoToAndAct
     {
-        /// <summary>How an item is carried, which fixes how many creatures it takes; Blank items cannot be commanded.</summary>
         public enum CommandShape
         {
             Blank = 0,
@@ -20,13 +14,10 @@ namespace LORRIVEX
             Pair = 2,
         }
 
-        /// <summary>A pickup order: walk to the item, then carry it.</summary>
         public class PickupCommand : Command
         {
-            /// <summary>True once the agents hold the item.</summary>
             public bool isCarrying;
 
-            /// <summary>The screen icon the agents show while they carry the item.</summary>
             public ScreenIcon pickedUpScreenIcon;
 
             internal RigidTransform target;
@@ -36,7 +27,6 @@ namespace LORRIVEX
 
             public event Action onCarryStarted;
 
-            /// <summary>Raised when the prop being picked up was replaced by the rigid spawned for it.</summary>
             public event Action<RigidTransform> onPropConverted;
 
             internal void RaiseCarryStarted() => onCarryStarted?.Invoke();
@@ -48,7 +38,6 @@ namespace LORRIVEX
 
         private readonly List<PickupCommand> _pickups = new List<PickupCommand>();
 
-        /// <summary>How many creatures an item of <paramref name="shape"/> takes.</summary>
         public static int RequiredAgents(CommandShape shape)
         {
             switch (shape)
@@ -63,7 +52,6 @@ namespace LORRIVEX
 
         public bool HasActivePickupCommand(PropChunkManager.PropCollisionInstance prop) => Find(prop) != null;
 
-        /// <summary>Sends <paramref name="agents"/> to lift <paramref name="target"/>; fails when another pickup holds it or it is carried.</summary>
         public PickupCommand CommandPickup(Handle[] agents, RigidTransform target, ScreenIcon carryIcon)
         {
             if (target == null || target.IsCarried || Find(target) != null)
@@ -74,7 +62,6 @@ namespace LORRIVEX
             return Begin(agents, target.position, carryIcon, command => command.target = target);
         }
 
-        /// <summary>Picks up <paramref name="prop"/>, which turns into an instance of <paramref name="pickupPrefab"/> when lifted.</summary>
         public PickupCommand CommandPickup(Handle[] agents, PropChunkManager.PropCollisionInstance prop, RigidTransform pickupPrefab, ScreenIcon carryIcon)
         {
             if (pickupPrefab == null || prop.prop == null || Find(prop) != null)
@@ -90,7 +77,6 @@ namespace LORRIVEX
             });
         }
 
-        /// <summary>Makes the agents of <paramref name="command"/> carry <paramref name="replacement"/> instead of <paramref name="source"/>.</summary>
         public bool ReplaceCarriedRigid(PickupCommand command, RigidTransform source, RigidTransform replacement)
         {
             if (!IsLive(command) || replacement == null || command.target != source)
@@ -108,12 +94,11 @@ namespace LORRIVEX
             return true;
         }
 
-        /// <summary>Fails the pickup of <paramref name="rigid"/>, if one runs, so that its owner lets the workers go.</summary>
+        // Fails rather than stops the pickup, so that its owner lets the workers go.
         public bool CancelExistingPickupCommand(RigidTransform rigid) => Cancel(Find(rigid));
 
         public bool CancelExistingPickupCommand(PropChunkManager.PropCollisionInstance prop) => Cancel(Find(prop));
 
-        /// <summary>Stops <paramref name="command"/> without a result and puts its item down.</summary>
         public void StopPickup(PickupCommand command)
         {
             if (!IsCommandActive(command))
@@ -130,7 +115,6 @@ namespace LORRIVEX
             return new PickupCommand();
         }
 
-        /// <summary>Follows the item while walking to it; while carrying, keeps it above the carriers.</summary>
         protected override void TickCommand(Command cmd)
         {
             var command = (PickupCommand)cmd;
@@ -161,7 +145,6 @@ namespace LORRIVEX
             base.TickCommand(cmd);
         }
 
-        /// <summary>Every agent is at the item: a prop becomes its pickup rigid, then the agents lift it.</summary>
         protected override void OnAllAgentsReachedDestination(Command cmd, FloodPathRequest request)
         {
             var command = (PickupCommand)cmd;
@@ -248,7 +231,6 @@ namespace LORRIVEX
             return _pickups.Find(command => IsLive(command) && command.isProp && command.prop.worldX == prop.worldX && command.prop.worldZ == prop.worldZ);
         }
 
-        /// <summary>The mean position of the live <paramref name="agents"/>, as the instance manager last read them back.</summary>
         private static bool TryGetCarrierCentre(Handle[] agents, out Vector3 centre)
         {
             centre = Vector3.zero;

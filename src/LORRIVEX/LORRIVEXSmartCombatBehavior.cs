@@ -4,11 +4,6 @@ using UnityEngine;
 
 namespace LORRIVEX
 {
-    /// <summary>
-    /// The creatures' own fighting (<see cref="World.lorrivexSmartCombatBehavior"/>): groups of attackers (sources) per
-    /// target, each with the faction of its sources. The fighting itself is the GPU's; each group hands it a buffer of its
-    /// sources' physical indices.
-    /// </summary>
     public class LORRIVEXSmartCombatBehavior : MonoBehaviour
     {
         private sealed class CombatGroup
@@ -23,7 +18,6 @@ namespace LORRIVEX
         private readonly Dictionary<Handle, float> _preventedUntil = new Dictionary<Handle, float>();
         private uint[] _physicalScratch = new uint[0];
 
-        /// <summary>How many attacking creatures the active combat groups hold.</summary>
         public int ActiveSourceCount
         {
             get
@@ -38,16 +32,11 @@ namespace LORRIVEX
             }
         }
 
-        /// <summary>True when <paramref name="handle"/> is in a combat group.</summary>
         public bool IsAssigned(Handle handle)
         {
             return FindGroupOf(handle) != null;
         }
 
-        /// <summary>
-        /// Makes <paramref name="sources"/> attack <paramref name="target"/>; those kept from attacking and those already
-        /// fighting elsewhere leave their old group. False when the target is not a live instance or no source can attack.
-        /// </summary>
         public bool StartAttacking(Handle[] sources, Handle target)
         {
             LORRIVEXManager lorrivex = World.lorrivex;
@@ -79,10 +68,6 @@ namespace LORRIVEX
             return true;
         }
 
-        /// <summary>
-        /// Calls <paramref name="visitor"/> with each active combat group's buffer of attacker physical indices, their count and
-        /// their faction; false when there is nothing to visit.
-        /// </summary>
         public bool VisitActiveCombatGroups(Action<ComputeBuffer, int, Faction> visitor)
         {
             RemoveEndedGroups();
@@ -117,7 +102,7 @@ namespace LORRIVEX
             return true;
         }
 
-        /// <summary>Keeps <paramref name="handle"/> from attacking for <paramref name="duration"/> seconds.</summary>
+        // duration is in seconds.
         public void PreventAttacker(Handle handle, float duration)
         {
             _preventedUntil[handle] = Time.time + duration;
@@ -136,7 +121,6 @@ namespace LORRIVEX
             }
         }
 
-        /// <summary>Stops the attacks of every creature that <paramref name="owner"/> holds.</summary>
         public void StopAttacking(CommandOwnershipToken owner)
         {
             if (owner == null)
@@ -209,7 +193,6 @@ namespace LORRIVEX
             }
         }
 
-        /// <summary>Drops dead sources, and the groups whose target is gone or that have no source left.</summary>
         private void RemoveEndedGroups()
         {
             LORRIVEXManager lorrivex = World.lorrivex;

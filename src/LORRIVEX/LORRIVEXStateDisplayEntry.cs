@@ -4,7 +4,6 @@ using UnityEngine.UI;
 
 namespace LORRIVEX
 {
-    /// <summary>One line of the children's HUD: an icon and a count.</summary>
     public class LORRIVEXStateDisplayEntry : MonoBehaviour
     {
         [SerializeField] private Image thumbnailImage;

@@ -3,9 +3,6 @@ using UnityEngine;
 
 namespace LORRIVEX
 {
-    /// <summary>
-    /// Point lights placed by id, each made under this object the first time its id is placed.
-    /// </summary>
     public class LightManager : MonoBehaviour
     {
         private readonly Dictionary<int, Light> _lights = new Dictionary<int, Light>();

@@ -3,11 +3,6 @@ using UnityEngine;
 
 namespace LORRIVEX
 {
-    /// <summary>
-    /// Draws outlines around groups of renderers, such as the items the player hovers in command mode. A group is the list
-    /// its caller passes: setting the same list again replaces the group's renderers, and a null colour clears it. The
-    /// outline pass of the renderer reads <see cref="TryGetOutline"/>.
-    /// </summary>
     public class OutlineManager : MonoBehaviour
     {
         private struct Group
@@ -17,13 +12,12 @@ namespace LORRIVEX
             public float width;
         }
 
-        /// <summary>The outline width in pixels at a thickness scale of one.</summary>
+        // In pixels, at a thickness scale of one.
         [SerializeField] private float outlineWidth = 2f;
 
         private readonly Dictionary<List<Renderer>, Group> _groups = new Dictionary<List<Renderer>, Group>();
         private readonly List<List<Renderer>> _groupOrder = new List<List<Renderer>>();
 
-        /// <summary>The outline manager in the scene, or null.</summary>
         public static OutlineManager Instance { get; private set; }
 
         private void OnEnable()
@@ -39,10 +33,6 @@ namespace LORRIVEX
             }
         }
 
-        /// <summary>
-        /// Outlines <paramref name="renderers"/> as one group in <paramref name="color"/>, <paramref name="thicknessScale"/>
-        /// times the normal thickness; a null colour clears their outline.
-        /// </summary>
         public void SetRendererGroupOutline(List<Renderer> renderers, Color? color, float thicknessScale)
         {
             if (renderers == null)
@@ -66,7 +56,6 @@ namespace LORRIVEX
             _groupOrder.Add(renderers);
         }
 
-        /// <summary>The outline of <paramref name="renderer"/>: the most recently set group that holds it wins.</summary>
         public bool TryGetOutline(Renderer renderer, out Color color, out float width)
         {
             for (int i = _groupOrder.Count - 1; i >= 0; i--)

@@ -2,9 +2,6 @@ using UnityEngine;
 
 namespace LORRIVEX
 {
-    /// <summary>
-    /// Runs the overnight pass: every live <see cref="IRunOvernight"/> in the scene runs once.
-    /// </summary>
     public static class OvernightRunner
     {
         public static void Run()

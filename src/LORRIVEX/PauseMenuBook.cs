@@ -3,7 +3,6 @@ using UnityEngine;
 
 namespace LORRIVEX
 {
-    /// <summary>The pause menu: a book that opens in front of the camera and destroys its GameObject when it has closed.</summary>
     public class PauseMenuBook : MonoBehaviour
     {
         [SerializeField] private SkinnedMeshRenderer bookSkinnedMeshRenderer;
@@ -11,16 +10,12 @@ namespace LORRIVEX
 
         private Coroutine _closeRoutine;
 
-        /// <summary>The open book, or null.</summary>
         public static PauseMenuBook ActiveInstance { get; private set; }
 
-        /// <summary>The book's mesh, drawn over the scene by the pause-book render pass.</summary>
         public SkinnedMeshRenderer BookSkinnedMeshRenderer => bookSkinnedMeshRenderer;
 
-        /// <summary>True while the book is closing.</summary>
         public bool IsClosing { get; private set; }
 
-        /// <summary>Opens the book, or opens it again while it is closing, and frees the cursor for the menu.</summary>
         public void Open()
         {
             if (_closeRoutine != null)
@@ -34,7 +29,6 @@ namespace LORRIVEX
             PlayerController.showCursor.Add(PlayerController.ReasonToShowCursor.PAUSE_MENU);
         }
 
-        /// <summary>Closes the book; its GameObject is destroyed when the close has finished.</summary>
         public void Close()
         {
             if (IsClosing)

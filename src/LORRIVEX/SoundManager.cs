@@ -2,12 +2,10 @@ using UnityEngine;
 
 namespace LORRIVEX
 {
-    /// <summary>Plays the game's sounds (<see cref="World.soundManager"/>): audio groups in 2D or in the world, and one-shot clips.</summary>
     public class SoundManager : MonoBehaviour
     {
         private AudioSource _source2D;
 
-        /// <summary>Plays a clip of <paramref name="group"/> in 2D; a null group plays nothing.</summary>
         public void PlayAudioGroup(AudioGroup group)
         {
             if (group == null || group.clips == null || group.clips.Length == 0)
@@ -27,10 +25,6 @@ namespace LORRIVEX
             _source2D.Play();
         }
 
-        /// <summary>
-        /// Plays a clip of <paramref name="group"/> at <paramref name="position"/>, fading out between
-        /// <paramref name="minDistance"/> and <paramref name="maxDistance"/>; a null group plays nothing.
-        /// </summary>
         public void PlayAudioGroup(Vector3 position, AudioGroup group, float maxDistance = 500f, float minDistance = 1f)
         {
             if (group == null || group.clips == null || group.clips.Length == 0)
@@ -49,7 +43,6 @@ namespace LORRIVEX
             Destroy(emitter, EndTime(source));
         }
 
-        /// <summary>Plays <paramref name="clip"/> once in 2D at <paramref name="volume"/>; a null clip plays nothing.</summary>
         public void PlayOneShot(AudioClip clip, float volume)
         {
             if (clip == null)
@@ -71,7 +64,6 @@ namespace LORRIVEX
             source.Play();
         }
 
-        /// <summary>Seconds until the source's clip has played to its end.</summary>
         private static float EndTime(AudioSource source)
         {
             return source.clip.length / Mathf.Max(0.01f, Mathf.Abs(source.pitch));

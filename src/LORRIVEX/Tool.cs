@@ -2,10 +2,6 @@ using UnityEngine;
 
 namespace LORRIVEX
 {
-    /// <summary>
-    /// A tool the player holds. The player enables the selected tool and forwards its input; a tool that does not use an
-    /// input leaves it alone.
-    /// </summary>
     public abstract class Tool : MonoBehaviour
     {
         public enum ToolEnum
@@ -19,7 +15,7 @@ namespace LORRIVEX
 
         public abstract ToolEnum toolEnum { get; }
 
-        /// <summary>True while Primary would work on something the tool aims at, rather than pass to the hand.</summary>
+        // True when Primary works on what the tool aims at rather than passing to the hand.
         public virtual bool HasTarget => false;
 
         public virtual void UseToolPrimary(bool started)
@@ -34,7 +30,6 @@ namespace LORRIVEX
         {
         }
 
-        /// <summary>Ends whatever the tool is doing, when it is the modal tool.</summary>
         public virtual void Stop()
         {
         }

@@ -3,24 +3,18 @@ using UnityEngine;
 
 namespace LORRIVEX
 {
-    /// <summary>
-    /// The water simulation: a window of simulated cells around the player and the ledger that keeps water outside it.
-    /// Each cell holds an amount of water from 0 to 1. The simulation's flow is the GPU's; this keeps the amounts.
-    /// </summary>
+    // The flow is simulated on the GPU; this keeps each cell's amount of water (0 to 1).
     public class WaterManager : MonoBehaviour
     {
-        /// <summary>Cells per side of the whole map, centred on the origin like the heightfield.</summary>
+        // Both in cells per side; the map is centred on the origin like the heightfield.
         [SerializeField] private int size = 4096;
-        /// <summary>Cells per side of the simulated window.</summary>
         [SerializeField] private int windowSize = 64;
 
         private float[] _window;
         private Vector2Int _windowOrigin;
         private bool _hasWindow;
-        /// <summary>The water of every cell outside the window, by cell; dry cells have no entry.</summary>
         private readonly Dictionary<Vector2Int, float> _ledger = new Dictionary<Vector2Int, float>();
 
-        /// <summary>The ledger on the GPU, one texel per cell of the map, as the overnight kernels read it.</summary>
         public RenderTexture WaterLedgerTexture { get; private set; }
 
         private void Awake()
@@ -37,7 +31,6 @@ namespace LORRIVEX
             WaterLedgerTexture?.Release();
         }
 
-        /// <summary>Keeps the window around the camera: it moves once the camera is a quarter window from its centre.</summary>
         private void Update()
         {
             Camera camera = Camera.main;
@@ -78,7 +71,6 @@ namespace LORRIVEX
             return _hasWindow;
         }
 
-        /// <summary>Adds <paramref name="amount01"/> of water to a cell of the window; false outside it.</summary>
         public bool SpawnWaterAtCell(Vector2Int cell, float amount01)
         {
             if (!TryGetWindowIndex(cell, out int index))
@@ -90,7 +82,6 @@ namespace LORRIVEX
             return true;
         }
 
-        /// <summary>The water of a cell, in the window or in the ledger.</summary>
         public float GetWaterAtCell(Vector2Int cell)
         {
             if (TryGetWindowIndex(cell, out int index))
@@ -101,7 +92,6 @@ namespace LORRIVEX
             return _ledger.TryGetValue(cell, out float amount) ? amount : 0f;
         }
 
-        /// <summary>Moves the window's water into the ledger so that the overnight pass sees all water; false without a ledger.</summary>
         public bool PrepareLedgerForOvernight()
         {
             if (WaterLedgerTexture == null || !WaterLedgerTexture.IsCreated())
@@ -117,7 +107,6 @@ namespace LORRIVEX
             return true;
         }
 
-        /// <summary>Reloads the window's cells from the ledger.</summary>
         public void RefreshSimulationWindowFromLedger()
         {
             if (!_hasWindow)

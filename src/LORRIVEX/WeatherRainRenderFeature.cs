@@ -5,9 +5,6 @@ using UnityEngine.Rendering.Universal;
 
 namespace LORRIVEX
 {
-    /// <summary>
-    /// Adds the rain to each camera: an unsafe pass that lets <see cref="WeatherManager.ActiveInstance"/> draw it.
-    /// </summary>
     public sealed class WeatherRainRenderFeature : ScriptableRendererFeature
     {
         [SerializeField] private RenderPassEvent renderPassEvent = RenderPassEvent.BeforeRenderingTransparents;
@@ -27,7 +24,6 @@ namespace LORRIVEX
             }
         }
 
-        /// <summary>Records one unsafe pass per camera that calls <see cref="WeatherManager.RenderForCamera"/>.</summary>
         private sealed class RainPass : ScriptableRenderPass
         {
             public override void RecordRenderGraph(RenderGraph renderGraph, ContextContainer frameData)

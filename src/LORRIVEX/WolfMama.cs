@@ -3,14 +3,9 @@ using UnityEngine;
 
 namespace LORRIVEX
 {
-    /// <summary>
-    /// The wolf that protects the children. Her body is this GameObject and its Animator; a fake creature instance stands
-    /// for her among the GPU creatures, and her body stands where that instance is tracked.
-    /// </summary>
     [RequireComponent(typeof(Animator))]
     public class WolfMama : MonoBehaviour
     {
-        /// <summary>The state she walks in; every other state keeps her still.</summary>
         internal const string LocomotionState = "locomotion";
 
         [SerializeField, Min(0f)] private float movementBlendSpeed = 4f;
@@ -23,10 +18,8 @@ namespace LORRIVEX
         private float _movementAlpha = 1f;
         private Coroutine _scareEvent;
 
-        /// <summary>The wolf in the scene, or null.</summary>
         public static WolfMama ActiveInstance { get; private set; }
 
-        /// <summary>How much the wolf is moving, from 0 (still) to 1: it eases towards 1 in her locomotion state.</summary>
         public float MovementAlpha => _movementAlpha;
 
         private void Awake()
@@ -74,7 +67,6 @@ namespace LORRIVEX
             }
         }
 
-        /// <summary>Turns the wolf's forward towards <paramref name="direction"/> at <paramref name="speed"/>.</summary>
         public void LerpTransformForward(Vector3 direction, float speed)
         {
             if (direction.sqrMagnitude > 1e-6f)
@@ -84,10 +76,7 @@ namespace LORRIVEX
             }
         }
 
-        /// <summary>
-        /// Plays the animator state <paramref name="stateName"/>; <paramref name="bodyState"/> is the pose it plays in, all
-        /// on her one layer. The scare state raises its roar event.
-        /// </summary>
+        // Every state plays on her one layer, whatever its bodyState.
         public void PlayAnimation(string stateName, BodyState bodyState)
         {
             _animator.Play(stateName, 0);
@@ -99,14 +88,12 @@ namespace LORRIVEX
             _scareEvent = stateName == scareState ? StartCoroutine(ScareEvent()) : null;
         }
 
-        /// <summary>The handle of the wolf's fake creature instance; false when it has none.</summary>
         public bool TryGetHandle(out Handle handle)
         {
             handle = _handle;
             return World.lorrivex != null && World.lorrivex.IsHandleValid(_handle);
         }
 
-        /// <summary>The scare animation's event, <see cref="scareEventTime"/> into the state.</summary>
         private IEnumerator ScareEvent()
         {
             yield return new WaitForSeconds(scareEventTime);

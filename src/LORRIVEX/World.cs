@@ -3,17 +3,10 @@ using UnityEngine;
 
 namespace LORRIVEX
 {
-    /// <summary>
-    /// The scene's entry point to its managers: fills one static per manager from the scene in Awake and clears them in
-    /// OnDestroy. Runs before every other script.
-    /// </summary>
     [DefaultExecutionOrder(-1000)]
     [DisallowMultipleComponent]
     public class World : MonoBehaviour
     {
-        /// <summary>
-        /// One hit of a world ray: terrain leaves every id null.
-        /// </summary>
         public struct HitInfo
         {
             public Vector3 point;
@@ -25,9 +18,6 @@ namespace LORRIVEX
             public LogicData interactivityData;
         }
 
-        /// <summary>
-        /// A creature instance met by a hover ray, offered to the caller's filter.
-        /// </summary>
         public struct LORRIVEXInstanceRaycastCandidate
         {
             public Faction Faction;
@@ -106,11 +96,7 @@ namespace LORRIVEX
             ClearStatics();
         }
 
-        /// <summary>
-        /// Casts a ray of <paramref name="maxDistance"/> along the unit <paramref name="direction"/> against terrain, blocks,
-        /// boxes and interactive objects in <paramref name="mask"/>, and gives the nearest hit. The terrain counts as
-        /// <see cref="CPUCollisionMask.DEFAULT"/>.
-        /// </summary>
+        // direction is a unit vector: hit distances are fractions of maxDistance.
         public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance, out HitInfo hit, CPUCollisionMask mask)
         {
             bool hasHit = TryRaycastTerrain(origin, direction, maxDistance, mask, out hit);
@@ -125,10 +111,6 @@ namespace LORRIVEX
             return hasHit;
         }
 
-        /// <summary>
-        /// Casts a ray against everything and returns every hit, nearest first: each box once, and the terrain once where
-        /// the ray first meets it.
-        /// </summary>
         public static bool RaycastAll(Vector3 origin, Vector3 direction, float maxDistance, out IReadOnlyList<HitInfo> hits)
         {
             const CPUCollisionMask everything = CPUCollisionMask.DEFAULT | CPUCollisionMask.BUILD_PLAN | CPUCollisionMask.LORRIVEX_STATION;
@@ -152,7 +134,6 @@ namespace LORRIVEX
             return list.Count > 0;
         }
 
-        /// <summary>Bare terrain: the point and distance, every id null.</summary>
         private static bool TryRaycastTerrain(Vector3 origin, Vector3 direction, float maxDistance, CPUCollisionMask mask, out HitInfo hit)
         {
             hit = default;
@@ -168,7 +149,6 @@ namespace LORRIVEX
             return true;
         }
 
-        /// <summary>A Box3DManager shape: its shape id as the box id, and as the rigid or block id when it is a rigid's or a block's.</summary>
         private static HitInfo ToHitInfo(Box3DManager.Hit boxHit, float maxDistance)
         {
             return new HitInfo
@@ -183,9 +163,6 @@ namespace LORRIVEX
             };
         }
 
-        /// <summary>
-        /// Fills every static from the scene's components, inactive ones included.
-        /// </summary>
         private static void FillStatics()
         {
             lorrivex = Find<LORRIVEXManager>();

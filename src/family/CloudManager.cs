@@ -2,9 +2,6 @@ using UnityEngine;
 
 namespace family
 {
-    /// <summary>
-    /// The cloud layer; the weather turns its triangle culling off while it rains.
-    /// </summary>
     public class CloudManager : MonoBehaviour
     {
         [SerializeField] Material cloudMaterial;
@@ -12,7 +9,6 @@ namespace family
 
         public static CloudManager ActiveInstance { get; private set; }
 
-        /// <summary>The world height of the cloud layer.</summary>
         public float CloudHeight => cloudHeight;
 
         void OnEnable()
@@ -50,7 +46,6 @@ namespace family
             }
         }
 
-        /// <summary>Turns the culling of the cloud mesh's triangles on or off in the cloud material.</summary>
         public void SetCloudTriCullEnabled(bool cullEnabled)
         {
             if (cloudMaterial != null)
