@@ -45,14 +45,6 @@ namespace Tests
         /// <summary>Aims <paramref name="tool"/> at the middle of the wall's box.</summary>
         private void AimAtWall(Key tool) => AimWith(tool, new Vector3(3.5f, 15.5f, -5.5f), new Vector3(3.5f, 15f, -3.5f));
 
-        private static void Click(MouseButton button)
-        {
-            Host.PressMouse(button);
-            Host.Run(1);
-            Host.ReleaseMouse(button);
-            Host.Run(1);
-        }
-
         /// <summary>Opens the blueprint menu with Primary and picks its entry <paramref name="index"/>.</summary>
         private void PickFromMenu(int index)
         {

@@ -13,15 +13,6 @@ namespace Tests
         private FollowController Follow => Host.Get<FollowController>(scene.commandMode, "_follow");
         private AttackCommandController Attack => Host.Get<AttackCommandController>(scene.commandMode, "_attack");
 
-        /// <summary>Runs until the player, the children and the hostile creatures exist and the children follow.</summary>
-        private void StartGame()
-        {
-            Host.Run(4);
-            Assert.True(scene.playerController.IsPossessing);
-            Assert.Equal(Example.SceneBuilder.ChildCountStart, Children().Length);
-            Assert.Equal(3, scene.hostileCreatures.handles.Length);
-        }
-
         private Handle?[] LookTargets() => Children().Select(child => scene.sightBehavior.GetLookTarget(child)).ToArray();
 
         [Fact]

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Security.Cryptography;
 using System.Text;
 using LORRIVEX;
 using StandIn;
@@ -27,28 +26,6 @@ namespace Tests
 
         private PlayerController Player => scene.playerController;
         private LORRIVEXManager Lorrivex => scene.lorrivex;
-
-        private void StartGame()
-        {
-            Host.Run(3);
-            Assert.True(Player.IsPossessing);
-        }
-
-        private static void Tap(Key key)
-        {
-            Host.Press(key);
-            Host.Run(1);
-            Host.Release(key);
-            Host.Run(1);
-        }
-
-        private static void Click(MouseButton button)
-        {
-            Host.PressMouse(button);
-            Host.Run(1);
-            Host.ReleaseMouse(button);
-            Host.Run(1);
-        }
 
         private static Vector2 MovementDirection() => Shader.GetGlobalVector(Constants.possessedMovementDirectionXZID);
 
@@ -367,19 +344,13 @@ namespace Tests
             Host.Run(2);
             string running = GameState(names);
 
-            // A damaged file is refused before anything is touched.
-            byte[] damaged = WithPlayerYaw(file, float.NaN);
-            File.WriteAllBytes(path, damaged);
-            Assert.Contains("[WorldSerializer] Reading slot 'test' failed: The world file is damaged.", Quick(Key.F9));
+            // A cut file is refused before anything is touched.
+            File.WriteAllBytes(path, file[..^1]);
+            Assert.Contains("[WorldSerializer] Reading slot 'test' failed: The world section 'player.state' is truncated.", Quick(Key.F9));
             Assert.Equal(running, GameState(names));
 
             // A whole file whose player section fails after the day, the instances and the names were loaded: the game goes back.
-            using (SHA256 sha = SHA256.Create())
-            {
-                sha.ComputeHash(damaged, 0, damaged.Length - 32).CopyTo(damaged, damaged.Length - 32);
-            }
-
-            File.WriteAllBytes(path, damaged);
+            File.WriteAllBytes(path, WithPlayerYaw(file, float.NaN));
             List<string> log = Quick(Key.F9);
             Assert.Contains("[WorldSerializer] Loading section 'player.state' failed: Player section contains an invalid camera pose.", log);
             Assert.Contains("[PlayerController] Quick load failed: test", log);
@@ -387,7 +358,7 @@ namespace Tests
             Assert.Equal(new Handle { stableIndex = 1 }, Player.PossessedHandle);
         }
 
-        /// <summary>The save file with the player's saved yaw replaced, and its hash left as it was.</summary>
+        /// <summary>The save file with the player's saved yaw replaced.</summary>
         private static byte[] WithPlayerYaw(byte[] file, float yaw)
         {
             byte[] damaged = (byte[])file.Clone();

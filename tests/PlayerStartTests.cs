@@ -13,12 +13,6 @@ namespace Tests
         private LORRIVEXManager Lorrivex => scene.lorrivex;
         private PlayerController Player => scene.playerController;
 
-        private void StartGame()
-        {
-            Host.Run(3);
-            Assert.True(Player.IsPossessing);
-        }
-
         private static Vector2 MovementDirection() => Shader.GetGlobalVector(Constants.possessedMovementDirectionXZID);
         private static float MovementSpeed() => Shader.GetGlobalFloat(Constants.possessedMovementSpeedID);
 

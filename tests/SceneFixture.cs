@@ -6,7 +6,9 @@ using Example;
 using LORRIVEX;
 using StandIn;
 using UnityEngine;
+using UnityEngine.InputSystem;
 using Xunit;
+using MouseButton = StandIn.MouseButton;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
@@ -25,6 +27,31 @@ namespace Tests
             Host.Reset();
             Host.SetPersistentDataPath(saveFolder);
             scene = SceneBuilder.Build();
+        }
+
+        /// <summary>Runs until the player, the children and the hostile creatures exist and the children follow.</summary>
+        protected void StartGame()
+        {
+            Host.Run(4);
+            Assert.True(scene.playerController.IsPossessing);
+            Assert.Equal(SceneBuilder.ChildCountStart, Children().Length);
+            Assert.Equal(3, scene.hostileCreatures.handles.Length);
+        }
+
+        protected static void Tap(Key key)
+        {
+            Host.Press(key);
+            Host.Run(1);
+            Host.Release(key);
+            Host.Run(1);
+        }
+
+        protected static void Click(MouseButton button)
+        {
+            Host.PressMouse(button);
+            Host.Run(1);
+            Host.ReleaseMouse(button);
+            Host.Run(1);
         }
 
         /// <summary>The living children, found by walking the stable indices.</summary>

@@ -47,14 +47,6 @@ namespace Tests
             return cull;
         }
 
-        private static void Click(MouseButton button)
-        {
-            Host.PressMouse(button);
-            Host.Run(1);
-            Host.ReleaseMouse(button);
-            Host.Run(1);
-        }
-
         [Fact]
         public void ThreeChopsFellATreeRemoveThePropAndSpawnItsItems()
         {

@@ -24,22 +24,6 @@ namespace Tests
 
         private bool CanMove(Handle handle) => (Host.Get<InstanceFlags[]>(Lorrivex, "_flags")[Lorrivex.ResolveHandle(handle)] & InstanceFlags.Movement) != 0;
 
-        private static void Click(MouseButton button)
-        {
-            Host.PressMouse(button);
-            Host.Run(1);
-            Host.ReleaseMouse(button);
-            Host.Run(1);
-        }
-
-        private static void Tap(Key key)
-        {
-            Host.Press(key);
-            Host.Run(1);
-            Host.Release(key);
-            Host.Run(1);
-        }
-
         [Fact]
         public void WolfMamasMovementFlagFollowsHerMovementAlpha()
         {

@@ -3,11 +3,6 @@ using UnityEngine;
 
 namespace LORRIVEX
 {
-    /// <summary>
-    /// The player's command service (<see cref="World.commandService"/>): commands the player's children to follow, attack,
-    /// carry items and use stations. It owns the command controllers, ticks them each frame, and turns the player's
-    /// command-lock click and long press, with what the player aims at, into their calls.
-    /// </summary>
     public class CommandMode : MonoBehaviour
     {
         [SerializeField] private Template commandTemplate;
@@ -54,14 +49,8 @@ namespace LORRIVEX
         private AutoBuildScheduler _autoBuild;
         private PlayerController _subscribedPlayer;
 
-        /// <summary>The template of the player's children, the creatures this service commands.</summary>
         public Template CommandTemplate => commandTemplate;
 
-        /// <summary>
-        /// True when a secondary press should start a command-lock selection instead of using the tool: the player aims at
-        /// something to command (a hostile creature, a commandable item or a station), or children hold an item or a
-        /// selection that a click can send somewhere.
-        /// </summary>
         public bool CanStartCommandLockSelection()
         {
             return isActiveAndEnabled
@@ -73,10 +62,6 @@ namespace LORRIVEX
                     || _attack.TryGetAttackCommandTarget(out _, out _));
         }
 
-        /// <summary>
-        /// Startles the commanded children after a close scare such as lightning; <paramref name="radius"/> is its reach
-        /// around the player's view. The children carrying an item within it drop it and play the startle animation.
-        /// </summary>
         public void StartleChildren(float radius)
         {
             if (commandCamera == null)
@@ -92,14 +77,12 @@ namespace LORRIVEX
             }
         }
 
-        /// <summary>Stops every command that sends children to stations and takes every child out of its station.</summary>
         public void StopAllLORRIVEXStations()
         {
             _stations?.StopAll();
             LORRIVEXStation.RemoveInstancesFromAllStations();
         }
 
-        /// <summary>Drops every command and selection before a world load is applied; the children follow again after it.</summary>
         public void ClearForWorldLoad()
         {
             _pickups.ClearForWorldLoad();
@@ -110,10 +93,6 @@ namespace LORRIVEX
             _follow.StartFollowingAvailableAgents();
         }
 
-        /// <summary>
-        /// Moves the children that no command holds to within <paramref name="radius"/> of <paramref name="position"/>,
-        /// the place of <paramref name="anchor"/>.
-        /// </summary>
         public void MoveUnassignedAgentsTo(Handle anchor, Vector3 position, float radius)
         {
             _follow.StopAvailableFollowSessions();
@@ -222,11 +201,6 @@ namespace LORRIVEX
             DrawHudMarkers();
         }
 
-        /// <summary>
-        /// A click with command lock: toggles the aimed hostile creature as an attack target, sends children to the aimed
-        /// station, toggles the pickup of the aimed item or prop, fetches water at the aimed well, or else sends the carried
-        /// items to the aimed spot.
-        /// </summary>
         private void OnCommandLockClick()
         {
             if (_attack.TryStartAttackCommand())
@@ -267,7 +241,6 @@ namespace LORRIVEX
             }
         }
 
-        /// <summary>A long press with command lock selects every hostile creature, or every item, that the aim sweeps over.</summary>
         private void OnLongPressSecondary(bool started)
         {
             if (!started)
@@ -287,13 +260,13 @@ namespace LORRIVEX
             }
         }
 
-        /// <summary>Draws the HUD marker over each attack target, each item being fetched, each plan being built, and each commanded spot.</summary>
         private void DrawHudMarkers()
         {
             Vector3 up = Vector3.up * hudHeight;
             for (int i = 0; i < _attack.ActiveTargetCount; i++)
             {
-                if (_attack.TryGetActiveTarget(i, out Handle target) && TryGetInstancePosition(target, out Vector3 position))
+                if (_attack.TryGetActiveTarget(i, out Handle target)
+                    && World.lorrivex != null && World.lorrivex.TryGetInstancePosition(target, out Vector3 position))
                 {
                     _visuals.DrawHud(CommandVisuals.HudKind.Attack, position + up);
                 }
@@ -332,7 +305,6 @@ namespace LORRIVEX
             return boxId.HasValue && World.box3DManager != null && World.box3DManager.TryGetStation(boxId.Value, out station);
         }
 
-        /// <summary>The prop of a <see cref="pickupProps"/> kind that the hand aims at, within reach.</summary>
         private bool TryGetHoveredPickupProp(out PropChunkManager.PropCollisionInstance prop)
         {
             prop = default;
@@ -340,7 +312,6 @@ namespace LORRIVEX
                 && PlayerController.hand.TryGetHoveredProp(commandReachDistance, pickupProps, 0.5f, out prop, out _, out _);
         }
 
-        /// <summary>The point of the world the command camera aims at, within reach.</summary>
         private bool TryGetAimedPoint(out Vector3 point)
         {
             point = Vector3.zero;
@@ -353,13 +324,6 @@ namespace LORRIVEX
 
             point = hit.point;
             return true;
-        }
-
-        private static bool TryGetInstancePosition(Handle handle, out Vector3 position)
-        {
-            Matrix4x4? matrix = World.lorrivex != null ? World.lorrivex.GetInstanceMatrixImmediate(handle) : null;
-            position = matrix.HasValue ? (Vector3)matrix.Value.GetColumn(3) : Vector3.zero;
-            return matrix.HasValue;
         }
     }
 }

@@ -4,26 +4,19 @@ using UnityEngine;
 
 namespace LORRIVEX
 {
-    /// <summary>
-    /// Which command owns which creature (<see cref="World.commandOwnershipService"/>), over a
-    /// <see cref="CommandOwnershipLedger"/>, and the search for children that no command holds.
-    /// </summary>
     public class CommandOwnershipService
     {
         private readonly CommandOwnershipLedger _ledger = new CommandOwnershipLedger();
         private readonly List<Handle> _candidates = new List<Handle>();
         private LORRIVEXManager _subscribedLORRIVEX;
 
-        /// <summary>Raised when creatures that <c>token</c> owns are deleted.</summary>
         public event Action<CommandOwnershipToken> onOwnedHandlesDeleted;
 
-        /// <summary>Raised when a creature that <c>token</c> owns is locked by something else.</summary>
         public event Action<CommandOwnershipToken, Handle> onCommandOwnershipLocked;
 
         /// <summary>Changes whenever earlier worker claims stop being current.</summary>
         public int Generation { get; private set; }
 
-        /// <summary>The template index of the children that commands use as workers, or -1.</summary>
         public int WorkerTemplateIndex
         {
             get
@@ -33,13 +26,8 @@ namespace LORRIVEX
             }
         }
 
-        /// <summary>How many workers no command holds.</summary>
         public int AvailableWorkerCount => CollectAvailableWorkers(null, -1f, null);
 
-        /// <summary>
-        /// Takes ownership of <paramref name="handles"/> for a new command of <paramref name="kind"/>; when
-        /// <paramref name="countsTowardWorkerAvailability"/> is set, the command's creatures are no longer available workers.
-        /// </summary>
         public bool TryAcquire(CommandOwnershipKind kind, Handle[] handles, bool countsTowardWorkerAvailability, out CommandOwnershipToken token)
         {
             SubscribeToLORRIVEX();
@@ -52,7 +40,6 @@ namespace LORRIVEX
             return true;
         }
 
-        /// <summary>Starts a command of <paramref name="kind"/> that owns nothing yet.</summary>
         public bool TryAcquireEmpty(CommandOwnershipKind kind, bool countsTowardWorkerAvailability, out CommandOwnershipToken token)
         {
             SubscribeToLORRIVEX();
@@ -90,10 +77,6 @@ namespace LORRIVEX
             return _ledger.ReleaseCommandOwnership(token);
         }
 
-        /// <summary>
-        /// Locks <paramref name="handle"/> while something outside the commands holds it, so that no command can claim it,
-        /// and tells the command that owns it; or unlocks it.
-        /// </summary>
         public void SetLocked(Handle handle, bool locked)
         {
             if (handle.isNull)
@@ -110,17 +93,12 @@ namespace LORRIVEX
             }
         }
 
-        /// <summary>Makes the worker claims and attack rebalances made so far stale, when a world load drops every command.</summary>
         public void AdvanceGeneration()
         {
             Generation++;
         }
 
-        /// <summary>
-        /// Up to <paramref name="count"/> workers that no command holds, nearest to <paramref name="near"/> first, within
-        /// <paramref name="maxDistance"/> of it when that is not negative, and passing <paramref name="filter"/> when it is set.
-        /// Creatures held by a command that does not count toward worker availability (following) are available.
-        /// </summary>
+        // Creatures held by a command that does not count toward worker availability (following) are available.
         public Handle[] FindAvailableWorkers(int count, Vector3? near = null, float maxDistance = -1f, Func<Handle, bool> filter = null)
         {
             CollectAvailableWorkers(near, maxDistance, filter);
@@ -136,14 +114,12 @@ namespace LORRIVEX
             return workers;
         }
 
-        /// <summary>True when <paramref name="handle"/> stands within <paramref name="maxDistance"/> of <paramref name="position"/>.</summary>
         public bool IsHandleWithinDistance(Handle handle, Vector3 position, float maxDistance)
         {
-            return TryGetPosition(handle, out Vector3 handlePosition)
+            return World.lorrivex != null && World.lorrivex.TryGetInstancePosition(handle, out Vector3 handlePosition)
                 && (handlePosition - position).sqrMagnitude <= maxDistance * maxDistance;
         }
 
-        /// <summary>Fills <see cref="_candidates"/> with the available workers, in stable index order, and returns their count.</summary>
         private int CollectAvailableWorkers(Vector3? near, float maxDistance, Func<Handle, bool> filter)
         {
             _candidates.Clear();
@@ -156,17 +132,8 @@ namespace LORRIVEX
 
             SubscribeToLORRIVEX();
             Handle possessed = World.playerController != null ? World.playerController.PossessedHandle : Handle.Null;
-            // Stable indices are handed out densely, so the live ones all lie below the point where instanceCount are found.
-            int found = 0;
-            for (int i = 0; i < CommandOwnershipLedger.StableHandleCapacity - 1 && found < lorrivex.instanceCount; i++)
+            foreach (Handle handle in lorrivex.GetHandles())
             {
-                Handle handle = new Handle { stableIndex = (ushort)i };
-                if (!lorrivex.IsHandleValid(handle))
-                {
-                    continue;
-                }
-
-                found++;
                 if (handle == possessed
                     || lorrivex.GetTemplateIndexFromPhysical(lorrivex.ResolveHandle(handle)) != workerTemplateIndex
                     || _ledger.IsLocked(handle.stableIndex))
@@ -190,17 +157,9 @@ namespace LORRIVEX
 
         private static float SqrDistance(Handle handle, Vector3 origin)
         {
-            return TryGetPosition(handle, out Vector3 position) ? (position - origin).sqrMagnitude : float.MaxValue;
+            return World.lorrivex != null && World.lorrivex.TryGetInstancePosition(handle, out Vector3 position) ? (position - origin).sqrMagnitude : float.MaxValue;
         }
 
-        private static bool TryGetPosition(Handle handle, out Vector3 position)
-        {
-            Matrix4x4? matrix = World.lorrivex != null ? World.lorrivex.GetInstanceMatrixImmediate(handle) : null;
-            position = matrix.HasValue ? (Vector3)matrix.Value.GetColumn(3) : Vector3.zero;
-            return matrix.HasValue;
-        }
-
-        /// <summary>Follows the instance manager's deletions, which free the deleted creatures from their commands.</summary>
         private void SubscribeToLORRIVEX()
         {
             if (_subscribedLORRIVEX == World.lorrivex)

@@ -3,12 +3,6 @@ using UnityEngine;
 
 namespace LORRIVEX
 {
-    /// <summary>
-    /// Makes the children that no other command holds follow the player on a flow field, and hands groups between
-    /// following and the other commands. The available children follow in one <see cref="CommandAgentGroup"/> session that
-    /// looks at the player and walks on <see cref="FollowFlowFieldRequest"/>; groups that carry an item follow on their own
-    /// flow field. Each tick moves the flow fields' end to the player and takes in the children that became available.
-    /// </summary>
     public class FollowController
     {
         private readonly CommandOwnershipService _ownershipService;
@@ -18,17 +12,15 @@ namespace LORRIVEX
         private CommandAgentGroup _session;
         private bool _suspended;
 
-        /// <param name="goalRadius">How many cells from the player the followers count as arrived.</param>
+        // goalRadius is in cells from the player, where the followers count as arrived.
         public FollowController(CommandOwnershipService ownershipService, int goalRadius)
         {
             _ownershipService = ownershipService;
             _goalRadius = goalRadius;
         }
 
-        /// <summary>True while children follow the player.</summary>
         public bool IsFollowing { get; private set; }
 
-        /// <summary>The flow field that the following children walk on.</summary>
         public FloodPathRequest FollowFlowFieldRequest { get; private set; }
 
         public bool HasFollowSession(CommandAgentGroup group)
@@ -36,9 +28,6 @@ namespace LORRIVEX
             return group != null && (group == _session || _carrySessions.ContainsKey(group));
         }
 
-        /// <summary>
-        /// Moves the flow fields' end to the player and, unless following is suspended, takes in the available children.
-        /// </summary>
         public void Tick()
         {
             PruneStoppedCarrySessions();
@@ -67,10 +56,6 @@ namespace LORRIVEX
             }
         }
 
-        /// <summary>
-        /// Makes <paramref name="agents"/> (or the agents of <paramref name="group"/>, moved out of it) follow the player;
-        /// they leave <paramref name="flowField"/>, the flow field they walked on, when it is given.
-        /// </summary>
         public void StartFollowingAgents(Handle[] agents, FloodPathRequest flowField, CommandAgentGroup group)
         {
             IsFollowing = true;
@@ -97,20 +82,17 @@ namespace LORRIVEX
             AddAvailableAgents();
         }
 
-        /// <summary>Lets the available children go, so that another command can claim them; following stays on.</summary>
         public void StopAvailableFollowSessions()
         {
             ReleaseSession();
         }
 
-        /// <summary>Lets the available children go and takes in none until following is started again.</summary>
         public void SuspendFollowing()
         {
             _suspended = true;
             ReleaseSession();
         }
 
-        /// <summary>Lets the agents of <paramref name="group"/>, who carry an item, follow on <paramref name="carryFlowField"/>.</summary>
         public void AdoptCarryingAgents(CommandAgentGroup group, FloodPathRequest carryFlowField)
         {
             if (group == null || group.AgentCount == 0)
@@ -125,10 +107,7 @@ namespace LORRIVEX
             }
         }
 
-        /// <summary>
-        /// Stops <paramref name="group"/> following; <paramref name="addToFollowQueue"/> is the group that rejoins later,
-        /// through <see cref="StartFollowingAgents"/> or <see cref="AdoptCarryingAgents"/>, when its owner is done with it.
-        /// </summary>
+        // addToFollowQueue rejoins later, through StartFollowingAgents or AdoptCarryingAgents, when its owner is done with it.
         public void StopFollowingAgents(CommandAgentGroup group, CommandAgentGroup addToFollowQueue = null)
         {
             if (group == null)
@@ -146,11 +125,7 @@ namespace LORRIVEX
             }
         }
 
-        /// <summary>
-        /// Turns following off: every follow session ends and the follow flow field is freed.
-        /// <paramref name="resetTransformOrientation"/> would also reset the followers' turn, which is the GPU's; the
-        /// callers pass false.
-        /// </summary>
+        // resetTransformOrientation would also reset the followers' turn, which is the GPU's; the callers pass false.
         public void StopFollowing(bool resetTransformOrientation)
         {
             IsFollowing = false;
@@ -161,7 +136,6 @@ namespace LORRIVEX
             FollowFlowFieldRequest = null;
         }
 
-        /// <summary>Starts following again when following is off.</summary>
         public void ResumeFollowingIfIdle()
         {
             if (!IsFollowing)
@@ -195,7 +169,6 @@ namespace LORRIVEX
             Join(_session.AddAgents(newcomers.ToArray()));
         }
 
-        /// <summary>Creates the follow flow field and the empty session of the available children when they are missing.</summary>
         private bool EnsureSession()
         {
             if (_session != null)
@@ -245,7 +218,6 @@ namespace LORRIVEX
             _session.SetScreenIcon(ScreenIcon.FOLLOWING);
         }
 
-        /// <summary>Ends the session of the available children.</summary>
         private void ReleaseSession()
         {
             CommandAgentGroup session = _session;
@@ -261,7 +233,7 @@ namespace LORRIVEX
             session.Dispose();
         }
 
-        /// <summary>A session that stopped on its own (one of its children was deleted or locked) is made again next tick.</summary>
+        // A session that stopped on its own (one of its children was deleted or locked) is made again next tick.
         private void OnSessionStopped(CommandAgentGroup session)
         {
             if (session != null && session == _session)
@@ -292,13 +264,11 @@ namespace LORRIVEX
             return World.lorrivexStationManager?.IsHandleAssignedToStation(handle) != true;
         }
 
-        /// <summary>The player's body, which the children follow, and where it stands.</summary>
         private static bool TryGetLeader(out Handle leader, out Vector3 position)
         {
             leader = World.playerController != null ? World.playerController.PossessedHandle : Handle.Null;
-            Matrix4x4? matrix = World.lorrivex != null ? World.lorrivex.GetInstanceMatrixImmediate(leader) : null;
-            position = matrix.HasValue ? (Vector3)matrix.Value.GetColumn(3) : Vector3.zero;
-            return matrix.HasValue;
+            position = Vector3.zero;
+            return World.lorrivex != null && World.lorrivex.TryGetInstancePosition(leader, out position);
         }
     }
 }

@@ -4,16 +4,11 @@ using UnityEngine;
 
 namespace LORRIVEX
 {
-    /// <summary>
-    /// The player's hand: what it aims at, grabbing, carrying, throwing and holstering, and the crosshair that shows it.
-    /// Lives on the player's GameObject, beside <see cref="GrassHarvestController"/>.
-    /// </summary>
     public class HandService : MonoBehaviour
     {
         private const int HandSlot = 0;
         private const int HolsterSlot = 1;
 
-        /// <summary>What a carry slot holds.</summary>
         public enum WorldCarryKind : byte
         {
             None,
@@ -21,7 +16,6 @@ namespace LORRIVEX
             Rigid
         }
 
-        /// <summary>The content of one carry slot.</summary>
         public struct WorldCarryAssignment
         {
             public WorldCarryKind kind;
@@ -38,13 +32,11 @@ namespace LORRIVEX
         [Tooltip("Where a carried creature is held, in the camera's space.")]
         [SerializeField] private Vector3 creatureCarryPosition = new Vector3(0f, -0.3f, 0.8f);
 
-        /// <summary>Raised when the far hovered creature changes.</summary>
         public event Action onDistantHoverChanged;
         public event Action<RigidTransform> onRigidHoverEnter;
         public event Action<RigidTransform> onRigidHoverExit;
         public event Action<RigidTransform> onRigidGrabAttempted;
 
-        /// <summary>Slot 0 is the hand, slot 1 the holster.</summary>
         private readonly WorldCarryAssignment[] _slots = new WorldCarryAssignment[2];
         private RigidTransform _hoveredRigid;
         private Handle _distantHover = Handle.Null;
@@ -56,9 +48,7 @@ namespace LORRIVEX
         private Handle _lockedCreature = Handle.Null;
 
         public Camera Camera => handCamera;
-        /// <summary>How far the hand reaches to grab.</summary>
         public float ReachDistance => reachDistance;
-        /// <summary>How far the far hover ray reaches.</summary>
         public float FarMaxDistance => farMaxDistance;
 
         public bool HasLastWorldHit { get; private set; }
@@ -74,10 +64,7 @@ namespace LORRIVEX
             _grass = GetComponent<GrassHarvestController>();
         }
 
-        /// <summary>
-        /// Aims along the camera: the nearest world hit, the hovered rigid, and the far hovered creature, which is hidden by
-        /// terrain and blocks but not by boxes.
-        /// </summary>
+        // The far hovered creature is hidden by terrain and blocks but not by boxes.
         private void Update()
         {
             ClearDeadSlots();
@@ -134,7 +121,6 @@ namespace LORRIVEX
             }
         }
 
-        /// <summary>Holds what the hand and the holster carry in front of the camera.</summary>
         private void LateUpdate()
         {
             if (handCamera == null)
@@ -172,34 +158,23 @@ namespace LORRIVEX
             }
         }
 
-        /// <summary>The last aim hit, when it is within <paramref name="maxDistance"/>.</summary>
         public bool TryGetLastWorldHit(float maxDistance, out World.HitInfo hit)
         {
             hit = LastWorldHit;
             return HasLastWorldHit && hit.distance <= maxDistance;
         }
 
-        /// <summary>
-        /// The far hovered creature that passes <paramref name="filter"/> (null accepts any).
-        /// </summary>
         public bool TryGetDistantHoverHandle(out Handle handle, out Vector3 lastKnownPosHint, out World.LORRIVEXInstanceRaycastCandidate candidate, Func<World.LORRIVEXInstanceRaycastCandidate, bool> filter)
         {
             return FindDistantHover(filter, null, out handle, out lastKnownPosHint, out candidate);
         }
 
-        /// <summary>
-        /// The far hovered creature that passes <paramref name="filter"/> and is not yet in <paramref name="processed"/>.
-        /// </summary>
         public bool TryGetNextDistantHoverHandle(HashSet<Handle> processed, out Handle handle, out Vector3 lastKnownPosHint, Func<World.LORRIVEXInstanceRaycastCandidate, bool> filter)
         {
             return FindDistantHover(filter, processed, out handle, out lastKnownPosHint, out _);
         }
 
-        /// <summary>
-        /// The hovered prop among <paramref name="candidates"/>: the nearest whose trunk passes within
-        /// <paramref name="maxCutDistance"/> of the view ray. <paramref name="fraction"/> is measured along
-        /// <paramref name="maxDistance"/>, <paramref name="heightFraction"/> up the trunk.
-        /// </summary>
+        // fraction is measured along maxDistance, heightFraction up the trunk.
         public bool TryGetHoveredProp(float maxDistance, EnvironmentMesh[] candidates, float maxCutDistance, out PropChunkManager.PropCollisionInstance prop, out float fraction, out float heightFraction)
         {
             prop = default;
@@ -255,7 +230,6 @@ namespace LORRIVEX
             return valid;
         }
 
-        /// <summary>Puts a loaded assignment into a slot; false when the slot or what it names is not valid.</summary>
         public bool RestoreWorldCarryAssignment(int slot, WorldCarryAssignment assignment)
         {
             if (slot < 0 || slot >= _slots.Length
@@ -275,7 +249,6 @@ namespace LORRIVEX
             return true;
         }
 
-        /// <summary>Drops every carried thing without side effects, before a world load.</summary>
         public void ClearForWorldLoad()
         {
             IsGrabLocked = false;
@@ -287,7 +260,6 @@ namespace LORRIVEX
             OnCarryChanged();
         }
 
-        /// <summary>Shows the current tool's crosshair, turned by <paramref name="rotation"/> degrees when given.</summary>
         public void SetToolCrosshair(CrosshairStyle style, float? rotation = null)
         {
             // The selected tool is put away before the next one is selected: what it resets then is no longer shown.
@@ -301,17 +273,12 @@ namespace LORRIVEX
             RefreshCrosshair();
         }
 
-        /// <summary>Shows the hand's crosshair while the hand has something to do, else the tool's.</summary>
         public void RefreshCrosshair()
         {
             _handStyle = GetHandStyle();
             World.crosshair?.SetCrosshair(_handStyle ?? _toolStyle, _handStyle.HasValue ? 0f : _toolRotation);
         }
 
-        /// <summary>
-        /// A press throws what the hand holds, else grabs the rigid or the creature within reach, else uses the object
-        /// within reach, else starts ripping the grass aimed at. A release ends the grab lock and the rip.
-        /// </summary>
         public void UseHandPrimary(bool started)
         {
             if (!started)
@@ -362,7 +329,6 @@ namespace LORRIVEX
             }
         }
 
-        /// <summary>A press swaps the hand and the holster; a creature, or an item without a holster pose, stays in the hand.</summary>
         public void UseHandSecondary(bool started)
         {
             WorldCarryAssignment inHand = _slots[HandSlot];
@@ -380,7 +346,6 @@ namespace LORRIVEX
             OnCarryChanged();
         }
 
-        /// <summary>Puts <paramref name="rigid"/> straight into the empty hand, locked until the Primary release.</summary>
         public void GrabRigidImmediately(RigidTransform rigid)
         {
             if (rigid != null && !IsHandCarrying)
@@ -406,10 +371,8 @@ namespace LORRIVEX
             OnCarryChanged();
         }
 
-        /// <summary>An item that prevents running slows the player while it is in the hand.</summary>
         private void OnCarryChanged()
         {
-            // The creature in the hand is locked against every command until it leaves the hand.
             Handle creature = _slots[HandSlot].kind == WorldCarryKind.LORRIVEXInstance ? _slots[HandSlot].handle : Handle.Null;
             if (creature != _lockedCreature)
             {
@@ -432,7 +395,6 @@ namespace LORRIVEX
             RefreshCrosshair();
         }
 
-        /// <summary>Empties the slots whose rigid was destroyed or whose creature was deleted.</summary>
         private void ClearDeadSlots()
         {
             for (int slot = 0; slot < _slots.Length; slot++)
@@ -470,11 +432,7 @@ namespace LORRIVEX
                 : (CrosshairStyle?)null;
         }
 
-        /// <summary>
-        /// The creature nearest along the view ray within <see cref="distantHoverRadius"/> of it and before the first
-        /// terrain or block hit, passing <paramref name="filter"/> and not in <paramref name="processed"/>; never the
-        /// player's body, a carried creature or a command's ghost, which is only a look target.
-        /// </summary>
+        // Never a command's ghost, which is only a look target.
         private bool FindDistantHover(Func<World.LORRIVEXInstanceRaycastCandidate, bool> filter, HashSet<Handle> processed, out Handle handle, out Vector3 position, out World.LORRIVEXInstanceRaycastCandidate candidate)
         {
             handle = Handle.Null;
@@ -489,15 +447,8 @@ namespace LORRIVEX
             Transform view = handCamera.transform;
             Handle possessed = World.playerController != null ? World.playerController.PossessedHandle : Handle.Null;
             float best = float.MaxValue;
-            for (int i = 0, seen = 0; seen < lorrivex.instanceCount && i < ushort.MaxValue; i++)
+            foreach (Handle each in lorrivex.GetHandles())
             {
-                Handle each = new Handle { stableIndex = (ushort)i };
-                if (!lorrivex.IsHandleValid(each))
-                {
-                    continue;
-                }
-
-                seen++;
                 Vector3 at = lorrivex.GetInstanceMatrixImmediate(each).Value.GetColumn(3);
                 float along = Vector3.Dot(at - view.position, view.forward);
                 if (each == possessed || IsCarriedInstance(each) || along < 0f || along >= best

@@ -5,10 +5,6 @@ using UnityEngine;
 
 namespace LORRIVEX
 {
-    /// <summary>
-    /// The terrain: one raw byte height per grid corner, and the effects texture (cull and mask per cell) that grass and
-    /// digging write. The grid is square and centred on the origin: corners and cells run from -size/2 to size/2 - 1.
-    /// </summary>
     public class Heightfield : MonoBehaviour
     {
         /// <summary>World units per raw height step.</summary>
@@ -17,18 +13,14 @@ namespace LORRIVEX
         /// <summary>Corners per side; the full world spans -2048..2047.</summary>
         [SerializeField] private int size = 4096;
 
-        /// <summary>Quads per side of a ground chunk that <see cref="EnsureHeightfieldChunk"/> readies.</summary>
         private const int GroundChunkSize = 16;
 
         private readonly HashSet<int2> _groundChunks = new HashSet<int2>();
         private byte[] _heights;
         private float[] _effectsCull;
         private float[] _effectsMask;
-        /// <summary>Effects readbacks not answered yet: the frame asked and the answer as the pixel was then.</summary>
-        private readonly List<(int frame, Action<bool, float, float> callback, bool success, float cull, float mask)> _readbacks =
-            new List<(int, Action<bool, float, float>, bool, float, float)>();
+        private readonly LaterFrameQueue _readbacks = new LaterFrameQueue();
 
-        /// <summary>Raised when an effects texture pixel was written.</summary>
         public event Action<int2> OnEffectsTexturePixelChange;
 
         /// <summary>The effects on the GPU (red cull, green mask), for the compute shaders.</summary>
@@ -47,14 +39,7 @@ namespace LORRIVEX
 
         private void Update()
         {
-            // Readbacks asked for on an earlier frame are answered now, as the GPU would answer them.
-            int due = _readbacks.FindIndex(readback => readback.frame >= Time.frameCount);
-            var answered = _readbacks.GetRange(0, due < 0 ? _readbacks.Count : due);
-            _readbacks.RemoveRange(0, answered.Count);
-            foreach (var readback in answered)
-            {
-                readback.callback?.Invoke(readback.success, readback.cull, readback.mask);
-            }
+            _readbacks.RunDue();
         }
 
         private void OnDestroy()
@@ -67,7 +52,6 @@ namespace LORRIVEX
             return (byte)Mathf.Clamp(Mathf.RoundToInt(worldY / HeightScale), 0, 255);
         }
 
-        /// <summary>True when the quad (cell) at <paramref name="x"/>, <paramref name="z"/> has all four corners on the grid.</summary>
         public bool ContainsQuad(int x, int z)
         {
             return x >= -HalfSize && z >= -HalfSize && x < HalfSize - 1 && z < HalfSize - 1;
@@ -78,13 +62,11 @@ namespace LORRIVEX
             return GetRawHeight(x, z) * HeightScale;
         }
 
-        /// <summary>The raw height of a corner; corners off the grid read the nearest edge corner.</summary>
         public byte GetRawHeight(int x, int z)
         {
             return _heights[CornerIndex(Mathf.Clamp(x, -HalfSize, HalfSize - 1), Mathf.Clamp(z, -HalfSize, HalfSize - 1))];
         }
 
-        /// <summary>Sets the raw height of a corner; corners off the grid are ignored.</summary>
         public void SetRawHeight(int x, int z, byte height)
         {
             if (OnGrid(x, z))
@@ -93,16 +75,11 @@ namespace LORRIVEX
             }
         }
 
-        /// <summary>The world height at the middle of the quad whose lowest corner is <paramref name="x"/>, <paramref name="z"/>.</summary>
         public float GetWorldHeightAtQuadCenter(int x, int z)
         {
             return (GetScaledHeight(x, z) + GetScaledHeight(x + 1, z) + GetScaledHeight(x, z + 1) + GetScaledHeight(x + 1, z + 1)) * 0.25f;
         }
 
-        /// <summary>
-        /// Casts a ray of <paramref name="maxDistance"/> along the unit <paramref name="direction"/> against the surface,
-        /// each quad as two triangles, and gives the distance to the nearest hit.
-        /// </summary>
         public bool Raycast(Vector3 origin, Vector3 direction, float maxDistance, out float distance)
         {
             distance = 0f;
@@ -158,7 +135,7 @@ namespace LORRIVEX
             }
         }
 
-        /// <summary>Writes the effects of a cell (cull <= 0 is grass) and raises <see cref="OnEffectsTexturePixelChange"/>; cells off the grid are ignored.</summary>
+        /// <summary>A cell whose cull is 0 or less is grass.</summary>
         public void SetEffectsTexturePixel(int x, int z, float cull, float mask)
         {
             if (!OnGrid(x, z))
@@ -171,14 +148,14 @@ namespace LORRIVEX
             OnEffectsTexturePixelChange?.Invoke(new int2(x, z));
         }
 
-        /// <summary>Reads an effects pixel; <paramref name="callback"/> gets (success, cull, mask) on a later frame, once it is read back.</summary>
         public void GetEffectsTexturePixel(int x, int z, Action<bool, float, float> callback)
         {
             bool success = OnGrid(x, z);
-            _readbacks.Add((Time.frameCount, callback, success, success ? _effectsCull[CornerIndex(x, z)] : 0f, success ? _effectsMask[CornerIndex(x, z)] : 0f));
+            float cull = success ? _effectsCull[CornerIndex(x, z)] : 0f;
+            float mask = success ? _effectsMask[CornerIndex(x, z)] : 0f;
+            _readbacks.Add(() => callback?.Invoke(success, cull, mask));
         }
 
-        /// <summary>Binds the effects texture and the grid's extent to <paramref name="kernel"/>.</summary>
         public void BindToComputeShader(ComputeShader computeShader, int kernel)
         {
             computeShader.SetTexture(kernel, Constants.heightfieldEffectsTexID, EffectsTexture);
@@ -188,10 +165,6 @@ namespace LORRIVEX
             computeShader.SetInt(Constants.heightfieldMinZID, -HalfSize);
         }
 
-        /// <summary>
-        /// Readies the ground under a rigid: once per chunk of <see cref="GroundChunkSize"/> quads, a static Box3d box from
-        /// the world floor up to the chunk's mean corner height.
-        /// </summary>
         public void EnsureHeightfieldChunk(float worldX, float worldZ)
         {
             int chunkX = Mathf.FloorToInt(worldX / GroundChunkSize);
@@ -218,7 +191,6 @@ namespace LORRIVEX
             }
         }
 
-        /// <summary>Copies raw heights from the texture's red channel; its centre pixel is world (0, 0), one pixel per corner.</summary>
         public void CopyHeightTexture(Texture2D source)
         {
             for (int z = -HalfSize; z < HalfSize; z++)
@@ -230,7 +202,6 @@ namespace LORRIVEX
             }
         }
 
-        /// <summary>Copies the effects from the texture, one pixel per cell: red is the cull value, green the mask.</summary>
         public void CopyEffectsTexture(Texture2D source)
         {
             for (int z = -HalfSize; z < HalfSize; z++)
@@ -244,7 +215,6 @@ namespace LORRIVEX
             }
         }
 
-        /// <summary>Narrows [tMin, tMax] to where the ray is over the grid's quads along one axis; false when it never is.</summary>
         private bool ClipToSlab(float origin, float direction, ref float tMin, ref float tMax)
         {
             float min = -HalfSize;
@@ -261,7 +231,6 @@ namespace LORRIVEX
             return tMin <= tMax;
         }
 
-        /// <summary>The nearer hit of the ray on the quad's two triangles, split along its (x, z)-(x+1, z+1) diagonal.</summary>
         private bool RaycastQuad(int x, int z, Vector3 origin, Vector3 direction, float maxDistance, out float distance)
         {
             Vector3 c00 = new Vector3(x, GetScaledHeight(x, z), z);

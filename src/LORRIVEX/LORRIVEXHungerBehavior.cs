@@ -4,9 +4,6 @@ using UnityEngine;
 
 namespace LORRIVEX
 {
-    /// <summary>
-    /// The children's hunger: what they want today, raising it each night, and counting the hungry ones.
-    /// </summary>
     public class LORRIVEXHungerBehavior : MonoBehaviour
     {
         public event Action onHungerIncreased;
@@ -17,39 +14,22 @@ namespace LORRIVEX
         [SerializeField] private HungerTypeInfo[] hungerTypeInfos;
 
         private HungerType _hungerType;
-        /// <summary>How hungry each child is, by handle; a child without an entry is at zero.</summary>
         private readonly Dictionary<Handle, int> _hungerLevels = new Dictionary<Handle, int>();
-        /// <summary>Count requests with the frame they were made on; each is answered on a later frame.</summary>
-        private readonly List<(int frame, Faction faction, Action<uint> onCount)> _pendingCounts = new List<(int, Faction, Action<uint>)>();
+        private readonly LaterFrameQueue _pendingCounts = new LaterFrameQueue();
 
-        /// <summary>How the current hunger type is shown.</summary>
         public HungerTypeInfo CurrentHungerTypeInfo =>
             hungerTypeInfos != null && (int)_hungerType < hungerTypeInfos.Length ? hungerTypeInfos[(int)_hungerType] : null;
 
-        /// <summary>Counts the hungry instances of <paramref name="faction"/>; <paramref name="onCount"/> gets the count once it is read back.</summary>
         public void GetHungryInstanceCount(Faction faction, Action<uint> onCount)
         {
-            _pendingCounts.Add((Time.frameCount, faction, onCount));
+            _pendingCounts.Add(() => onCount?.Invoke(CountHungry(faction)));
         }
 
-        /// <summary>Answers the count requests made on earlier frames, as the read-back would.</summary>
         private void Update()
         {
-            int ready = 0;
-            while (ready < _pendingCounts.Count && _pendingCounts[ready].frame < Time.frameCount)
-            {
-                ready++;
-            }
-
-            var due = _pendingCounts.GetRange(0, ready);
-            _pendingCounts.RemoveRange(0, ready);
-            foreach (var request in due)
-            {
-                request.onCount?.Invoke(CountHungry(request.faction));
-            }
+            _pendingCounts.RunDue();
         }
 
-        /// <summary>The resident instances of <paramref name="faction"/> whose hunger is above zero.</summary>
         private uint CountHungry(Faction faction)
         {
             uint count = 0;
@@ -76,7 +56,6 @@ namespace LORRIVEX
             onHungerTypeChanged?.Invoke();
         }
 
-        /// <summary>Makes every child one step hungrier.</summary>
         public void IncreaseHunger()
         {
             LORRIVEXManager lorrivex = World.lorrivex;
@@ -84,24 +63,9 @@ namespace LORRIVEX
             {
                 IReadOnlyList<LORRIVEXTemplateEntry> entries = lorrivex.GetTemplateEntries();
                 bool[] childTemplates = GetChildTemplates(lorrivex, entries);
-                int remaining = 0;
-                foreach (LORRIVEXTemplateEntry entry in entries)
+                foreach (Handle handle in lorrivex.GetHandles())
                 {
-                    remaining += entry != null ? entry.count : 0;
-                }
-
-                // Walk the stable indices until every resident instance has been met.
-                for (int stableIndex = 0; stableIndex < ushort.MaxValue && remaining > 0; stableIndex++)
-                {
-                    Handle handle = new Handle { stableIndex = (ushort)stableIndex };
-                    int templateIndex = lorrivex.GetTemplateIndexFromPhysical(lorrivex.ResolveHandle(handle));
-                    if (templateIndex < 0)
-                    {
-                        continue;
-                    }
-
-                    remaining--;
-                    if (childTemplates[templateIndex])
+                    if (childTemplates[lorrivex.GetTemplateIndexFromPhysical(lorrivex.ResolveHandle(handle))])
                     {
                         _hungerLevels.TryGetValue(handle, out int level);
                         _hungerLevels[handle] = level + 1;
@@ -133,10 +97,6 @@ namespace LORRIVEX
             _hungerLevels.Remove(handle);
         }
 
-        /// <summary>
-        /// The children's templates: the command template when command mode has one, otherwise every PLAYER template
-        /// but the possessed body's.
-        /// </summary>
         private static bool[] GetChildTemplates(LORRIVEXManager lorrivex, IReadOnlyList<LORRIVEXTemplateEntry> entries)
         {
             Template commandTemplate = World.commandService?.CommandTemplate;

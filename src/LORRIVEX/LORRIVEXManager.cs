@@ -9,9 +9,8 @@ using UnityEngine;
 namespace LORRIVEX
 {
     /// <summary>
-    /// The creature instance manager behind <see cref="World.lorrivex"/>: stable handles, templates, per-instance matrices,
-    /// infos and flags, and the GPU buffers that hold them. Physical indices are grouped by template in entry order and
-    /// stay compact: creating or deleting an instance moves the ones after it.
+    /// Physical indices are grouped by template in entry order and stay compact: creating or deleting an instance moves
+    /// the ones after it.
     /// </summary>
     public class LORRIVEXManager : MonoBehaviour, IWorldSerializationParticipant
     {
@@ -23,15 +22,11 @@ namespace LORRIVEX
         [SerializeField] private LORRIVEXTemplateEntry[] templates;
         [SerializeField] private Template ghostTemplate;
 
-        /// <summary>Raised when an instance is deleted.</summary>
         public event Action<Handle, DeletionReason> onHandleDeleted;
-        /// <summary>Raised when instances move to other physical indices.</summary>
         public event Action onLORRIVEXInstanceLayoutChanged;
-        /// <summary>Raised when the number of instances changes.</summary>
         public event Action onLORRIVEXInstanceCountChanged;
 
         public int instanceCount { get; private set; }
-        /// <summary>The template index of command ghosts; below zero when there is none.</summary>
         public int ghostTemplateIndex => GetTemplateIndex(ghostTemplate);
 
         private readonly List<ushort> _stableToPhysical = new List<ushort>();
@@ -42,7 +37,7 @@ namespace LORRIVEX
         private InstanceFlags[] _flags = new InstanceFlags[InitialCapacity];
         private ComputeBuffer _matricesBuffer;
         private ComputeBuffer _infoBuffer;
-        private readonly List<(int frame, Action callback)> _pendingCreated = new List<(int, Action)>();
+        private readonly LaterFrameQueue _pendingCreated = new LaterFrameQueue();
 
         private void Awake()
         {
@@ -57,20 +52,7 @@ namespace LORRIVEX
             Vector2 direction = player != null ? player.MovementDirectionXZ : Vector2.zero;
             Shader.SetGlobalVector(Constants.possessedMovementDirectionXZID, new Vector4(direction.x, direction.y, 0f, 0f));
             Shader.SetGlobalFloat(Constants.possessedMovementSpeedID, player != null ? player.PossessedMovementSpeed : 0f);
-
-            // Callbacks queued on an earlier frame run now; those queued during this frame, or by these callbacks, wait.
-            int ready = 0;
-            while (ready < _pendingCreated.Count && _pendingCreated[ready].frame < Time.frameCount)
-            {
-                ready++;
-            }
-
-            var due = _pendingCreated.GetRange(0, ready);
-            _pendingCreated.RemoveRange(0, ready);
-            foreach (var pending in due)
-            {
-                pending.callback();
-            }
+            _pendingCreated.RunDue();
         }
 
         private void OnDestroy()
@@ -84,15 +66,11 @@ namespace LORRIVEX
             return !handle.isNull && handle.stableIndex < _stableToPhysical.Count && _stableToPhysical[handle.stableIndex] != ushort.MaxValue;
         }
 
-        /// <summary>
-        /// The physical index of <paramref name="handle"/>, or <see cref="ushort.MaxValue"/> when it is not resident.
-        /// </summary>
         public ushort ResolveHandle(Handle handle)
         {
             return IsHandleValid(handle) ? _stableToPhysical[handle.stableIndex] : ushort.MaxValue;
         }
 
-        /// <summary>The template index of a physical index, or -1.</summary>
         public int GetTemplateIndexFromPhysical(ushort physicalIndex)
         {
             for (int i = 0; i < templates.Length; i++)
@@ -112,7 +90,6 @@ namespace LORRIVEX
             return templateIndex >= 0 ? templates[templateIndex].template : null;
         }
 
-        /// <summary>The index of a registered template, or -1.</summary>
         public int GetTemplateIndex(Template template)
         {
             for (int i = 0; i < templates.Length; i++)
@@ -131,16 +108,13 @@ namespace LORRIVEX
             return templates;
         }
 
-        /// <summary>
-        /// Returns the new instance's handle at once; <paramref name="onCreated"/> runs on a later frame.
-        /// </summary>
         public Handle CreateInstance(Matrix4x4 localToWorld, int templateIndex, Action<Handle> onCreated)
         {
             Handle[] handles = Insert(new[] { localToWorld }, templateIndex);
             Handle handle = handles != null ? handles[0] : Handle.Null;
             if (onCreated != null)
             {
-                _pendingCreated.Add((Time.frameCount, () => onCreated(handle)));
+                _pendingCreated.Add(() => onCreated(handle));
             }
 
             return handle;
@@ -151,11 +125,10 @@ namespace LORRIVEX
             Handle[] handles = Insert(localToWorlds ?? new Matrix4x4[0], templateIndex) ?? new Handle[0];
             if (onCreated != null)
             {
-                _pendingCreated.Add((Time.frameCount, () => onCreated(handles)));
+                _pendingCreated.Add(() => onCreated(handles));
             }
         }
 
-        /// <summary>Deletes an instance; deleting it again does nothing.</summary>
         public void DeleteInstance(Handle handle)
         {
             if (!IsHandleValid(handle))
@@ -198,6 +171,25 @@ namespace LORRIVEX
             return IsHandleValid(handle) ? _matrices[_stableToPhysical[handle.stableIndex]] : (Matrix4x4?)null;
         }
 
+        public bool TryGetInstancePosition(Handle handle, out Vector3 position)
+        {
+            Matrix4x4? matrix = GetInstanceMatrixImmediate(handle);
+            position = matrix.HasValue ? (Vector3)matrix.Value.GetColumn(3) : Vector3.zero;
+            return matrix.HasValue;
+        }
+
+        public IEnumerable<Handle> GetHandles()
+        {
+            for (int i = 0; i < _stableToPhysical.Count; i++)
+            {
+                Handle handle = new Handle { stableIndex = (ushort)i };
+                if (IsHandleValid(handle))
+                {
+                    yield return handle;
+                }
+            }
+        }
+
         /// <summary>
         /// Moves an instance. The player passes the defaults, command ghosts pass three falses; what the three flags
         /// select is not known from the callers.
@@ -238,7 +230,6 @@ namespace LORRIVEX
             _flags[physical] = value ? _flags[physical] | flag : _flags[physical] & ~flag;
         }
 
-        /// <summary>The per-instance matrices on the GPU, or null before they exist.</summary>
         public ComputeBuffer GetInstanceMatricesBuffer()
         {
             return _matricesBuffer;
@@ -254,10 +245,6 @@ namespace LORRIVEX
             serializer?.Register(WorldSerializationSectionId, this, WorldSerializationOrder.LORRIVEXInstances, SaveWorldSerialization, LoadWorldSerialization);
         }
 
-        /// <summary>
-        /// Writes every instance in physical order (stable index, template, matrix, info, flags), then the free stable
-        /// indices in the order they are reused.
-        /// </summary>
         private IEnumerator SaveWorldSerialization(MemoryStream stream)
         {
             using (var writer = new BinaryWriter(stream, Encoding.UTF8, leaveOpen: true))
@@ -298,10 +285,6 @@ namespace LORRIVEX
             yield break;
         }
 
-        /// <summary>
-        /// Reads and checks the whole section, then replaces the current instances with the saved ones, so that every saved
-        /// handle is valid again. The replaced instances are reported deleted; the layout and the count are reported changed.
-        /// </summary>
         private IEnumerator LoadWorldSerialization(MemoryStream stream)
         {
             using (var reader = new BinaryReader(stream, Encoding.UTF8, leaveOpen: true))
@@ -382,9 +365,7 @@ namespace LORRIVEX
             yield break;
         }
 
-        /// <summary>
-        /// Drops every instance and reports each deleted while no handle is valid, then takes the given ones.
-        /// </summary>
+        // Each replaced instance is reported deleted while no handle is valid.
         private void ReplaceInstances(ushort[] stableToPhysical, ushort[] physicalToStable, int[] templateCounts,
             Matrix4x4[] matrices, LORRIVEXInstanceInfo[] infos, InstanceFlags[] flags, ushort[] free)
         {
@@ -441,10 +422,6 @@ namespace LORRIVEX
             onLORRIVEXInstanceCountChanged?.Invoke();
         }
 
-        /// <summary>
-        /// Inserts the instances at the end of their template's range and returns their handles, or null (with a warning)
-        /// when the template index is not valid.
-        /// </summary>
         private Handle[] Insert(Matrix4x4[] localToWorlds, int templateIndex)
         {
             if (templateIndex < 0 || templateIndex >= templates.Length || templates[templateIndex] == null)
@@ -510,7 +487,6 @@ namespace LORRIVEX
             return handles;
         }
 
-        /// <summary>Points the stable indices of the physical indices from <paramref name="start"/> on at them and uploads them.</summary>
         private void RemapAndUpload(int start)
         {
             for (int i = start; i < instanceCount; i++)

@@ -3,10 +3,6 @@ using UnityEngine;
 
 namespace LORRIVEX
 {
-    /// <summary>
-    /// Keeps the last known positions of creature instances (<see cref="World.mapManager"/>), cached each frame from the
-    /// instance matrices.
-    /// </summary>
     public class MapManager : MonoBehaviour
     {
         private readonly Dictionary<ushort, Vector3> _positions = new Dictionary<ushort, Vector3>();
@@ -20,13 +16,14 @@ namespace LORRIVEX
         {
             _positions.Clear();
             LORRIVEXManager lorrivex = World.lorrivex;
-            for (int i = 0; lorrivex != null && _positions.Count < lorrivex.instanceCount && i < ushort.MaxValue; i++)
+            if (lorrivex == null)
             {
-                Matrix4x4? matrix = lorrivex.GetInstanceMatrixImmediate(new Handle { stableIndex = (ushort)i });
-                if (matrix.HasValue)
-                {
-                    _positions[(ushort)i] = matrix.Value.GetColumn(3);
-                }
+                return;
+            }
+
+            foreach (Handle handle in lorrivex.GetHandles())
+            {
+                _positions[handle.stableIndex] = lorrivex.GetInstanceMatrixImmediate(handle).Value.GetColumn(3);
             }
         }
     }

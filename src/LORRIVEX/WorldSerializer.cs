@@ -2,21 +2,15 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
-using System.Security.Cryptography;
 using System.Text;
 using UnityEngine;
 
 namespace LORRIVEX
 {
-    /// <summary>
-    /// Saves and loads the world: each participant registers a section, and the sections are written into one file per
-    /// slot, closed by a SHA-256 of the rest, and read back in their order.
-    /// </summary>
     [DisallowMultipleComponent]
     public class WorldSerializer : MonoBehaviour
     {
-        private const int FileVersion = 2;
-        private const int HashLength = 32;
+        private const int FileVersion = 1;
 
         private sealed class Section
         {
@@ -34,9 +28,6 @@ namespace LORRIVEX
 
         public bool isLoadingInProgress { get; private set; }
 
-        /// <summary>
-        /// Registers a section; a section with the same id replaces the earlier one.
-        /// </summary>
         public void Register(string id, UnityEngine.Object owner, int order, WorldSerializationSaveDelegate save, WorldSerializationLoadDelegate load)
         {
             if (string.IsNullOrEmpty(id) || save == null || load == null)
@@ -105,9 +96,8 @@ namespace LORRIVEX
                 {
                     string path = GetSlotPath(slot);
                     Directory.CreateDirectory(Path.GetDirectoryName(path));
-                    string tempPath = path + ".tmp";
-                    var body = new MemoryStream();
-                    using (var writer = new BinaryWriter(body, Encoding.UTF8, leaveOpen: true))
+                    using (var file = new FileStream(path, FileMode.Create, FileAccess.Write))
+                    using (var writer = new BinaryWriter(file, Encoding.UTF8))
                     {
                         Tools.WriteSerializationMagic(writer, 'W', 'L', 'D');
                         writer.Write(FileVersion);
@@ -119,15 +109,6 @@ namespace LORRIVEX
                             writer.Write(bytes);
                         }
                     }
-
-                    using (var file = new FileStream(tempPath, FileMode.Create, FileAccess.Write))
-                    {
-                        body.WriteTo(file);
-                        byte[] hash = Hash(body.GetBuffer(), (int)body.Length);
-                        file.Write(hash, 0, hash.Length);
-                    }
-
-                    File.Move(tempPath, path, true);
                 }
                 catch (Exception e)
                 {
@@ -140,9 +121,7 @@ namespace LORRIVEX
             onDone?.Invoke(success);
         }
 
-        /// <summary>
-        /// Runs one section's save or load routine, passing its yields on; an exception marks the section failed.
-        /// </summary>
+        // Passes the routine's yields on; an exception marks the section failed.
         private IEnumerator RunSection(Section section, IEnumerator routine, string verb)
         {
             _sectionFailed = false;
@@ -169,28 +148,10 @@ namespace LORRIVEX
             }
         }
 
-        private static byte[] Hash(byte[] bytes, int length)
-        {
-            using (SHA256 sha = SHA256.Create())
-            {
-                return sha.ComputeHash(bytes, 0, length);
-            }
-        }
-
-        /// <summary>
-        /// Reads the sections of a slot file; a file whose hash does not match, or that is not well formed, throws.
-        /// </summary>
         private static Dictionary<string, byte[]> ReadSlotFile(string path)
         {
             var result = new Dictionary<string, byte[]>();
-            byte[] bytes = File.ReadAllBytes(path);
-            int bodyLength = bytes.Length - HashLength;
-            if (bodyLength < 0 || !Hash(bytes, bodyLength).AsSpan().SequenceEqual(bytes.AsSpan(bodyLength)))
-            {
-                throw new InvalidDataException("The world file is damaged.");
-            }
-
-            using (var file = new MemoryStream(bytes, 0, bodyLength, false))
+            using (var file = new MemoryStream(File.ReadAllBytes(path), false))
             using (var reader = new BinaryReader(file, Encoding.UTF8))
             {
                 Tools.ReadSerializationMagic(reader, file, 'W', 'L', 'D', "world file");
@@ -229,9 +190,6 @@ namespace LORRIVEX
             return result;
         }
 
-        /// <summary>
-        /// Runs every section's save into <paramref name="payloads"/>, in order, and stops at the first that fails.
-        /// </summary>
         private IEnumerator SaveSections(List<Section> sections, List<(string id, byte[] bytes)> payloads)
         {
             _sectionFailed = false;
@@ -248,11 +206,7 @@ namespace LORRIVEX
             }
         }
 
-        /// <summary>
-        /// Clears the carried and commanded state, then runs the load of every section found in
-        /// <paramref name="payloads"/>, in order, and stops at the first that fails. The sections it ran, the failed one
-        /// included, are kept in <see cref="_loadedSections"/>.
-        /// </summary>
+        // The sections it ran, the failed one included, are kept in _loadedSections.
         private IEnumerator LoadSections(List<Section> sections, Dictionary<string, byte[]> payloads)
         {
             _sectionFailed = false;
@@ -274,26 +228,23 @@ namespace LORRIVEX
             }
         }
 
-        /// <summary>
-        /// The one place where carried and commanded state is dropped before a load is applied: the player's carries
-        /// (the hand, and through it the grass rip). The command controllers join here through CommandMode.
-        /// </summary>
+        // The one place where carried and commanded state is dropped before a load is applied.
         private static void ClearForWorldLoad()
         {
             World.playerController?.ClearCarriedStateForWorldLoad();
             World.commandService?.ClearForWorldLoad();
         }
 
-        /// <summary>True for the sections that give back what <see cref="ClearForWorldLoad"/> drops: the player's.</summary>
+        // The sections that give back what ClearForWorldLoad drops: the player's.
         private static bool RestoresClearedState(Section section)
         {
             return section.owner != null && section.owner == World.playerController;
         }
 
         /// <summary>
-        /// Reads and checks the whole file first, so a damaged file changes nothing. The running game is then saved in
-        /// memory; when a section still fails half way (a save this game cannot take), the sections that had run, and
-        /// those that give back what the clearing dropped, load that copy again, so the game is as it was.
+        /// Reads the whole file first, so a malformed file changes nothing. The running game is then saved in memory; when
+        /// a section fails half way (a save this game cannot take), the sections that had run, and those that give back
+        /// what the clearing dropped, load that copy again, so the game is as it was.
         /// </summary>
         private IEnumerator LoadRoutine(string slot, Action<bool> onDone)
         {
