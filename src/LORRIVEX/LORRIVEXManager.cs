@@ -8,10 +8,8 @@ using UnityEngine;
 
 namespace LORRIVEX
 {
-    /// <summary>
-    /// Physical indices are grouped by template in entry order and stay compact: creating or deleting an instance moves
-    /// the ones after it.
-    /// </summary>
+    // Physical indices are grouped by template in entry order and stay compact: creating or deleting an instance moves
+    // the ones after it.
     public class LORRIVEXManager : MonoBehaviour, IWorldSerializationParticipant
     {
         private const string WorldSerializationSectionId = "lorrivex.instances";
@@ -190,10 +188,7 @@ namespace LORRIVEX
             }
         }
 
-        /// <summary>
-        /// Moves an instance. The player passes the defaults, command ghosts pass three falses; what the three flags
-        /// select is not known from the callers.
-        /// </summary>
+        // The player passes the defaults, command ghosts pass three falses; what the three flags select is not known.
         public bool SetInstanceMatrix(Handle handle, Matrix4x4 localToWorld, bool flag0 = true, bool flag1 = true, bool flag2 = true)
         {
             if (!IsHandleValid(handle))

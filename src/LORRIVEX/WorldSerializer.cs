@@ -228,7 +228,6 @@ namespace LORRIVEX
             }
         }
 
-        // The one place where carried and commanded state is dropped before a load is applied.
         private static void ClearForWorldLoad()
         {
             World.playerController?.ClearCarriedStateForWorldLoad();
