@@ -6,8 +6,8 @@ using System.Runtime.InteropServices;
 namespace UnityEngine
 {
     [Flags]
-    public enum ComputeBufferType { Default = 0, Raw = 1, Append = 2, Counter = 4, Constant = 8, Structured = 16, IndirectArguments = 256 }
-    public enum ComputeBufferMode { Immutable, Dynamic, Circular, StreamOut, SubUpdates }
+    public enum ComputeBufferType { Default = 0, Raw = 1, Append = 2, Structured = 16 }
+    public enum ComputeBufferMode { Immutable }
 
     public class ComputeBuffer : IDisposable
     {

@@ -5,8 +5,8 @@ using System.Collections.Generic;
 
 namespace Unity.Collections
 {
-    public enum Allocator { Invalid = 0, None = 1, Temp = 2, TempJob = 3, Persistent = 4 }
-    public enum NativeArrayOptions { UninitializedMemory = 0, ClearMemory = 1 }
+    public enum Allocator { None = 1, Persistent = 4 }
+    public enum NativeArrayOptions { ClearMemory = 1 }
 
     public struct NativeArray<T> : IDisposable, IEnumerable<T> where T : struct
     {

@@ -32,10 +32,10 @@ namespace UnityEngine
 
 namespace UnityEngine.Rendering
 {
-    public enum GraphicsFenceType { AsyncQueueSynchronisation, CPUSynchronisation }
+    public enum GraphicsFenceType { CPUSynchronisation }
 
     [Flags]
-    public enum SynchronisationStageFlags { VertexProcessing = 1, PixelProcessing = 2, ComputeProcessing = 4, AllGPUOperations = 7 }
+    public enum SynchronisationStageFlags { ComputeProcessing = 4 }
 
     public struct GraphicsFence
     {

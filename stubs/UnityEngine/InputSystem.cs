@@ -90,10 +90,10 @@ namespace UnityEngine.InputSystem
 
     public enum Key
     {
-        None, Space, Enter, Tab, Escape, LeftShift,
-        A, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z,
-        Digit1, Digit2, Digit3, Digit4, Digit5, Digit6, Digit7, Digit8, Digit9, Digit0,
-        F1, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12,
+        Space, Tab, Escape, LeftShift,
+        A, D, E, R, S, W,
+        Digit1, Digit2, Digit3, Digit4, Digit5, Digit6, Digit7, Digit8, Digit9,
+        F5, F9,
     }
 
     public class Keyboard : InputDevice
@@ -104,7 +104,6 @@ namespace UnityEngine.InputSystem
         {
             foreach (Key key in Enum.GetValues(typeof(Key)))
             {
-                if (key == Key.None) continue;
                 string n = key.ToString();
                 keys[key] = new KeyControl(char.ToLowerInvariant(n[0]) + n.Substring(1), this);
             }

@@ -29,7 +29,7 @@ namespace UnityEngine
         public override string ToString() => $"Center: {m_Center}, Extents: {m_Extents}";
     }
 
-    public enum MeshTopology { Triangles = 0, Quads = 2, Lines = 3, LineStrip = 4, Points = 5 }
+    public enum MeshTopology { Triangles = 0 }
 
     public sealed class Mesh : Object
     {
@@ -132,5 +132,5 @@ namespace UnityEngine
 
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
+    public enum ShadowCastingMode { Off }
 }

@@ -31,7 +31,7 @@ namespace UnityEngine.Rendering
 namespace UnityEngine.Rendering.RenderGraphModule
 {
     [Flags]
-    public enum AccessFlags { None = 0, Read = 1, Write = 2, ReadWrite = Read | Write }
+    public enum AccessFlags { Write = 2, ReadWrite = 3 }
 
     public delegate void BaseRenderFunc<PassData, ContextType>(PassData data, ContextType renderGraphContext) where PassData : class, new();
 

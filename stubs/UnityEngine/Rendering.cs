@@ -63,7 +63,7 @@ namespace UnityEngine
         public Texture GetTexture(int id) => properties.TryGetValue(id, out object v) ? v as Texture : null;
     }
 
-    public enum LightType { Spot, Directional, Point, Area }
+    public enum LightType { Directional, Point }
 
     public class Light : Behaviour
     {

@@ -9,7 +9,7 @@ namespace UnityEngine
         public static int height { get; private set; } = 1080;
     }
 
-    public enum CursorLockMode { None, Locked, Confined }
+    public enum CursorLockMode { None, Locked }
 
     public static class Cursor
     {

@@ -2,9 +2,9 @@
 
 namespace UnityEngine
 {
-    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, R16 = 9, RGBAHalf = 17, RGBAFloat = 20, R8 = 63, RHalf = 15, RFloat = 18, RGHalf = 16, RGFloat = 19, RG16 = 62 }
-    public enum FilterMode { Point, Bilinear, Trilinear }
-    public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
+    public enum TextureFormat { RGBA32 = 4, R8 = 63 }
+    public enum FilterMode { Bilinear }
+    public enum TextureWrapMode { Repeat, Clamp }
 
     public class Texture : Object
     {
@@ -33,7 +33,7 @@ namespace UnityEngine
         public void SetPixel(int x, int y, Color c) { if (x >= 0 && y >= 0 && x < width && y < height) pixels[y * width + x] = c; }
     }
 
-    public enum RenderTextureFormat { ARGB32 = 0, Depth = 1, ARGBHalf = 2, Default = 7, DefaultHDR = 9, ARGBFloat = 11, RGFloat = 12, RGHalf = 13, RFloat = 14, RHalf = 15, R8 = 16, RInt = 19, RG16 = 25, R16 = 28 }
+    public enum RenderTextureFormat { ARGB32 = 0, RGHalf = 13, RFloat = 14 }
 
     public struct RenderTextureDescriptor
     {

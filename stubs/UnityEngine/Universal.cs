@@ -6,15 +6,9 @@ namespace UnityEngine.Rendering.Universal
 {
     public enum RenderPassEvent
     {
-        BeforeRendering = 0,
-        BeforeRenderingOpaques = 250,
         AfterRenderingOpaques = 300,
-        AfterRenderingSkybox = 400,
         BeforeRenderingTransparents = 450,
-        AfterRenderingTransparents = 500,
-        BeforeRenderingPostProcessing = 550,
         AfterRenderingPostProcessing = 600,
-        AfterRendering = 1000,
     }
 
     public struct RenderingData { }
