@@ -5,7 +5,6 @@ namespace UnityEngine
     public sealed class AudioClip : Object
     {
         public int samples { get; private set; }
-        public int channels { get; private set; }
         public int frequency { get; private set; }
         /// <summary>Length in seconds.</summary>
         public float length => frequency > 0 ? (float)samples / frequency : 0f;
@@ -13,7 +12,7 @@ namespace UnityEngine
         private AudioClip() { }
 
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
-            => new AudioClip { name = name, samples = lengthSamples, channels = channels, frequency = frequency };
+            => new AudioClip { name = name, samples = lengthSamples, frequency = frequency };
     }
 
     public sealed class AudioSource : Behaviour

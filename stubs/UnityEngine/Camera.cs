@@ -9,8 +9,8 @@ namespace UnityEngine
         private Vector3 m_Origin, m_Direction;
 
         public Ray(Vector3 origin, Vector3 direction) { m_Origin = origin; m_Direction = direction.normalized; }
-        public Vector3 origin { get => m_Origin; set => m_Origin = value; }
-        public Vector3 direction { get => m_Direction; set => m_Direction = value.normalized; }
+        public Vector3 origin => m_Origin;
+        public Vector3 direction => m_Direction;
         public Vector3 GetPoint(float distance) => m_Origin + m_Direction * distance;
     }
 
@@ -18,14 +18,13 @@ namespace UnityEngine
     {
         [SerializeField] private float m_FieldOfView = 60f;
         [SerializeField] private float m_NearClip = 0.3f;
-        [SerializeField] private float m_Aspect = -1f;
 
         /// <summary>The first enabled camera on an active object tagged "MainCamera".</summary>
         public static Camera main
             => StandIn.Host.AllComponents(false).OfType<Camera>().FirstOrDefault(c => c.isActiveAndEnabled && c.CompareTag("MainCamera"));
 
         /// <summary>Width over height: the screen's, unless set.</summary>
-        public float aspect { get => m_Aspect > 0f ? m_Aspect : (float)pixelWidth / pixelHeight; set => m_Aspect = value; }
+        public float aspect => (float)pixelWidth / pixelHeight;
         public int pixelWidth => Screen.width;
         public int pixelHeight => Screen.height;
 

@@ -12,10 +12,10 @@ namespace UnityEngine
         public Rect(float x, float y, float width, float height) { m_XMin = x; m_YMin = y; m_Width = width; m_Height = height; }
         public Rect(Vector2 position, Vector2 size) : this(position.x, position.y, size.x, size.y) { }
 
-        public float x { get => m_XMin; set => m_XMin = value; }
-        public float y { get => m_YMin; set => m_YMin = value; }
-        public float width { get => m_Width; set => m_Width = value; }
-        public float height { get => m_Height; set => m_Height = value; }
+        public float x => m_XMin;
+        public float y => m_YMin;
+        public float width => m_Width;
+        public float height => m_Height;
         public Vector2 position => new Vector2(m_XMin, m_YMin);
         public Vector2 size => new Vector2(m_Width, m_Height);
 
@@ -103,7 +103,7 @@ namespace UnityEngine
         [SerializeField] private RenderMode m_RenderMode = RenderMode.ScreenSpaceOverlay;
         [SerializeField] private Camera m_Camera;
 
-        public RenderMode renderMode { get => m_RenderMode; set => m_RenderMode = value; }
+        public RenderMode renderMode => m_RenderMode;
         public Camera worldCamera { get => m_Camera; set => m_Camera = value; }
     }
 

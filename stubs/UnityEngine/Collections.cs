@@ -25,11 +25,7 @@ namespace Unity.Collections
         public bool IsCreated => items != null;
         public int Length => items?.Length ?? 0;
 
-        public T this[int index]
-        {
-            get => Items[index];
-            set => Items[index] = value;
-        }
+        public T this[int index] => Items[index];
 
         private T[] Items => items ?? throw new ObjectDisposedException("The NativeArray has been deallocated.");
 

@@ -29,7 +29,5 @@ namespace UnityEngine
         public WaitForSeconds(float seconds) { this.seconds = seconds; }
     }
 
-    public sealed class WaitForEndOfFrame : YieldInstruction { }
-
-    internal enum CoroutineWait { Start, Frame, EndOfFrame }
+    internal enum CoroutineWait { Start, Frame }
 }

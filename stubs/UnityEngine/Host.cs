@@ -38,7 +38,6 @@ namespace StandIn
         public static void Step(float deltaTime)
         {
             float dt = Mathf.Min(deltaTime, Time.maximumDeltaTime);
-            Time.unscaledDeltaTime = deltaTime;
             Time.unscaledTime += deltaTime;
             Time.deltaTime = dt * Time.timeScale;
             Time.time += Time.deltaTime;
@@ -63,7 +62,6 @@ namespace StandIn
             foreach (Behaviour b in Behaviours()) if (b.started && b.isActiveAndEnabled) SendMessage(b, "Update");
             ResumeCoroutines(CoroutineWait.Frame);
             foreach (Behaviour b in Behaviours()) if (b.started && b.isActiveAndEnabled) SendMessage(b, "LateUpdate");
-            ResumeCoroutines(CoroutineWait.EndOfFrame);
             ProcessDestroyQueue();
         }
 
@@ -307,7 +305,6 @@ namespace StandIn
         {
             switch (c.waitingOn)
             {
-                case WaitForEndOfFrame _: return phase == CoroutineWait.EndOfFrame;
                 case WaitForSeconds _: return phase == CoroutineWait.Frame && Time.time >= c.resumeAt;
                 case Coroutine other: return phase == CoroutineWait.Frame && other.done;
                 default: return phase == CoroutineWait.Frame;
@@ -433,7 +430,7 @@ namespace StandIn
         }
 
         private static bool IsSerialized(FieldInfo f)
-            => !f.IsStatic && !f.IsInitOnly && !f.IsNotSerialized && (f.IsPublic || f.GetCustomAttribute<SerializeField>() != null || f.GetCustomAttribute<SerializeReference>() != null);
+            => !f.IsStatic && !f.IsInitOnly && !f.IsNotSerialized && (f.IsPublic || f.GetCustomAttribute<SerializeField>() != null);
 
         private static void CopyFields(object source, object target, Dictionary<Object, Object> map)
         {

@@ -157,7 +157,6 @@ namespace UnityEngine.InputSystem
         public Guid id { get; set; }
         public string path { get; set; }
         public string overridePath { get; set; }
-        public string action { get; set; }
         public bool isComposite { get; set; }
         public bool isPartOfComposite { get; set; }
         public string effectivePath => overridePath ?? path;
@@ -171,15 +170,11 @@ namespace UnityEngine.InputSystem
         {
             private readonly object value;
 
-            internal CallbackContext(InputAction action, InputActionPhase phase, object value)
+            internal CallbackContext(object value)
             {
-                this.action = action;
-                this.phase = phase;
                 this.value = value;
             }
 
-            public InputAction action { get; }
-            public InputActionPhase phase { get; }
             public TValue ReadValue<TValue>() where TValue : struct => value == null ? default : (TValue)value;
             public bool ReadValueAsButton() => Magnitude(value) >= PressPoint;
         }
@@ -189,18 +184,16 @@ namespace UnityEngine.InputSystem
         private bool initialCheckPending;
         private object value;
 
-        internal InputAction(string name, InputActionType type, string expectedControlType, bool initialStateCheck, InputActionMap map)
+        internal InputAction(string name, InputActionType type, bool initialStateCheck, InputActionMap map)
         {
             this.name = name;
             this.type = type;
-            this.expectedControlType = expectedControlType;
             this.initialStateCheck = initialStateCheck;
             actionMap = map;
         }
 
         public string name { get; }
         public InputActionType type { get; }
-        public string expectedControlType { get; }
         public InputActionMap actionMap { get; }
         public InputActionPhase phase { get; private set; } = InputActionPhase.Disabled;
         public bool enabled => phase != InputActionPhase.Disabled;
@@ -227,7 +220,7 @@ namespace UnityEngine.InputSystem
             bool inProgress = phase == InputActionPhase.Started || phase == InputActionPhase.Performed;
             value = null;
             phase = InputActionPhase.Disabled;
-            if (inProgress) Fire(canceled, InputActionPhase.Canceled);
+            if (inProgress) Fire(canceled);
         }
 
         /// <summary>Back to Waiting with no value and no callback: the devices it read from are gone (Host.Reset).</summary>
@@ -283,20 +276,20 @@ namespace UnityEngine.InputSystem
         {
             if (!enabled) return;
             phase = next;
-            Fire(callback, next);
+            Fire(callback);
         }
 
         private void Cancel()
         {
             value = null;
             phase = InputActionPhase.Waiting;
-            Fire(canceled, InputActionPhase.Canceled);
+            Fire(canceled);
         }
 
-        private void Fire(Action<CallbackContext> callback, InputActionPhase callbackPhase)
+        private void Fire(Action<CallbackContext> callback)
         {
             if (callback == null) return;
-            var context = new CallbackContext(this, callbackPhase, value);
+            var context = new CallbackContext(value);
             foreach (Action<CallbackContext> listener in callback.GetInvocationList())
             {
                 try { listener(context); }
@@ -398,7 +391,7 @@ namespace UnityEngine.InputSystem
                 foreach (JsonElement a in actions.EnumerateArray())
                 {
                     var type = (InputActionType)Enum.Parse(typeof(InputActionType), Str(a, "type") ?? "Value", true);
-                    list.Add(new InputAction(Str(a, "name"), type, Str(a, "expectedControlType"), Bool(a, "initialStateCheck"), this));
+                    list.Add(new InputAction(Str(a, "name"), type, Bool(a, "initialStateCheck"), this));
                 }
             actionArray = list.ToArray();
 
@@ -413,7 +406,6 @@ namespace UnityEngine.InputSystem
                     name = Str(b, "name"),
                     id = Guid.TryParse(Str(b, "id"), out Guid id) ? id : Guid.Empty,
                     path = Str(b, "path"),
-                    action = action.name,
                     isComposite = Bool(b, "isComposite"),
                     isPartOfComposite = Bool(b, "isPartOfComposite"),
                 };
@@ -426,7 +418,6 @@ namespace UnityEngine.InputSystem
         public string name { get; }
         public InputActionAsset asset { get; }
         public ReadOnlyArray<InputAction> actions => actionArray;
-        public bool enabled => Array.Exists(actionArray, a => a.enabled);
 
         public InputAction FindAction(string actionNameOrId, bool throwIfNotFound = false)
         {

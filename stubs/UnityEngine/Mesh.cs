@@ -13,9 +13,9 @@ namespace UnityEngine
 
         public Bounds(Vector3 center, Vector3 size) { m_Center = center; m_Extents = size * 0.5f; }
 
-        public Vector3 center { get => m_Center; set => m_Center = value; }
-        public Vector3 extents { get => m_Extents; set => m_Extents = value; }
-        public Vector3 size { get => m_Extents * 2f; set => m_Extents = value * 0.5f; }
+        public Vector3 center => m_Center;
+        public Vector3 extents => m_Extents;
+        public Vector3 size => m_Extents * 2f;
         public Vector3 min => m_Center - m_Extents;
         public Vector3 max => m_Center + m_Extents;
 
@@ -88,7 +88,7 @@ namespace UnityEngine
         public Material[] sharedMaterials { get => (Material[])m_Materials.Clone(); set { m_Materials = (Material[])(value ?? Array.Empty<Material>()).Clone(); materialsInstanced = false; } }
 
         /// <summary>The renderer's own copies of its materials, made on first use, as Unity does.</summary>
-        public Material[] materials { get { InstanceMaterials(); return sharedMaterials; } set => sharedMaterials = value; }
+        public Material[] materials { get { InstanceMaterials(); return sharedMaterials; } }
 
         private void InstanceMaterials()
         {

@@ -66,7 +66,6 @@ namespace UnityEngine
                 }
                 return new Vector3(Mathf.Repeat(ex, 360f), Mathf.Repeat(ey, 360f), Mathf.Repeat(ez, 360f));
             }
-            set => this = Euler(value);
         }
 
         public static Quaternion LookRotation(Vector3 forward, Vector3 upwards)

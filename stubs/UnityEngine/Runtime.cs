@@ -7,19 +7,18 @@ namespace UnityEngine
     public static class Time
     {
         public static float deltaTime { get; internal set; }
-        public static float unscaledDeltaTime { get; internal set; }
         public static float time { get; internal set; }
         public static float unscaledTime { get; internal set; }
         public static float fixedTime { get; internal set; }
         public static float fixedDeltaTime { get; set; } = 0.02f;
         public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; internal set; }
-        public static float maximumDeltaTime { get; set; } = 0.3333333f;
+        public static float maximumDeltaTime { get; } = 0.3333333f;
         internal static bool inFixedTimeStep;
 
         internal static void Reset()
         {
-            deltaTime = unscaledDeltaTime = time = unscaledTime = fixedTime = 0f;
+            deltaTime = time = unscaledTime = fixedTime = 0f;
             fixedDeltaTime = 0.02f;
             timeScale = 1f;
             frameCount = 0;
@@ -81,7 +80,6 @@ namespace UnityEngine
     {
         public delegate void LogCallback(string condition, string stackTrace, LogType type);
         public static event LogCallback logMessageReceived;
-        public static event Action quitting;
         public static bool isPlaying => true;
         public static string persistentDataPath { get; internal set; } = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "lorrivex-save");
 
@@ -93,7 +91,6 @@ namespace UnityEngine
             if (quitRequested) return;
             quitRequested = true;
             StandIn.Host.SendApplicationQuit();
-            quitting?.Invoke();
         }
 
         internal static void RaiseLog(string text, LogType type) => logMessageReceived?.Invoke(text, "", type);

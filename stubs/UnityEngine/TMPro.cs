@@ -44,8 +44,8 @@ namespace TMPro
         private bool focused;
 
         public TMP_Text textComponent { get => m_TextComponent; set => m_TextComponent = value; }
-        public SubmitEvent onSubmit { get => m_OnSubmit; set => m_OnSubmit = value; }
-        public OnChangeEvent onValueChanged { get => m_OnValueChanged; set => m_OnValueChanged = value; }
+        public SubmitEvent onSubmit => m_OnSubmit;
+        public OnChangeEvent onValueChanged => m_OnValueChanged;
         public bool isFocused => focused;
 
         /// <summary>Setting a different text updates the label and fires onValueChanged, as in TMP.</summary>

@@ -17,7 +17,6 @@ namespace UnityEngine
     public class Texture2D : Texture
     {
         private Color[] pixels;
-        public TextureFormat format { get; }
 
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) : this(width, height, textureFormat, mipChain, false) { }
@@ -25,7 +24,6 @@ namespace UnityEngine
         {
             base.width = width;
             base.height = height;
-            format = textureFormat;
             pixels = new Color[width * height];
         }
 
@@ -39,8 +37,6 @@ namespace UnityEngine
     {
         public int width { get; set; }
         public int height { get; set; }
-        public RenderTextureFormat colorFormat { get; set; }
-        public int depthBufferBits { get; set; }
         public bool sRGB { get; set; }
         public bool useMipMap { get; set; }
         public bool autoGenerateMips { get; set; }
@@ -49,8 +45,6 @@ namespace UnityEngine
         {
             this.width = width;
             this.height = height;
-            this.colorFormat = colorFormat;
-            this.depthBufferBits = depthBufferBits;
             sRGB = false;
             useMipMap = false;
             autoGenerateMips = true;
@@ -66,15 +60,10 @@ namespace UnityEngine
         {
             width = desc.width;
             height = desc.height;
-            format = desc.colorFormat;
-            depth = desc.depthBufferBits;
         }
 
         /// <summary>The render target that GL and Graphics.DrawTexture would draw into.</summary>
         public static RenderTexture active { get; set; }
-
-        public RenderTextureFormat format { get; set; }
-        public int depth { get; set; }
 
         public bool Create() { created = true; return true; }
         public void Release() => created = false;

@@ -12,13 +12,7 @@ namespace UnityEngine
         private Quaternion localRot = Quaternion.identity;
         private Vector3 localScl = Vector3.one;
 
-        public bool hasChanged { get; set; } = true;
-
-        public Transform parent
-        {
-            get => parentTransform;
-            set => SetParent(value, true);
-        }
+        public Transform parent => parentTransform;
 
         public int childCount => childList.Count;
         public Transform GetChild(int index) => childList[index];
@@ -42,7 +36,6 @@ namespace UnityEngine
                 Vector3 ps = p != null ? p.lossyScale : Vector3.one;
                 localScl = new Vector3(Div(scale.x, ps.x), Div(scale.y, ps.y), Div(scale.z, ps.z));
             }
-            hasChanged = true;
             StandIn.Host.OnParentChanged(gameObject, wasActive);
         }
         private static float Div(float a, float b) => b != 0f ? a / b : a;
@@ -61,9 +54,9 @@ namespace UnityEngine
             return t;
         }
 
-        public Vector3 localPosition { get => localPos; set { localPos = value; hasChanged = true; } }
-        public Quaternion localRotation { get => localRot; set { localRot = Quaternion.Normalize(value); hasChanged = true; } }
-        public Vector3 localScale { get => localScl; set { localScl = value; hasChanged = true; } }
+        public Vector3 localPosition { get => localPos; set => localPos = value; }
+        public Quaternion localRotation { get => localRot; set => localRot = Quaternion.Normalize(value); }
+        public Vector3 localScale { get => localScl; set => localScl = value; }
 
         public Matrix4x4 localToWorldMatrix
         {
@@ -78,21 +71,21 @@ namespace UnityEngine
         public Vector3 position
         {
             get => parentTransform != null ? parentTransform.localToWorldMatrix.MultiplyPoint3x4(localPos) : localPos;
-            set { localPos = parentTransform != null ? parentTransform.InverseTransformPoint(value) : value; hasChanged = true; }
+            set => localPos = parentTransform != null ? parentTransform.InverseTransformPoint(value) : value;
         }
 
         public Quaternion rotation
         {
             get => parentTransform != null ? parentTransform.rotation * localRot : localRot;
-            set { localRot = Quaternion.Normalize(parentTransform != null ? Quaternion.Inverse(parentTransform.rotation) * value : value); hasChanged = true; }
+            set => localRot = Quaternion.Normalize(parentTransform != null ? Quaternion.Inverse(parentTransform.rotation) * value : value);
         }
 
-        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
+        public Vector3 eulerAngles => rotation.eulerAngles;
 
         public Vector3 lossyScale => parentTransform != null ? Vector3.Scale(parentTransform.lossyScale, localScl) : localScl;
 
-        public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
-        public Vector3 up { get => rotation * Vector3.up; set => rotation = Quaternion.FromToRotation(Vector3.up, value); }
+        public Vector3 forward => rotation * Vector3.forward;
+        public Vector3 up => rotation * Vector3.up;
 
         public void SetPositionAndRotation(Vector3 pos, Quaternion rot) { position = pos; rotation = rot; }
 

@@ -51,7 +51,7 @@ namespace UnityEngine.UI
 
         [SerializeField] private ButtonClickedEvent m_OnClick = new ButtonClickedEvent();
 
-        public ButtonClickedEvent onClick { get => m_OnClick; set => m_OnClick = value; }
+        public ButtonClickedEvent onClick => m_OnClick;
 
         /// <summary>A click, as Unity's pointer click: only an active, enabled and interactable button invokes onClick.</summary>
         internal void Press()
