@@ -29,7 +29,6 @@ namespace Box3d
         public static ShapeDef Default => default;
     }
 
-    // What a shape is (its category) and what it touches (its mask).
     public struct CollisionFilter
     {
         public ulong CategoryBits;
@@ -38,7 +37,6 @@ namespace Box3d
         public static CollisionFilter Default => new CollisionFilter { CategoryBits = 1UL, MaskBits = ulong.MaxValue };
     }
 
-    // What a query is, and which shape categories it reports.
     public struct QueryFilter
     {
         public ulong CategoryBits;

@@ -8,7 +8,6 @@ namespace Box3d
 {
     internal static class Geometry
     {
-        // Rotates v by the unit quaternion q.
         public static float3 Rotate(quaternion q, float3 v)
         {
             float3 u = new float3(q.value.x, q.value.y, q.value.z);
@@ -131,7 +130,6 @@ namespace Box3d
             return MinAlongSegment(p, q, x => PointToBoxDistance(x, h));
         }
 
-        // Segment p-q to segment a-b.
         public static float SegmentToSegmentDistance(float3 p, float3 q, float3 a, float3 b)
         {
             return MinAlongSegment(p, q, x => PointToSegmentDistance(x, a, b));

@@ -15,7 +15,6 @@ namespace UnityEngine
         private readonly Dictionary<int, float> floats = new Dictionary<int, float>();
         private readonly Dictionary<int, int> layerStates = new Dictionary<int, int>();
 
-        /// <summary>A stable hash of the name (FNV-1a), the same for parameter and state names.</summary>
         public static int StringToHash(string name)
         {
             unchecked
@@ -31,7 +30,7 @@ namespace UnityEngine
         public void Play(string stateName, int layer = -1) => Play(StringToHash(stateName), layer);
         public void Play(int stateNameHash, int layer = -1) => layerStates[layer < 0 ? 0 : layer] = stateNameHash;
 
-        /// <summary>No transition is ever under way: a state played is current at once.</summary>
+        // No transition is ever under way: a state played is current at once.
         public bool IsInTransition(int layerIndex) => false;
         public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex)
             => new AnimatorStateInfo { shortNameHash = layerStates.TryGetValue(layerIndex, out int h) ? h : 0 };

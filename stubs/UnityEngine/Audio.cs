@@ -6,7 +6,7 @@ namespace UnityEngine
     {
         public int samples { get; private set; }
         public int frequency { get; private set; }
-        /// <summary>Length in seconds.</summary>
+        // Length in seconds.
         public float length => frequency > 0 ? (float)samples / frequency : 0f;
 
         private AudioClip() { }
@@ -50,7 +50,7 @@ namespace UnityEngine
             }
         }
 
-        /// <summary>Playback position in seconds.</summary>
+        // Playback position in seconds.
         public float time
         {
             get

@@ -19,16 +19,15 @@ namespace UnityEngine
         [SerializeField] private float m_FieldOfView = 60f;
         [SerializeField] private float m_NearClip = 0.3f;
 
-        /// <summary>The first enabled camera on an active object tagged "MainCamera".</summary>
+        // The first enabled camera on an active object tagged "MainCamera".
         public static Camera main
             => StandIn.Host.AllComponents(false).OfType<Camera>().FirstOrDefault(c => c.isActiveAndEnabled && c.CompareTag("MainCamera"));
 
-        /// <summary>Width over height: the screen's, unless set.</summary>
         public float aspect => (float)pixelWidth / pixelHeight;
         public int pixelWidth => Screen.width;
         public int pixelHeight => Screen.height;
 
-        /// <summary>Screen pixels (origin bottom left); z is the distance in front of the camera along its forward axis.</summary>
+        // Screen pixels (origin bottom left); z is the distance in front of the camera along its forward axis.
         public Vector3 WorldToScreenPoint(Vector3 position)
         {
             Vector3 c = Quaternion.Inverse(transform.rotation) * (position - transform.position);
@@ -38,7 +37,7 @@ namespace UnityEngine
             return new Vector3((ndcX + 1f) * 0.5f * pixelWidth, (ndcY + 1f) * 0.5f * pixelHeight, c.z);
         }
 
-        /// <summary>A ray from the near plane through the screen pixel (z is ignored).</summary>
+        // A ray from the near plane through the screen pixel (z is ignored).
         public Ray ScreenPointToRay(Vector3 position)
         {
             float tanHalf = Mathf.Tan(m_FieldOfView * 0.5f * Mathf.Deg2Rad);

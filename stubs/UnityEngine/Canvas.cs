@@ -22,8 +22,8 @@ namespace UnityEngine
         public override string ToString() => $"(x:{x:F2}, y:{y:F2}, width:{width:F2}, height:{height:F2})";
     }
 
-    /// <summary>A Transform with a rectangle: anchors in the parent's rectangle, a pivot and a size. The anchored position is
-    /// the pivot's offset from the anchors' reference point, kept in step with localPosition.</summary>
+    // A Transform with a rectangle: anchors in the parent's rectangle, a pivot and a size. The anchored position is
+    // the pivot's offset from the anchors' reference point, kept in step with localPosition.
     public sealed class RectTransform : Transform
     {
         public enum Axis { Horizontal, Vertical }
@@ -56,7 +56,7 @@ namespace UnityEngine
             set { Vector2 p = value + AnchorReference; localPosition = new Vector3(p.x, p.y, localPosition.z); }
         }
 
-        /// <summary>The rectangle in local space: size from sizeDelta plus the anchored span, placed around the pivot.</summary>
+        // The rectangle in local space: size from sizeDelta plus the anchored span, placed around the pivot.
         public Rect rect
         {
             get
@@ -77,8 +77,8 @@ namespace UnityEngine
 
     public static class RectTransformUtility
     {
-        /// <summary>Casts the screen point onto the rectangle's plane and returns the hit in its local space. With no camera
-        /// (an overlay canvas) screen pixels are world units, as on an overlay canvas.</summary>
+        // Casts the screen point onto the rectangle's plane and returns the hit in its local space. With no camera
+        // (an overlay canvas) screen pixels are world units, as on an overlay canvas.
         public static bool ScreenPointToLocalPointInRectangle(RectTransform rect, Vector2 screenPoint, Camera cam, out Vector2 localPoint)
         {
             localPoint = Vector2.zero;
@@ -114,7 +114,7 @@ namespace UnityEngine
         public float alpha { get => m_Alpha; set => m_Alpha = Mathf.Clamp01(value); }
     }
 
-    /// <summary>A rectangle of a texture. The pivot is kept in pixels from the rectangle's corner, as Unity reports it.</summary>
+    // A rectangle of a texture. The pivot is kept in pixels from the rectangle's corner, as Unity reports it.
     public sealed class Sprite : Object
     {
         public Texture2D texture { get; private set; }
@@ -123,7 +123,7 @@ namespace UnityEngine
 
         private Sprite() { }
 
-        /// <summary><paramref name="pivot"/> is normalised to the rectangle (0.5, 0.5 = centre).</summary>
+        // pivot is normalised to the rectangle (0.5, 0.5 = centre).
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot)
             => new Sprite { texture = texture, rect = rect, pivot = Vector2.Scale(pivot, rect.size), name = texture != null ? texture.name : "" };
     }

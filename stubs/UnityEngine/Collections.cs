@@ -19,7 +19,7 @@ namespace Unity.Collections
             items = new T[length];
         }
 
-        /// <summary>Wraps <paramref name="array"/> without copying (used by the stand-in's readback).</summary>
+        // Wraps array without copying (used by the stand-in's readback).
         internal NativeArray(T[] array, Allocator allocator) { items = array; }
 
         public bool IsCreated => items != null;

@@ -14,7 +14,7 @@ namespace UnityEngine
         private readonly Dictionary<(int kernel, int id), object> resources = new Dictionary<(int, int), object>();
         private readonly Dictionary<int, object> values = new Dictionary<int, object>();
 
-        /// <summary>There is no compiled shader to look in: every name gets its own index, the same each time.</summary>
+        // There is no compiled shader to look in: every name gets its own index, the same each time.
         public int FindKernel(string name)
         {
             if (!kernels.TryGetValue(name, out int index)) kernels[name] = index = kernels.Count;
@@ -59,7 +59,6 @@ namespace UnityEngine.Rendering
 
         public bool hasError => state.hasError;
 
-        /// <summary>The read bytes seen as elements of <typeparamref name="T"/>, in a new array.</summary>
         public NativeArray<T> GetData<T>(int layer = 0) where T : struct
         {
             if (!state.done) throw new InvalidOperationException("Cannot access the data as it is not available yet.");
@@ -68,8 +67,8 @@ namespace UnityEngine.Rendering
         }
     }
 
-    /// <summary>A request copies the buffer's CPU data when it is made, as the GPU would read it after the work queued
-    /// so far, and completes at the start of the next frame, calling its callback then.</summary>
+    // A request copies the buffer's CPU data when it is made, as the GPU would read it after the work queued
+    // so far, and completes at the start of the next frame, calling its callback then.
     public static class AsyncGPUReadback
     {
         private static readonly List<AsyncGPUReadbackRequest.State> pending = new List<AsyncGPUReadbackRequest.State>();

@@ -13,11 +13,9 @@ namespace UnityEngine.EventSystems
         private static readonly List<EventSystem> systems = new List<EventSystem>();
         private GameObject selected;
 
-        /// <summary>The first enabled EventSystem, as in Unity.</summary>
         public static EventSystem current => systems.Count > 0 ? systems[0] : null;
         public GameObject currentSelectedGameObject => selected;
 
-        /// <summary>Moves the selection; the selectable that loses it is told, as by Unity's deselect event.</summary>
         internal void Select(GameObject target)
         {
             if (selected == target) return;

@@ -16,7 +16,7 @@ namespace UnityEngine.Events
         protected void Add(Delegate listener) => listeners.Add(listener);
         protected void Remove(Delegate listener) => listeners.Remove(listener);
 
-        /// <summary>A copy, so a listener may add or remove listeners while the event is being invoked.</summary>
+        // A copy, so a listener may add or remove listeners while the event is being invoked.
         protected Delegate[] Snapshot() => listeners.ToArray();
     }
 

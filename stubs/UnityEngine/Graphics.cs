@@ -12,7 +12,7 @@ namespace UnityEngine
         public static void DrawTexture(Rect screenRect, Texture texture, Rect sourceRect, int leftBorder, int rightBorder,
             int topBorder, int bottomBorder, Color color) { }
 
-        /// <summary>The GPU has nothing queued, so the fence has passed at once.</summary>
+        // The GPU has nothing queued, so the fence has passed at once.
         public static GraphicsFence CreateGraphicsFence(GraphicsFenceType fenceType, SynchronisationStageFlags stage) => new GraphicsFence(true);
     }
 

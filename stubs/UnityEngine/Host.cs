@@ -19,13 +19,12 @@ namespace StandIn
         private static int suspended;
         private static float fixedAccumulator;
 
-        /// <summary>Raised at the start of each frame, before any message: the input stand-in applies queued input here.</summary>
+        // Raised at the start of each frame, before any message: the input stand-in applies queued input here.
         public static event Action BeforeFrame;
-        /// <summary>Raised by Reset, so that other stand-in parts can clear their state.</summary>
         public static event Action OnReset;
 
-        /// <summary>Builds a scene: objects made inside <paramref name="build"/> get Awake and OnEnable only once it returns,
-        /// all of them in execution order, as when Unity loads a scene.</summary>
+        // Builds a scene: objects made inside build get Awake and OnEnable only once it returns,
+        // all of them in execution order, as when Unity loads a scene.
         public static void LoadScene(Action build)
         {
             suspended++;
@@ -34,7 +33,6 @@ namespace StandIn
             if (suspended == 0) AwakenAll();
         }
 
-        /// <summary>Steps one frame of <paramref name="deltaTime"/> seconds.</summary>
         public static void Step(float deltaTime)
         {
             float dt = Mathf.Min(deltaTime, Time.maximumDeltaTime);
@@ -65,30 +63,27 @@ namespace StandIn
             ProcessDestroyQueue();
         }
 
-        /// <summary>Steps <paramref name="frames"/> frames of <paramref name="deltaTime"/> seconds.</summary>
         public static void Run(int frames, float deltaTime = 1f / 60f)
         {
             for (int i = 0; i < frames; i++) Step(deltaTime);
         }
 
-        /// <summary>Sets a field (serialized or not, of any visibility) the way the scene loader fills serialized fields.</summary>
+        // Sets a field (serialized or not, of any visibility) the way the scene loader fills serialized fields.
         public static void Set(object target, string field, object value)
         {
             FieldInfo f = FindField(target.GetType(), field) ?? throw new MissingFieldException(target.GetType().Name, field);
             f.SetValue(target, value);
         }
 
-        /// <summary>Reads a field of any visibility.</summary>
         public static T Get<T>(object target, string field)
         {
             FieldInfo f = FindField(target.GetType(), field) ?? throw new MissingFieldException(target.GetType().Name, field);
             return (T)f.GetValue(target);
         }
 
-        /// <summary>Points Application.persistentDataPath at a folder of the host's choosing.</summary>
         public static void SetPersistentDataPath(string path) => Application.persistentDataPath = path;
 
-        /// <summary>Destroys everything at once and resets the clock, the shader globals and the input devices.</summary>
+        // Destroys everything at once and resets the clock, the shader globals and the input devices.
         public static void Reset()
         {
             foreach (GameObject g in gameObjects.ToArray()) if (g.transform.parent == null) DestroyNow(g);
@@ -111,8 +106,6 @@ namespace StandIn
             return null;
         }
 
-        // ---------------------------------------------------------------- registry
-
         internal static void Register(GameObject g) => gameObjects.Add(g);
 
         internal static IEnumerable<GameObject> AllGameObjects(bool includeInactive)
@@ -127,10 +120,8 @@ namespace StandIn
         private static Behaviour[] Behaviours()
             => AllComponents(false).OfType<Behaviour>().OrderBy(b => ExecutionOrder(b.GetType())).ToArray();
 
-        // ---------------------------------------------------------------- messages
-
-        /// <summary>Calls a parameterless method by name on the most derived type that declares it, of any visibility.
-        /// An exception is logged, as the engine does, and the frame goes on.</summary>
+        // Calls a parameterless method by name on the most derived type that declares it, of any visibility.
+        // An exception is logged, as the engine does, and the frame goes on.
         internal static object SendMessage(object target, string message)
         {
             MethodInfo m = FindMessage(target.GetType(), message);
@@ -236,8 +227,6 @@ namespace StandIn
             foreach (Behaviour b in Behaviours()) SendMessage(b, "OnApplicationQuit");
         }
 
-        // ---------------------------------------------------------------- coroutines
-
         private static void ResumeCoroutines(CoroutineWait phase)
         {
             var all = AllComponents(false).OfType<MonoBehaviour>().SelectMany(m => m.coroutines).ToArray();
@@ -311,8 +300,6 @@ namespace StandIn
             }
         }
 
-        // ---------------------------------------------------------------- destroy
-
         internal static void QueueDestroy(Object obj, float delay)
         {
             if (obj is null) return;
@@ -363,8 +350,6 @@ namespace StandIn
             if (c is Behaviour b && b.awoken) SendMessage(b, "OnDestroy");
             c.destroyed = true;
         }
-
-        // ---------------------------------------------------------------- instantiate
 
         internal static Object Clone(Object original, Transform parent, Vector3? position, Quaternion? rotation, bool worldPositionStays)
         {

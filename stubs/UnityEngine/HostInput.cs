@@ -21,42 +21,38 @@ namespace StandIn
         public static void PressMouse(MouseButton button) => InputRuntime.QueueDevice(() => InputRuntime.Button(button).Write(1f));
         public static void ReleaseMouse(MouseButton button) => InputRuntime.QueueDevice(() => InputRuntime.Button(button).Write(0f));
 
-        /// <summary>Moves the mouse by <paramref name="delta"/>: Mouse.delta reads the sum of the frame's moves, and goes back to
-        /// zero in a frame without any. The position is left alone (see SetMousePosition).</summary>
+        // Moves the mouse by delta: Mouse.delta reads the sum of the frame's moves, and goes back to
+        // zero in a frame without any. The position is left alone (see SetMousePosition).
         public static void MoveMouse(Vector2 delta) => InputRuntime.QueueDevice(() => InputRuntime.AddDelta(delta));
 
-        /// <summary>Turns the wheel: Mouse.scroll.y reads the sum of the frame's scrolls, and goes back to zero in a frame without any.</summary>
+        // Turns the wheel: Mouse.scroll.y reads the sum of the frame's scrolls, and goes back to zero in a frame without any.
         public static void Scroll(float y) => InputRuntime.QueueDevice(() => InputRuntime.AddScroll(y));
 
         public static void SetMousePosition(Vector2 position) => InputRuntime.QueueDevice(() => Mouse.current.position.Write(position));
 
-        /// <summary>Clicks a button: it becomes the EventSystem's selection, and an active, interactable button invokes onClick.</summary>
         public static void Click(Button button) => InputRuntime.QueueUI(() =>
         {
             EventSystem.current?.Select(button.gameObject);
             button.Press();
         });
 
-        /// <summary>Clicks into an input field: it becomes the EventSystem's selection and, if active and interactable, takes focus.</summary>
         public static void Focus(TMP_InputField field) => InputRuntime.QueueUI(() =>
         {
             EventSystem.current?.Select(field.gameObject);
             field.Activate();
         });
 
-        /// <summary>Types <paramref name="text"/> into the field one character at a time (onValueChanged for each), if it has focus.</summary>
         public static void TypeText(TMP_InputField field, string text) => InputRuntime.QueueUI(() =>
         {
             foreach (char c in text)
                 if (field.isFocused) field.text += c;
         });
 
-        /// <summary>Presses Enter in the field: a focused field fires onSubmit and loses focus.</summary>
         public static void Submit(TMP_InputField field) => InputRuntime.QueueUI(field.Submit);
     }
 
-    /// <summary>The devices, the enabled actions and the queued events. Touching it (Keyboard.current, Mouse.current, enabling an
-    /// action, feeding input) hooks it to the frame loop once.</summary>
+    // The devices, the enabled actions and the queued events. Touching it (Keyboard.current, Mouse.current, enabling an
+    // action, feeding input) hooks it to the frame loop once.
     internal static class InputRuntime
     {
         internal static Keyboard keyboard;
@@ -118,8 +114,8 @@ namespace StandIn
             }
         }
 
-        /// <summary>New devices and no queued events. Actions stay enabled, as plain objects do across a scene load in Unity,
-        /// but drop what they were reading from the old devices.</summary>
+        // New devices and no queued events. Actions stay enabled, as plain objects do across a scene load in Unity,
+        // but drop what they were reading from the old devices.
         private static void Reset()
         {
             deviceEvents.Clear();

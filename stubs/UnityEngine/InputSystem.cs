@@ -47,7 +47,7 @@ namespace UnityEngine.InputSystem
         public string name { get; }
         public InputControl parent { get; }
 
-        /// <summary>The frame in which an event last wrote this control or one of its children.</summary>
+        // The frame in which an event last wrote this control or one of its children.
         internal int touchedFrame = -1;
 
         internal abstract object ReadValueAsObject();
@@ -57,7 +57,7 @@ namespace UnityEngine.InputSystem
             for (InputControl c = this; c != null; c = c.parent) c.touchedFrame = Time.frameCount;
         }
 
-        /// <summary>Finds a child by a path relative to this control, such as "scroll/y"; names match case-insensitively.</summary>
+        // Finds a child by a path relative to this control, such as "scroll/y"; names match case-insensitively.
         internal InputControl FindChild(string path)
         {
             InputControl current = this;
@@ -145,8 +145,6 @@ namespace UnityEngine.InputSystem
         public ButtonControl rightButton { get; }
     }
 
-    // ---------------------------------------------------------------- actions
-
     public enum InputActionType { Value, Button, PassThrough }
 
     public enum InputActionPhase { Disabled, Waiting, Started, Performed, Canceled }
@@ -212,7 +210,6 @@ namespace UnityEngine.InputSystem
             InputRuntime.enabledActions.Add(this);
         }
 
-        /// <summary>An action in progress is canceled first, as in Unity.</summary>
         public void Disable()
         {
             if (!enabled) return;
@@ -223,19 +220,19 @@ namespace UnityEngine.InputSystem
             if (inProgress) Fire(canceled);
         }
 
-        /// <summary>Back to Waiting with no value and no callback: the devices it read from are gone (Host.Reset).</summary>
+        // Back to Waiting with no value and no callback: the devices it read from are gone (Host.Reset).
         internal void ResetState()
         {
             value = null;
             phase = InputActionPhase.Waiting;
         }
 
-        /// <summary>The value of the bound control with the largest actuation; default while nothing actuates it.</summary>
+        // The value of the bound control with the largest actuation; default while nothing actuates it.
         public TValue ReadValue<TValue>() where TValue : struct => value == null ? default : (TValue)value;
         public bool IsPressed() => Magnitude(value) >= PressPoint;
 
-        /// <summary>Called by the input update after the frame's device events: when a bound control was written this frame,
-        /// re-reads the bindings and moves the phase as Unity's default interaction does for this action's type.</summary>
+        // Called by the input update after the frame's device events: when a bound control was written this frame,
+        // re-reads the bindings and moves the phase as Unity's default interaction does for this action's type.
         internal void Process()
         {
             if (!enabled || !Touched()) return;
@@ -324,7 +321,7 @@ namespace UnityEngine.InputSystem
             return bestMagnitude > 0f ? best : null;
         }
 
-        /// <summary>A 2DVector composite in its default mode: each part is a button, and the vector is normalized.</summary>
+        // A 2DVector composite in its default mode: each part is a button, and the vector is normalized.
         private object EvaluateComposite(string composite, int firstPart)
         {
             if (!string.Equals(composite, "2DVector", StringComparison.OrdinalIgnoreCase)) return null;
@@ -344,8 +341,8 @@ namespace UnityEngine.InputSystem
             return v.normalized;
         }
 
-        /// <summary>Resolves a path such as "&lt;Keyboard&gt;/w" or "&lt;Mouse&gt;/scroll/y" to a control of a current
-        /// device, limited to the asset's devices when they are set.</summary>
+        // Resolves a path such as "<Keyboard>/w" or "<Mouse>/scroll/y" to a control of a current
+        // device, limited to the asset's devices when they are set.
         private InputControl Resolve(string path)
         {
             if (string.IsNullOrEmpty(path) || path[0] != '<') return null;
@@ -447,10 +444,9 @@ namespace UnityEngine.InputSystem
     {
         private InputActionMap[] maps = Array.Empty<InputActionMap>();
 
-        /// <summary>When set, bindings resolve only to these devices.</summary>
+        // When set, bindings resolve only to these devices.
         public ReadOnlyArray<InputDevice>? devices { get; set; }
 
-        /// <summary>Reads the JSON of an .inputactions asset: its name, maps, their actions and bindings.</summary>
         public static InputActionAsset FromJson(string json)
         {
             var asset = CreateInstance<InputActionAsset>();
@@ -473,8 +469,8 @@ namespace UnityEngine.InputSystem
             return found;
         }
 
-        /// <summary>Applies overrides saved as {"bindings":[{"action":"Map/Action","id":"…","path":"…"}]}; the overrides there
-        /// were before are removed first, as by default in Unity.</summary>
+        // Applies overrides saved as {"bindings":[{"action":"Map/Action","id":"…","path":"…"}]}; the overrides there
+        // were before are removed first, as by default in Unity.
         public void LoadBindingOverridesFromJson(string json)
         {
             foreach (InputActionMap map in maps)

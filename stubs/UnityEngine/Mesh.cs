@@ -62,7 +62,6 @@ namespace UnityEngine
             shape.frames.Add((frameWeight, (Vector3[])deltaVertices.Clone(), (Vector3[])deltaNormals?.Clone(), (Vector3[])deltaTangents?.Clone()));
         }
 
-        /// <summary>Copies a frame's deltas into the arrays that are not null (each as long as the vertex count).</summary>
         public void GetBlendShapeFrameVertices(int shapeIndex, int frameIndex, Vector3[] deltaVertices, Vector3[] deltaNormals, Vector3[] deltaTangents)
         {
             var frame = blendShapes[shapeIndex].frames[frameIndex];
@@ -87,7 +86,7 @@ namespace UnityEngine
 
         public Material[] sharedMaterials { get => (Material[])m_Materials.Clone(); set { m_Materials = (Material[])(value ?? Array.Empty<Material>()).Clone(); materialsInstanced = false; } }
 
-        /// <summary>The renderer's own copies of its materials, made on first use, as Unity does.</summary>
+        // The renderer's own copies of its materials, made on first use, as Unity does.
         public Material[] materials { get { InstanceMaterials(); return sharedMaterials; } }
 
         private void InstanceMaterials()
@@ -109,7 +108,6 @@ namespace UnityEngine
         public float GetBlendShapeWeight(int index)
             => index >= 0 && index < m_BlendShapeWeights.Length ? m_BlendShapeWeights[index] : 0f;
 
-        /// <summary>Stores the weight of one of the mesh's blend shapes; an index the mesh doesn't have is ignored.</summary>
         public void SetBlendShapeWeight(int index, float value)
         {
             int count = m_Mesh != null ? m_Mesh.blendShapeCount : 0;

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 
 namespace UnityEngine.Rendering
 {
-    /// <summary>The frame's data, one item per type, created on first use.</summary>
+    // The frame's data, one item per type, created on first use.
     public class ContextContainer
     {
         private readonly Dictionary<Type, object> items = new Dictionary<Type, object>();
@@ -35,7 +35,7 @@ namespace UnityEngine.Rendering.RenderGraphModule
 
     public delegate void BaseRenderFunc<PassData, ContextType>(PassData data, ContextType renderGraphContext) where PassData : class, new();
 
-    /// <summary>A handle to a texture of the graph; the stand-in has no textures behind it.</summary>
+    // A handle to a texture of the graph; the stand-in has no textures behind it.
     public readonly struct TextureHandle
     {
         private readonly int id;
@@ -65,7 +65,7 @@ namespace UnityEngine.Rendering.RenderGraphModule
         void SetRenderFunc<PassData>(BaseRenderFunc<PassData, UnsafeGraphContext> renderFunc) where PassData : class, new();
     }
 
-    /// <summary>The GPU is a device: passes are added and never executed.</summary>
+    // The GPU is a device: passes are added and never executed.
     public class RenderGraph
     {
         public IRasterRenderGraphBuilder AddRasterRenderPass<PassData>(string passName, out PassData passData) where PassData : class, new()

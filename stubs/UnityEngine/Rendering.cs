@@ -39,7 +39,7 @@ namespace UnityEngine
         private readonly Dictionary<int, object> properties = new Dictionary<int, object>();
         private readonly HashSet<string> keywords = new HashSet<string>();
         public Shader shader { get; set; }
-        /// <summary>The main texture: _BaseMap, the property URP's shaders mark as main.</summary>
+        // The main texture: _BaseMap, the property URP's shaders mark as main.
         public Texture mainTexture { get => GetTexture(Shader.PropertyToID("_BaseMap")); set => SetTexture("_BaseMap", value); }
 
         public Material(Shader shader) { this.shader = shader; }

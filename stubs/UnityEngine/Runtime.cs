@@ -83,7 +83,7 @@ namespace UnityEngine
         public static bool isPlaying => true;
         public static string persistentDataPath { get; internal set; } = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "lorrivex-save");
 
-        /// <summary>True once Quit was called; the host's loop reads it.</summary>
+        // True once Quit was called; the host's loop reads it.
         public static bool quitRequested { get; internal set; }
 
         public static void Quit()

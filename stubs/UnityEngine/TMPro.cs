@@ -17,7 +17,6 @@ namespace TMPro
 
         public virtual string text { get => m_text; set => m_text = value ?? string.Empty; }
 
-        /// <summary>The width of the longest line, estimated without a font (see above).</summary>
         public float preferredWidth
         {
             get
@@ -48,7 +47,6 @@ namespace TMPro
         public OnChangeEvent onValueChanged => m_OnValueChanged;
         public bool isFocused => focused;
 
-        /// <summary>Setting a different text updates the label and fires onValueChanged, as in TMP.</summary>
         public string text
         {
             get => m_Text;
@@ -62,13 +60,11 @@ namespace TMPro
             }
         }
 
-        /// <summary>Focus, as when the field is selected: only an active, enabled and interactable field takes it.</summary>
         internal void Activate()
         {
             if (isActiveAndEnabled && interactable) focused = true;
         }
 
-        /// <summary>Enter on a focused single-line field: onSubmit with the text, then the field loses focus.</summary>
         internal void Submit()
         {
             if (!focused) return;

@@ -51,7 +51,6 @@ namespace UnityEngine
         }
     }
 
-    /// <summary>GPU memory: it keeps its size and format and whether it was created, and no pixels.</summary>
     public class RenderTexture : Texture
     {
         private bool created;
@@ -62,7 +61,6 @@ namespace UnityEngine
             height = desc.height;
         }
 
-        /// <summary>The render target that GL and Graphics.DrawTexture would draw into.</summary>
         public static RenderTexture active { get; set; }
 
         public bool Create() { created = true; return true; }

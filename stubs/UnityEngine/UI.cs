@@ -40,7 +40,6 @@ namespace UnityEngine.UI
 
         public bool interactable { get => m_Interactable; set => m_Interactable = value; }
 
-        /// <summary>Called when the EventSystem's selection moves away from this object.</summary>
         internal virtual void OnDeselected() { }
     }
 
@@ -53,7 +52,6 @@ namespace UnityEngine.UI
 
         public ButtonClickedEvent onClick => m_OnClick;
 
-        /// <summary>A click, as Unity's pointer click: only an active, enabled and interactable button invokes onClick.</summary>
         internal void Press()
         {
             if (!isActiveAndEnabled || !interactable) return;

@@ -13,7 +13,7 @@ namespace UnityEngine.Rendering.Universal
 
     public struct RenderingData { }
 
-    /// <summary>The camera's color and depth targets; the handles are valid and have no texture behind them.</summary>
+    // The camera's color and depth targets; the handles are valid and have no texture behind them.
     public class UniversalResourceData
     {
         public TextureHandle activeColorTexture { get; } = new TextureHandle(1);
