@@ -7,24 +7,20 @@ namespace UnityEngine
 {
     [Flags]
     public enum ComputeBufferType { Default = 0, Raw = 1, Append = 2, Structured = 16 }
-    public enum ComputeBufferMode { Immutable }
 
     public class ComputeBuffer : IDisposable
     {
         internal byte[] data;
         public int count { get; }
         public int stride { get; }
-        internal ComputeBufferType bufferType;
         private bool released;
 
         public ComputeBuffer(int count, int stride) : this(count, stride, ComputeBufferType.Default) { }
-        public ComputeBuffer(int count, int stride, ComputeBufferType type) : this(count, stride, type, ComputeBufferMode.Immutable) { }
-        public ComputeBuffer(int count, int stride, ComputeBufferType type, ComputeBufferMode usage)
+        public ComputeBuffer(int count, int stride, ComputeBufferType type)
         {
             if (count <= 0) throw new ArgumentException("ComputeBuffer count must be positive.", nameof(count));
             this.count = count;
             this.stride = stride;
-            bufferType = type;
             data = new byte[(long)count * stride];
         }
 

@@ -50,9 +50,7 @@ namespace StandIn
                 fixedAccumulator -= Time.fixedDeltaTime;
                 Time.fixedTime += Time.fixedDeltaTime;
                 Time.deltaTime = Time.fixedDeltaTime;
-                Time.inFixedTimeStep = true;
                 foreach (Behaviour b in Behaviours()) if (b.started && b.isActiveAndEnabled) SendMessage(b, "FixedUpdate");
-                Time.inFixedTimeStep = false;
             }
             Time.deltaTime = frameDelta;
 

@@ -516,7 +516,7 @@ namespace UnityEngine.InputSystem.Controls
 
     public class ButtonControl : AxisControl
     {
-        private int pressedFrame = -1, releasedFrame = -1;
+        private int pressedFrame = -1;
 
         internal ButtonControl(string name, InputControl parent) : base(name, parent) { }
 
@@ -528,7 +528,6 @@ namespace UnityEngine.InputSystem.Controls
             bool was = isPressed;
             base.Write(v);
             if (!was && isPressed) pressedFrame = Time.frameCount;
-            else if (was && !isPressed) releasedFrame = Time.frameCount;
         }
     }
 

@@ -14,7 +14,6 @@ namespace UnityEngine
         public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; internal set; }
         public static float maximumDeltaTime { get; } = 0.3333333f;
-        internal static bool inFixedTimeStep;
 
         internal static void Reset()
         {

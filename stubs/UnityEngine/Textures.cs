@@ -19,8 +19,7 @@ namespace UnityEngine
         private Color[] pixels;
 
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
-        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) : this(width, height, textureFormat, mipChain, false) { }
-        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear)
+        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
         {
             base.width = width;
             base.height = height;
