@@ -5,15 +5,14 @@ namespace UnityEngine
     public sealed class AudioClip : Object
     {
         public int samples { get; private set; }
-        public int channels { get; private set; }
         public int frequency { get; private set; }
-        /// <summary>Length in seconds.</summary>
+        // Length in seconds.
         public float length => frequency > 0 ? (float)samples / frequency : 0f;
 
         private AudioClip() { }
 
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
-            => new AudioClip { name = name, samples = lengthSamples, channels = channels, frequency = frequency };
+            => new AudioClip { name = name, samples = lengthSamples, frequency = frequency };
     }
 
     public sealed class AudioSource : Behaviour
@@ -51,7 +50,7 @@ namespace UnityEngine
             }
         }
 
-        /// <summary>Playback position in seconds.</summary>
+        // Playback position in seconds.
         public float time
         {
             get

@@ -6,25 +6,21 @@ using System.Runtime.InteropServices;
 namespace UnityEngine
 {
     [Flags]
-    public enum ComputeBufferType { Default = 0, Raw = 1, Append = 2, Counter = 4, Constant = 8, Structured = 16, IndirectArguments = 256 }
-    public enum ComputeBufferMode { Immutable, Dynamic, Circular, StreamOut, SubUpdates }
+    public enum ComputeBufferType { Default = 0, Raw = 1, Append = 2, Structured = 16 }
 
     public class ComputeBuffer : IDisposable
     {
         internal byte[] data;
         public int count { get; }
         public int stride { get; }
-        internal ComputeBufferType bufferType;
         private bool released;
 
         public ComputeBuffer(int count, int stride) : this(count, stride, ComputeBufferType.Default) { }
-        public ComputeBuffer(int count, int stride, ComputeBufferType type) : this(count, stride, type, ComputeBufferMode.Immutable) { }
-        public ComputeBuffer(int count, int stride, ComputeBufferType type, ComputeBufferMode usage)
+        public ComputeBuffer(int count, int stride, ComputeBufferType type)
         {
             if (count <= 0) throw new ArgumentException("ComputeBuffer count must be positive.", nameof(count));
             this.count = count;
             this.stride = stride;
-            bufferType = type;
             data = new byte[(long)count * stride];
         }
 

@@ -5,8 +5,8 @@ using System.Collections.Generic;
 
 namespace Unity.Collections
 {
-    public enum Allocator { Invalid = 0, None = 1, Temp = 2, TempJob = 3, Persistent = 4 }
-    public enum NativeArrayOptions { UninitializedMemory = 0, ClearMemory = 1 }
+    public enum Allocator { None = 1, Persistent = 4 }
+    public enum NativeArrayOptions { ClearMemory = 1 }
 
     public struct NativeArray<T> : IDisposable, IEnumerable<T> where T : struct
     {
@@ -19,17 +19,13 @@ namespace Unity.Collections
             items = new T[length];
         }
 
-        /// <summary>Wraps <paramref name="array"/> without copying (used by the stand-in's readback).</summary>
+        // Wraps array without copying (used by the stand-in's readback).
         internal NativeArray(T[] array, Allocator allocator) { items = array; }
 
         public bool IsCreated => items != null;
         public int Length => items?.Length ?? 0;
 
-        public T this[int index]
-        {
-            get => Items[index];
-            set => Items[index] = value;
-        }
+        public T this[int index] => Items[index];
 
         private T[] Items => items ?? throw new ObjectDisposedException("The NativeArray has been deallocated.");
 

@@ -47,7 +47,7 @@ namespace UnityEngine.InputSystem
         public string name { get; }
         public InputControl parent { get; }
 
-        /// <summary>The frame in which an event last wrote this control or one of its children.</summary>
+        // The frame in which an event last wrote this control or one of its children.
         internal int touchedFrame = -1;
 
         internal abstract object ReadValueAsObject();
@@ -57,7 +57,7 @@ namespace UnityEngine.InputSystem
             for (InputControl c = this; c != null; c = c.parent) c.touchedFrame = Time.frameCount;
         }
 
-        /// <summary>Finds a child by a path relative to this control, such as "scroll/y"; names match case-insensitively.</summary>
+        // Finds a child by a path relative to this control, such as "scroll/y"; names match case-insensitively.
         internal InputControl FindChild(string path)
         {
             InputControl current = this;
@@ -90,10 +90,10 @@ namespace UnityEngine.InputSystem
 
     public enum Key
     {
-        None, Space, Enter, Tab, Escape, LeftShift,
-        A, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z,
-        Digit1, Digit2, Digit3, Digit4, Digit5, Digit6, Digit7, Digit8, Digit9, Digit0,
-        F1, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12,
+        Space, Tab, Escape, LeftShift,
+        A, D, E, R, S, W,
+        Digit1, Digit2, Digit3, Digit4, Digit5, Digit6, Digit7, Digit8, Digit9,
+        F5, F9,
     }
 
     public class Keyboard : InputDevice
@@ -104,7 +104,6 @@ namespace UnityEngine.InputSystem
         {
             foreach (Key key in Enum.GetValues(typeof(Key)))
             {
-                if (key == Key.None) continue;
                 string n = key.ToString();
                 keys[key] = new KeyControl(char.ToLowerInvariant(n[0]) + n.Substring(1), this);
             }
@@ -146,8 +145,6 @@ namespace UnityEngine.InputSystem
         public ButtonControl rightButton { get; }
     }
 
-    // ---------------------------------------------------------------- actions
-
     public enum InputActionType { Value, Button, PassThrough }
 
     public enum InputActionPhase { Disabled, Waiting, Started, Performed, Canceled }
@@ -158,7 +155,6 @@ namespace UnityEngine.InputSystem
         public Guid id { get; set; }
         public string path { get; set; }
         public string overridePath { get; set; }
-        public string action { get; set; }
         public bool isComposite { get; set; }
         public bool isPartOfComposite { get; set; }
         public string effectivePath => overridePath ?? path;
@@ -172,15 +168,11 @@ namespace UnityEngine.InputSystem
         {
             private readonly object value;
 
-            internal CallbackContext(InputAction action, InputActionPhase phase, object value)
+            internal CallbackContext(object value)
             {
-                this.action = action;
-                this.phase = phase;
                 this.value = value;
             }
 
-            public InputAction action { get; }
-            public InputActionPhase phase { get; }
             public TValue ReadValue<TValue>() where TValue : struct => value == null ? default : (TValue)value;
             public bool ReadValueAsButton() => Magnitude(value) >= PressPoint;
         }
@@ -190,18 +182,16 @@ namespace UnityEngine.InputSystem
         private bool initialCheckPending;
         private object value;
 
-        internal InputAction(string name, InputActionType type, string expectedControlType, bool initialStateCheck, InputActionMap map)
+        internal InputAction(string name, InputActionType type, bool initialStateCheck, InputActionMap map)
         {
             this.name = name;
             this.type = type;
-            this.expectedControlType = expectedControlType;
             this.initialStateCheck = initialStateCheck;
             actionMap = map;
         }
 
         public string name { get; }
         public InputActionType type { get; }
-        public string expectedControlType { get; }
         public InputActionMap actionMap { get; }
         public InputActionPhase phase { get; private set; } = InputActionPhase.Disabled;
         public bool enabled => phase != InputActionPhase.Disabled;
@@ -220,7 +210,6 @@ namespace UnityEngine.InputSystem
             InputRuntime.enabledActions.Add(this);
         }
 
-        /// <summary>An action in progress is canceled first, as in Unity.</summary>
         public void Disable()
         {
             if (!enabled) return;
@@ -228,22 +217,22 @@ namespace UnityEngine.InputSystem
             bool inProgress = phase == InputActionPhase.Started || phase == InputActionPhase.Performed;
             value = null;
             phase = InputActionPhase.Disabled;
-            if (inProgress) Fire(canceled, InputActionPhase.Canceled);
+            if (inProgress) Fire(canceled);
         }
 
-        /// <summary>Back to Waiting with no value and no callback: the devices it read from are gone (Host.Reset).</summary>
+        // Back to Waiting with no value and no callback: the devices it read from are gone (Host.Reset).
         internal void ResetState()
         {
             value = null;
             phase = InputActionPhase.Waiting;
         }
 
-        /// <summary>The value of the bound control with the largest actuation; default while nothing actuates it.</summary>
+        // The value of the bound control with the largest actuation; default while nothing actuates it.
         public TValue ReadValue<TValue>() where TValue : struct => value == null ? default : (TValue)value;
         public bool IsPressed() => Magnitude(value) >= PressPoint;
 
-        /// <summary>Called by the input update after the frame's device events: when a bound control was written this frame,
-        /// re-reads the bindings and moves the phase as Unity's default interaction does for this action's type.</summary>
+        // Called by the input update after the frame's device events: when a bound control was written this frame,
+        // re-reads the bindings and moves the phase as Unity's default interaction does for this action's type.
         internal void Process()
         {
             if (!enabled || !Touched()) return;
@@ -284,20 +273,20 @@ namespace UnityEngine.InputSystem
         {
             if (!enabled) return;
             phase = next;
-            Fire(callback, next);
+            Fire(callback);
         }
 
         private void Cancel()
         {
             value = null;
             phase = InputActionPhase.Waiting;
-            Fire(canceled, InputActionPhase.Canceled);
+            Fire(canceled);
         }
 
-        private void Fire(Action<CallbackContext> callback, InputActionPhase callbackPhase)
+        private void Fire(Action<CallbackContext> callback)
         {
             if (callback == null) return;
-            var context = new CallbackContext(this, callbackPhase, value);
+            var context = new CallbackContext(value);
             foreach (Action<CallbackContext> listener in callback.GetInvocationList())
             {
                 try { listener(context); }
@@ -332,7 +321,7 @@ namespace UnityEngine.InputSystem
             return bestMagnitude > 0f ? best : null;
         }
 
-        /// <summary>A 2DVector composite in its default mode: each part is a button, and the vector is normalized.</summary>
+        // A 2DVector composite in its default mode: each part is a button, and the vector is normalized.
         private object EvaluateComposite(string composite, int firstPart)
         {
             if (!string.Equals(composite, "2DVector", StringComparison.OrdinalIgnoreCase)) return null;
@@ -352,8 +341,8 @@ namespace UnityEngine.InputSystem
             return v.normalized;
         }
 
-        /// <summary>Resolves a path such as "&lt;Keyboard&gt;/w" or "&lt;Mouse&gt;/scroll/y" to a control of a current
-        /// device, limited to the asset's devices when they are set.</summary>
+        // Resolves a path such as "<Keyboard>/w" or "<Mouse>/scroll/y" to a control of a current
+        // device, limited to the asset's devices when they are set.
         private InputControl Resolve(string path)
         {
             if (string.IsNullOrEmpty(path) || path[0] != '<') return null;
@@ -399,7 +388,7 @@ namespace UnityEngine.InputSystem
                 foreach (JsonElement a in actions.EnumerateArray())
                 {
                     var type = (InputActionType)Enum.Parse(typeof(InputActionType), Str(a, "type") ?? "Value", true);
-                    list.Add(new InputAction(Str(a, "name"), type, Str(a, "expectedControlType"), Bool(a, "initialStateCheck"), this));
+                    list.Add(new InputAction(Str(a, "name"), type, Bool(a, "initialStateCheck"), this));
                 }
             actionArray = list.ToArray();
 
@@ -414,7 +403,6 @@ namespace UnityEngine.InputSystem
                     name = Str(b, "name"),
                     id = Guid.TryParse(Str(b, "id"), out Guid id) ? id : Guid.Empty,
                     path = Str(b, "path"),
-                    action = action.name,
                     isComposite = Bool(b, "isComposite"),
                     isPartOfComposite = Bool(b, "isPartOfComposite"),
                 };
@@ -427,7 +415,6 @@ namespace UnityEngine.InputSystem
         public string name { get; }
         public InputActionAsset asset { get; }
         public ReadOnlyArray<InputAction> actions => actionArray;
-        public bool enabled => Array.Exists(actionArray, a => a.enabled);
 
         public InputAction FindAction(string actionNameOrId, bool throwIfNotFound = false)
         {
@@ -457,10 +444,9 @@ namespace UnityEngine.InputSystem
     {
         private InputActionMap[] maps = Array.Empty<InputActionMap>();
 
-        /// <summary>When set, bindings resolve only to these devices.</summary>
+        // When set, bindings resolve only to these devices.
         public ReadOnlyArray<InputDevice>? devices { get; set; }
 
-        /// <summary>Reads the JSON of an .inputactions asset: its name, maps, their actions and bindings.</summary>
         public static InputActionAsset FromJson(string json)
         {
             var asset = CreateInstance<InputActionAsset>();
@@ -483,8 +469,8 @@ namespace UnityEngine.InputSystem
             return found;
         }
 
-        /// <summary>Applies overrides saved as {"bindings":[{"action":"Map/Action","id":"…","path":"…"}]}; the overrides there
-        /// were before are removed first, as by default in Unity.</summary>
+        // Applies overrides saved as {"bindings":[{"action":"Map/Action","id":"…","path":"…"}]}; the overrides there
+        // were before are removed first, as by default in Unity.
         public void LoadBindingOverridesFromJson(string json)
         {
             foreach (InputActionMap map in maps)
@@ -530,7 +516,7 @@ namespace UnityEngine.InputSystem.Controls
 
     public class ButtonControl : AxisControl
     {
-        private int pressedFrame = -1, releasedFrame = -1;
+        private int pressedFrame = -1;
 
         internal ButtonControl(string name, InputControl parent) : base(name, parent) { }
 
@@ -542,7 +528,6 @@ namespace UnityEngine.InputSystem.Controls
             bool was = isPressed;
             base.Write(v);
             if (!was && isPressed) pressedFrame = Time.frameCount;
-            else if (was && !isPressed) releasedFrame = Time.frameCount;
         }
     }
 

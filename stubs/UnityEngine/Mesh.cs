@@ -13,9 +13,9 @@ namespace UnityEngine
 
         public Bounds(Vector3 center, Vector3 size) { m_Center = center; m_Extents = size * 0.5f; }
 
-        public Vector3 center { get => m_Center; set => m_Center = value; }
-        public Vector3 extents { get => m_Extents; set => m_Extents = value; }
-        public Vector3 size { get => m_Extents * 2f; set => m_Extents = value * 0.5f; }
+        public Vector3 center => m_Center;
+        public Vector3 extents => m_Extents;
+        public Vector3 size => m_Extents * 2f;
         public Vector3 min => m_Center - m_Extents;
         public Vector3 max => m_Center + m_Extents;
 
@@ -29,7 +29,7 @@ namespace UnityEngine
         public override string ToString() => $"Center: {m_Center}, Extents: {m_Extents}";
     }
 
-    public enum MeshTopology { Triangles = 0, Quads = 2, Lines = 3, LineStrip = 4, Points = 5 }
+    public enum MeshTopology { Triangles = 0 }
 
     public sealed class Mesh : Object
     {
@@ -62,7 +62,6 @@ namespace UnityEngine
             shape.frames.Add((frameWeight, (Vector3[])deltaVertices.Clone(), (Vector3[])deltaNormals?.Clone(), (Vector3[])deltaTangents?.Clone()));
         }
 
-        /// <summary>Copies a frame's deltas into the arrays that are not null (each as long as the vertex count).</summary>
         public void GetBlendShapeFrameVertices(int shapeIndex, int frameIndex, Vector3[] deltaVertices, Vector3[] deltaNormals, Vector3[] deltaTangents)
         {
             var frame = blendShapes[shapeIndex].frames[frameIndex];
@@ -87,8 +86,8 @@ namespace UnityEngine
 
         public Material[] sharedMaterials { get => (Material[])m_Materials.Clone(); set { m_Materials = (Material[])(value ?? Array.Empty<Material>()).Clone(); materialsInstanced = false; } }
 
-        /// <summary>The renderer's own copies of its materials, made on first use, as Unity does.</summary>
-        public Material[] materials { get { InstanceMaterials(); return sharedMaterials; } set => sharedMaterials = value; }
+        // The renderer's own copies of its materials, made on first use, as Unity does.
+        public Material[] materials { get { InstanceMaterials(); return sharedMaterials; } }
 
         private void InstanceMaterials()
         {
@@ -109,7 +108,6 @@ namespace UnityEngine
         public float GetBlendShapeWeight(int index)
             => index >= 0 && index < m_BlendShapeWeights.Length ? m_BlendShapeWeights[index] : 0f;
 
-        /// <summary>Stores the weight of one of the mesh's blend shapes; an index the mesh doesn't have is ignored.</summary>
         public void SetBlendShapeWeight(int index, float value)
         {
             int count = m_Mesh != null ? m_Mesh.blendShapeCount : 0;
@@ -132,5 +130,5 @@ namespace UnityEngine
 
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
+    public enum ShadowCastingMode { Off }
 }

@@ -39,7 +39,7 @@ namespace UnityEngine
         private readonly Dictionary<int, object> properties = new Dictionary<int, object>();
         private readonly HashSet<string> keywords = new HashSet<string>();
         public Shader shader { get; set; }
-        /// <summary>The main texture: _BaseMap, the property URP's shaders mark as main.</summary>
+        // The main texture: _BaseMap, the property URP's shaders mark as main.
         public Texture mainTexture { get => GetTexture(Shader.PropertyToID("_BaseMap")); set => SetTexture("_BaseMap", value); }
 
         public Material(Shader shader) { this.shader = shader; }
@@ -63,7 +63,7 @@ namespace UnityEngine
         public Texture GetTexture(int id) => properties.TryGetValue(id, out object v) ? v as Texture : null;
     }
 
-    public enum LightType { Spot, Directional, Point, Area }
+    public enum LightType { Directional, Point }
 
     public class Light : Behaviour
     {

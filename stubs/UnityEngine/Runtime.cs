@@ -7,26 +7,24 @@ namespace UnityEngine
     public static class Time
     {
         public static float deltaTime { get; internal set; }
-        public static float unscaledDeltaTime { get; internal set; }
         public static float time { get; internal set; }
         public static float unscaledTime { get; internal set; }
         public static float fixedTime { get; internal set; }
         public static float fixedDeltaTime { get; set; } = 0.02f;
         public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; internal set; }
-        public static float maximumDeltaTime { get; set; } = 0.3333333f;
-        internal static bool inFixedTimeStep;
+        public static float maximumDeltaTime { get; } = 0.3333333f;
 
         internal static void Reset()
         {
-            deltaTime = unscaledDeltaTime = time = unscaledTime = fixedTime = 0f;
+            deltaTime = time = unscaledTime = fixedTime = 0f;
             fixedDeltaTime = 0.02f;
             timeScale = 1f;
             frameCount = 0;
         }
     }
 
-    public enum LogType { Error, Assert, Warning, Log, Exception }
+    public enum LogType { Error, Warning, Log, Exception }
 
     public static class Debug
     {
@@ -81,11 +79,10 @@ namespace UnityEngine
     {
         public delegate void LogCallback(string condition, string stackTrace, LogType type);
         public static event LogCallback logMessageReceived;
-        public static event Action quitting;
         public static bool isPlaying => true;
         public static string persistentDataPath { get; internal set; } = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "lorrivex-save");
 
-        /// <summary>True once Quit was called; the host's loop reads it.</summary>
+        // True once Quit was called; the host's loop reads it.
         public static bool quitRequested { get; internal set; }
 
         public static void Quit()
@@ -93,7 +90,6 @@ namespace UnityEngine
             if (quitRequested) return;
             quitRequested = true;
             StandIn.Host.SendApplicationQuit();
-            quitting?.Invoke();
         }
 
         internal static void RaiseLog(string text, LogType type) => logMessageReceived?.Invoke(text, "", type);

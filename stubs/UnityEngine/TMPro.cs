@@ -17,7 +17,6 @@ namespace TMPro
 
         public virtual string text { get => m_text; set => m_text = value ?? string.Empty; }
 
-        /// <summary>The width of the longest line, estimated without a font (see above).</summary>
         public float preferredWidth
         {
             get
@@ -44,11 +43,10 @@ namespace TMPro
         private bool focused;
 
         public TMP_Text textComponent { get => m_TextComponent; set => m_TextComponent = value; }
-        public SubmitEvent onSubmit { get => m_OnSubmit; set => m_OnSubmit = value; }
-        public OnChangeEvent onValueChanged { get => m_OnValueChanged; set => m_OnValueChanged = value; }
+        public SubmitEvent onSubmit => m_OnSubmit;
+        public OnChangeEvent onValueChanged => m_OnValueChanged;
         public bool isFocused => focused;
 
-        /// <summary>Setting a different text updates the label and fires onValueChanged, as in TMP.</summary>
         public string text
         {
             get => m_Text;
@@ -62,13 +60,11 @@ namespace TMPro
             }
         }
 
-        /// <summary>Focus, as when the field is selected: only an active, enabled and interactable field takes it.</summary>
         internal void Activate()
         {
             if (isActiveAndEnabled && interactable) focused = true;
         }
 
-        /// <summary>Enter on a focused single-line field: onSubmit with the text, then the field loses focus.</summary>
         internal void Submit()
         {
             if (!focused) return;

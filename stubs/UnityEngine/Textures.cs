@@ -2,9 +2,9 @@
 
 namespace UnityEngine
 {
-    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, R16 = 9, RGBAHalf = 17, RGBAFloat = 20, R8 = 63, RHalf = 15, RFloat = 18, RGHalf = 16, RGFloat = 19, RG16 = 62 }
-    public enum FilterMode { Point, Bilinear, Trilinear }
-    public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
+    public enum TextureFormat { RGBA32 = 4, R8 = 63 }
+    public enum FilterMode { Bilinear }
+    public enum TextureWrapMode { Repeat, Clamp }
 
     public class Texture : Object
     {
@@ -17,15 +17,12 @@ namespace UnityEngine
     public class Texture2D : Texture
     {
         private Color[] pixels;
-        public TextureFormat format { get; }
 
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
-        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) : this(width, height, textureFormat, mipChain, false) { }
-        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear)
+        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
         {
             base.width = width;
             base.height = height;
-            format = textureFormat;
             pixels = new Color[width * height];
         }
 
@@ -33,14 +30,12 @@ namespace UnityEngine
         public void SetPixel(int x, int y, Color c) { if (x >= 0 && y >= 0 && x < width && y < height) pixels[y * width + x] = c; }
     }
 
-    public enum RenderTextureFormat { ARGB32 = 0, Depth = 1, ARGBHalf = 2, Default = 7, DefaultHDR = 9, ARGBFloat = 11, RGFloat = 12, RGHalf = 13, RFloat = 14, RHalf = 15, R8 = 16, RInt = 19, RG16 = 25, R16 = 28 }
+    public enum RenderTextureFormat { ARGB32 = 0, RGHalf = 13, RFloat = 14 }
 
     public struct RenderTextureDescriptor
     {
         public int width { get; set; }
         public int height { get; set; }
-        public RenderTextureFormat colorFormat { get; set; }
-        public int depthBufferBits { get; set; }
         public bool sRGB { get; set; }
         public bool useMipMap { get; set; }
         public bool autoGenerateMips { get; set; }
@@ -49,15 +44,12 @@ namespace UnityEngine
         {
             this.width = width;
             this.height = height;
-            this.colorFormat = colorFormat;
-            this.depthBufferBits = depthBufferBits;
             sRGB = false;
             useMipMap = false;
             autoGenerateMips = true;
         }
     }
 
-    /// <summary>GPU memory: it keeps its size and format and whether it was created, and no pixels.</summary>
     public class RenderTexture : Texture
     {
         private bool created;
@@ -66,15 +58,9 @@ namespace UnityEngine
         {
             width = desc.width;
             height = desc.height;
-            format = desc.colorFormat;
-            depth = desc.depthBufferBits;
         }
 
-        /// <summary>The render target that GL and Graphics.DrawTexture would draw into.</summary>
         public static RenderTexture active { get; set; }
-
-        public RenderTextureFormat format { get; set; }
-        public int depth { get; set; }
 
         public bool Create() { created = true; return true; }
         public void Release() => created = false;

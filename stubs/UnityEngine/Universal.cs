@@ -6,20 +6,14 @@ namespace UnityEngine.Rendering.Universal
 {
     public enum RenderPassEvent
     {
-        BeforeRendering = 0,
-        BeforeRenderingOpaques = 250,
         AfterRenderingOpaques = 300,
-        AfterRenderingSkybox = 400,
         BeforeRenderingTransparents = 450,
-        AfterRenderingTransparents = 500,
-        BeforeRenderingPostProcessing = 550,
         AfterRenderingPostProcessing = 600,
-        AfterRendering = 1000,
     }
 
     public struct RenderingData { }
 
-    /// <summary>The camera's color and depth targets; the handles are valid and have no texture behind them.</summary>
+    // The camera's color and depth targets; the handles are valid and have no texture behind them.
     public class UniversalResourceData
     {
         public TextureHandle activeColorTexture { get; } = new TextureHandle(1);
