@@ -102,6 +102,43 @@ Click(MouseButton.Right);
 Host.Run(30, 1f / 60f);
 Console.WriteLine($"[shovel] corner (20, 20) raw height {before} -> dug {dug} -> raised {scene.heightfield.GetRawHeight(20, 20)}");
 
+// Auto-build: a second tree gives the wall's third log, the blueprint marks a wall between the trees, and the idle
+// children carry the logs into it. Their walk is the GPU's, so the run places them where the simulation would have
+// brought them.
+RigidTransform[] Items() => Enumerable.Range(0, scene.rigidTransformManager.Count)
+    .Select(i => scene.rigidTransformManager.TryGetManagedRigid(i, out RigidTransform rigid) ? rigid : null).Where(r => r != null).ToArray();
+Handle[] WithIcon(ScreenIcon icon) => Children().Where(c => World.lorrivexUtilities.GetScreenIcon(c) == icon).ToArray();
+void PlaceAt(Handle[] agents, Vector3 spot)
+{
+    foreach (Handle agent in agents)
+    {
+        scene.lorrivex.SetInstanceMatrix(agent, Matrix4x4.TRS(spot, Quaternion.identity, Vector3.one));
+    }
+
+    Host.Run(3, 1f / 60f);
+}
+
+scene.propChunkManager.TryGetProp(SceneBuilder.TreeCells[1].x, SceneBuilder.TreeCells[1].y, out tree);
+Aim(Key.Digit1, tree.rootPos + new Vector3(-1.5f, 1.5f, 0f), tree.rootPos + Vector3.up * 1.5f);
+Host.PressMouse(MouseButton.Left);
+Host.Run(100, 1f / 60f);
+Host.ReleaseMouse(MouseButton.Left);
+Host.Step(1f / 60f);
+RigidTransform[] logs = Items();
+Aim(Key.Digit4, new Vector3(2.5f, 15.5f, -5.5f), new Vector3(2.5f, 14f, -3.5f));
+Click(MouseButton.Left);
+Host.Click(scene.buildPartUI.GetComponentsInChildren<UnityEngine.UI.Button>()[0]);
+Host.Run(3, 1f / 60f);
+Console.WriteLine($"[auto-build] logs={logs.Length} plans={scene.buildPlanManager.ActiveBuildPlans.Count} fetching={WithIcon(ScreenIcon.NAVIGATING).Length}");
+foreach (RigidTransform log in logs)
+{
+    PlaceAt(WithIcon(ScreenIcon.NAVIGATING), log.position);
+}
+
+Console.WriteLine($"[auto-build] carrying into the plan={WithIcon(ScreenIcon.CONSTRUCTING).Length}");
+PlaceAt(WithIcon(ScreenIcon.CONSTRUCTING), new Vector3(3.5f, 14f, -3.5f));
+Console.WriteLine($"[auto-build] plans={scene.buildPlanManager.ActiveBuildPlans.Count} built parts={scene.buildPartManager.transform.childCount} logs left={Items().Length} following={WithIcon(ScreenIcon.FOLLOWING).Length}");
+
 Host.Press(Key.F5);
 Host.Run(3, frame);
 Host.Release(Key.F5);
@@ -110,7 +147,8 @@ scene.lorrivex.DeleteInstance(scene.playerController.PossessedHandle);
 Host.Press(Key.F9);
 Host.Run(5, frame);
 Host.Release(Key.F9);
-Console.WriteLine($"[quick load] possessing again={scene.playerController.IsPossessing} items={scene.rigidTransformManager.Count}/{itemsSaved}");
+Console.WriteLine($"[quick load] possessing again={scene.playerController.IsPossessing} items={scene.rigidTransformManager.Count}/{itemsSaved} " +
+    $"built parts={scene.buildPartManager.transform.childCount}");
 
 // Command mode: the children follow; commanding at the bed sends as many as it has slots. Their walk is the GPU's, so
 // the run places them beside the bed where the simulation would have brought them.
