@@ -69,10 +69,11 @@ public class DayManager : MonoBehaviour, IWorldSerializationParticipant
 
         ApplyCurrentTimeOfDay();
 
-        // If the time wraps back during a phase that spans midnight, a new day begins
+        // If the time wraps back during a phase that spans midnight, a new day begins and the night runs on
         if (startTimeOfDay > endTimeOfDay && previousTimeOfDay > currentTimeOfDay)
         {
-            BeginNewDay();
+            day += 1;
+            OvernightRunner.Run();
             newDayBegunAtMidnight = true;
         }
     }
@@ -169,7 +170,7 @@ public class DayManager : MonoBehaviour, IWorldSerializationParticipant
             return;
         }
 
-        // A night whose new day already began at midnight ends by starting that day over, not by another new day.
+        // A night whose new day already began at midnight ends by starting that day, not by another new day.
         bool newDayAlreadyBegun = newDayBegunAtMidnight;
         newDayBegunAtMidnight = false;
         if (!day && instant && newDayAlreadyBegun)
@@ -225,9 +226,10 @@ public class DayManager : MonoBehaviour, IWorldSerializationParticipant
 
         float previousPhaseHours = phaseHours * Mathf.Clamp01(timer / targetLength);
         float nextPhaseHours = Mathf.Min(phaseHours, previousPhaseHours + hours);
+        float midnightPhaseHours = 24f - startTimeOfDay;
         bool crossedMidnight = startTimeOfDay > endTimeOfDay
-                               && previousPhaseHours < phaseHours
-                               && nextPhaseHours >= phaseHours;
+                               && previousPhaseHours < midnightPhaseHours
+                               && nextPhaseHours >= midnightPhaseHours;
 
         timer = nextPhaseHours / phaseHours * targetLength;
         isMoving = nextPhaseHours < phaseHours;
@@ -235,7 +237,9 @@ public class DayManager : MonoBehaviour, IWorldSerializationParticipant
 
         if (crossedMidnight)
         {
-            BeginNewDay();
+            day += 1;
+            OvernightRunner.Run();
+            newDayBegunAtMidnight = true;
         }
     }
 

@@ -50,8 +50,43 @@ namespace Tests
 
             RunSeconds(150);
             Assert.Equal(2, scene.dayManager.Day);
-            Assert.InRange(scene.dayManager.CurrentTimeOfDay, 6f, 7f);
+            Assert.Equal(1f, scene.dayManager.CurrentTimeOfDay, 1);
+            shown = Host.Get<float>(scene.skyManager, "timeOfDay");
+            Assert.InRange(shown, 0.5f, 5.9f);
+            AssertColor(ExpectedSkyTint(shown), Shader.GetGlobalColor(Constants.skyTintID));
             Assert.Equal(1f, Shader.GetGlobalFloat(Constants.globalWindSpeed1ID));
+
+            RunSeconds(300);
+            Assert.Equal(2, scene.dayManager.Day);
+            Assert.Equal(6f, scene.dayManager.CurrentTimeOfDay, 2);
+        }
+
+        [Fact]
+        public void PassingHoursAcrossMidnightBeginsTheNewDayThereOnce()
+        {
+            scene.dayManager.SetDaytimeTarget(false);
+            RunSeconds(100);
+            scene.dayManager.PassTime(5f);
+            Assert.Equal(2, scene.dayManager.Day);
+            Assert.Equal(1f, scene.dayManager.CurrentTimeOfDay, 1);
+
+            RunSeconds(100);
+            scene.dayManager.SetDaytimeTarget(false, instant: true);
+            Assert.Equal(2, scene.dayManager.Day);
+            Assert.Equal(6f, scene.dayManager.CurrentTimeOfDay, 3);
+        }
+
+        [Fact]
+        public void LerpingTheSkyFromEveningToMorningRunsForwardPastMidnight()
+        {
+            scene.dayManager.enabled = false;
+            scene.skyManager.SetTimeOfDay(22f);
+            scene.skyManager.LerpToTime(2f, 4f);
+            RunSeconds(2);
+            float shown = Host.Get<float>(scene.skyManager, "timeOfDay");
+            Assert.True(shown > 23f || shown < 1f, $"sky at {shown}h");
+            RunSeconds(3);
+            Assert.Equal(2f, Host.Get<float>(scene.skyManager, "timeOfDay"), 3);
         }
 
         private class OvernightProbe : MonoBehaviour, IRunOvernight
