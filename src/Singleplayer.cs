@@ -88,7 +88,7 @@ public class Singleplayer : MonoBehaviour, IRunOvernight {
         }
 
         int currentChildCount = GetCurrentChildCount();
-        int growthCount = Mathf.CeilToInt(currentChildCount * Mathf.Max(1f, childGrowthMult));
+        int growthCount = Mathf.CeilToInt(currentChildCount * childGrowthMult);
         if (childGrowthAnimationPrefab != null) {
             bool animationFinished = false;
             var animation = Instantiate(childGrowthAnimationPrefab, childGrowthUIParent, false);

@@ -79,7 +79,7 @@ namespace Tests
             Assert.Equal(2, scene.dayManager.Day);
             Assert.Equal(1, probe.runs);
             Assert.InRange(scene.dayManager.CurrentTimeOfDay, 6f, 6.5f);
-            Assert.Equal(2 * SceneBuilder.ChildCountStart, scene.singleplayer.GetCurrentChildCount());
+            Assert.Equal(SceneBuilder.ChildCountStart + Mathf.CeilToInt(SceneBuilder.ChildCountStart * 0.3f), scene.singleplayer.GetCurrentChildCount());
             Assert.Equal(0f, scene.fadeUI.GetComponent<CanvasGroup>().alpha);
         }
 
@@ -131,6 +131,19 @@ namespace Tests
             Assert.Equal(2, scene.dayManager.Day);
             Assert.Equal(1, probe.runs);
             Assert.InRange(scene.dayManager.CurrentTimeOfDay, 6f, 6.5f);
+        }
+
+        [Fact]
+        public void ASleepWithoutTheSingleplayerGameEndsWithoutAnError()
+        {
+            Host.Run(10, Frame);
+            typeof(World).GetProperty(nameof(World.singleplayer)).SetValue(null, null);
+
+            UseBedAndAnswer(yes: true);
+            Host.Click(scene.promptYesButton);
+            Assert.Empty(CollectLog(() => Host.Run(230, Frame), LogType.Exception));
+            Assert.Equal(2, scene.dayManager.Day);
+            Assert.Equal(0f, scene.fadeUI.GetComponent<CanvasGroup>().alpha);
         }
 
         [Fact]

@@ -204,7 +204,7 @@ namespace LORRIVEX
         {
             World.commandService?.StopAllLORRIVEXStations();
             sleepTransitionPending = false;
-            if (World.singleplayer.GetCurrentChildCount() > 600)
+            if (World.singleplayer != null && World.singleplayer.GetCurrentChildCount() > 600)
             {
                 World.promptUI.Prompt(true, "You've reached the end of the Episode! Continue?", (bool consent) =>
                 {

@@ -244,7 +244,9 @@ namespace LORRIVEX {
                 throw new System.ArgumentException("A writable stream is required.", nameof(stream));
             }
 
-            ActiveWeatherState state = hasDisabledState
+            ActiveWeatherState state = hasPendingSerializedState
+                ? pendingState
+                : hasDisabledState
                 ? disabledState
                 : new ActiveWeatherState(isRaining, enableLightning, enableFlashFloods);
             using (var writer = new BinaryWriter(stream, Encoding.UTF8, true)) {
@@ -362,7 +364,7 @@ namespace LORRIVEX {
 
         private void FadeWeatherAmbience(float targetVolume, float duration)
         {
-            if (weatherAmbienceLoop == null)
+            if (weatherAmbienceLoop == null || !gameObject.activeInHierarchy)
                 return;
             if (weatherAmbienceFadeCoroutine != null)
                 StopCoroutine(weatherAmbienceFadeCoroutine);
