@@ -230,6 +230,9 @@ public class DayManager : MonoBehaviour, IWorldSerializationParticipant
         bool crossedMidnight = startTimeOfDay > endTimeOfDay
                                && previousPhaseHours < midnightPhaseHours
                                && nextPhaseHours >= midnightPhaseHours;
+        bool endedNight = startTimeOfDay > endTimeOfDay
+                          && previousPhaseHours < phaseHours
+                          && nextPhaseHours >= phaseHours;
 
         timer = nextPhaseHours / phaseHours * targetLength;
         isMoving = nextPhaseHours < phaseHours;
@@ -240,6 +243,11 @@ public class DayManager : MonoBehaviour, IWorldSerializationParticipant
             day += 1;
             OvernightRunner.Run();
             newDayBegunAtMidnight = true;
+        }
+
+        if (endedNight)
+        {
+            SetDaytimeTarget(day: false, instant: true);
         }
     }
 

@@ -70,10 +70,11 @@ namespace Tests
             Assert.Equal(2, scene.dayManager.Day);
             Assert.Equal(1f, scene.dayManager.CurrentTimeOfDay, 1);
 
-            RunSeconds(100);
-            scene.dayManager.SetDaytimeTarget(false, instant: true);
+            scene.dayManager.PassTime(8f);
             Assert.Equal(2, scene.dayManager.Day);
             Assert.Equal(6f, scene.dayManager.CurrentTimeOfDay, 3);
+            RunSeconds(100);
+            Assert.InRange(scene.dayManager.CurrentTimeOfDay, 6.5f, 18f);
         }
 
         [Fact]
