@@ -78,7 +78,7 @@ namespace Tests
         }
 
         [Fact]
-        public void ATargetsDeathHandsItsWorkersToTheOtherTarget()
+        public void ATargetsDeathHandsItsWorkersToTheOtherTargetAndTheLastsToFollowing()
         {
             StartGame();
             Handle[] hostiles = scene.hostileCreatures.handles;
@@ -90,6 +90,11 @@ namespace Tests
             Assert.Equal(6, LookingAt(hostiles[1]));
             Assert.Equal(1, Attack.ActiveTargetCount);
             Assert.Equal(6, scene.smartCombat.ActiveSourceCount);
+
+            Lorrivex.DeleteInstance(hostiles[1]);
+            Host.Run(1);
+            Assert.Equal(6, LookingAt(scene.playerController.PossessedHandle));
+            Assert.Equal(6, Follow.FollowFlowFieldRequest.AgentCount);
         }
 
         [Fact]
@@ -114,6 +119,32 @@ namespace Tests
             Assert.False(IsPositionTracked(target));
             Host.Run(1);
             Assert.Equal(6, LookingAt(scene.playerController.PossessedHandle));
+        }
+
+        [Fact]
+        public void AFollowSessionStoppedByADeathLetsGoOfAHeldChild()
+        {
+            StartGame();
+            Handle[] children = Children();
+            World.commandOwnershipService.SetLocked(children[0], true);
+            Lorrivex.DeleteInstance(children[1]);
+            Host.Run(1);
+            Assert.False(Follow.FollowFlowFieldRequest.Contains(children[0]));
+            Assert.Equal(ScreenIcon.NONE, World.lorrivexUtilities.GetScreenIcon(children[0]));
+            Assert.Equal(4, Follow.FollowFlowFieldRequest.AgentCount);
+        }
+
+        [Fact]
+        public void AGroupThatWaitsForAgentsIsReadyWhenTheyAreAdded()
+        {
+            StartGame();
+            Follow.StopFollowing(false);
+            int ready = 0;
+            CommandAgentGroup group = CommandAgentGroup.Create(CommandOwnershipKind.Station, null,
+                scene.playerController.PossessedHandle, _ => ready++, null, true, deferReadyUntilAgents: true);
+            Assert.Equal(0, ready);
+            Assert.NotEmpty(group.AddAgents(Children()));
+            Assert.Equal(1, ready);
         }
 
         private bool IsPositionTracked(Handle handle) =>

@@ -222,7 +222,7 @@ namespace LORRIVEX
             if (_targets.Count == 0)
             {
                 _hasStartedCommand = false;
-                Follow?.StopFollowing(false);
+                Follow?.StartFollowingAvailableAgents();
                 return;
             }
 

@@ -153,6 +153,8 @@ namespace LORRIVEX
                 }
             }
 
+            FinishReady();
+
             return handles;
         }
 

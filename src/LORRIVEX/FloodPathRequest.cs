@@ -29,6 +29,11 @@ namespace LORRIVEX
             return _agents.Contains(handle);
         }
 
+        public Handle[] GetAgents()
+        {
+            return new List<Handle>(_agents).ToArray();
+        }
+
         public void AddToFlowField(Handle[] handles)
         {
             if (handles == null || IsDisposed)

@@ -233,12 +233,15 @@ namespace LORRIVEX
             session.Dispose();
         }
 
-        // A session that stopped on its own (one of its children was deleted or locked) is made again next tick.
+        // A session that stopped on its own (one of its children was deleted) lets its children go and is made again next tick.
         private void OnSessionStopped(CommandAgentGroup session)
         {
             if (session != null && session == _session)
             {
                 _session = null;
+                Handle[] agents = FollowFlowFieldRequest?.GetAgents();
+                FollowFlowFieldRequest?.RemoveFromFlowField(agents);
+                World.lorrivexUtilities?.SetInstancesScreenIconIndex(agents, ScreenIcon.NONE);
             }
         }
 
