@@ -46,7 +46,7 @@ public class BoolLimitGroup<T> where T : struct, IComparable, IConvertible, IFor
     public T? GetHighestEntry() {
         if (limits.Count == 0) return null;
 
-        T ret = default;
+        T ret = limits[0];
 
         for (int i = 0; i < limits.Count; i++) {
             if (limits[i].CompareTo(ret) > 0) {

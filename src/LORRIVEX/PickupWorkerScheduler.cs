@@ -227,7 +227,7 @@ namespace LORRIVEX {
 
         public void Tick() {
             PruneInvalidSelection();
-            for (int i = 0; i < _workers.Count; i++) {
+            for (int i = _workers.Count - 1; i >= 0; i--) {
                 var worker = _workers[i];
                 if (!worker.restartPending) {
                     continue;

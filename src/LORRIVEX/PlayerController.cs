@@ -451,6 +451,7 @@ namespace LORRIVEX
 			}
 			TrySubscribeToFakeLORRIVEXManager();
 
+			_input?.Dispose();
 			_input = new UserInput();
 			List<InputDevice> devices = new List<InputDevice>(2);
 			if (Keyboard.current != null) devices.Add(Keyboard.current);
@@ -768,6 +769,7 @@ namespace LORRIVEX
 			_movementDirectionXZ = Vector2.zero;
 			_cachedInstancePosition = Vector3.zero;
 			_cachedInstanceForward = Vector3.forward;
+			UpdateGlobalPossessedIndex();
 		}
 
 		private void Update()
