@@ -192,6 +192,11 @@ namespace Tests
             Assert.True(fake.TryGetPosition(made, out Vector3 position));
             Assert.Equal((new Vector3(2f, 14f, 2f), 0f), (position, Vector3.Angle(Vector3.right, fake.GetForward(made))));
 
+            // Another component's registration and release leave the fake creature the manager made tracked.
+            Assert.True(fake.RegisterHandle(made));
+            fake.UnregisterHandle(made);
+            Assert.True(fake.TryGetPosition(made, out _));
+
             // A creature registered twice is tracked until it is unregistered twice; only a tracked one takes a pose.
             Handle child = World.commandOwnershipService.FindAvailableWorkers(1)[0];
             Vector3 pose = new Vector3(-3f, 12f, 4f);
@@ -212,6 +217,65 @@ namespace Tests
             Assert.Equal(pose, Wolf.transform.position);
             fake.DeleteFakeLORRIVEX(made);
             Assert.False(Lorrivex.IsHandleValid(made) || fake.TryGetPosition(made, out _));
+        }
+
+        [Fact]
+        public void AReenabledFakeManagerIsTheActiveOneAgainAndRefusesASecond()
+        {
+            FakeLORRIVEXManager fake = World.fakeLORRIVEXManager;
+            fake.enabled = false;
+            fake.enabled = true;
+            FakeLORRIVEXManager second = null;
+            var errors = CollectLog(() => second = new GameObject("Second").AddComponent<FakeLORRIVEXManager>(), LogType.Error);
+            Assert.Same(fake, FakeLORRIVEXManager.ActiveInstance);
+            Assert.False(second.enabled);
+            Assert.Single(errors);
+        }
+
+        [Fact]
+        public void AFakeCreaturesVelocityIsItsMoveOverTheTimeBetweenTheTwoQueriesThatSawIt()
+        {
+            StartWithWolf();
+            FakeLORRIVEXManager fake = World.fakeLORRIVEXManager;
+            Vector3 start = new Vector3(2f, 14f, 2f);
+            Handle made = fake.CreateFakeLORRIVEX(start);
+            Host.Set(fake, "positionQueryShader", new ComputeShader());
+            Host.Set(fake, "_positionQueryKernel", 0);
+            Host.Run(1);
+
+            // Where the GPU's query answers: each tracked creature is at the given point.
+            void Answer(Vector3 at)
+            {
+                ComputeBuffer results = Host.Get<ComputeBuffer>(fake, "_positionResultsBuffer");
+                results.SetData(Enumerable.Range(0, results.count).SelectMany(_ => new[] { at, Vector3.forward }).ToArray());
+            }
+
+            Answer(start);
+            Host.Run(1);
+            Assert.True(fake.SetImmediatePose(made, start, Vector3.forward, Vector3.up));
+            Answer(start + Vector3.right);
+            Host.Step(0.1f);
+            Host.Step(0.02f);
+
+            // One metre between queries 0.1 s apart is 10 m/s; the first sample takes half of it.
+            object tracked = Host.Get<System.Collections.IDictionary>(fake, "_trackedByStableIndex")[made.stableIndex];
+            Assert.Equal(5f, Host.Get<Vector3>(tracked, "rawVelocity").x, 3);
+        }
+
+        [Fact]
+        public void MovingCreaturesAwayFromAPointSendsOnlyTheResidentOnesToTheKernel()
+        {
+            StartWithWolf();
+            var shader = new ComputeShader();
+            Host.Set(World.lorrivexUtilities, "moveAwayShader", shader);
+            Handle[] children = World.commandOwnershipService.FindAvailableWorkers(2);
+            Lorrivex.DeleteInstance(children[1]);
+            World.lorrivexUtilities.SetInstancesMoveAwayFromPointImmediate(children, Vector3.zero);
+
+            uint[] indices = new uint[1];
+            Host.Get<ComputeBuffer>(World.lorrivexUtilities, "_moveAwayIndices").GetData(indices);
+            Assert.Equal(Lorrivex.ResolveHandle(children[0]), indices[0]);
+            Assert.Equal(1, Host.Get<System.Collections.IDictionary>(shader, "values")[Constants.instanceCountID]);
         }
     }
 }

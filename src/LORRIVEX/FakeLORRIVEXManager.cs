@@ -21,6 +21,7 @@ namespace LORRIVEX
             public Vector3 rawVelocity;
             public Vector3 smoothVelocity;
             public Vector3 lastRawPosition;
+            public float lastSampleTime;
             public bool hasSample;
             public bool hasSmoothedPosition;
             public int registrationCount;
@@ -73,6 +74,11 @@ namespace LORRIVEX
 
         private void OnEnable()
         {
+            if (ActiveInstance == null)
+            {
+                ActiveInstance = this;
+            }
+
             _destroying = false;
             _releaseBuffersWhenSafe = false;
             TrySubscribeToLORRIVEX();
@@ -346,6 +352,7 @@ namespace LORRIVEX
             tracked.rawVelocity = Vector3.zero;
             tracked.smoothVelocity = Vector3.zero;
             tracked.lastRawPosition = position;
+            tracked.lastSampleTime = Time.time;
             tracked.hasSample = true;
             tracked.hasSmoothedPosition = true;
             onPositionsUpdated?.Invoke();
@@ -409,8 +416,10 @@ namespace LORRIVEX
                 smoothedForward = safeForward,
                 smoothedUp = Vector3.up,
                 lastRawPosition = position,
+                lastSampleTime = Time.time,
                 hasSample = hasInitialSample,
-                hasSmoothedPosition = hasInitialSample
+                hasSmoothedPosition = hasInitialSample,
+                registrationCount = 1
             };
         }
 
@@ -508,19 +517,21 @@ namespace LORRIVEX
             positionQueryShader.Dispatch(_positionQueryKernel, dispatchGroups, 1, 1);
 
             int requestVersion = _queryVersion;
+            float sampleTime = Time.time;
             _readbackPending = true;
             AsyncGPUReadback.Request(
                 _positionResultsBuffer,
                 PositionResultStrideBytes * queryCount,
                 0,
-                request => OnPositionQueryComplete(request, capturedHandles, queryCount, requestVersion));
+                request => OnPositionQueryComplete(request, capturedHandles, queryCount, requestVersion, sampleTime));
         }
 
         private void OnPositionQueryComplete(
             AsyncGPUReadbackRequest request,
             Handle[] capturedHandles,
             int queryCount,
-            int queryVersion)
+            int queryVersion,
+            float sampleTime)
         {
             try
             {
@@ -531,7 +542,6 @@ namespace LORRIVEX
 
                 NativeArray<PositionQueryResult> results = request.GetData<PositionQueryResult>();
                 int resultCount = Mathf.Min(queryCount, results.Length);
-                float deltaTime = Mathf.Max(Time.deltaTime, 0.0001f);
                 for (int queryIndex = 0; queryIndex < resultCount; queryIndex++)
                 {
                     Handle handle = capturedHandles[queryIndex];
@@ -545,6 +555,7 @@ namespace LORRIVEX
                     Vector3 forward = GetSafeForward(results[queryIndex].forward);
                     if (tracked.hasSample)
                     {
+                        float deltaTime = Mathf.Max(sampleTime - tracked.lastSampleTime, 0.0001f);
                         Vector3 velocity = (pos - tracked.lastRawPosition) / deltaTime;
                         tracked.rawVelocity = Vector3.Lerp(tracked.rawVelocity, velocity, 0.5f);
                     }
@@ -559,6 +570,7 @@ namespace LORRIVEX
                     tracked.targetPosition = pos;
                     tracked.targetForward = forward;
                     tracked.lastRawPosition = pos;
+                    tracked.lastSampleTime = sampleTime;
                     tracked.hasSample = true;
                 }
             }

@@ -97,9 +97,19 @@ namespace LORRIVEX
             }
 
             uint[] physicalIndices = new uint[handles.Length];
+            int count = 0;
             for (int i = 0; i < handles.Length; i++)
             {
-                physicalIndices[i] = World.lorrivex.ResolveHandle(handles[i]);
+                ushort physicalIndex = World.lorrivex.ResolveHandle(handles[i]);
+                if (physicalIndex != ushort.MaxValue)
+                {
+                    physicalIndices[count++] = physicalIndex;
+                }
+            }
+
+            if (count == 0)
+            {
+                return;
             }
 
             if (_moveAwayIndices == null || _moveAwayIndices.count < physicalIndices.Length)
@@ -108,13 +118,13 @@ namespace LORRIVEX
                 _moveAwayIndices = new ComputeBuffer(physicalIndices.Length, sizeof(uint));
             }
 
-            _moveAwayIndices.SetData(physicalIndices);
+            _moveAwayIndices.SetData(physicalIndices, 0, 0, count);
             int kernel = moveAwayShader.FindKernel("MoveAwayFromPoint");
             moveAwayShader.SetBuffer(kernel, Constants.lorrivexInstanceMatricesID, World.lorrivex.GetInstanceMatricesBuffer());
             moveAwayShader.SetBuffer(kernel, Constants.instanceIndicesID, _moveAwayIndices);
-            moveAwayShader.SetInt(Constants.instanceCountID, physicalIndices.Length);
+            moveAwayShader.SetInt(Constants.instanceCountID, count);
             moveAwayShader.SetVector(Constants.moveAwayFromPointID, point);
-            moveAwayShader.Dispatch(kernel, (physicalIndices.Length + 63) / 64, 1, 1);
+            moveAwayShader.Dispatch(kernel, (count + 63) / 64, 1, 1);
         }
 
         private void OnDestroy()
