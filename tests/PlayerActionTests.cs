@@ -174,6 +174,23 @@ namespace Tests
         }
 
         [Fact]
+        public void ABookThatClosesWhileANewerBookIsOpenLeavesTheCursorShown()
+        {
+            StartGame();
+            PauseMenuBook old = UnityEngine.Object.Instantiate(scene.pauseMenuBookPrefab);
+            old.Open();
+            old.Close();
+            PauseMenuBook newer = UnityEngine.Object.Instantiate(scene.pauseMenuBookPrefab);
+            newer.Open();
+
+            // The old book is destroyed after its close delay; the newer book is still open and keeps the cursor.
+            Host.Run(10, 0.1f);
+            Assert.True(old == null);
+            Assert.Same(newer, PauseMenuBook.ActiveInstance);
+            Assert.True(PlayerController.showCursor.Has(ReasonToShowCursor.PAUSE_MENU));
+        }
+
+        [Fact]
         public void ToggleIconsFlipsTheScreenIconsVisibility()
         {
             StartGame();

@@ -53,9 +53,8 @@ namespace LORRIVEX
             if (ActiveInstance == this)
             {
                 ActiveInstance = null;
+                PlayerController.showCursor.Remove(PlayerController.ReasonToShowCursor.PAUSE_MENU);
             }
-
-            PlayerController.showCursor.Remove(PlayerController.ReasonToShowCursor.PAUSE_MENU);
         }
     }
 }
