@@ -19,6 +19,7 @@ namespace LORRIVEX
         private byte[] _heights;
         private float[] _effectsCull;
         private float[] _effectsMask;
+        private Texture2D _effectsPixel;
         private readonly LaterFrameQueue _readbacks = new LaterFrameQueue();
 
         public event Action<int2> OnEffectsTexturePixelChange;
@@ -35,6 +36,7 @@ namespace LORRIVEX
             _effectsMask = new float[size * size];
             EffectsTexture = new RenderTexture(new RenderTextureDescriptor(size, size, RenderTextureFormat.RGHalf, 0)) { name = "Effects" };
             EffectsTexture.Create();
+            _effectsPixel = new Texture2D(1, 1, TextureFormat.RGHalf, false);
         }
 
         private void Update()
@@ -45,6 +47,7 @@ namespace LORRIVEX
         private void OnDestroy()
         {
             EffectsTexture.Release();
+            Destroy(_effectsPixel);
         }
 
         public static byte WorldHeightToRawHeight(float worldY)
@@ -145,6 +148,9 @@ namespace LORRIVEX
 
             _effectsCull[CornerIndex(x, z)] = cull;
             _effectsMask[CornerIndex(x, z)] = mask;
+            _effectsPixel.SetPixel(0, 0, new Color(cull, mask, 0f));
+            _effectsPixel.Apply();
+            Graphics.CopyTexture(_effectsPixel, 0, 0, 0, 0, 1, 1, EffectsTexture, 0, 0, x + HalfSize, z + HalfSize);
             OnEffectsTexturePixelChange?.Invoke(new int2(x, z));
         }
 
@@ -204,6 +210,7 @@ namespace LORRIVEX
 
         public void CopyEffectsTexture(Texture2D source)
         {
+            var upload = new Texture2D(size, size, TextureFormat.RGHalf, false);
             for (int z = -HalfSize; z < HalfSize; z++)
             {
                 for (int x = -HalfSize; x < HalfSize; x++)
@@ -211,8 +218,13 @@ namespace LORRIVEX
                     Color pixel = ReadPixel(source, x, z);
                     _effectsCull[CornerIndex(x, z)] = pixel.r;
                     _effectsMask[CornerIndex(x, z)] = pixel.g;
+                    upload.SetPixel(x + HalfSize, z + HalfSize, pixel);
                 }
             }
+
+            upload.Apply();
+            Graphics.CopyTexture(upload, EffectsTexture);
+            Destroy(upload);
         }
 
         private bool ClipToSlab(float origin, float direction, ref float tMin, ref float tMax)

@@ -1,5 +1,5 @@
-// Stand-in for Unity: Graphics, GL and Gizmos. The GPU is a device that draws nothing: the draw calls do nothing, and
-// Gizmos only keep their colour and matrix.
+// Stand-in for Unity: Graphics, GL and Gizmos. The GPU is a device that draws nothing: the draw and copy calls do
+// nothing, and Gizmos only keep their colour and matrix.
 using UnityEngine.Rendering;
 
 namespace UnityEngine
@@ -9,6 +9,9 @@ namespace UnityEngine
         public static void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int layer, Camera camera) { }
         public static void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int layer, Camera camera, int submeshIndex,
             MaterialPropertyBlock properties, ShadowCastingMode castShadows, bool receiveShadows) { }
+        public static void CopyTexture(Texture src, Texture dst) { }
+        public static void CopyTexture(Texture src, int srcElement, int srcMip, int srcX, int srcY, int srcWidth, int srcHeight,
+            Texture dst, int dstElement, int dstMip, int dstX, int dstY) { }
         public static void DrawTexture(Rect screenRect, Texture texture, Rect sourceRect, int leftBorder, int rightBorder,
             int topBorder, int bottomBorder, Color color) { }
 

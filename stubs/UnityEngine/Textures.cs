@@ -2,7 +2,7 @@
 
 namespace UnityEngine
 {
-    public enum TextureFormat { RGBA32 = 4, R8 = 63 }
+    public enum TextureFormat { RGBA32 = 4, RGHalf = 16, R8 = 63 }
     public enum FilterMode { Bilinear }
     public enum TextureWrapMode { Repeat, Clamp }
 
@@ -28,6 +28,8 @@ namespace UnityEngine
 
         public Color GetPixel(int x, int y) => pixels[Mathf.Clamp(y, 0, height - 1) * width + Mathf.Clamp(x, 0, width - 1)];
         public void SetPixel(int x, int y, Color c) { if (x >= 0 && y >= 0 && x < width && y < height) pixels[y * width + x] = c; }
+        // Uploads the pixels to the GPU, which keeps none here.
+        public void Apply() { }
     }
 
     public enum RenderTextureFormat { ARGB32 = 0, RGHalf = 13, RFloat = 14 }
