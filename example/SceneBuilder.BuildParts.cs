@@ -55,18 +55,18 @@ namespace Example
             var button = NightUi("Part button", prefabs.transform).AddComponent<BuildPartButton>();
             Host.Set(button, "button", button.gameObject.AddComponent<Button>());
             Host.Set(button, "thumbnail", NightUi("Thumbnail", button.transform).AddComponent<RawImage>());
-            Host.Set(button, "title", NightUi("Title", button.transform).AddComponent<TMP_Text>());
+            Host.Set(button, "title", NightUi("Title", button.transform).AddComponent<TextMeshProUGUI>());
             Host.Set(button, "requirementsContainer", NightUi("Requirements", button.transform).AddComponent<HorizontalLayoutGroup>());
             Host.Set(buildPartUI, "buildPartButtonPrefab", button);
             var requirement = NightUi("Requirement", prefabs.transform).AddComponent<ConstructionRequirementUI>();
             Host.Set(requirement, "iconImage", NightUi("Icon", requirement.transform).AddComponent<Image>());
-            Host.Set(requirement, "amountText", NightUi("Amount", requirement.transform).AddComponent<TMP_Text>());
+            Host.Set(requirement, "amountText", NightUi("Amount", requirement.transform).AddComponent<TextMeshProUGUI>());
             Host.Set(buildPartUI, "buildPartRequirementPrefab", requirement);
 
             buildPartIcons = NightUi("Plan requirements", canvas.transform).AddComponent<BuildPartIcons>();
             var hoverRequirement = NightUi("Plan requirement", prefabs.transform);
             NightUi("Icon", hoverRequirement.transform).AddComponent<Image>().gameObject.AddComponent<LayoutElement>();
-            NightUi("Amount", hoverRequirement.transform).AddComponent<TMP_Text>();
+            NightUi("Amount", hoverRequirement.transform).AddComponent<TextMeshProUGUI>();
             Host.Set(buildPartIcons, "requirementPrefab", (RectTransform)hoverRequirement.transform);
             Host.Set(buildPartIcons, "materialSprites", new List<Sprite> { NightIcon("Log"), NightIcon("Stone"), NightIcon("Grass"), NightIcon("Plank") });
 

@@ -61,7 +61,7 @@ namespace Example
             var growthAnimation = growth.AddComponent<ChildGrowthAnimation>();
             Host.Set(growthAnimation, "childTexture", NightTexture("Child", 16));
             Host.Set(growthAnimation, "childImage", NightUi("Children", growth.transform).AddComponent<RawImage>());
-            Host.Set(growthAnimation, "currentCountText", NightUi("Count", growth.transform).AddComponent<TMP_Text>());
+            Host.Set(growthAnimation, "currentCountText", NightUi("Count", growth.transform).AddComponent<TextMeshProUGUI>());
             Host.Set(growthAnimation, "canvasGroup", growth.GetComponent<CanvasGroup>());
             Host.Set(growthAnimation, "growthAudioClip", AudioClip.Create("growth", 2205, 1, 44100, false));
             Host.Set(growthAnimation, "resolution", 256);
@@ -77,7 +77,7 @@ namespace Example
             var prompt = NightUi("Prompt", canvas);
             promptUI = prompt.AddComponent<PromptUI>();
             var panel = NightUi("Panel", prompt.transform);
-            promptText = NightUi("Message", panel.transform).AddComponent<TMP_Text>();
+            promptText = NightUi("Message", panel.transform).AddComponent<TextMeshProUGUI>();
             promptYesButton = NightUi("Yes", panel.transform).AddComponent<Button>();
             promptNoButton = NightUi("No", panel.transform).AddComponent<Button>();
             Host.Set(promptUI, "panel", panel);
@@ -91,7 +91,7 @@ namespace Example
         {
             var entry = NightUi("State entry", prefabs).AddComponent<LORRIVEXStateDisplayEntry>();
             Host.Set(entry, "thumbnailImage", NightUi("Icon", entry.transform).AddComponent<Image>());
-            Host.Set(entry, "countText", NightUi("Count", entry.transform).AddComponent<TMP_Text>());
+            Host.Set(entry, "countText", NightUi("Count", entry.transform).AddComponent<TextMeshProUGUI>());
 
             var hunger = lorrivex.GetComponent<LORRIVEXHungerBehavior>();
             var hungerTypes = new HungerTypeInfo[System.Enum.GetValues(typeof(HungerType)).Length];
@@ -111,7 +111,7 @@ namespace Example
             Host.Set(stateDisplayUI, "hungerVictoryAudioGroup", NightAudio("Everyone fed"));
             Host.Set(stateDisplayUI, "sleepingVictorAudioGroup", sleepingVictoryAudioGroup);
             Host.Set(stateDisplayUI, "hungerBehavior", hunger);
-            Host.Set(stateDisplayUI, "totalCountText", NightUi("Total", hud.transform).AddComponent<TMP_Text>());
+            Host.Set(stateDisplayUI, "totalCountText", NightUi("Total", hud.transform).AddComponent<TextMeshProUGUI>());
 
             stationManager = new GameObject("Stations").AddComponent<LORRIVEXStationManager>();
         }

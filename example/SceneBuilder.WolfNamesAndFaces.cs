@@ -52,12 +52,12 @@ namespace Example
             namesContainer = UIChild("Labels", canvas.transform).transform;
             namingFieldContainer = UIChild("Naming", canvas.transform);
             namingField = UIChild("Name field", namingFieldContainer.transform).AddComponent<TMP_InputField>();
-            namingField.textComponent = UIChild("Text", namingField.transform).AddComponent<TMP_Text>();
+            namingField.textComponent = UIChild("Text", namingField.transform).AddComponent<TextMeshProUGUI>();
 
             var prefabs = new GameObject("Names prefabs");
             prefabs.SetActive(false);
             GameObject label = UIChild("Name label", prefabs.transform);
-            UIChild("Text", UIChild("Frame", label.transform).transform).AddComponent<TMP_Text>();
+            UIChild("Text", UIChild("Frame", label.transform).transform).AddComponent<TextMeshProUGUI>();
 
             names = canvas.AddComponent<LORRIVEXNames>();
             Host.Set(names, "namePrefab", label);

@@ -28,6 +28,8 @@ namespace TMPro
         }
     }
 
+    public class TextMeshProUGUI : TMP_Text { }
+
     public class TMP_InputField : Selectable
     {
         [Serializable]
