@@ -124,6 +124,11 @@ public class FaceAnimations : MonoBehaviour {
         ApplyBlinkWeight();
     }
 
+    private void OnDestroy() {
+        Destroy(_rightEyeMaterialInstance);
+        Destroy(_leftEyeMaterialInstance);
+    }
+
     private void UpdateBlink() {
         if (blinkIndex < 0) {
             return;

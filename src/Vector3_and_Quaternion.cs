@@ -27,7 +27,7 @@ public class SerializableQuaternion
         set { quat = new float[] { value.x, value.y, value.z, value.w }; }
     }
 
-    public float[] quat = new float[] {1f, 1f, 1f, 1f};
+    public float[] quat = new float[] {0f, 0f, 0f, 1f};
     public static implicit operator Quaternion(SerializableQuaternion instance) { return instance.quaternion; }
     public static implicit operator SerializableQuaternion(Quaternion _quaternion) { return new SerializableQuaternion{quaternion = _quaternion}; }
 
