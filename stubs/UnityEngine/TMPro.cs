@@ -7,7 +7,7 @@ using UnityEngine.UI;
 
 namespace TMPro
 {
-    public class TMP_Text : Graphic
+    public abstract class TMP_Text : Graphic
     {
         // There is no font to measure with: the preferred width takes every glyph as half an em at TMP's default size.
         private const float FontSize = 36f;
