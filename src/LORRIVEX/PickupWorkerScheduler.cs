@@ -153,11 +153,11 @@ namespace LORRIVEX {
                 return true;
             }
 
-            var pickupCommand = World.lorrivexCommandManager?.GetCommand<LORRIVEXPickupBehavior>();
-            if (pickupCommand == null) {
+            var pickupBehavior = World.lorrivexCommandManager?.GetCommand<LORRIVEXPickupBehavior>();
+            if (pickupBehavior == null) {
                 return false;
             }
-            if (pickupCommand.HasActivePickupCommand(rigid)) {
+            if (pickupBehavior.HasActivePickupCommand(rigid)) {
                 return true;
             }
             if (IsRigidAssigned(rigid)) {
@@ -175,11 +175,11 @@ namespace LORRIVEX {
                 return false;
             }
 
-            var pickupCommand = World.lorrivexCommandManager?.GetCommand<LORRIVEXPickupBehavior>();
-            if (pickupCommand == null) {
+            var pickupBehavior = World.lorrivexCommandManager?.GetCommand<LORRIVEXPickupBehavior>();
+            if (pickupBehavior == null) {
                 return false;
             }
-            if (pickupCommand.HasActivePickupCommand(prop)) {
+            if (pickupBehavior.HasActivePickupCommand(prop)) {
                 return true;
             }
             if (IsPropAssigned(prop)) {
@@ -304,8 +304,8 @@ namespace LORRIVEX {
                 return false;
             }
 
-            var pickupCommand = World.lorrivexCommandManager?.GetCommand<LORRIVEXPickupBehavior>();
-            if (pickupCommand == null) {
+            var pickupBehavior = World.lorrivexCommandManager?.GetCommand<LORRIVEXPickupBehavior>();
+            if (pickupBehavior == null) {
                 return false;
             }
 
@@ -314,7 +314,7 @@ namespace LORRIVEX {
                 if (worker.stopping || worker.rigid != source || worker.pickupCommand == null) {
                     continue;
                 }
-                if (!pickupCommand.ReplaceCarriedRigid(worker.pickupCommand, source, replacement)) {
+                if (!pickupBehavior.ReplaceCarriedRigid(worker.pickupCommand, source, replacement)) {
                     continue;
                 }
                 worker.rigid = replacement;
@@ -391,13 +391,13 @@ namespace LORRIVEX {
             }
 
             if (worker.dropoffCommand != null) {
-                var dropoffCommand = World.lorrivexCommandManager?.GetCommand<LORRIVEXDropoffBehavior>();
-                if (dropoffCommand == null) {
+                var dropoffBehavior = World.lorrivexCommandManager?.GetCommand<LORRIVEXDropoffBehavior>();
+                if (dropoffBehavior == null) {
                     return false;
                 }
 
                 DetachDropoffEvents(worker);
-                dropoffCommand.StopDropoffAndKeepPickup(worker.dropoffCommand);
+                dropoffBehavior.StopDropoffAndKeepPickup(worker.dropoffCommand);
                 worker.dropoffCommand = null;
             }
 
@@ -423,8 +423,8 @@ namespace LORRIVEX {
                 return false;
             }
 
-            var pickupCommand = World.lorrivexCommandManager?.GetCommand<LORRIVEXPickupBehavior>();
-            if (pickupCommand == null) {
+            var pickupBehavior = World.lorrivexCommandManager?.GetCommand<LORRIVEXPickupBehavior>();
+            if (pickupBehavior == null) {
                 return false;
             }
 
@@ -433,7 +433,7 @@ namespace LORRIVEX {
                 return false;
             }
 
-            if (pickupCommand.CancelExistingPickupCommand(rigid)) {
+            if (pickupBehavior.CancelExistingPickupCommand(rigid)) {
                 CommandAudio.Play(_commandStopAudio);
                 onStateChanged?.Invoke();
                 return false;
@@ -456,12 +456,12 @@ namespace LORRIVEX {
                 return false;
             }
 
-            var pickupCommand = World.lorrivexCommandManager?.GetCommand<LORRIVEXPickupBehavior>();
-            if (pickupCommand == null) {
+            var pickupBehavior = World.lorrivexCommandManager?.GetCommand<LORRIVEXPickupBehavior>();
+            if (pickupBehavior == null) {
                 return false;
             }
 
-            if (pickupCommand.CancelExistingPickupCommand(prop)) {
+            if (pickupBehavior.CancelExistingPickupCommand(prop)) {
                 CommandAudio.Play(_commandStopAudio);
                 onStateChanged?.Invoke();
                 return false;
@@ -806,18 +806,18 @@ namespace LORRIVEX {
                 return;
             }
 
-            var pickupCommand = World.lorrivexCommandManager?.GetCommand<LORRIVEXPickupBehavior>();
-            if (pickupCommand == null) {
+            var pickupBehavior = World.lorrivexCommandManager?.GetCommand<LORRIVEXPickupBehavior>();
+            if (pickupBehavior == null) {
                 FinishPickup(worker, assignment, completed: false, LORRIVEXGoToAndAct.FailReason.CreationFail);
                 return;
             }
 
             var agentHandles = worker.group.GetAgentSnapshot();
             var pickup = target.IsRigid
-                ? pickupCommand.CommandPickup(agentHandles, target.rigid, carryIcon)
-                : pickupCommand.CommandPickup(agentHandles, target.GetProp(), pickupPrefab, carryIcon);
+                ? pickupBehavior.CommandPickup(agentHandles, target.rigid, carryIcon)
+                : pickupBehavior.CommandPickup(agentHandles, target.GetProp(), pickupPrefab, carryIcon);
             worker.pickupCommand = pickup;
-            if (!pickupCommand.IsCommandActive(pickup)) {
+            if (!pickupBehavior.IsCommandActive(pickup)) {
                 FinishPickup(worker, assignment, completed: false, LORRIVEXGoToAndAct.FailReason.CreationFail);
                 return;
             }
@@ -885,15 +885,15 @@ namespace LORRIVEX {
                 worker.followingPickup = false;
             }
 
-            var dropoffCommand = World.lorrivexCommandManager?.GetCommand<LORRIVEXDropoffBehavior>();
-            if (dropoffCommand == null) {
+            var dropoffBehavior = World.lorrivexCommandManager?.GetCommand<LORRIVEXDropoffBehavior>();
+            if (dropoffBehavior == null) {
                 FinishPickup(worker, assignment, completed: false, LORRIVEXGoToAndAct.FailReason.CreationFail);
                 return false;
             }
 
-            var dropoff = dropoffCommand.CommandDropoff(worker.pickupCommand, dropoffPosition, dropoffGoalRadius, pickupFlowField);
+            var dropoff = dropoffBehavior.CommandDropoff(worker.pickupCommand, dropoffPosition, dropoffGoalRadius, pickupFlowField);
             worker.dropoffCommand = dropoff;
-            if (!dropoffCommand.IsCommandActive(dropoff)) {
+            if (!dropoffBehavior.IsCommandActive(dropoff)) {
                 FinishPickup(worker, assignment, completed: false, LORRIVEXGoToAndAct.FailReason.CreationFail);
                 return false;
             }
@@ -1051,13 +1051,13 @@ namespace LORRIVEX {
 
         private static void StopWorkerCommands(PickupWorker worker) {
             var commandManager = World.lorrivexCommandManager;
-            var dropoffCommand = commandManager?.GetCommand<LORRIVEXDropoffBehavior>();
-            var pickupCommand = commandManager?.GetCommand<LORRIVEXPickupBehavior>();
-            if (dropoffCommand?.IsCommandActive(worker.dropoffCommand) == true) {
-                dropoffCommand.StopDropoff(worker.dropoffCommand);
+            var dropoffBehavior = commandManager?.GetCommand<LORRIVEXDropoffBehavior>();
+            var pickupBehavior = commandManager?.GetCommand<LORRIVEXPickupBehavior>();
+            if (dropoffBehavior?.IsCommandActive(worker.dropoffCommand) == true) {
+                dropoffBehavior.StopDropoff(worker.dropoffCommand);
             }
-            if (pickupCommand?.IsCommandActive(worker.pickupCommand) == true) {
-                pickupCommand.StopPickup(worker.pickupCommand);
+            if (pickupBehavior?.IsCommandActive(worker.pickupCommand) == true) {
+                pickupBehavior.StopPickup(worker.pickupCommand);
             }
         }
 
@@ -1101,9 +1101,9 @@ namespace LORRIVEX {
                 }
 
                 if (worker.dropoffCommand != null) {
-                    var dropoffCommand = World.lorrivexCommandManager?.GetCommand<LORRIVEXDropoffBehavior>();
+                    var dropoffBehavior = World.lorrivexCommandManager?.GetCommand<LORRIVEXDropoffBehavior>();
                     DetachDropoffEvents(worker);
-                    dropoffCommand?.StopDropoffAndKeepPickup(worker.dropoffCommand);
+                    dropoffBehavior?.StopDropoffAndKeepPickup(worker.dropoffCommand);
                     worker.dropoffCommand = null;
                 }
                 worker.pickupCommand.pickedUpScreenIcon = ScreenIcon.CARRYING;
