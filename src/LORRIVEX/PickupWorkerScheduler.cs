@@ -1128,20 +1128,20 @@ namespace LORRIVEX {
                     continue;
                 }
 
-                bool nearbyGnomeFound = false;
+                bool nearbyAgentFound = false;
                 for (int i = 0; i < agentHandles.Length; i++) {
                     var handle = agentHandles[i];
                     if (!_ownershipService.IsHandleWithinDistance(handle, worldPosition, maxDistance)) {
                         continue;
                     }
 
-                    nearbyGnomeFound = true;
+                    nearbyAgentFound = true;
                     if (!startledHandles.Contains(handle)) {
                         startledHandles.Add(handle);
                     }
                 }
 
-                if (!nearbyGnomeFound) {
+                if (!nearbyAgentFound) {
                     continue;
                 }
                 StopPickupWorker(worker, disposeBehavior: true);
