@@ -45,8 +45,7 @@ namespace LORRIVEX
             targetHandle = Handle.Null;
             if (index < 0 || index >= _targets.Count)
                 return false;
-            var attackTarget = _targets[index];
-            targetHandle = attackTarget.handle;
+            targetHandle = _targets[index].handle;
             RegisterTargetPosition(targetHandle);
             return !targetHandle.isNull;
         }

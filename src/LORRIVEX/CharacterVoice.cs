@@ -169,8 +169,7 @@ namespace LORRIVEX
 
         private void ApplyMouthBlendshape(string phoneme)
         {
-            string blendshapeName = FindBlendshapeName(phoneme);
-            ApplyBlendshape(blendshapeName);
+            ApplyBlendshape(FindBlendshapeName(phoneme));
         }
 
         private void ApplyDefaultMouthBlendshape()

@@ -70,8 +70,7 @@ namespace LORRIVEX
 
             if (station.IsSleepStation)
             {
-                int fIdx = (int)info.faction;
-                sleepingCountsByFaction[fIdx]--;
+                sleepingCountsByFaction[(int)info.faction]--;
             }
 
             if (station.AssignedCount == 0)
