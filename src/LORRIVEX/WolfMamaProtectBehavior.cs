@@ -42,7 +42,7 @@ namespace LORRIVEX
         private static readonly int TotalInstanceCountID = Shader.PropertyToID("_TotalInstanceCount");
         private static readonly int WolfMamaOriginID = Shader.PropertyToID("_WolfMamaOrigin");
         private static readonly int WolfMamaRadiusSqID = Shader.PropertyToID("_WolfMamaRadiusSq");
-        private const ushort InvalidStableIndex = 65535;
+        private const ushort InvalidStableIndex = ushort.MaxValue;
         private const string StandingRoarAnimation = "standing_scare";
 
         private static int ResultStride => Marshal.SizeOf<ProtectResult>();
