@@ -127,7 +127,7 @@ namespace LORRIVEX
 
         private void UpdateAxeTarget()
         {
-            float bestTreeFraction = float.MaxValue;
+            float bestTreeDistance = float.MaxValue;
             float bestCutCandidateFraction = float.MaxValue;
             Vector3 rayStart = camera.transform.position;
             Vector3 rayDelta = camera.transform.forward * maxAxeQueryDistance;
@@ -139,7 +139,7 @@ namespace LORRIVEX
             if (TryFindClosestRigidTarget(rayStart, camera.transform.forward * reachDistance, out TreeTargetData selectedReachTarget, out float selectedRigidDistance))
             {
                 selectedTarget = selectedReachTarget;
-                bestTreeFraction = selectedRigidDistance;
+                bestTreeDistance = selectedRigidDistance;
                 bestCutCandidateFraction = 0f;
             }
 
@@ -151,7 +151,7 @@ namespace LORRIVEX
                 if (treeIndex >= 0)
                 {
                     float treeDistance = hoveredFraction * rayDelta.magnitude;
-                    if (treeDistance < bestTreeFraction || (Mathf.Approximately(treeDistance, bestTreeFraction) && hoveredHeightFraction < bestCutCandidateFraction))
+                    if (treeDistance < bestTreeDistance || (Mathf.Approximately(treeDistance, bestTreeDistance) && hoveredHeightFraction < bestCutCandidateFraction))
                     {
                         selectedTarget = new TreeTargetData
                         {
