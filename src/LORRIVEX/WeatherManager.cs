@@ -496,10 +496,10 @@ namespace LORRIVEX {
             int floorY = Mathf.Clamp(Mathf.FloorToInt(highestHeight), 0, 255);
             bool hasWalkableCell = false;
             for (int y = floorY; y <= 255; y++) {
-                Vector3Int child = new Vector3Int(cellPosition.x, y, cellPosition.y);
-                if (navManager.IsWalkableNavPrevent(child + Vector3Int.up))
+                Vector3Int cell = new Vector3Int(cellPosition.x, y, cellPosition.y);
+                if (navManager.IsWalkableNavPrevent(cell + Vector3Int.up))
                     return false;
-                if (navManager.IsWalkableNavPrevent(child))
+                if (navManager.IsWalkableNavPrevent(cell))
                     hasWalkableCell = true;
             }
             if (hasWalkableCell)
