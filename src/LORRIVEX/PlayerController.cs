@@ -127,17 +127,17 @@ namespace LORRIVEX
 		private bool carryingHeavy = false;
 		private int _currentToolIndex = -1;
 
-		private bool _toolPrimaryPressed;
+		private bool _interactPressed;
 		private bool _longPressTriggered;
 		private bool _longPressDispatched;
-		private float _toolPrimaryPressedTime;
+		private float _interactPressedTime;
 		private bool _commandLockSecondaryPending;
 		private bool _longPressSecondaryDispatched;
 		private float _toolSecondaryPressedTime;
 
 		private void ResetInteractInput()
 		{
-			_toolPrimaryPressed = false;
+			_interactPressed = false;
 			_longPressTriggered = false;
 			_longPressDispatched = false;
 		}
@@ -796,7 +796,7 @@ namespace LORRIVEX
 
 			TryDispatchJump();
 
-			UpdateToolPrimaryLongPress();
+			UpdateInteractLongPress();
 			UpdateToolSecondaryLongPress();
 			PollToolSelectionKeys();
 		}
@@ -1047,8 +1047,8 @@ namespace LORRIVEX
 			if (IsKnockedOut || IsPauseMenuOpen) return;
 			ResetInteractInput();
 			if (IsTypingInInputField) return;
-			_toolPrimaryPressed = true;
-			_toolPrimaryPressedTime = Time.unscaledTime;
+			_interactPressed = true;
+			_interactPressedTime = Time.unscaledTime;
 		}
 
 		private void OnInteractCanceled(InputAction.CallbackContext ctx)
@@ -1058,7 +1058,7 @@ namespace LORRIVEX
 				ResetInteractInput();
 				return;
 			}
-			if (!_toolPrimaryPressed) return;
+			if (!_interactPressed) return;
 
 			if (IsTypingInInputField)
 			{
@@ -1083,13 +1083,13 @@ namespace LORRIVEX
 			ResetInteractInput();
 		}
 
-		private void UpdateToolPrimaryLongPress()
+		private void UpdateInteractLongPress()
 		{
 			if (IsPauseMenuOpen || IsTypingInInputField) return;
-			if (!_toolPrimaryPressed) return;
+			if (!_interactPressed) return;
 			if (_longPressTriggered) return;
 
-			if (Time.unscaledTime - _toolPrimaryPressedTime < Mathf.Max(0f, longPressDuration))
+			if (Time.unscaledTime - _interactPressedTime < Mathf.Max(0f, longPressDuration))
 			{
 				return;
 			}
