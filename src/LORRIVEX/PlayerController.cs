@@ -637,9 +637,8 @@ namespace LORRIVEX
 
 		private void UpdateGlobalPossessedIndex()
 		{
-			int id = Constants.possessedIndexID;
 			int globalIndex = (IsPossessing && World.lorrivex) ? World.lorrivex.ResolveHandle(_possessedHandle) : -1;
-			Shader.SetGlobalInt(id, globalIndex);
+			Shader.SetGlobalInt(Constants.possessedIndexID, globalIndex);
 		}
 
 		private void OnApplicationFocus(bool hasFocus)

@@ -26,7 +26,7 @@ namespace LORRIVEX
             for (int i = 0; i < managedRigids.Count; i++) if (managedRigids[i].rigid == rigid) { index = i; return true; }
             return false;
         }
-        public bool TryGetManagedRigid(int index,out RigidTransform rigid){int prefab;return TryGetManagedRigid(index,out rigid,out prefab);}
+        public bool TryGetManagedRigid(int index,out RigidTransform rigid){return TryGetManagedRigid(index,out rigid,out _);}
         public bool TryGetManagedRigid(int index,out RigidTransform rigid,out int prefabIndex){rigid=null;prefabIndex=-1;if(index<0||index>=managedRigids.Count)return false;rigid=managedRigids[index].rigid;prefabIndex=managedRigids[index].prefabIndex;return rigid!=null;}
 
         public RigidTransform Spawn(GameObject prefab, Vector3 position, Quaternion rotation) {
