@@ -57,7 +57,7 @@ public class SkyManager : MonoBehaviour
 
         orderedFrames = skySettings.frames
             .Where(f => f != null)
-            .OrderBy(f => (int)f.timeOfDay)
+            .OrderBy(f => f.timeOfDay)
             .ToArray();
     }
 
