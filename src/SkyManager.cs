@@ -352,8 +352,7 @@ public class SkyManager : MonoBehaviour
             // Apply easing function (quadratic ease-in-out)
             t = Tools.EaseInOutQuad(t);
             
-            float newTimeOfDay = Mathf.Repeat(startTime + Mathf.Repeat(targetTime - startTime, 24f) * t, 24f);
-            timeOfDay = newTimeOfDay;
+            timeOfDay = Mathf.Repeat(startTime + Mathf.Repeat(targetTime - startTime, 24f) * t, 24f);
             
             Apply(orderedFrames, timeOfDay);
             yield return null;
