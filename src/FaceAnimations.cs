@@ -424,9 +424,9 @@ public class FaceAnimations : MonoBehaviour {
             lookDir.y *= belowYMultiplier;
         }
 
-        Quaternion targetLocalRotation = Tools.SafeLookRotation(lookDir, head.parent.up);
-        targetLocalRotation = Quaternion.RotateTowards(head.parent.rotation * defaultLocalHeadRotation, targetLocalRotation, maxLookDegrees);
-        head.rotation = Quaternion.LerpUnclamped(head.rotation, targetLocalRotation, Time.deltaTime * headLookLerpSpeed * lookWeight);
+        Quaternion targetRotation = Tools.SafeLookRotation(lookDir, head.parent.up);
+        targetRotation = Quaternion.RotateTowards(head.parent.rotation * defaultLocalHeadRotation, targetRotation, maxLookDegrees);
+        head.rotation = Quaternion.LerpUnclamped(head.rotation, targetRotation, Time.deltaTime * headLookLerpSpeed * lookWeight);
         cachedLocalHeadRotation = head.localRotation;
     }
 
