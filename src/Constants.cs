@@ -229,7 +229,7 @@ public static class Constants
     public static readonly int atlasTargetTextureID = Shader.PropertyToID("_TargetTexture");
     public static readonly int atlasOriginID = Shader.PropertyToID("_AtlasOrigin");
     public static readonly int idleAnimationCountID = Shader.PropertyToID("_IdleAnimationCount");
-    public static readonly int inAirFairFallAnimationID = Shader.PropertyToID("_InAirFallAnimation");
+    public static readonly int inAirFallAnimationID = Shader.PropertyToID("_InAirFallAnimation");
     public static readonly int fallGetUpAnimationID = Shader.PropertyToID("_FallGetUpAnimation");
     public static readonly int swimmingAnimationID = Shader.PropertyToID("_SwimmingAnimation");
     public static readonly int lookAtBoneBindPosID = Shader.PropertyToID("_LookAtBoneBindPos");
