@@ -112,7 +112,7 @@ namespace Tests
             Assert.Equal(6, Follow.FollowFlowFieldRequest.AgentCount);
             Assert.False(IsPositionTracked(target));
 
-            // A station or pickup command cancels the attack and stops tracking its targets (C.1-15).
+            // A station or pickup command cancels the attack and stops tracking its targets.
             SelectAttackTarget(target);
             Assert.True(IsPositionTracked(target));
             Attack.CancelForExclusiveCommand();

@@ -172,7 +172,7 @@ namespace Tests
         public void APropPickupThatFailsFreesItsWorkersAndADroppedJobTellsItsOwner()
         {
             Host.Run(4);
-            // A tree has no pickup prefab: the pickup fails when its workers are ready, and they follow again (C.1-5).
+            // A tree has no pickup prefab: the pickup fails when its workers are ready, and they follow again.
             Vector2Int tree = SceneBuilder.TreeCells[0];
             Assert.True(scene.propChunkManager.TryGetProp(tree.x, tree.y, out PropChunkManager.PropCollisionInstance treeProp));
             Assert.True(Pickups.TryTogglePrimaryPickup(treeProp, scene.logPrefab.GetComponent<RigidTransform>()));
@@ -195,7 +195,7 @@ namespace Tests
             RigidTransform log = Managed(scene.logPrefab).Single();
             Assert.True(log.IsCarried);
 
-            // A job dropped with the world load tells its owner (C.1-22).
+            // A job dropped with the world load tells its owner.
             var cancelled = new List<(RigidTransform, bool)>();
             var job = new PickupJobHandle { OnCancelled = (rigid, carrying) => cancelled.Add((rigid, carrying)) };
             Assert.True(Pickups.TryAttachJobToActiveWorker(log, job));

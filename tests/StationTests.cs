@@ -78,8 +78,8 @@ namespace Tests
             LORRIVEXAnimationManager.InstanceAnimation animation = scene.animationManager.GetInstanceAnimation(sent[0]);
             Assert.Equal((1, true, AnimationEnum.SLEEP_START), (animation.motionSet, animation.motionSetIsIdle, animation.animation));
 
-            // Pulled out in mid-jump, the slot keeps its pose for whoever takes it next (C.1-6), and the freed slot is
-            // taken again (C.1-16): the three others fill slots 0 to 2 and the first comes back to slot 3.
+            // Pulled out in mid-jump, the slot keeps its pose for whoever takes it next, and the freed slot is
+            // taken again: the three others fill slots 0 to 2 and the first comes back to slot 3.
             Host.Run(3, 0.1f);
             Assert.True((Bed.GetWorldSlot(sent[0]).position - SlotPosition(0)).magnitude > 0.1f);
             LORRIVEXStation.RemoveInstancesFromAllStations(new[] { sent[0] });
@@ -143,7 +143,7 @@ namespace Tests
             CommandAtBed();
             Assert.Equal(sent, OnBedCommand());
 
-            // A sent child that another station took before it arrived leaves the free slot to the next (C.1-16).
+            // A sent child that another station took before it arrived leaves the free slot to the next.
             var seat = new LORRIVEXStation(new Vector3(-20f, 10f, -20f), Quaternion.identity, scene.bedStationTemplate);
             seat.AddInstance(sent[0], 0);
             WalkToBed(sent[0]);
