@@ -72,9 +72,7 @@ public class DayManager : MonoBehaviour, IWorldSerializationParticipant
         // If the time wraps back during a phase that spans midnight, a new day begins and the night runs on
         if (startTimeOfDay > endTimeOfDay && previousTimeOfDay > currentTimeOfDay)
         {
-            day += 1;
-            OvernightRunner.Run();
-            newDayBegunAtMidnight = true;
+            BeginNewDayAtMidnight();
         }
     }
 
@@ -240,15 +238,21 @@ public class DayManager : MonoBehaviour, IWorldSerializationParticipant
 
         if (crossedMidnight)
         {
-            day += 1;
-            OvernightRunner.Run();
-            newDayBegunAtMidnight = true;
+            BeginNewDayAtMidnight();
         }
 
         if (endedNight)
         {
             SetDaytimeTarget(day: false, instant: true);
         }
+    }
+
+    // The night runs on to 6:00; the day it began is started when that night ends.
+    private void BeginNewDayAtMidnight()
+    {
+        day += 1;
+        OvernightRunner.Run();
+        newDayBegunAtMidnight = true;
     }
 
     public void BeginNewDay()
